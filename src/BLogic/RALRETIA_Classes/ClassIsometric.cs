@@ -1,0 +1,17 @@
+using CalvoMex.GlobalClass;
+using Autodesk.Revit.DB;
+using Autodesk.Revit.DB.Mechanical;
+using Autodesk.Revit.DB.Plumbing;
+using System.Windows.Controls;
+
+namespace CalvoMex.Data
+{
+    public class IsometricSettings
+    {
+        public string IsometricName = "";
+        public bool Filter_Selection;
+        public bool Filter_SystemType;
+        public string SystemType = "";
+    }
+
+}

@@ -1,0 +1,4 @@
+namespace CalvoMex.Data
+{
+    // Type C class is not used.
+}

@@ -1,0 +1,46 @@
+using CalvoMex.GlobalClass;
+using System;
+using System.IO;
+using Autodesk.Revit.DB;
+using CalvoMex.Data;
+
+namespace CalvoMex.BLogic
+{
+    class RevitCustomize
+    {
+        private void updateTemplate(string itemkey, RALRETIAClassTemplate.TemplateInfo iteminfo)
+        {
+            var templateName = iteminfo.TemplateName;
+
+            var revvion = GlobalClass.MyGlobals.MyAssemblyResourcesPath;
+            var ver = $"{revvion[revvion.Length-4]}{revvion[revvion.Length - 3]}{revvion[revvion.Length - 2]}{revvion[revvion.Length - 1]}";
+
+            var fullpath = Path.Combine(MyGlobals.MyAssemblyPath, $"Resources", $"Templates", ver, $"{templateName}.rfa");
+
+            Document doc = null;
+            try
+            {
+                doc = GlobalClass.MyGlobals.rvt_Application.OpenDocumentFile(fullpath);
+            }
+            catch (Exception ex)
+            {
+                var outtext = ex.Message;
+            }
+
+            if (doc != null && doc.IsFamilyDocument)
+            {
+                doc.Close(true);
+            }
+        }
+
+        public void CustomizeTemplates()
+        {
+            Autodesk.Revit.DB.Document doc = GlobalClass.MyGlobals.rvt_Document;
+
+            foreach (var item in RALRETIAClassTemplate.RALRETIA_ClassTemplateInfo)
+            {
+                this.updateTemplate(item.Key, item.Value);
+            }
+        }
+    }
+}

@@ -1,0 +1,94 @@
+using System.IO;
+
+namespace CalvoMex.Data
+{
+    public static class UserSettingsStore
+    {
+        /// <summary>
+        /// Saves the settings into the json file
+        /// </summary>
+        /// <param name="userSettings"></param>
+        public static bool SaveToDisk(string path, RALRETIAClassUserSettings userSettings)
+        {
+            var jt = new Tools.JSonTools();
+
+            if (!Directory.Exists(path))
+            {
+                Directory.CreateDirectory(path);
+            }
+            return jt.SaveToDisk(path: path, name: SettingsFNam, data: userSettings);
+        }
+
+        public static void SetUserSettings(RALRETIAClassUserSettings settings, bool changedAssortment)
+        {
+            // First set the user specific settings
+            if (settings.HideProductSeries == null)
+            {
+                // HIDDEN PRODUCT SERIES
+                RALRETIAClassBrandSeries.ProductSeriesHidden = new System.Collections.Generic.List<string>();
+            }
+            else
+            {
+                RALRETIAClassBrandSeries.ProductSeriesHidden = settings.HideProductSeries;
+            }
+
+            // HIDDEN BRANDS
+            RALRETIAClassBrandSeries.BrandSeriesHidden = RALRETIAClassAssortment.GetAssortmentLangHiddenBrandSeries();
+
+            // We need to reload all user setting dependent variables how if the assortment has been changed.
+            if (changedAssortment)
+            {
+                // APPROVALS
+                RALRETIAClassApprovals.LoadRALRETIAClassApprovals();
+
+                // BRANDS/SERIES
+                RALRETIAClassBrandSeries.LoadRALRETIAClassBrandSeries();
+
+                // ITEMGROUPS (Only where user setting dependent)
+                RALRETIAClassItemGroups.LoadRALRETIAClassItemGroups();
+
+                // SYSTEMSTYPES
+                RALRETIAClassPipetype.LoadRALRETIAClassPipetype();
+
+                // PIPECONNECTION
+                RALRETIAClassPipeConnection.LoadRALRETIAClassPipeConnection();
+            }
+        }
+
+        /// <summary>
+        /// Loads the settings from the json file.
+        /// </summary>
+        public static RALRETIAClassUserSettings LoadFromDisk(string path, out bool loaded)
+        {
+            var jt = new Tools.JSonTools();
+            var tmp = new RALRETIAClassUserSettings();
+            tmp.Initialize();
+            loaded = jt.LoadFromDisk(path, SettingsFNam, out tmp);
+            if (loaded)
+            {
+                // Fix for previously use NL to EU and language to Dutch.
+                if (tmp.Assortment.Equals("NL"))
+                {
+                    tmp.Assortment = "EU";
+                    tmp.Language = "nl-NL";
+                }
+                // CHANGES FROM 2.4.6 to 2.4.8 for cobicompatible.
+                // Figured out something was wrong. Incorrect version file is loaded for NL. Not used. Time to use it to assign cobie for uk (2.4.5)
+                if (tmp.Assortment.Equals("UK"))
+                {
+                    var VersionFile = new System.Version(tmp.VersionInfo);
+                    var VersionInfo = new System.Version("2.4.5.0");
+                    // That means. UK is with Cobie
+                    if (VersionFile.CompareTo(VersionInfo) <= 0)
+                    {
+                        tmp.NBSCobiecompliant = true;
+                    }
+                }
+                if (tmp.HideProductSeries == null) { tmp.HideProductSeries = new System.Collections.Generic.List<string>(); }
+            }
+
+            return tmp;
+        }
+        public static string SettingsFNam = "Settings.dat";
+    }
+}
