@@ -1,9 +1,7 @@
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Plumbing;
 using CalvoMex.Data;
-using CalvoMex.Respository;
-using CalvoMex.Service;
-using GlobalClass;
+using CalvoMex.GlobalClass;
 using System;
 using System.Collections.Generic;
 using System.IO;

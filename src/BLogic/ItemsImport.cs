@@ -9,31 +9,18 @@ using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Structure;
 using Autodesk.Revit.UI;
 using CalvoMex.GlobalClass;
-using CalvoMex.GlobalClassUnit;
 using CalvoMex.WPF;
-using static CalvoMex.GlobalClass.TraceClass;
 using CalvoMex.Data;
-using CalvoMex.Data.AlgoliaDataConnect;
-using static CalvoMex.Data.RALRETIAClassBaseFunctions;
-using static CalvoMex.WwwInterface.LANDELIA_Api_Download;
+using static CalvoMex.Data.AlgoliaDataConnect;
 using System.Windows.Interop;
-using static CalvoMex.Data.RALRETIAClassTable;
 using static CalvoMex.Data.RALRETIAClassItemFilter;
-using static CalvoMex.Data.RALRETIAClassPipeType;
-using CalvoMex.WwwInterface;
-using static CalvoMex.WPF.CurveSelector;
 using System.Runtime.CompilerServices;
 using Autodesk.Revit.UI.Events;
-using CalvoMex.BLogic.FamilyCreate;
 using System.Runtime.InteropServices;
 using System.Xml.XPath;
 
 using Autodesk.Revit.Creation;
-using static CalvoMex.Data.RALRETIAClassComponents;
-using static CalvoMex.Data.RALRETIAClassDiameter;
-using static CalvoMex.Data.RALRETIAClassStandard;
 using Document = Autodesk.Revit.DB.Document;
-using CalvoMex.BLogic.ModelItemMake2;
 
 namespace CalvoMex.BLogic
 {

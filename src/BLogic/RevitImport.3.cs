@@ -1,13 +1,11 @@
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Plumbing;
-using CalvoMex.BLogic.BWindows;
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Windows;
 using System.Globalization;
 using CalvoMex.Data;
-using CalvoMex.BLogic.BRevitTemplates;
 
 namespace CalvoMex.BLogic
 {

@@ -16,10 +16,8 @@ using System.Text;
 using CalvoMex.Data;
 using DialogResult = Autodesk.Revit.UI.TaskDialogResult;
 using Newtonsoft.Json.Linq;
-using CalvoMex.BLogic.Log;
 using Log = System.Diagnostics.Debug;
 using System.Globalization;
-using static CalvoMex.BLogic.Log.RALRETIALog;
 
 namespace CalvoMex.BLogic
 {
@@ -292,7 +290,7 @@ namespace CalvoMex.BLogic
             diamAngleCombinations = new List<string>();
 
             string csvString = "";
-            if (CSVMode == RevitImport.CSVCreateMode.CSVFromItemGroupList)
+            if (CSVMode == RevitImport.CSVCreateMode.CSVFromItemGroups)
             {
                 OK = ItemGroupList2CSV(mode, itemGroupList, item, settings, itemFilter, templateKey, templateName, nominalUseOuter, nominalUseOuterDN, out csvString,
                                        out diamAngleCombinations, out defaultDiams, out minDiam, out maxDiam, out firstItem);

@@ -111,7 +111,7 @@ namespace CalvoMex.BLogic
             return Changed;
         }
 
-        private bool AddRoutingPreferencesGroup(string selectedProductGroup, string selectedApplication, string selectedApproval, string brandserieKey, RALRETIAClassItemFilter itemFilter, string templateKey, string selectedPipeType, PipeType newType, PrimarySizeCriterion sizeCriterion, List<AlgoliaClassItemGroup> itemGroupList, bool genericElbow) {
+        private bool AddRoutingPreferencesGroup(string selectedProductGroup, string selectedApplication, string selectedApproval, string brandserieKey, RALRETIAClassItemFilter itemFilter, string templateKey, string selectedPipeType, PipeType newType, PrimarySizeCriterion sizeCriterion, List<AlgoliaClassItemGroup> itemGroupList, bool genericElbow = false) {
             bool ret = false;
             string familyName = "";
             string familyTypeName = "";

@@ -12,7 +12,7 @@ namespace CalvoMex
     /// </summary>
     [Transaction(TransactionMode.Manual)]
     [Regeneration(RegenerationOption.Manual)]
-    [Journaling(JournalingMode.UserCommandOnly)]
+    [Journaling(JournalingMode.UsingCommandData)]
     public class Outlet_tee : IExternalCommand
     {
         public virtual Result Execute(ExternalCommandData commandData, ref string message, ElementSet elements)

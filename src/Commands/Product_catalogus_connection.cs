@@ -15,7 +15,7 @@ namespace CalvoMex
     /// </summary>
     [Transaction(TransactionMode.Manual)]
     [Regeneration(RegenerationOption.Manual)]
-    [Journaling(JournalingMode.UserCommandOnly)]
+    [Journaling(JournalingMode.UsingCommandData)]
     public class Product_catalogus_connection : IExternalCommand
     {
         public bool PlaceFamily(ExternalCommandData commandData, FamilySymbol symbol)

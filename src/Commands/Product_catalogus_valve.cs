@@ -13,7 +13,7 @@ namespace CalvoMex
     /// </summary>
     [Transaction(TransactionMode.Manual)]
     [Regeneration(RegenerationOption.Manual)]
-    [Journaling(JournalingMode.UserCommandOnly)]
+    [Journaling(JournalingMode.UsingCommandData)]
     public class Product_catalogus_valve : IExternalCommand
     {
         public virtual Result Execute(ExternalCommandData commandData, ref string message, ElementSet elements)

@@ -18,7 +18,7 @@ namespace CalvoMex
     /// </summary>
     [Transaction(TransactionMode.Manual)]
     [Regeneration(RegenerationOption.Manual)]
-    [Journaling(JournalingMode.UserCommandOnly)]
+    [Journaling(JournalingMode.UsingCommandData)]
     public class Rotate_pipe : IExternalCommand, IDisposable
     {
         /// <summary>

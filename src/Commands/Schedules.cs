@@ -13,7 +13,7 @@ namespace CalvoMex
 {
     [Transaction(TransactionMode.Manual)]
     [Regeneration(RegenerationOption.Manual)]
-    [Journaling(JournalingMode.UserCommandOnly)]
+    [Journaling(JournalingMode.UsingCommandData)]
     /// <summary>
     /// command to create a schedule or if elements are selected create a schedule for those elements
     /// </summary>

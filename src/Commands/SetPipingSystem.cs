@@ -13,7 +13,7 @@ namespace CalvoMex
 {
     [Transaction(TransactionMode.Manual)]
     [Regeneration(RegenerationOption.Manual)]
-    [Journaling(JournalingMode.UserCommandOnly)]
+    [Journaling(JournalingMode.UsingCommandData)]
     public class Set_Piping_system : IExternalCommand
     {
         public string myAssemblyPath;

@@ -13,7 +13,7 @@ namespace CalvoMex
     /// </summary>
     [Transaction(TransactionMode.Manual)]
     [Regeneration(RegenerationOption.Manual)]
-    [Journaling(JournalingMode.UserCommandOnly)]
+    [Journaling(JournalingMode.UsingCommandData)]
     public class Settings : IExternalCommand
     {
         public string myAssemblyPath;

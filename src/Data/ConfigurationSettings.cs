@@ -13,6 +13,7 @@ namespace CalvoMex.Data
         ForceLength,
         ForceMinLength,
         CutAtPoint,
+        CutMultiple = CutInPieces,
     }
 
     public enum MappingNominalMethod
@@ -30,7 +31,8 @@ namespace CalvoMex.Data
         Down90,
         Down45,
         Vert45,
-        Vert90
+        Vert90,
+        Center
     }
 
     public enum OutletTeeMode

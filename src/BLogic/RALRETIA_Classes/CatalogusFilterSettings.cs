@@ -2,10 +2,8 @@ using Autodesk.Revit.Attributes;
 using CalvoMex.BLogic;
 using CalvoMex.Data;
 using CalvoMex.GlobalClass;
-using CalvoMex.GUI.Catalogus;
 using Newtonsoft.Json;
 using System.Collections.Generic;
-using Revit;
 using Autodesk.Revit.DB;
 using System.Xml;
 using System.Windows.Media.Media3D;
@@ -13,13 +11,11 @@ using System.Windows.Threading;
 using System.Windows.Controls;
 using System.Windows;
 using Formatting = Newtonsoft.Json.Formatting;
-using CalvoMex.BLogic.RevitHelper;
 using Autodesk.Revit.UI;
 using Autodesk.Revit.Exceptions;
 using System.Windows.Interop;
 using Autodesk.Revit.DB.Plumbing;
 using System.Net.Mime;
-using CalvoMex.GUI;
 
 namespace CalvoMex.Data
 {

@@ -1,16 +1,12 @@
 using Autodesk.Revit.Attributes;
 using CalvoMex.BLogic;
-using CalvoMex.BLogic.RevitHelper;
 using CalvoMex.Data;
 using CalvoMex.GlobalClass;
-using CalvoMex.GUI;
-using CalvoMex.GUI.Catalogus;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Plumbing;
 using Autodesk.Revit.Exceptions;
 using Autodesk.Revit.UI;
 using Newtonsoft.Json;
-using Revit;
 using System.Net.Mime;
 using System.Windows;
 using System.Windows.Controls;

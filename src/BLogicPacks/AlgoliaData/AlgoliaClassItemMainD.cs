@@ -2,7 +2,7 @@ using CalvoMex.BLogic;
 using Newtonsoft.Json;
 using System.Collections.Generic;
 using System.Linq;
-using static CalvoMex.RALRETIAClassTemplate;
+using static CalvoMex.Data.RALRETIAClassTemplate;
 
 namespace CalvoMex.Data
 {

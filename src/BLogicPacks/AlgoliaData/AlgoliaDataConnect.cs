@@ -1,5 +1,4 @@
 using CalvoMex.BLogic;
-using CalvoMex.Services;
 
 namespace CalvoMex.Data
 {

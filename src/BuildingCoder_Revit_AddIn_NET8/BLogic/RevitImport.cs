@@ -1,6 +1,4 @@
-using CalvoMex.BLogic.Data;
 using CalvoMex.Data;
-using CalvoMex.GUI;
 using CalvoMex.Tools;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Mechanical;

@@ -8,7 +8,7 @@ using Autodesk.Revit.UI;
 
 
 using CalvoMex.Data;
-using GlobalClass;
+using CalvoMex.GlobalClass;
 using CalvoMex.BLogic;
 using CalvoMex.WPF;
 using System.Linq;

@@ -6,7 +6,7 @@ using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
 
 using CalvoMex.Data;
-using GlobalClass;
+using CalvoMex.GlobalClass;
 
 namespace CalvoMex
 {

@@ -9,7 +9,7 @@ using Autodesk.Revit.UI;
 
 
 using CalvoMex.Data;
-using GlobalClass;
+using CalvoMex.GlobalClass;
 using CalvoMex.BLogic;
 using CalvoMex.WPF;
 

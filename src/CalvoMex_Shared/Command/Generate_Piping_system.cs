@@ -15,10 +15,9 @@ using Microsoft.VisualBasic;
 
 using System.Timers;
 
-using GlobalClass;
+using CalvoMex.GlobalClass;
 using CalvoMex.Data;
 
-using Autodesk.Windows;
 
 namespace CalvoMex
 {

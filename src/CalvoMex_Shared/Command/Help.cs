@@ -12,7 +12,7 @@ using Microsoft.VisualBasic.FileIO;
 using Microsoft.VisualBasic;
 
 using CalvoMex.Data;
-using GlobalClass;
+using CalvoMex.GlobalClass;
 using CalvoMex.Tools;
 
 namespace CalvoMex

@@ -5,7 +5,7 @@ using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
 using CalvoMex.BLogic;
 using CalvoMex.Data;
-using GlobalClass;
+using CalvoMex.GlobalClass;
 
 namespace CalvoMex
 {

@@ -1,4 +1,3 @@
-using Algolia.Search.Models.Recommend;
 using System;
 using System.Collections.Generic;
 using System.Linq;

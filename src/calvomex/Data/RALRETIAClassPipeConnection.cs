@@ -1,4 +1,3 @@
-using Algolia.Search.Models.Recommend;
 using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;

@@ -11,7 +11,7 @@ namespace CalvoMex.Tools
         /// </summary>
         /// <param name="e">Revit element to extract the connector information from</param>
         /// <returns>A connector array holding all the connectors of the Revit element</returns>
-        public static Connector[] GetConnectorArray(Element e)
+        public static Connector[] GetConnectorArray(this Element e)
         {
             if (e == null)
             {
@@ -77,7 +77,7 @@ namespace CalvoMex.Tools
             return returnValue;
         }
 
-        public static Connector NearestConnector(Connector[] cA, XYZ startPoint)
+        public static Connector NearestConnector(this Connector[] cA, XYZ startPoint)
         {
             Connector returnValue = null;
             try
@@ -102,7 +102,7 @@ namespace CalvoMex.Tools
         }
 
 
-        public static Connector NearestConnectorTypeEnd(Connector[] cA, XYZ startPoint)
+        public static Connector NearestConnectorTypeEnd(this Connector[] cA, XYZ startPoint)
         {
             Connector returnValue = null;
             try
@@ -136,7 +136,7 @@ namespace CalvoMex.Tools
         /// <param name="cA">Provided Connector Array</param>
         /// <param name="startPoint">Point from which we start</param>
         /// <returns> Farthest Connector</returns>
-        public static Connector FarthestConnector(Connector[] cA, XYZ startPoint)
+        public static Connector FarthestConnector(this Connector[] cA, XYZ startPoint)
         {
             Connector returnValue = null;
             try

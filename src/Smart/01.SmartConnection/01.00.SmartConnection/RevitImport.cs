@@ -8,7 +8,7 @@ using Autodesk.Revit.DB.Plumbing;
 using CalvoMex.Data;
 using CalvoMex.Tools;
 using CalvoMex.BLogic;
-using CalvoMex.Data.AlgoliaDataConnect;
+using static CalvoMex.Data.AlgoliaDataConnect;
 
 namespace CalvoMex.BLogic
 {

@@ -4,8 +4,7 @@ using System.Linq;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
 using CalvoMex;
-using AlgoliaDataConnect;
-using Algolia.Search.Models.Settings;
+using static CalvoMex.Data.AlgoliaDataConnect;
 
 namespace CalvoMex.Data
 {

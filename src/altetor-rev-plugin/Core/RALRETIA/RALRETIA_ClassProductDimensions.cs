@@ -5,7 +5,7 @@ using Newtonsoft.Json.Linq;
 using System;
 using System.Collections.Generic;
 using System.Windows;
-using GlobalClass;
+using CalvoMex.GlobalClass;
 using Autodesk.Revit.DB.Plumbing;
 
 namespace CalvoMex.Data

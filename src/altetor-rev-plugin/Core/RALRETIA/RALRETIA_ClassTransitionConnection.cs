@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using Algolia.Search.Models.Common;
 
 namespace CalvoMex.Data
 {

@@ -1,0 +1,40 @@
+// Stands in for the Algolia .NET client: the search query and response models (namespace Algolia.Search.Models.Search)
+// and the API exception (namespace Algolia.Search.Exceptions), with the members AlgoliaData uses.
+using System;
+using System.Collections.Generic;
+
+namespace Algolia.Search.Models.Search
+{
+    public class Query
+    {
+        public Query(string searchQuery = null) { SearchQuery = searchQuery; }
+        public string SearchQuery { get; set; }
+        public string Filters { get; set; }
+        public int? Page { get; set; }
+        public int? HitsPerPage { get; set; }
+    }
+
+    public class SearchResponse<T>
+    {
+        public List<T> Hits { get; set; }
+        public int NbHits { get; set; }
+        public int Page { get; set; }
+        public int NbPages { get; set; }
+        public int HitsPerPage { get; set; }
+        public string Query { get; set; }
+    }
+}
+
+namespace Algolia.Search.Exceptions
+{
+    public class AlgoliaException : Exception
+    {
+        public AlgoliaException(string message) : base(message) { }
+    }
+
+    public class AlgoliaApiException : AlgoliaException
+    {
+        public int HttpErrorCode { get; }
+        public AlgoliaApiException(string message, int httpErrorCode) : base(message) { HttpErrorCode = httpErrorCode; }
+    }
+}

@@ -1,0 +1,65 @@
+using System;
+using System.IO;
+using System.Linq;
+using Autodesk.Revit.UI;
+using CalvoMex.Data;
+using CalvoMex.GlobalClass;
+using Xunit;
+
+namespace CalvoMex.Tests
+{
+    public class StartTests
+    {
+        [Fact]
+        public void OnStartupBuildsTheRibbonWithAButtonPerCommand()
+        {
+            var application = new UIControlledApplication();
+            Assert.Equal(Result.Succeeded, new App().OnStartup(application));
+
+            Assert.Equal(new[] { "Contoso Piping Tools" }, application.RibbonTabs);
+            RibbonPanel panel = Assert.Single(application.RibbonPanels);
+            var buttons = panel.GetItems().Cast<PushButton>().ToList();
+            Assert.Equal(App.CommandClasses, buttons.Select(b => b.ClassName));
+            Assert.Contains(buttons, b => b.ClassName == "CalvoMex.Rotate_pipe" && b.ItemText == "Rotate pipe");
+            Assert.EndsWith("CalvoMex.dll", buttons[0].AssemblyName);
+            Assert.NotNull(MyGlobals.MyUserSettings);
+        }
+
+        [Fact]
+        public void GUIStringsGivesTheTextOfAKnownKeyAndTheKeyItselfOtherwise()
+        {
+            Assert.Equal("OK", GUIStrings.GetGUIString("form_okbutton"));
+            Assert.Equal("no_such_key", GUIStrings.GetGUIString("no_such_key"));
+        }
+
+        [Fact]
+        public void TheLicenceServerRefusesAKey()
+        {
+            var license = new License();
+            Assert.False(license.CheckLicense("user@example.com", "ABCD-EFGH-IJKL"));
+            license.SetActivateData("user@example.com", "ABCD-EFGH-IJKL");
+            Assert.False(license.Activated);
+            Assert.False(license.Special_LANDELIA_User);
+        }
+
+        [Fact]
+        public void JSonToolsSavesAndLoadsTheUserSettings()
+        {
+            string path = Path.Combine(Path.GetTempPath(), "calvomex-tests-" + Guid.NewGuid());
+            Directory.CreateDirectory(path);
+            var settings = new RALRETIAClassUserSettings();
+            settings.Initialize();
+            settings.Language = "nl-NL";
+            settings.NominalUseOuter = true;
+            settings.HideProductSeries.Add("series-a");
+            var tools = new Tools.JSonTools();
+
+            Assert.True(tools.SaveToDisk(path: path, name: "Settings.dat", data: settings));
+            Assert.True(tools.LoadFromDisk(path, "Settings.dat", out RALRETIAClassUserSettings loaded));
+            Assert.Equal("nl-NL", loaded.Language);
+            Assert.True(loaded.NominalUseOuter);
+            Assert.Equal(new[] { "series-a" }, loaded.HideProductSeries);
+            Assert.False(tools.LoadFromDisk(path, "Missing.dat", out RALRETIAClassUserSettings _));
+        }
+    }
+}
