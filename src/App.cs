@@ -22,10 +22,6 @@ namespace CalvoMex
         {
             Assembly assembly = Assembly.GetExecutingAssembly();
             MyGlobals.InitAssembly(assembly);
-            MyGlobals.MyUserSettings = new Data.RALRETIAClassUserSettings();
-            MyGlobals.MyUserSettings.Initialize();
-            MyGlobals.MyLicense.SetActivateData(MyGlobals.MyUserSettings.License_Email, MyGlobals.MyUserSettings.License_Key);
-
             string tab = GUIStrings.GetGUIString("ribbon_tab");
             application.CreateRibbonTab(tab);
             RibbonPanel panel = application.CreateRibbonPanel(tab, GUIStrings.GetGUIString("ribbon_panel"));
@@ -34,6 +30,16 @@ namespace CalvoMex
                 string name = commandClass.Substring(commandClass.LastIndexOf('.') + 1);
                 panel.AddItem(new PushButtonData(name, GUIStrings.GetGUIString("ribbon_" + name), assembly.Location, commandClass));
             }
+
+            MyGlobals.MyUserSettings = Data.UserSettingsStore.LoadFromDisk(MyGlobals.MyAssemblyApplicationDataPath, out bool loaded);
+            if (!loaded)
+            {
+                MyGlobals.MyUserSettings = new Data.RALRETIAClassUserSettings();
+                MyGlobals.MyUserSettings.Initialize();
+            }
+            MyGlobals.MyLicense.SetActivateData(MyGlobals.MyUserSettings.License_Email, MyGlobals.MyUserSettings.License_Key);
+            Data.UserSettingsStore.SetUserSettings(MyGlobals.MyUserSettings, true);
+
             return Result.Succeeded;
         }
 

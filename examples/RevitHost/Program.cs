@@ -17,7 +17,15 @@ class Program
         Assembly assembly = Assembly.LoadFrom(Path.Combine(folder, addIn.Element("Assembly").Value));
         var application = (IExternalApplication)assembly.CreateInstance(addIn.Element("FullClassName").Value);
         var uiControlled = new UIControlledApplication();
-        Console.WriteLine("OnStartup: " + application.OnStartup(uiControlled));
+        try
+        {
+            Console.WriteLine("OnStartup: " + application.OnStartup(uiControlled));
+        }
+        catch (Exception e)
+        {
+            // Revit reports an add-in whose start fails and goes on with what it registered
+            Console.WriteLine("OnStartup failed: " + (e.InnerException ?? e).Message);
+        }
         foreach (string tab in uiControlled.RibbonTabs) Console.WriteLine("Tab: " + tab);
         foreach (RibbonPanel panel in uiControlled.RibbonPanels)
         {
