@@ -45,6 +45,7 @@ namespace CalvoMex.GlobalClass
         public static PipeConnSettings MyPipeConnSettings;
         public static PipeTypesSettings MyPipeTypesSettings;
         public static RotatePipeSettings MyRotatePipeSettings;
+        public static CutPipeSettings MyCutPipeSettings;
         public static SchedulesSettings MySchedulesSettings;
 
         /// <summary>
@@ -83,6 +84,7 @@ namespace CalvoMex.GlobalClass
             if (MyPipeConnSettings == null) MyPipeConnSettings = new PipeConnSettings();
             if (MyPipeTypesSettings == null) MyPipeTypesSettings = new PipeTypesSettings();
             if (MyRotatePipeSettings == null) MyRotatePipeSettings = new RotatePipeSettings();
+            if (MyCutPipeSettings == null) MyCutPipeSettings = new CutPipeSettings();
             if (MySchedulesSettings == null) MySchedulesSettings = new SchedulesSettings();
         }
 

@@ -17,6 +17,17 @@ namespace CalvoMex.Tests
         }
 
         [Fact]
+        public void GetAlgoliaItemGroupFindsAGroupOfTheIndexAndNullForAnUnknownId()
+        {
+            AlgoliaData db = AlgoliaDataConnect.AlgoliaDb;
+            Assert.True(db.ConnectedToAlgolia);
+            AlgoliaClassItemGroup elbow = db.GetAlgoliaItemGroup("ig:XC20:main");
+            Assert.Equal("XC20", elbow.code);
+            Assert.Null(db.GetAlgoliaItemGroup("ig:NOPE:main"));
+            Assert.Equal("Elbow standard", db.FindItemExactTemplateKey(elbow, "catalogue", false, null));
+        }
+
+        [Fact]
         public void SettingsSavedToDiskLoadBackAndAnOldNLAssortmentBecomesEU()
         {
             string path = Path.Combine(Path.GetTempPath(), "calvomex-tests-" + Guid.NewGuid());

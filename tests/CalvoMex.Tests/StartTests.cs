@@ -14,8 +14,7 @@ namespace CalvoMex.Tests
         public void OnStartupBuildsTheRibbonWithAButtonPerCommand()
         {
             var application = new UIControlledApplication();
-            // Under Mono the start stops where it loads the catalogue classes, whose fields are WPF types; the ribbon stands before that.
-            Record.Exception(() => new App().OnStartup(application));
+            Assert.Equal(Result.Succeeded, new App().OnStartup(application));
 
             Assert.Equal(new[] { "Contoso Piping Tools" }, application.RibbonTabs);
             RibbonPanel panel = Assert.Single(application.RibbonPanels);
