@@ -14,6 +14,7 @@ namespace CalvoMex
         {
             "CalvoMex.Product_catalogus_connection", "CalvoMex.Product_catalogus_valve", "CalvoMex.Generate_Piping_system",
             "CalvoMex.ChangePipeType", "CalvoMex.EditDiameter", "CalvoMex.Outlet_tee", "CalvoMex.Remove_pipe",
+            "CalvoMex.Arm_over_under",
             "CalvoMex.Rotate_pipe", "CalvoMex.Cut_pipe", "CalvoMex.Disconnect", "CalvoMex.Set_Piping_system", "CalvoMex.Schedules",
             "CalvoMex.UpgradeTemplates", "CalvoMex.Settings", "CalvoMex.Information", "CalvoMex.Help",
         };

@@ -31,7 +31,7 @@ class Program
         {
             Console.WriteLine("  Panel: " + panel.Name);
             foreach (PushButton button in panel.GetItems().OfType<PushButton>())
-                Console.WriteLine($"    [{button.ItemText}] {button.ClassName}");
+                Console.WriteLine($"    [{button.ItemText}] {button.ClassName}" + (assembly.GetType(button.ClassName) == null ? " (not in the build)" : ""));
         }
         if (args.Length == 0) return 0;
 
