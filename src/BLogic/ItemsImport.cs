@@ -801,7 +801,7 @@ namespace CalvoMex.BLogic
 			{
 				collector.OfCategory(targetCategory.Value);
 			}
-			var elems = (from element in collector where element.Name.Equals(targetTypeName) select element).ToList();
+			var elems = (from element in collector where element.Name.Equals(targetTypeName) && (element as ElementType)?.FamilyName == targetFamilyName select element).ToList();
 
 			if (elems.Count > 0)
 			{

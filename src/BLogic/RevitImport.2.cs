@@ -644,7 +644,7 @@ namespace CalvoMex.BLogic
                                             {
                                                 string minDiamStr;
                                                 string maxDiamStr;
-                                                if (mode != FamilyCreateMode.CreateNothing && this.CreateFamily(settings, famMode, itemFilter, templateKey, itemGroups, nominalUseOuter, nominalUseOuterDN, out sym, out minDiamStr, out maxDiamStr, out diamAngleCombinations, indexnumb, totlnumb, mode))
+                                                if (mode != FamilyCreateMode.CreateNothing && mode != FamilyCreateMode.CountNumber && this.CreateFamily(settings, famMode, itemFilter, templateKey, itemGroups, nominalUseOuter, nominalUseOuterDN, out sym, out minDiamStr, out maxDiamStr, out diamAngleCombinations, indexnumb, totlnumb, mode))
                                                 {
                                                     success = true;
                                                     symList.Add(sym);
@@ -694,7 +694,7 @@ namespace CalvoMex.BLogic
                                         {
                                             string minDiamStr;
                                             string maxDiamStr;
-                                            if (mode != FamilyCreateMode.CreateNothing && this.CreateFamily(settings, famMode, itemFilter, templateKey, itemGroups, nominalUseOuter, nominalUseOuterDN, out sym, out minDiamStr, out maxDiamStr, out diamAngleCombinations, indexnumb, totlnumb, mode))
+                                            if (mode != FamilyCreateMode.CreateNothing && mode != FamilyCreateMode.CountNumber && this.CreateFamily(settings, famMode, itemFilter, templateKey, itemGroups, nominalUseOuter, nominalUseOuterDN, out sym, out minDiamStr, out maxDiamStr, out diamAngleCombinations, indexnumb, totlnumb, mode))
                                             {
                                                 success = true;
                                                 symList.Add(sym);
