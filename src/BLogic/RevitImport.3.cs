@@ -102,7 +102,7 @@ namespace CalvoMex.BLogic
                     }
                     else
                     {
-                        fman.Set(param, "Northwind Fittings");
+                        fman.Set(param, "Lorbevia integrated piping systems");
                     }
                 }
                 param = GetEditableBuiltInParameter(fman, (BuiltInParameter)(-1010109L));
@@ -181,7 +181,7 @@ namespace CalvoMex.BLogic
                 {
                     if ((long)bip == (-1010108L))//Manufacturer
                     {
-                        p.Set("Northwind Fittings");
+                        p.Set("Lorbevia integrated piping systems");
                     }
                     else if ((long)bip == (-1002500L))//ApplAssemblyCode
                     {
