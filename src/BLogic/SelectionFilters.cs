@@ -44,7 +44,7 @@ namespace CalvoMex.BLogic
     }
 
     /// <summary>
-    /// Accessories, fittings and pipes that are (inSet) or are not (!inSet) in the selection set.
+    /// Accessories, fittings and pipes that are (inSet) or are not (!inSet) in the selection set; without a selection set (null), any of them.
     /// </summary>
     public class AccFittPipeInSelectionSelectionFilter : AccFittPipeSelectionFilter
     {
@@ -53,13 +53,13 @@ namespace CalvoMex.BLogic
 
         public AccFittPipeInSelectionSelectionFilter(List<ElementId> selectionSet, bool inSet)
         {
-            this.selectionSet = selectionSet ?? new List<ElementId>();
+            this.selectionSet = selectionSet;
             this.inSet = inSet;
         }
 
         public override bool AllowElement(Element elem)
         {
-            return base.AllowElement(elem) && selectionSet.Contains(elem.Id) == inSet;
+            return base.AllowElement(elem) && (selectionSet == null || selectionSet.Contains(elem.Id) == inSet);
         }
     }
 }

@@ -128,19 +128,27 @@ namespace Autodesk.Revit.DB
     {
         private static Element Get(Document doc, ElementId id) => doc.GetElement(id) ?? throw new Autodesk.Revit.Exceptions.ArgumentException("The element " + id + " is not in the document.");
 
-        public static void MoveElement(Document document, ElementId elementToMove, XYZ translation) => Get(document, elementToMove).ApplyTransform(Transform.CreateTranslation(translation));
+        public static void MoveElement(Document document, ElementId elementToMove, XYZ translation) =>
+            MoveElements(document, new List<ElementId> { elementToMove }, translation);
 
-        public static void MoveElements(Document document, ICollection<ElementId> elementsToMove, XYZ translation)
-        {
-            foreach (var id in elementsToMove) MoveElement(document, id, translation);
-        }
+        public static void MoveElements(Document document, ICollection<ElementId> elementsToMove, XYZ translation) =>
+            Apply(document, elementsToMove, Transform.CreateTranslation(translation));
 
         public static void RotateElement(Document document, ElementId elementToRotate, Line axis, double angle) =>
-            Get(document, elementToRotate).ApplyTransform(Transform.CreateRotationAtPoint(axis.Direction, angle, axis.Origin));
+            RotateElements(document, new List<ElementId> { elementToRotate }, axis, angle);
 
-        public static void RotateElements(Document document, ICollection<ElementId> elementsToRotate, Line axis, double angle)
+        public static void RotateElements(Document document, ICollection<ElementId> elementsToRotate, Line axis, double angle) =>
+            Apply(document, elementsToRotate, Transform.CreateRotationAtPoint(axis.Direction, angle, axis.Origin));
+
+        /// <summary>Transforms the elements; as in Revit, pipes left in place stay joined to moved fittings: their joined ends follow.</summary>
+        private static void Apply(Document document, ICollection<ElementId> ids, Transform transform)
         {
-            foreach (var id in elementsToRotate) RotateElement(document, id, axis, angle);
+            var moved = ids.Select(id => Get(document, id)).ToList();
+            foreach (var e in moved) e.ApplyTransform(transform);
+            foreach (var fitting in moved.OfType<FamilyInstance>())
+                foreach (Connector c in Connectors(fitting))
+                    foreach (Connector end in c.AllRefs)
+                        if (end.IsMovable && !moved.Contains(end.Owner) && !end.Origin.IsAlmostEqualTo(c.Origin)) end.Origin = c.Origin;
         }
 
         public static ICollection<ElementId> CopyElement(Document document, ElementId elementToCopy, XYZ translation) =>

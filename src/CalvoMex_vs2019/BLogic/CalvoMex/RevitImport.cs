@@ -213,9 +213,9 @@ namespace CalvoMex.BLogic
                         XYZ newendpoint = new XYZ(0, 0, 0);
                         for (int i = 0; i < totalpipes; i++)
                         {
-                            if (cutMode == CutPipeMode.CutAtPoint && i == 1)
+                            if (i == totalpipes - 1)
                             {
-                                newendpoint = cutpoint;
+                                newendpoint = cutMode == CutPipeMode.CutAtPoint ? cutpoint : crossConnector.Origin;
                             }
                             else
                             {
