@@ -128,19 +128,25 @@ namespace Autodesk.Revit.DB
     {
         private static Element Get(Document doc, ElementId id) => doc.GetElement(id) ?? throw new Autodesk.Revit.Exceptions.ArgumentException("The element " + id + " is not in the document.");
 
-        public static void MoveElement(Document document, ElementId elementToMove, XYZ translation) => Get(document, elementToMove).ApplyTransform(Transform.CreateTranslation(translation));
+        public static void MoveElement(Document document, ElementId elementToMove, XYZ translation) => Apply(document, new[] { elementToMove }, Transform.CreateTranslation(translation));
 
-        public static void MoveElements(Document document, ICollection<ElementId> elementsToMove, XYZ translation)
-        {
-            foreach (var id in elementsToMove) MoveElement(document, id, translation);
-        }
+        public static void MoveElements(Document document, ICollection<ElementId> elementsToMove, XYZ translation) => Apply(document, elementsToMove, Transform.CreateTranslation(translation));
 
         public static void RotateElement(Document document, ElementId elementToRotate, Line axis, double angle) =>
-            Get(document, elementToRotate).ApplyTransform(Transform.CreateRotationAtPoint(axis.Direction, angle, axis.Origin));
+            Apply(document, new[] { elementToRotate }, Transform.CreateRotationAtPoint(axis.Direction, angle, axis.Origin));
 
-        public static void RotateElements(Document document, ICollection<ElementId> elementsToRotate, Line axis, double angle)
+        public static void RotateElements(Document document, ICollection<ElementId> elementsToRotate, Line axis, double angle) =>
+            Apply(document, elementsToRotate, Transform.CreateRotationAtPoint(axis.Direction, angle, axis.Origin));
+
+        /// <summary>Moves the elements; as in Revit, the end of a pipe that is joined to a moved fitting, and not moved itself, follows the fitting.</summary>
+        private static void Apply(Document document, ICollection<ElementId> ids, Transform t)
         {
-            foreach (var id in elementsToRotate) RotateElement(document, id, axis, angle);
+            var moved = ids.Select(id => Get(document, id)).Distinct().ToList();
+            foreach (var e in moved) e.ApplyTransform(t);
+            foreach (var fi in moved.OfType<FamilyInstance>())
+                foreach (Connector c in Connectors(fi))
+                    foreach (Connector r in c.AllRefs)
+                        if (r.Owner is Pipe && !moved.Contains(r.Owner) && r.IsMovable && !r.Origin.IsAlmostEqualTo(c.Origin)) r.Origin = c.Origin;
         }
 
         public static ICollection<ElementId> CopyElement(Document document, ElementId elementToCopy, XYZ translation) =>

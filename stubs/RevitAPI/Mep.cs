@@ -249,7 +249,7 @@ namespace Autodesk.Revit.DB
     public enum PartType
     {
         Undefined = 0, Normal = 1, Elbow = 6, Tee = 7, Transition = 8, Cross = 9, Cap = 10,
-        TapPerpendicular = 11, TapAdjustable = 12, Union = 14, SpudPerpendicular = 27, SpudAdjustable = 28, PipeFlange = 33,
+        TapPerpendicular = 11, TapAdjustable = 12, Union = 14, SpudPerpendicular = 21, SpudAdjustable = 22, PipeFlange = 33,
     }
 
     public class MEPModel : APIObject

@@ -1,0 +1,162 @@
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using Autodesk.Revit.ApplicationServices;
+using Autodesk.Revit.DB;
+using Autodesk.Revit.DB.Plumbing;
+using Autodesk.Revit.UI;
+using CalvoMex.BLogic;
+using CalvoMex.Data;
+using CalvoMex.GlobalClass;
+using Xunit;
+
+namespace CalvoMex.Tests
+{
+    /// <summary>Outlet tee and arm over/under: the code the commands call after FormWPFOutletTee, on a copper model with a tee and an elbow in its routing.</summary>
+    [Collection("MyGlobals")]
+    public class OutletTests
+    {
+        private readonly Document doc;
+        private readonly UIDocument uidoc;
+        private readonly PipeType type;
+        private readonly RevitImport exporter;
+
+        public OutletTests()
+        {
+            MyGlobals.InitAssembly(typeof(App).Assembly);
+            MyGlobals.MyUserSettings = new RALRETIAClassUserSettings();
+            MyGlobals.MyUserSettings.Initialize();
+            MyGlobals.MyUserSettings.Assortment = "EU";
+            MyGlobals.MyUserSettings.Language = "en-GB";
+            var app = new Application();
+            doc = app.NewProjectDocument(UnitSystem.Metric);
+            uidoc = new UIDocument(doc);
+            MyGlobals.CommandDatatoGlobals(new ExternalCommandData { Application = new UIApplication(app) { ActiveUIDocument = uidoc } });
+            exporter = new RevitImport(AlgoliaDataConnect.AlgoliaDb);
+            type = new FilteredElementCollector(doc).OfClass(typeof(PipeType)).Cast<PipeType>().First();
+            using (var t = new Transaction(doc, "routing"))
+            {
+                t.Start();
+                type.RoutingPreferenceManager.AddRule(RoutingPreferenceRuleGroupType.Junctions, new RoutingPreferenceRule(Symbol("LANDELIA_Tee").Id, ""));
+                type.RoutingPreferenceManager.AddRule(RoutingPreferenceRuleGroupType.Elbows, new RoutingPreferenceRule(Symbol("LANDELIA_Elbow").Id, ""));
+                t.Commit();
+            }
+        }
+
+        private FamilySymbol Symbol(string template)
+        {
+            doc.LoadFamily(Path.Combine(MyGlobals.MyAssemblyResourcesPath, "Templates", template + ".rfa"), out Family family);
+            return (FamilySymbol)doc.GetElement(family.GetFamilySymbolIds().First());
+        }
+
+        private Pipe NewPipe(XYZ a, XYZ b, double dnMM)
+        {
+            using (var t = new Transaction(doc, "pipe"))
+            {
+                t.Start();
+                ElementId system = new FilteredElementCollector(doc).OfClass(typeof(PipingSystemType)).FirstElementId();
+                ElementId level = new FilteredElementCollector(doc).OfClass(typeof(Level)).FirstElementId();
+                Pipe pipe = Pipe.Create(doc, system, type.Id, level, a, b);
+                pipe.Diameter = dnMM / 304.8;
+                t.Commit();
+                return pipe;
+            }
+        }
+
+        private List<FamilyInstance> Fittings() => new FilteredElementCollector(doc).OfClass(typeof(FamilyInstance)).Cast<FamilyInstance>().ToList();
+
+        private static IEnumerable<Element> Neighbours(Element e) =>
+            (e is MEPCurve c ? c.ConnectorManager : ((FamilyInstance)e).MEPModel.ConnectorManager).Connectors.Cast<Connector>()
+            .SelectMany(x => x.AllRefs.Cast<Connector>()).Select(x => x.Owner).Where(o => o.Id != e.Id);
+
+        [Fact]
+        public void OutletTeeSplitsTheFirstPipeWithATeeConnectedToTheSecondPipe()
+        {
+            Pipe main = NewPipe(new XYZ(0, 0, 0), new XYZ(10, 0, 0), 50);
+            Pipe branch = NewPipe(new XYZ(5, 2, 0), new XYZ(5, 6, 0), 25);
+            uidoc.Selection.EnqueuePick(main.Id, new XYZ(5, 0, 0));
+            uidoc.Selection.EnqueuePick(branch.Id, new XYZ(5, 4, 0));
+            var settings = new OutletTeeSettings { OutletType = OutletTeeMode.Tee, Direction = OutletDirection.Hori };
+
+            Pipe first = exporter.PreselectionorSelectForEditSinglePipe(out XYZ p1, "outlet_tee_selectfirstpipe");
+            Pipe second = exporter.PreselectionorSelectForEditSinglePipe(out XYZ _, "outlet_tee_selectsecondpipe");
+            Assert.True(exporter.createOutletFromPipeOld(second, first, p1, settings, out string error), error);
+
+            Assert.False(main.IsValidObject);
+            FamilyInstance tee = Assert.Single(Fittings());
+            Assert.Equal(PartType.Tee, ((MechanicalFitting)tee.MEPModel).PartType);
+            Assert.True(((LocationPoint)tee.Location).Point.IsAlmostEqualTo(new XYZ(5, 0, 0)));
+            var run = Neighbours(tee).OfType<Pipe>().Where(p => p.Id != branch.Id).ToList();
+            Assert.Equal(2, run.Count);
+            Assert.All(run, p => Assert.Equal(0, ((Line)((LocationCurve)p.Location).Curve).Direction.Y, 6));
+            Assert.Contains(branch, Neighbours(tee));
+        }
+
+        [Fact]
+        public void ArmUp90RisesFromAnOletOnThePipeAndRunsToThePickedPoint()
+        {
+            Pipe main = NewPipe(new XYZ(0, 0, 0), new XYZ(10, 0, 0), 50);
+            exporter.PipeTypeGetNominalDiameters(doc, main, true, out Dictionary<string, double> diameters, out _, out _);
+            var settings = new OutletTeeSettings { OutletType = OutletTeeMode.WeldedOlet, Direction = OutletDirection.Up90, SelectedDiameter = diameters["20"] };
+            uidoc.Selection.EnqueuePoint(new XYZ(4, 3, 0));
+
+            XYZ point = exporter.PickPointBesidePipeFromTop(main, "armover_pickpoint", out bool vert);
+            Assert.True(exporter.TeeOutletPipe(main, point, vert, settings, out string error), error);
+
+            FamilyInstance olet = Fittings().Single(f => ((MechanicalFitting)f.MEPModel).PartType == PartType.SpudPerpendicular);
+            Assert.Contains(main, Neighbours(olet));
+            Assert.True(((LocationPoint)olet.Location).Point.IsAlmostEqualTo(new XYZ(4, 0, 0), 0.1));
+            Pipe riser = Neighbours(olet).OfType<Pipe>().Single(p => p.Id != main.Id);
+            Line up = (Line)((LocationCurve)riser.Location).Curve;
+            Assert.True((up.GetEndPoint(0).Z > up.GetEndPoint(1).Z ? up.Direction.Negate() : up.Direction).IsAlmostEqualTo(XYZ.BasisZ));
+            FamilyInstance elbow = Neighbours(riser).OfType<FamilyInstance>().Single(f => f.Id != olet.Id);
+            Pipe arm = Neighbours(elbow).OfType<Pipe>().Single(p => p.Id != riser.Id);
+            XYZ end = ((LocationCurve)arm.Location).Curve.GetEndPoint(0);
+            Assert.True(new XYZ(end.X, end.Y, 0).IsAlmostEqualTo(new XYZ(4, 3, 0)));
+            Assert.All(new[] { riser, arm }, p => Assert.Equal(20 / 304.8, p.Diameter, 6));
+            Assert.Equal(PreferredJunctionType.Tee, type.RoutingPreferenceManager.PreferredJunctionType);
+            Assert.Equal(1, type.RoutingPreferenceManager.GetNumberOfRules(RoutingPreferenceRuleGroupType.Junctions));
+        }
+
+        [Fact]
+        public void SpudRoutingPutsTheOutletFirstAsTapAndItsUndoRestoresTheRouting()
+        {
+            RoutingPreferenceManager routing = type.RoutingPreferenceManager;
+            var settings = new OutletTeeSettings { OutletType = OutletTeeMode.WeldedOlet };
+            FamilySymbol olet = exporter.LoadTeeOutletFamily(doc, type, settings);
+            Assert.Equal((int)PartType.SpudPerpendicular, olet.Family.get_Parameter(BuiltInParameter.FAMILY_CONTENT_PART_TYPE).AsInteger());
+
+            Assert.True(exporter.changeAutoRoutingToSpud(type, olet, routing, PreferredJunctionType.Tee, out bool removeSpud, out bool removeOutlet, out _));
+            Assert.Equal(PreferredJunctionType.Tap, routing.PreferredJunctionType);
+            Assert.Equal(olet.Id, routing.GetRule(RoutingPreferenceRuleGroupType.Junctions, 0).MEPPartId);
+            Assert.True(removeSpud && removeOutlet);
+
+            Assert.True(exporter.changeAutoRoutingFromSpud(type, olet, routing, PreferredJunctionType.Tee, removeSpud, removeOutlet, out _));
+            Assert.Equal(PreferredJunctionType.Tee, routing.PreferredJunctionType);
+            Assert.Equal(1, routing.GetNumberOfRules(RoutingPreferenceRuleGroupType.Junctions));
+            Assert.NotEqual(olet.Id, routing.GetRule(RoutingPreferenceRuleGroupType.Junctions, 0).MEPPartId);
+        }
+
+        [Fact]
+        public void SplitPipeAtPointLeavesTwoPipesMeetingThereAndKeepsTheOuterConnections()
+        {
+            Pipe main = NewPipe(new XYZ(0, 0, 0), new XYZ(10, 0, 0), 32);
+            Pipe riser = NewPipe(new XYZ(10, 0, 0), new XYZ(10, 0, 5), 32);
+            using (var t = new Transaction(doc, "split"))
+            {
+                t.Start();
+                FamilyInstance elbow = doc.Create.NewElbowFitting(main.ConnectorManager.Lookup(1), riser.ConnectorManager.Lookup(0));
+                double length = main.get_Parameter(BuiltInParameter.CURVE_ELEM_LENGTH).AsDouble();
+                Assert.True(exporter.SplitPipeAtPoint(doc, main, new XYZ(4, 0, 0), out Pipe a, out Pipe b, out Connector ca, out Connector cb));
+                t.Commit();
+
+                Assert.False(main.IsValidObject);
+                Assert.True(ca.Origin.IsAlmostEqualTo(new XYZ(4, 0, 0)) && cb.Origin.IsAlmostEqualTo(new XYZ(4, 0, 0)));
+                Assert.Equal(length, a.get_Parameter(BuiltInParameter.CURVE_ELEM_LENGTH).AsDouble() + b.get_Parameter(BuiltInParameter.CURVE_ELEM_LENGTH).AsDouble(), 6);
+                Assert.All(new[] { a, b }, p => Assert.Equal(32 / 304.8, p.Diameter, 6));
+                Assert.Contains(elbow, Neighbours(b));
+                Assert.False(ca.IsConnected || cb.IsConnected);
+            }
+        }
+    }
+}
