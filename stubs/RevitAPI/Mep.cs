@@ -246,10 +246,11 @@ namespace Autodesk.Revit.DB
         public abstract MEPSystem MEPSystem { get; }
     }
 
+    /// <summary>Part types, numbered as the add-in reads them from FAMILY_CONTENT_PART_TYPE (Elbow 5, Tee 6, Union 13, spuds 21/22).</summary>
     public enum PartType
     {
-        Undefined = 0, Normal = 1, Elbow = 6, Tee = 7, Transition = 8, Cross = 9, Cap = 10,
-        TapPerpendicular = 11, TapAdjustable = 12, Union = 14, SpudPerpendicular = 21, SpudAdjustable = 22, PipeFlange = 33,
+        Undefined = -1, Normal = 0, Elbow = 5, Tee = 6, Transition = 7, Cross = 8, Cap = 9,
+        TapPerpendicular = 10, TapAdjustable = 11, Union = 13, SpudPerpendicular = 21, SpudAdjustable = 22, PipeFlange = 33,
     }
 
     public class MEPModel : APIObject
