@@ -102,7 +102,7 @@ namespace CalvoMex.BLogic
                     }
                     else
                     {
-                        fman.Set(param, "Northwind Fittings");
+                        fman.Set(param, "Lorbevia integrated piping systems");
                     }
                 }
                 param = GetEditableBuiltInParameter(fman, (BuiltInParameter)(-1010109L));

@@ -53,13 +53,13 @@ namespace CalvoMex.BLogic
 
         public AccFittPipeInSelectionSelectionFilter(List<ElementId> selectionSet, bool inSet)
         {
-            this.selectionSet = selectionSet ?? new List<ElementId>();
+            this.selectionSet = selectionSet;
             this.inSet = inSet;
         }
 
         public override bool AllowElement(Element elem)
         {
-            return base.AllowElement(elem) && selectionSet.Contains(elem.Id) == inSet;
+            return base.AllowElement(elem) && (selectionSet == null || selectionSet.Contains(elem.Id) == inSet);
         }
     }
 }

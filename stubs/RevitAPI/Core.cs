@@ -53,7 +53,7 @@ namespace Autodesk.Revit.DB
     public enum BuiltInParameter
     {
         INVALID = -1,
-        ALL_MODEL_MANUFACTURER = -1002002,
+        ALL_MODEL_MANUFACTURER = -1010108,
         ALL_MODEL_DESCRIPTION = -1002003,
         ALL_MODEL_MARK = -1001203,
         ALL_MODEL_TYPE_NAME = -1002001,

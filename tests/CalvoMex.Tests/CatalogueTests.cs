@@ -1,11 +1,14 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using CalvoMex.Data;
 using CalvoMex.GlobalClass;
 using Xunit;
 
 namespace CalvoMex.Tests
 {
+    [Collection("MyGlobals")]
     public class CatalogueTests
     {
         public CatalogueTests()
@@ -43,6 +46,51 @@ namespace CalvoMex.Tests
             Assert.Equal("EU", loaded.Assortment);
             Assert.Equal("nl-NL", loaded.Language);
             Assert.Empty(loaded.HideProductSeries);
+        }
+
+        [Fact]
+        public void ThePipeWizardOffersTheApplicationsApprovalsPipeTypesAndBrandSeriesOfEU()
+        {
+            // applications and approvals as FormWPFPipeConn lists them
+            AlgoliaData db = AlgoliaDataConnect.AlgoliaDb;
+            Assert.All(RALRETIAClassApplications.ApplicationsPipetype, a => Assert.NotEqual("", db.GetApplicationLangDesc(a)));
+            Assert.Equal(new[] { "-", "KIWA" }, RALRETIAClassApprovals.Approvals["Cooling"].Keys);
+            Assert.True(RALRETIAClassApprovals.GetApprovalsAlgoliaKey("KIWA", out string kiwa));
+            Assert.Equal("KIWA", db.ApprovalList[kiwa]);
+
+            // material, pipe type and brand serie (connection) for an application and approval
+            Assert.Equal(new[] { "Carbon steel" }, RALRETIAClassPipeConnection.GetMaterialsForApplication("Cooling", "KIWA").Keys);
+            Dictionary<string, string> pipeTypes = RALRETIAClassPipeConnection.GetPipetypesForApplication("Cooling", "KIWA", "Carbon steel");
+            Assert.Equal("Carbon steel EN 10217 - (XPress Carbon XC10)", pipeTypes["EN10217-series-1"]);
+            Assert.Equal(new[] { "vsh-xpress-carbon" }, RALRETIAClassPipeConnection.GetBrandSeriesForPipecon("EN10217-series-1", "vsh-xpress-carbon"));
+            Assert.Equal("VSH XPress Carbon (15..20mm)", RALRETIAClassPipeConnection.GetConnNameForPipecon("EN10217-series-1", "vsh-xpress-carbon", "Cooling", "KIWA"));
+            Assert.True(RALRETIAClassPipeConnection.GetDiametersForPipecon("EN10217-series-1", "vsh-xpress-carbon", "Heating", "-", out string from, out string to));
+            Assert.Equal(("15", "25"), (from, to));
+            Assert.Equal("XC10", RALRETIAClassPipetype.GetPipetypeProductGroupCode("EN10217-series-1"));
+            Assert.Empty(RALRETIAClassPipeConnection.GetPipetypesForApplication("Potable water", "-", "Carbon steel"));
+        }
+
+        [Fact]
+        public void TheItemFilterKeepsTheChosenItemsOfTheSerieAndDropsTheOthers()
+        {
+            AlgoliaData db = AlgoliaDataConnect.AlgoliaDb;
+            List<AlgoliaClassItem> items = db.LoadItemsFromItemGroup(db.GetAlgoliaItemGroup("ig:XC20:main"), null);
+            List<AlgoliaClassItemMainA> itemsA = db.LoadItemMainAsFromItemList(items);
+            List<AlgoliaClassItemMainD> itemsD = db.LoadItemMainDsFromItemList(items);
+            Func<CatalogusSettings, IEnumerable<string>> kept = settings =>
+            {
+                var filter = new RALRETIAClassItemFilter(settings);
+                return items.Where((item, i) => filter.TestFilter(item, itemsA[i], itemsD[i])).Select(item => item.code);
+            };
+
+            var chosen = new CatalogusSettings(CatalogusMode.CatalogusPlace, "fitting") { selectedApplication = "Heating", onlySelectedItemGroupItems = true };
+            chosen.BrandserieKey = "vsh-xpress-carbon";
+            chosen.selectedItemGroupItems = new List<string> { "XC2015", "XC2028" };
+            Assert.Equal(new[] { "XC2015", "XC2028" }, kept(chosen));
+            chosen.onlySelectedItemGroupItems = false;
+            Assert.Equal(new[] { "XC2015", "XC2022", "XC2028" }, kept(chosen));
+            chosen.selectedApplication = "Potable water";
+            Assert.Empty(kept(chosen));
         }
     }
 }

@@ -8,6 +8,7 @@ using Xunit;
 
 namespace CalvoMex.Tests
 {
+    [Collection("MyGlobals")]
     public class StartTests
     {
         [Fact]

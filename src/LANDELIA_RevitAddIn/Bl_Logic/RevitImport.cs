@@ -870,6 +870,7 @@ namespace CalvoMex.BLogic
                     {
                         trans1.Start("Create test instace");
                         XYZ point = new XYZ(0, 0, 0);
+                        if (!sym.IsActive) sym.Activate();
                         var familyInstance2 = doc.Create.NewFamilyInstance(point, sym, StructuralType.NonStructural);
                         if (familyInstance2 != null)
                         {

@@ -1,0 +1,233 @@
+using System.Collections.Generic;
+using System.Linq;
+using Autodesk.Revit.ApplicationServices;
+using Autodesk.Revit.DB;
+using Autodesk.Revit.DB.Plumbing;
+using Autodesk.Revit.UI;
+using CalvoMex.BLogic;
+using CalvoMex.Data;
+using CalvoMex.GlobalClass;
+using Xunit;
+
+namespace CalvoMex.Tests
+{
+    /// <summary>
+    /// Product catalogue (connection, valve) and edit diameter: the logic the commands call after FormWPFCatalogue,
+    /// with the settings its OK sets for an item group of the shipped catalogue.
+    /// </summary>
+    [Collection("MyGlobals")]
+    public class CatalogueJobTests
+    {
+        private readonly Document doc;
+        private readonly UIDocument uidoc;
+        private readonly RevitImport exporter;
+
+        public CatalogueJobTests()
+        {
+            MyGlobals.InitAssembly(typeof(RevitImport).Assembly);
+            MyGlobals.MyUserSettings = new RALRETIAClassUserSettings();
+            MyGlobals.MyUserSettings.Initialize();
+            MyGlobals.MyUserSettings.Assortment = "EU";
+            MyGlobals.MyUserSettings.Language = "en-GB";
+            var app = new Application();
+            doc = app.NewProjectDocument(UnitSystem.Metric);
+            uidoc = new UIDocument(doc);
+            MyGlobals.CommandDatatoGlobals(new ExternalCommandData { Application = new UIApplication(app) { ActiveUIDocument = uidoc } });
+            exporter = new RevitImport(AlgoliaDataConnect.AlgoliaDb);
+        }
+
+        /// <summary>What FormWPFCatalogue's OK writes for an item group (and item) of the brand serie.</summary>
+        private static CatalogusSettings Chosen(string productGroup, string groupCode, string templateKey, string itemCode, CatalogusMode mode = CatalogusMode.CatalogusPlace)
+        {
+            var settings = new CatalogusSettings(mode, productGroup);
+            settings.filterTemplateKey = templateKey;
+            settings.BrandserieKey = "vsh-xpress-carbon";
+            settings.selectedFilterBrandserie = settings.SelectedBrandserie;
+            settings.selectedItemGroupObjectID = "ig:" + groupCode + ":main";
+            settings.selectedItemGroupItems = itemCode == null ? new List<string>() : new List<string> { itemCode };
+            return settings;
+        }
+
+        /// <summary>LoadfamilyFromForm(settings, out symbol, true) below its progress bar (a WPF window): the generation it runs.</summary>
+        private FamilySymbol Generate(CatalogusSettings settings)
+        {
+            var groups = new List<AlgoliaClassItemGroup> { AlgoliaDataConnect.AlgoliaDb.GetAlgoliaItemGroup(settings.selectedItemGroupObjectID) };
+            var minDiams = new Dictionary<string, string>();
+            var maxDiams = new Dictionary<string, string>();
+            int index = 1;
+            Assert.True(exporter.ExportBrandConnList(settings, "catalogue", new RALRETIAClassItemFilter(settings), groups, out List<FamilySymbol> symbols,
+                ref minDiams, ref maxDiams, out _, ref index, 1, RevitImport.FamilyCreateMode.CreateFamily));
+            Assert.True(exporter.GetCompatibleSymbolFromList(settings, symbols, out FamilySymbol symbol));
+            return symbol;
+        }
+
+        private List<FamilySymbol> Types(Family family) => family.GetFamilySymbolIds().Select(id => (FamilySymbol)doc.GetElement(id)).ToList();
+
+        private static double Mm(Element e, string parameter) => System.Math.Round(e.LookupParameter(parameter).AsDouble() * 304.8, 3);
+
+        private Pipe NewPipe(XYZ start, XYZ end)
+        {
+            Pipe pipe = Pipe.Create(doc, new FilteredElementCollector(doc).OfClass(typeof(PipingSystemType)).FirstElementId(),
+                new FilteredElementCollector(doc).OfClass(typeof(PipeType)).FirstElementId(), new FilteredElementCollector(doc).OfClass(typeof(Level)).FirstElementId(), start, end);
+            pipe.get_Parameter(BuiltInParameter.RBS_PIPE_DIAMETER_PARAM).Set(15 / 304.8);
+            return pipe;
+        }
+
+        [Fact]
+        public void ConnectionFamilyIsGeneratedWithItsSizeTableAndASecondRunFindsIt()
+        {
+            CatalogusSettings settings = Chosen("fitting", "XC20", "Elbow standard", "XC2015");
+            FamilySymbol symbol = Generate(settings);
+
+            Family family = Assert.Single(new FilteredElementCollector(doc).OfClass(typeof(Family)).Cast<Family>());
+            Assert.Equal(symbol.Id, Assert.Single(Types(family)).Id);
+            Assert.Equal("Elbow XC20 XC21", symbol.Name);
+            FamilySizeTable table = FamilySizeTableManager.GetFamilySizeTableManager(doc, family.Id).GetSizeTable(symbol.LookupParameter("Lookup Table Name").AsString());
+            var codes = Enumerable.Range(0, table.NumberOfRows).Select(r => table.AsValueString(r, 0));
+            Assert.Equal(new[] { "XC2015", "XC2022", "XC2028", "XC2115", "XC2122", "XC2128" }, codes);
+            Assert.Equal("LANDELIA_Elbow", symbol.LookupParameter("Content_template").AsString());
+
+            // second run, without regenerating: the family is found; the command then sets the type's default item
+            settings.selectedItemGroupItems = new List<string> { "XC2022" };
+            Assert.True(exporter.LoadfamilyFromForm(settings, out FamilySymbol found, false));
+            Assert.Equal(symbol.Id, found.Id);
+            Assert.True(exporter.SetFamilyTypeDefaultCode(doc, found.Family, found, "XC2022"));
+            Assert.Single(new FilteredElementCollector(doc).OfClass(typeof(Family)).ToElements());
+            using (var t = new Transaction(doc, "place"))
+            {
+                t.Start();
+                found.Activate();
+                FamilyInstance elbow = doc.Create.NewFamilyInstance(XYZ.Zero, found, Autodesk.Revit.DB.Structure.StructuralType.NonStructural);
+                Assert.Equal(20, Mm(elbow, "DN1"));
+                Assert.Equal(22, Mm(elbow, "Do1"));
+
+                // a placed fitting of the catalogue, preselected, prefills the catalogue
+                uidoc.Selection.SetElementIds(new List<ElementId> { elbow.Id });
+                exporter.CheckPreselectionforCatalogus(false);
+                Assert.Equal("ig:XC20:main", MyGlobals.MyCatalogusSettingsFittings.selectedItemGroupObjectID);
+                Assert.Equal("Elbow standard", MyGlobals.MyCatalogusSettingsFittings.filterTemplateKey);
+                Assert.Equal("vsh-xpress-carbon", MyGlobals.MyCatalogusSettingsFittings.BrandserieKey);
+                t.RollBack();
+            }
+        }
+
+        [Fact]
+        public void ValveFamilyHasATypePerItemAndIsInsertedBetweenTwoPipes()
+        {
+            FamilySymbol valve15 = new[] { "XC7015", "XC7022", "XC7028" }.Select(item => Generate(Chosen("valve", "XC70", "BallValve", item))).ToList()[0];
+            List<FamilySymbol> types = Types(valve15.Family);
+            Assert.Equal(new[] { "XC7015 Ball valve 15 mm", "XC7022 Ball valve 22 mm", "XC7028 Ball valve 28 mm" }, types.Select(s => s.Name));
+            Assert.Equal(new[] { 15.0, 20, 25 }, types.Select(s => Mm(s, "DN1")));
+            Assert.Equal(new[] { 15.0, 22, 28 }, types.Select(s => Mm(s, "Do1")));
+            Assert.Equal(new[] { 33.0, 40, 46 }, types.Select(s => Mm(s, "l1")));
+
+            Pipe left, right;
+            using (var t = new Transaction(doc, "pipes"))
+            {
+                t.Start();
+                left = NewPipe(XYZ.Zero, new XYZ(5, 0, 0));
+                right = NewPipe(new XYZ(5, 0, 0), new XYZ(10, 0, 0));
+                left.ConnectorManager.Lookup(1).ConnectTo(right.ConnectorManager.Lookup(0));
+                t.Commit();
+            }
+            uidoc.Selection.EnqueuePick(left.Id, new XYZ(4.8, 0, 0));
+            exporter.InsertFam(Chosen("valve", "XC70", "BallValve", "XC7015"), valve15);
+
+            FamilyInstance valve = Assert.Single(new FilteredElementCollector(doc).OfClass(typeof(FamilyInstance)).Cast<FamilyInstance>());
+            Assert.Equal(valve15.Id, valve.Symbol.Id);
+            var ends = valve.MEPModel.ConnectorManager.Connectors.Cast<Connector>().ToDictionary(c => c.AllRefs.Cast<Connector>().Single(), c => c);
+            Assert.Equal(new[] { left.Id, right.Id }, ends.Keys.Select(c => c.Owner.Id).OrderBy(i => i.IntegerValue));
+            Assert.All(ends, e => Assert.True(e.Key.Origin.IsAlmostEqualTo(e.Value.Origin)));
+            Assert.True(left.ConnectorManager.Lookup(1).Origin.X < right.ConnectorManager.Lookup(0).Origin.X);
+        }
+
+        [Fact]
+        public void EditDiameterSwitchesAPlacedElbowToTheChosenType()
+        {
+            // an elbow of another family, between two pipes
+            Family plain;
+            FamilyInstance elbow;
+            Pipe a, b;
+            using (var t = new Transaction(doc, "model"))
+            {
+                t.Start();
+                doc.LoadFamily(System.IO.Path.Combine(MyGlobals.MyAssemblyResourcesPath, "Templates", "LANDELIA_Elbow.rfa"), out plain);
+                PipeType pipeType = new FilteredElementCollector(doc).OfClass(typeof(PipeType)).Cast<PipeType>().First();
+                pipeType.RoutingPreferenceManager.AddRule(RoutingPreferenceRuleGroupType.Elbows, new RoutingPreferenceRule(Types(plain)[0].Id, ""));
+                a = NewPipe(XYZ.Zero, new XYZ(5, 0, 0));
+                b = NewPipe(new XYZ(5, 0, 0), new XYZ(5, 5, 0));
+                elbow = doc.Create.NewElbowFitting(a.ConnectorManager.Lookup(1), b.ConnectorManager.Lookup(0));
+                t.Commit();
+            }
+
+            CatalogusSettings settings = Chosen("fitting", "XC20", "Elbow standard", "XC2015", CatalogusMode.CatalogusReplace);
+            settings.SetCompatibleTemplates("Elbow standard");
+            FamilySymbol symbol = Generate(settings);
+            Assert.True(exporter.SetInstanceDimensions(doc, elbow, symbol, "", true));
+
+            Assert.Equal(symbol.Id, elbow.Symbol.Id);
+            var owners = elbow.MEPModel.ConnectorManager.Connectors.Cast<Connector>().Select(c => c.AllRefs.Cast<Connector>().Single().Owner.Id);
+            Assert.Equal(new[] { a.Id, b.Id }.OrderBy(i => i.IntegerValue), owners.OrderBy(i => i.IntegerValue));
+        }
+
+        [Fact]
+        public void TheCsvHasTheTemplateHeaderAndALinePerItemWithNominalOrOuterDiameters()
+        {
+            CatalogusSettings settings = Chosen("fitting", "XC20", "Elbow standard", "XC2022");
+            var groups = new List<AlgoliaClassItemGroup> { AlgoliaDataConnect.AlgoliaDb.GetAlgoliaItemGroup("ig:XC20:main") };
+            string Csv(bool outer, out string min, out string max)
+            {
+                Assert.True(exporter.ItemGroupList2CSV(RevitImport.FamilyCreateMode.FamilyDiameters, groups, null, settings, new RALRETIAClassItemFilter(settings),
+                    "Elbow standard", "LANDELIA_Elbow", outer, outer, out string csv, out _, out _, out min, out max, out _));
+                return csv;
+            }
+
+            string[] lines = Csv(false, out string min, out string max).Split(new[] { "\r\n" }, System.StringSplitOptions.RemoveEmptyEntries);
+            Assert.True(RALRETIAClassTemplate.GetCSVHeader("Elbow standard", out string header));
+            Assert.Equal(header, lines[0]);
+            Assert.StartsWith(",ND1##length##millimeters,ND2##length##millimeters,Do1##length##millimeters,", header);
+            Assert.Equal(new[] { "XC2015", "XC2022", "XC2028" }, lines.Skip(1).Select(l => l.Split(',')[0]));
+            Assert.Equal("XC2022,20,20,22,22,EV020287,EV020287,90,40,0,\"22 mm\",\"Elbow 90° 22 mm\",XPress Carbon,XC20", lines[2]);
+            Assert.Equal(("15", "25"), (min, max));
+
+            // nominal diameters replaced by outer diameters
+            Assert.StartsWith("XC2022,22,22,22,22,", Csv(true, out min, out max).Split(new[] { "\r\n" }, System.StringSplitOptions.None)[2]);
+            Assert.Equal(("15", "28"), (min, max));
+        }
+
+        [Fact]
+        public void NominalAndOuterDiametersAreMappedPerAssortmentAndPipeType()
+        {
+            Assert.Equal("65", RALRETIAClassNominalDiameters.GetReplaceNominalOuterCatalogus("EU")["73"]);
+            Assert.Equal("65", RALRETIAClassNominalDiameters.GetReplaceNominalOuterCatalogus("US")["76.1"]);
+            Assert.False(RALRETIAClassNominalDiameters.GetReplaceNominalOuterCatalogus("EU").ContainsKey("76.1"));
+
+            // a pipe type whose DN65 is 76.1 mm takes the other DN65 outer diameters as 65
+            RALRETIAClassNominalDiameters.UpdateReplaceNominalOuter(new Dictionary<string, string> { { "65", "76.1" }, { "150", "168.3" } }, true);
+            Assert.Equal(new Dictionary<string, string> { { "66.7", "65" }, { "73", "65" }, { "165.1", "150" } }, RALRETIAClassNominalDiameters.ReplaceNominalOuter);
+            MyGlobals.MyUserSettings.NominalUseOuter = true;
+            RALRETIAClassNominalDiameters.UpdateReplaceNominalOuter(new Dictionary<string, string> { { "66.7", "66.7" } }, true);
+            Assert.Equal(new Dictionary<string, string> { { "76.1", "65" }, { "73", "65" } }, RALRETIAClassNominalDiameters.ReplaceNominalOuter);
+
+            Assert.True(RALRETIAClassNominalDiameters.TestSkipNominalOuter("vsh-xpress-copper", "14"));
+            Assert.False(RALRETIAClassNominalDiameters.TestSkipNominalOuter("vsh-xpress-carbon", "14"));
+            Assert.True(RALRETIAClassNominalDiameters.TestSkipNominalOuter("vsh-xpress-carbon", "1 3/4\""));
+        }
+
+        [Fact]
+        public void TheCompatibleSymbolIsTheLastOneOrWhenReplacingTheOneOfACompatibleTemplate()
+        {
+            FamilySymbol elbow = Generate(Chosen("fitting", "XC20", "Elbow standard", "XC2015"));
+            FamilySymbol valve = Generate(Chosen("valve", "XC70", "BallValve", "XC7015"));
+            var symbols = new List<FamilySymbol> { elbow, valve };
+
+            Assert.True(exporter.GetCompatibleSymbolFromList(Chosen("fitting", "XC20", "Elbow standard", null), symbols, out FamilySymbol chosen));
+            Assert.Equal(valve.Id, chosen.Id);
+            CatalogusSettings replace = Chosen("fitting", "XC20", "Elbow standard", null, CatalogusMode.CatalogusReplace);
+            replace.SetCompatibleTemplates("Elbow standard");
+            Assert.True(exporter.GetCompatibleSymbolFromList(replace, symbols, out chosen));
+            Assert.Equal(elbow.Id, chosen.Id);
+            Assert.False(exporter.GetCompatibleSymbolFromList(replace, new List<FamilySymbol>(), out chosen));
+        }
+    }
+}
