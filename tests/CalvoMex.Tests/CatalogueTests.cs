@@ -46,6 +46,8 @@ namespace CalvoMex.Tests
             Assert.Equal("EU", loaded.Assortment);
             Assert.Equal("nl-NL", loaded.Language);
             Assert.Empty(loaded.HideProductSeries);
+            UserSettingsStore.LoadFromDisk(Path.Combine(path, "missing"), out ok);
+            Assert.False(ok);
         }
 
         [Fact]

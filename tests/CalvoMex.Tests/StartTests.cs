@@ -44,25 +44,5 @@ namespace CalvoMex.Tests
             Assert.False(license.Activated);
             Assert.False(license.Special_LANDELIA_User);
         }
-
-        [Fact]
-        public void JSonToolsSavesAndLoadsTheUserSettings()
-        {
-            string path = Path.Combine(Path.GetTempPath(), "calvomex-tests-" + Guid.NewGuid());
-            Directory.CreateDirectory(path);
-            var settings = new RALRETIAClassUserSettings();
-            settings.Initialize();
-            settings.Language = "nl-NL";
-            settings.NominalUseOuter = true;
-            settings.HideProductSeries.Add("series-a");
-            var tools = new Tools.JSonTools();
-
-            Assert.True(tools.SaveToDisk(path: path, name: "Settings.dat", data: settings));
-            Assert.True(tools.LoadFromDisk(path, "Settings.dat", out RALRETIAClassUserSettings loaded));
-            Assert.Equal("nl-NL", loaded.Language);
-            Assert.True(loaded.NominalUseOuter);
-            Assert.Equal(new[] { "series-a" }, loaded.HideProductSeries);
-            Assert.False(tools.LoadFromDisk(path, "Missing.dat", out RALRETIAClassUserSettings _));
-        }
     }
 }
