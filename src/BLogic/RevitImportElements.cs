@@ -470,7 +470,7 @@ namespace CalvoMex.BLogic
             LocationCurve lc = pipe.Location as LocationCurve;
             XYZ ep1 = lc.Curve.GetEndPoint(0);
             XYZ ep2 = lc.Curve.GetEndPoint(1);
-            vert = ((ep1.X - ep2.X) < 0.0001 && (ep1.Y - ep2.Y) < 0.0001 && (ep1.Z - ep2.Z) > 0.0001);
+            vert = (Math.Abs(ep1.X - ep2.X) < 0.0001 && Math.Abs(ep1.Y - ep2.Y) < 0.0001 && Math.Abs(ep1.Z - ep2.Z) > 0.0001);
             if (doc.ActiveView is View3D) {
                 View3D view3D = doc.ActiveView as View3D;
                 orientation = view3D.GetOrientation();

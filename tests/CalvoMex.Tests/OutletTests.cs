@@ -119,6 +119,18 @@ namespace CalvoMex.Tests
         }
 
         [Fact]
+        public void APipeIsVerticalForTheArmOnlyWhenItRunsStraightUpOrDown()
+        {
+            foreach (var (end, vertical) in new[] { (new XYZ(0, 0, 5), true), (new XYZ(0, 0, -5), true), (new XYZ(5, 0, -1), false) })
+            {
+                Pipe pipe = NewPipe(XYZ.Zero, end, 50);
+                uidoc.Selection.EnqueuePoint(new XYZ(2, 3, 0));
+                exporter.PickPointBesidePipeFromTop(pipe, "armover_pickpoint", out bool vert);
+                Assert.Equal(vertical, vert);
+            }
+        }
+
+        [Fact]
         public void SpudRoutingPutsTheOutletFirstAsTapAndItsUndoRestoresTheRouting()
         {
             RoutingPreferenceManager routing = type.RoutingPreferenceManager;
