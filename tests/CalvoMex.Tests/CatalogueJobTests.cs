@@ -24,15 +24,8 @@ namespace CalvoMex.Tests
 
         public CatalogueJobTests()
         {
-            MyGlobals.InitAssembly(typeof(RevitImport).Assembly);
-            MyGlobals.MyUserSettings = new RALRETIAClassUserSettings();
-            MyGlobals.MyUserSettings.Initialize();
-            MyGlobals.MyUserSettings.Assortment = "EU";
-            MyGlobals.MyUserSettings.Language = "en-GB";
-            var app = new Application();
-            doc = app.NewProjectDocument(UnitSystem.Metric);
-            uidoc = new UIDocument(doc);
-            MyGlobals.CommandDatatoGlobals(new ExternalCommandData { Application = new UIApplication(app) { ActiveUIDocument = uidoc } });
+            uidoc = Model.Project().Application.ActiveUIDocument;
+            doc = uidoc.Document;
             exporter = new RevitImport(AlgoliaDataConnect.AlgoliaDb);
         }
 

@@ -32,17 +32,25 @@ namespace CalvoMex.Tests
         public readonly ExternalCommandData CommandData;
         private readonly ElementId system, type, level;
 
-        public Model()
+        /// <summary>A new metric project as a command gets it: EU/en-GB user settings, the add-in's paths, the globals on the project.</summary>
+        public static ExternalCommandData Project()
         {
+            MyGlobals.InitAssembly(typeof(App).Assembly);
             MyGlobals.MyUserSettings = new RALRETIAClassUserSettings();
             MyGlobals.MyUserSettings.Initialize();
             MyGlobals.MyUserSettings.Assortment = "EU";
             MyGlobals.MyUserSettings.Language = "en-GB";
             var app = new Application();
-            Doc = app.NewProjectDocument(UnitSystem.Metric);
-            UIDoc = new UIDocument(Doc);
-            CommandData = new ExternalCommandData { Application = new UIApplication(app) { ActiveUIDocument = UIDoc } };
-            MyGlobals.CommandDatatoGlobals(CommandData);
+            var commandData = new ExternalCommandData { Application = new UIApplication(app) { ActiveUIDocument = new UIDocument(app.NewProjectDocument(UnitSystem.Metric)) } };
+            MyGlobals.CommandDatatoGlobals(commandData);
+            return commandData;
+        }
+
+        public Model()
+        {
+            CommandData = Project();
+            UIDoc = CommandData.Application.ActiveUIDocument;
+            Doc = UIDoc.Document;
             system = new FilteredElementCollector(Doc).OfClass(typeof(PipingSystemType)).FirstElementId();
             type = new FilteredElementCollector(Doc).OfClass(typeof(PipeType)).FirstElementId();
             level = new FilteredElementCollector(Doc).OfClass(typeof(Level)).FirstElementId();

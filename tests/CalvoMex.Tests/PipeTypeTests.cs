@@ -21,14 +21,7 @@ namespace CalvoMex.Tests
 
         public PipeTypeTests()
         {
-            var app = new Application();
-            doc = app.NewProjectDocument(UnitSystem.Metric);
-            MyGlobals.InitAssembly(typeof(RevitImport).Assembly);
-            MyGlobals.MyUserSettings = new RALRETIAClassUserSettings();
-            MyGlobals.MyUserSettings.Initialize();
-            MyGlobals.MyUserSettings.Assortment = "EU";
-            MyGlobals.MyUserSettings.Language = "en-GB";
-            MyGlobals.CommandDatatoGlobals(new ExternalCommandData { Application = new UIApplication(app) { ActiveUIDocument = new UIDocument(doc) } });
+            doc = Model.Project().Application.ActiveUIDocument.Document;
             exporter = new RevitImport(AlgoliaDataConnect.AlgoliaDb);
         }
 
