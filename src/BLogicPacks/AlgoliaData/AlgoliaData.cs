@@ -222,7 +222,7 @@ namespace CalvoMex.Data
         public bool CanExportToRevit(AlgoliaClassItemGroup itemGroup, out string templateKey)
         {
             templateKey = FindItemExactTemplateKey(itemGroup, "", false, null);
-            return itemGroup != null && (itemGroup.distinctID == null || TestItemGroupRevit(itemGroup));
+            return itemGroup != null && (itemGroup.distinctID == null || (!itemGroup.deleted && !templateKey.Equals("")));
         }
         #endregion
 
