@@ -9,8 +9,6 @@ namespace CalvoMex.GlobalClass
     /// </summary>
     public static class StatusText
     {
-        public static string Text = "";
-
         [DllImport("user32.dll", CharSet = CharSet.Unicode)]
         static extern IntPtr FindWindowEx(IntPtr parent, IntPtr after, string className, string windowName);
 
@@ -19,7 +17,6 @@ namespace CalvoMex.GlobalClass
 
         public static void SetStatusText(string text)
         {
-            Text = text;
             if (Environment.OSVersion.Platform != PlatformID.Win32NT) return;
             IntPtr statusBar = FindWindowEx(Process.GetCurrentProcess().MainWindowHandle, IntPtr.Zero, "msctls_statusbar32", "");
             if (statusBar != IntPtr.Zero) SetWindowText(statusBar, text);
