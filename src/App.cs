@@ -16,6 +16,7 @@ namespace CalvoMex
             "CalvoMex.ChangePipeType", "CalvoMex.EditDiameter", "CalvoMex.Outlet_tee", "CalvoMex.Remove_pipe",
             "CalvoMex.Arm_over_under",
             "CalvoMex.Rotate_pipe", "CalvoMex.Cut_pipe", "CalvoMex.Disconnect", "CalvoMex.Set_Piping_system", "CalvoMex.Schedules",
+            "CalvoMex.Isometric", "CalvoMex.Sheet3D",
             "CalvoMex.UpgradeTemplates", "CalvoMex.Settings", "CalvoMex.Information", "CalvoMex.Help",
         };
 

@@ -47,6 +47,8 @@ namespace CalvoMex.GlobalClass
         public static RotatePipeSettings MyRotatePipeSettings;
         public static CutPipeSettings MyCutPipeSettings;
         public static SchedulesSettings MySchedulesSettings;
+        public static IsometricSettings MyIsometricSettings;
+        public static Sheet3DSettings MySheet3DSettings;
 
         /// <summary>
         /// Fills the paths and versions of the add-in assembly.
@@ -86,6 +88,8 @@ namespace CalvoMex.GlobalClass
             if (MyRotatePipeSettings == null) MyRotatePipeSettings = new RotatePipeSettings();
             if (MyCutPipeSettings == null) MyCutPipeSettings = new CutPipeSettings();
             if (MySchedulesSettings == null) MySchedulesSettings = new SchedulesSettings();
+            if (MyIsometricSettings == null) MyIsometricSettings = new IsometricSettings();
+            if (MySheet3DSettings == null) MySheet3DSettings = new Sheet3DSettings();
         }
 
         /// <summary>

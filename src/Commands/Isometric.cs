@@ -1,0 +1,39 @@
+using System.Collections.Generic;
+using Autodesk.Revit.Attributes;
+using Autodesk.Revit.DB;
+using Autodesk.Revit.UI;
+using CalvoMex.Data;
+
+namespace CalvoMex
+{
+    /// <summary>
+    /// Command to create an isometric 3D view of the selection or of a system type
+    /// </summary>
+    [Transaction(TransactionMode.Manual)]
+    [Regeneration(RegenerationOption.Manual)]
+    [Journaling(JournalingMode.UsingCommandData)]
+    public class Isometric : IExternalCommand
+    {
+        public virtual Result Execute(ExternalCommandData commandData, ref string message, ElementSet elements)
+        {
+            GlobalClass.MyGlobals.CommandDatatoGlobals(commandData);
+            IsometricSettings isometricSettings = GlobalClass.MyGlobals.MyIsometricSettings;
+            // the 3D sheet window asks field for field what the isometric needs
+            Sheet3DSettings settings = new Sheet3DSettings { SheetName = isometricSettings.IsometricName, Filter_Selection = isometricSettings.Filter_Selection,
+                Filter_SystemType = isometricSettings.Filter_SystemType, SystemType = isometricSettings.SystemType };
+            if (new WPF.FormWPFSheet3D(settings, BLogic.RevitHelperSystemType.GetSystemNameNames(GlobalClass.MyGlobals.rvt_Document)).ShowDialog() == true)
+            {
+                isometricSettings.IsometricName = settings.SheetName;
+                isometricSettings.Filter_Selection = settings.Filter_Selection;
+                isometricSettings.Filter_SystemType = settings.Filter_SystemType;
+                isometricSettings.SystemType = settings.SystemType;
+                IList<ElementId> ids = Sheet3D.SelectElements(isometricSettings.Filter_Selection);
+                if (ids != null)
+                {
+                    BLogic.RevitIsometric.CreateAndAddIsometric(GlobalClass.MyGlobals.rvt_UIDocument, isometricSettings, ids);
+                }
+            }
+            return Result.Succeeded;
+        }
+    }
+}
