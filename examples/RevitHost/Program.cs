@@ -12,8 +12,8 @@ using Autodesk.Revit.UI;
 
 // Plays Revit: reads CalvoMex.addin, loads the add-in, calls OnStartup and prints the ribbon; then opens a small model
 // (pipe–elbow–pipe–elbow–pipe), queues the user's picks ("x,y,z" in feet: the element nearest the point, picked there),
-// clicks the button whose command class is given, and prints the result and the model.
-// Usage: RevitHost.exe [CommandClass [x,y,z ...]]
+// clicks the ribbon button whose command class (or button name) is given, and prints the result and the model.
+// Usage: RevitHost.exe [CommandClass|ButtonName [x,y,z ...]]
 class Program
 {
     const string ElbowFamily = "Family\tOST_PipeFitting\tElbow\nConnector\t1\t0.1,0,0\t1,0,0\t0.03\nConnector\t2\t0,0.1,0\t0,1,0\t0.03\nType\tStandard\n";
@@ -35,12 +35,14 @@ class Program
         }
         if (args.Length == 0) return 0;
 
-        Type commandType = assembly.GetType(args[0]);
+        PushButton clicked = uiControlled.RibbonPanels.SelectMany(p => p.GetItems().OfType<PushButton>()).FirstOrDefault(b => b.ClassName == args[0] || b.Name == args[0]);
+        Type commandType = clicked == null ? null : assembly.GetType(clicked.ClassName);
         if (commandType == null)
         {
-            Console.WriteLine(args[0] + " is not in the build.");
+            Console.WriteLine(args[0] + " is not a button of the ribbon in the build.");
             return 1;
         }
+        Console.WriteLine($"Click [{clicked.ItemText}]");
         var app = new Application();
         Document doc = app.NewProjectDocument(UnitSystem.Metric);
         var uiDocument = new UIDocument(doc);
