@@ -39,6 +39,7 @@ namespace Autodesk.Revit.Creation
         /// <summary>The symbol the routing preferences of the pipe type give for this junction and size.</summary>
         private FamilySymbol RoutedSymbol(string what, RoutingPreferenceRuleGroupType group, Func<PartType, bool> accept, params Connector[] connectors)
         {
+            if (!Doc.HasOpenTransaction) throw new Autodesk.Revit.Exceptions.InvalidOperationException("Failed to insert " + what + ": modification outside a transaction.");
             var owner = connectors.Select(c => c.Owner).OfType<Pipe>().FirstOrDefault()
                 ?? throw new Autodesk.Revit.Exceptions.InvalidOperationException("Failed to insert " + what + ": no pipe among the connectors.");
             var type = owner.PipeType ?? throw new Autodesk.Revit.Exceptions.InvalidOperationException("Failed to insert " + what + ": the pipe has no type.");
@@ -128,10 +129,11 @@ namespace Autodesk.Revit.Creation
         public FamilyInstance NewTransitionFitting(Connector connector1, Connector connector2) =>
             Inline("transition", RoutingPreferenceRuleGroupType.Transitions, p => p == PartType.Transition || p == PartType.Undefined, connector1, connector2);
 
-        /// <summary>A fitting between two ends on one line (union, transition), centred between them.</summary>
+        /// <summary>A fitting between two ends on one line (union, transition), centred between them; it takes the place of a direct connection of the ends.</summary>
         private FamilyInstance Inline(string what, RoutingPreferenceRuleGroupType group, Func<PartType, bool> accept, Connector c1, Connector c2)
         {
             var symbol = RoutedSymbol(what, group, accept, c1, c2);
+            if (c1.IsConnectedTo(c2)) c1.DisconnectFrom(c2);
             var center = (c1.Origin + c2.Origin) / 2;
             var d1 = FarEnd(c1) - center; var d2 = FarEnd(c2) - center;
             if (d1.Normalize().DotProduct(d2.Normalize()) > -0.999) throw new Autodesk.Revit.Exceptions.InvalidOperationException("Failed to insert " + what + ": the pipes are not in line.");

@@ -62,7 +62,7 @@ namespace CalvoMex.Tests
             });
         }
 
-        private ElementId Load(string name, string text)
+        internal ElementId Load(string name, string text)
         {
             string folder = Path.Combine(Path.GetTempPath(), "calvomex-tests-" + Guid.NewGuid());
             Directory.CreateDirectory(folder);

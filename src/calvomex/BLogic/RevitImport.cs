@@ -354,6 +354,8 @@ namespace CalvoMex.BLogic
                         if (brandserieKey1.Equals(brandserieKey2))
                         {
                             // same brandserie so same connection can be check with a simple union fitting
+                            Transaction trans = new Transaction(doc);
+                            trans.Start("union fitting");
                             try
                             {
                                  success = doc.Create.NewUnionFitting(connection1.connElem, connection2.connElem) != null;
@@ -374,6 +376,7 @@ namespace CalvoMex.BLogic
                                     { }
                                 }
                             }
+                            trans.Commit();
                         }
                         else
                         {

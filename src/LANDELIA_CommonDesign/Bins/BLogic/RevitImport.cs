@@ -108,7 +108,7 @@ namespace CalvoMex.BLogic
 
         public void CheckPipeSystemofSelection(Document doc, List<Element> PipeElements, List<Element> FittingsElements, List<Element> AccessoriesElements)
         {
-            using (Transaction t = new Transaction(MyGlobals.rvt_Document))
+            using (TransactionGroup t = new TransactionGroup(MyGlobals.rvt_Document))
             {
                 List<ElementId> ids = new List<ElementId>();
 
