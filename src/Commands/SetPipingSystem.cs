@@ -9,6 +9,7 @@ using System.IO;
 using Autodesk.Revit.DB.Plumbing;
 using Autodesk.Revit.UI.Selection;
 using System.Collections.Generic;
+using System.Linq;
 
 namespace CalvoMex
 {
@@ -30,32 +31,10 @@ namespace CalvoMex
                 if (elementIdsPreselected != null && elementIdsPreselected.Count > 0)
                 {
                     // Find Pipes, Fittings and Accessories
-                    List<Element> pipes = new List<Element>();
-                    List<Element> fittings = new List<Element>();
-                    List<Element> accessories = new List<Element>();
-                    foreach (ElementId elementId in elementIdsPreselected)
-                    {
-                        Element elemtobefilled = doc.GetElement(elementId);
-                        if (elemtobefilled.Category != null)
-                        {
-                            if (elemtobefilled.Category.Id == new ElementId(BuiltInCategory.OST_PipeCurves))
-                            {
-                                pipes.Add(elemtobefilled);
-                            }
-                            else if ((elemtobefilled is FamilyInstance))
-                            {
-                                if (elemtobefilled.Category.Id == new ElementId(BuiltInCategory.OST_PipeFitting))
-                                {
-                                    fittings.Add(elemtobefilled);
-                                }
-                                else if (elemtobefilled.Category.Id == new ElementId(BuiltInCategory.OST_PipeAccessory))
-                                {
-                                    accessories.Add(elemtobefilled);
-                                }
-                            }
-                        }
-                    }
-                    exporter.CheckPipeSystemofSelection(doc, pipes, fittings, accessories);
+                    List<Element> selected = elementIdsPreselected.Select(id => doc.GetElement(id)).Where(e => e.Category != null).ToList();
+                    exporter.CheckPipeSystemofSelection(doc, selected.Where(e => e.Category.Id == new ElementId(BuiltInCategory.OST_PipeCurves)).ToList(),
+                        selected.Where(e => e is FamilyInstance && e.Category.Id == new ElementId(BuiltInCategory.OST_PipeFitting)).ToList(),
+                        selected.Where(e => e is FamilyInstance && e.Category.Id == new ElementId(BuiltInCategory.OST_PipeAccessory)).ToList());
                 }
             }
             return Result.Succeeded;
