@@ -41,19 +41,6 @@ namespace CalvoMex.Tests
             return settings;
         }
 
-        /// <summary>LoadfamilyFromForm(settings, out symbol, true) below its progress bar (a WPF window): the generation it runs.</summary>
-        private FamilySymbol Generate(CatalogusSettings settings)
-        {
-            var groups = new List<AlgoliaClassItemGroup> { AlgoliaDataConnect.AlgoliaDb.GetAlgoliaItemGroup(settings.selectedItemGroupObjectID) };
-            var minDiams = new Dictionary<string, string>();
-            var maxDiams = new Dictionary<string, string>();
-            int index = 1;
-            Assert.True(exporter.ExportBrandConnList(settings, "catalogue", new RALRETIAClassItemFilter(settings), groups, out List<FamilySymbol> symbols,
-                ref minDiams, ref maxDiams, out _, ref index, 1, RevitImport.FamilyCreateMode.CreateFamily));
-            Assert.True(exporter.GetCompatibleSymbolFromList(settings, symbols, out FamilySymbol symbol));
-            return symbol;
-        }
-
         private List<FamilySymbol> Types(Family family) => family.GetFamilySymbolIds().Select(id => (FamilySymbol)doc.GetElement(id)).ToList();
 
         private static double Mm(Element e, string parameter) => System.Math.Round(e.LookupParameter(parameter).AsDouble() * 304.8, 3);
@@ -70,7 +57,7 @@ namespace CalvoMex.Tests
         public void ConnectionFamilyIsGeneratedWithItsSizeTableAndASecondRunFindsIt()
         {
             CatalogusSettings settings = Chosen("fitting", "XC20", "Elbow standard", "XC2015");
-            FamilySymbol symbol = Generate(settings);
+            FamilySymbol symbol = Model.Generate(settings);
 
             Family family = Assert.Single(new FilteredElementCollector(doc).OfClass(typeof(Family)).Cast<Family>());
             Assert.Equal(symbol.Id, Assert.Single(Types(family)).Id);
@@ -107,7 +94,7 @@ namespace CalvoMex.Tests
         [Fact]
         public void ValveFamilyHasATypePerItemAndIsInsertedBetweenTwoPipes()
         {
-            FamilySymbol valve15 = new[] { "XC7015", "XC7022", "XC7028" }.Select(item => Generate(Chosen("valve", "XC70", "BallValve", item))).ToList()[0];
+            FamilySymbol valve15 = new[] { "XC7015", "XC7022", "XC7028" }.Select(item => Model.Generate(Chosen("valve", "XC70", "BallValve", item))).ToList()[0];
             List<FamilySymbol> types = Types(valve15.Family);
             Assert.Equal(new[] { "XC7015 Ball valve 15 mm", "XC7022 Ball valve 22 mm", "XC7028 Ball valve 28 mm" }, types.Select(s => s.Name));
             Assert.Equal(new[] { 15.0, 20, 25 }, types.Select(s => Mm(s, "DN1")));
@@ -155,7 +142,7 @@ namespace CalvoMex.Tests
 
             CatalogusSettings settings = Chosen("fitting", "XC20", "Elbow standard", "XC2015", CatalogusMode.CatalogusReplace);
             settings.SetCompatibleTemplates("Elbow standard");
-            FamilySymbol symbol = Generate(settings);
+            FamilySymbol symbol = Model.Generate(settings);
             Assert.True(exporter.SetInstanceDimensions(doc, elbow, symbol, "", true));
 
             Assert.Equal(symbol.Id, elbow.Symbol.Id);
@@ -210,8 +197,8 @@ namespace CalvoMex.Tests
         [Fact]
         public void TheCompatibleSymbolIsTheLastOneOrWhenReplacingTheOneOfACompatibleTemplate()
         {
-            FamilySymbol elbow = Generate(Chosen("fitting", "XC20", "Elbow standard", "XC2015"));
-            FamilySymbol valve = Generate(Chosen("valve", "XC70", "BallValve", "XC7015"));
+            FamilySymbol elbow = Model.Generate(Chosen("fitting", "XC20", "Elbow standard", "XC2015"));
+            FamilySymbol valve = Model.Generate(Chosen("valve", "XC70", "BallValve", "XC7015"));
             var symbols = new List<FamilySymbol> { elbow, valve };
 
             Assert.True(exporter.GetCompatibleSymbolFromList(Chosen("fitting", "XC20", "Elbow standard", null), symbols, out FamilySymbol chosen));

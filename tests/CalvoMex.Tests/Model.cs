@@ -1,10 +1,12 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using Autodesk.Revit.ApplicationServices;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Plumbing;
 using Autodesk.Revit.UI;
+using CalvoMex.BLogic;
 using CalvoMex.Data;
 using CalvoMex.GlobalClass;
 using Xunit;
@@ -71,6 +73,20 @@ namespace CalvoMex.Tests
             Assert.True(Doc.LoadFamily(file, out Family family));
             Directory.Delete(folder, true);
             return family.GetFamilySymbolIds().First();
+        }
+
+        /// <summary>LoadfamilyFromForm(settings, out symbol, true) below its progress bar (a WPF window): the generation it runs.</summary>
+        public static FamilySymbol Generate(CatalogusSettings settings)
+        {
+            var exporter = new RevitImport(AlgoliaDataConnect.AlgoliaDb);
+            var groups = new List<AlgoliaClassItemGroup> { AlgoliaDataConnect.AlgoliaDb.GetAlgoliaItemGroup(settings.selectedItemGroupObjectID) };
+            var minDiams = new Dictionary<string, string>();
+            var maxDiams = new Dictionary<string, string>();
+            int index = 1;
+            Assert.True(exporter.ExportBrandConnList(settings, "catalogue", new RALRETIAClassItemFilter(settings), groups, out List<FamilySymbol> symbols,
+                ref minDiams, ref maxDiams, out _, ref index, 1, RevitImport.FamilyCreateMode.CreateFamily));
+            Assert.True(exporter.GetCompatibleSymbolFromList(settings, symbols, out FamilySymbol symbol));
+            return symbol;
         }
 
         public void Change(Action change)

@@ -1,9 +1,7 @@
-using System.Collections.Generic;
 using System.Linq;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Plumbing;
 using Autodesk.Revit.UI;
-using CalvoMex.BLogic;
 using CalvoMex.Data;
 using Xunit;
 using static CalvoMex.Tests.Model;
@@ -37,10 +35,7 @@ namespace CalvoMex.Tests
                 End(a, 1).ConnectTo(End(b, 0));
             });
             // the XC60 adapter as the catalogue generates it (LoadfamilyFromForm generates below a progress bar, a WPF window, which does not run here)
-            var settings = new CatalogusSettings(CatalogusMode.CatalogusPlace, "fitting") { BrandserieKey = "vsh-xpress-carbon", selectedItemGroupObjectID = "ig:XC60:main" };
-            var min = new Dictionary<string, string>(); var max = new Dictionary<string, string>(); int index = 1;
-            Assert.True(new RevitImport(AlgoliaDataConnect.AlgoliaDb).ExportBrandConnList(settings, "catalogue", new RALRETIAClassItemFilter(settings),
-                new List<AlgoliaClassItemGroup> { AlgoliaDataConnect.AlgoliaDb.GetAlgoliaItemGroup(settings.selectedItemGroupObjectID) }, out _, ref min, ref max, out _, ref index, 1, RevitImport.FamilyCreateMode.CreateFamily));
+            Generate(new CatalogusSettings(CatalogusMode.CatalogusPlace, "fitting") { BrandserieKey = "vsh-xpress-carbon", selectedItemGroupObjectID = "ig:XC60:main" });
 
             m.UIDoc.Selection.EnqueuePicks(new[] { a.Id, b.Id });
             string message = "";
