@@ -47,7 +47,7 @@ namespace CalvoMex
 
                             if (pipeElem2 != null && pipeElem2 != pipeElem)
                             {
-                                if (exporter.createOutletFromPipeOld(pipeElem2, pipeElem, p1, GlobalClass.MyGlobals.MyOutletTeeSettings, out string cancelString))
+                                if (exporter.TeeOutletPipe(pipeElem, pipeElem2, p1, GlobalClass.MyGlobals.MyOutletTeeSettings, out string cancelString))
                                 {
                                     keepLooping = true;
                                 }

@@ -76,11 +76,13 @@ namespace Autodesk.Revit.Creation
         /// <summary>
         /// Places a fitting at <paramref name="center"/>: each arm i puts the fitting's i-th connector (by id) on the direction towards
         /// the arm's pipe, at the distance the family gives that connector from its origin; the pipe end is moved there and connected.
+        /// The fitting takes the place of any direct connection between the ends.
         /// </summary>
         private FamilyInstance Place(FamilySymbol symbol, XYZ center, IList<(Connector pipeEnd, XYZ dir)> arms, Level level)
         {
             var defs = symbol.Family.Connectors.OrderBy(c => c.Id).ToList();
             if (defs.Count < arms.Count) throw new Autodesk.Revit.Exceptions.InvalidOperationException("The family \"" + symbol.Family.Name + "\" has " + defs.Count + " connectors; " + arms.Count + " are needed.");
+            foreach (var a in arms) foreach (var b in arms) if (a.pipeEnd != b.pipeEnd && a.pipeEnd.IsConnectedTo(b.pipeEnd)) a.pipeEnd.DisconnectFrom(b.pipeEnd);
             var fi = Doc.AddElement(new FamilyInstance(Doc, symbol, center, level?.Id));
             XYZ x = arms[0].dir.Normalize();
             XYZ z = arms.Skip(1).Select(a => x.CrossProduct(a.dir)).FirstOrDefault(v => !v.IsZeroLength())?.Normalize()
@@ -129,11 +131,10 @@ namespace Autodesk.Revit.Creation
         public FamilyInstance NewTransitionFitting(Connector connector1, Connector connector2) =>
             Inline("transition", RoutingPreferenceRuleGroupType.Transitions, p => p == PartType.Transition || p == PartType.Undefined, connector1, connector2);
 
-        /// <summary>A fitting between two ends on one line (union, transition), centred between them; it takes the place of a direct connection of the ends.</summary>
+        /// <summary>A fitting between two ends on one line (union, transition), centred between them.</summary>
         private FamilyInstance Inline(string what, RoutingPreferenceRuleGroupType group, Func<PartType, bool> accept, Connector c1, Connector c2)
         {
             var symbol = RoutedSymbol(what, group, accept, c1, c2);
-            if (c1.IsConnectedTo(c2)) c1.DisconnectFrom(c2);
             var center = (c1.Origin + c2.Origin) / 2;
             var d1 = FarEnd(c1) - center; var d2 = FarEnd(c2) - center;
             if (d1.Normalize().DotProduct(d2.Normalize()) > -0.999) throw new Autodesk.Revit.Exceptions.InvalidOperationException("Failed to insert " + what + ": the pipes are not in line.");

@@ -62,27 +62,38 @@ namespace CalvoMex.Tests
             (e is MEPCurve c ? c.ConnectorManager : ((FamilyInstance)e).MEPModel.ConnectorManager).Connectors.Cast<Connector>()
             .SelectMany(x => x.AllRefs.Cast<Connector>()).Select(x => x.Owner).Where(o => o.Id != e.Id);
 
-        [Fact]
-        public void OutletTeeSplitsTheFirstPipeWithATeeConnectedToTheSecondPipe()
+        [Theory]
+        [InlineData(OutletTeeMode.Tee)]
+        [InlineData(OutletTeeMode.WeldedOlet)]
+        public void OutletTeeJoinsTheSecondPipeToTheFirstWithTheChosenOutlet(OutletTeeMode outlet)
         {
             Pipe main = NewPipe(new XYZ(0, 0, 0), new XYZ(10, 0, 0), 50);
-            Pipe branch = NewPipe(new XYZ(5, 2, 0), new XYZ(5, 6, 0), 25);
-            uidoc.Selection.EnqueuePick(main.Id, new XYZ(5, 0, 0));
-            uidoc.Selection.EnqueuePick(branch.Id, new XYZ(5, 4, 0));
-            var settings = new OutletTeeSettings { OutletType = OutletTeeMode.Tee, Direction = OutletDirection.Hori };
+            Pipe branch = NewPipe(new XYZ(4, 2, 0), new XYZ(4, 6, 0), 25);
+            uidoc.Selection.EnqueuePick(main.Id, new XYZ(4, 0, 0));
+            uidoc.Selection.EnqueuePick(branch.Id, new XYZ(4, 4, 0));
+            var settings = new OutletTeeSettings { OutletType = outlet, Direction = OutletDirection.Hori };
 
             Pipe first = exporter.PreselectionorSelectForEditSinglePipe(out XYZ p1, "outlet_tee_selectfirstpipe");
             Pipe second = exporter.PreselectionorSelectForEditSinglePipe(out XYZ _, "outlet_tee_selectsecondpipe");
-            Assert.True(exporter.createOutletFromPipeOld(second, first, p1, settings, out string error), error);
+            Assert.True(exporter.TeeOutletPipe(first, second, p1, settings, out string error), error);
 
-            Assert.False(main.IsValidObject);
-            FamilyInstance tee = Assert.Single(Fittings());
-            Assert.Equal(PartType.Tee, ((MechanicalFitting)tee.MEPModel).PartType);
-            Assert.True(((LocationPoint)tee.Location).Point.IsAlmostEqualTo(new XYZ(5, 0, 0)));
-            var run = Neighbours(tee).OfType<Pipe>().Where(p => p.Id != branch.Id).ToList();
-            Assert.Equal(2, run.Count);
-            Assert.All(run, p => Assert.Equal(0, ((Line)((LocationCurve)p.Location).Curve).Direction.Y, 6));
-            Assert.Contains(branch, Neighbours(tee));
+            FamilyInstance fitting = Assert.Single(Fittings());
+            Assert.True(((LocationPoint)fitting.Location).Point.IsAlmostEqualTo(new XYZ(4, 0, 0), 0.1));
+            Assert.Contains(branch, Neighbours(fitting));
+            if (outlet == OutletTeeMode.Tee)
+            {
+                Assert.Equal(PartType.Tee, ((MechanicalFitting)fitting.MEPModel).PartType);
+                Assert.False(main.IsValidObject);
+                var farEnds = Neighbours(fitting).OfType<Pipe>().Where(p => p.Id != branch.Id).Select(p => ((LocationCurve)p.Location).Curve)
+                    .Select(c => c.GetEndPoint(0).DistanceTo(new XYZ(4, 0, 0)) > c.GetEndPoint(1).DistanceTo(new XYZ(4, 0, 0)) ? c.GetEndPoint(0) : c.GetEndPoint(1)).OrderBy(e => e.X).ToList();
+                Assert.True(farEnds.Count == 2 && farEnds[0].IsAlmostEqualTo(XYZ.Zero) && farEnds[1].IsAlmostEqualTo(new XYZ(10, 0, 0)));
+            }
+            else
+            {
+                Assert.Equal(PartType.SpudPerpendicular, ((MechanicalFitting)fitting.MEPModel).PartType);
+                Assert.Contains(main, Neighbours(fitting));
+                Assert.Equal(PreferredJunctionType.Tee, type.RoutingPreferenceManager.PreferredJunctionType);
+            }
         }
 
         [Fact]
@@ -105,7 +116,7 @@ namespace CalvoMex.Tests
             FamilyInstance elbow = Neighbours(riser).OfType<FamilyInstance>().Single(f => f.Id != olet.Id);
             Pipe arm = Neighbours(elbow).OfType<Pipe>().Single(p => p.Id != riser.Id);
             XYZ end = ((LocationCurve)arm.Location).Curve.GetEndPoint(0);
-            Assert.True(new XYZ(end.X, end.Y, 0).IsAlmostEqualTo(new XYZ(4, 3, 0)));
+            Assert.True(end.IsAlmostEqualTo(new XYZ(4, 3, 20.0 / 12)), "the arm ends at the picked point, at the height of the 20-inch riser it is drawn from");
             Assert.All(new[] { riser, arm }, p => Assert.Equal(20 / 304.8, p.Diameter, 6));
             Assert.Equal(PreferredJunctionType.Tee, type.RoutingPreferenceManager.PreferredJunctionType);
             Assert.Equal(1, type.RoutingPreferenceManager.GetNumberOfRules(RoutingPreferenceRuleGroupType.Junctions));

@@ -589,6 +589,53 @@ namespace CalvoMex.BLogic
             return success;
         }
 
+        public bool TeeOutletPipe(Pipe userPipeA, Pipe userPipeB, XYZ userCoordinateA, OutletTeeSettings settings, out string errorString)
+        {
+            errorString = "";
+            var success = false;
+
+            var rvtDoc = GlobalClass.MyGlobals.rvt_Document;
+            using (var mytransactiongroup = new TransactionGroup(rvtDoc))
+            {
+                mytransactiongroup.Start("Tee outlet pipe");
+
+                var pipetype = userPipeA.PipeType;
+                var outletSymbol = LoadTeeOutletFamily(rvtDoc, pipetype, settings);
+                var createdRoute = false;
+                var removeMechTee = false;
+                var routePrefManager = pipetype.RoutingPreferenceManager;
+                var oldPreferredJunctionType = routePrefManager.PreferredJunctionType;
+
+                success = outletSymbol != null;
+                if (success && settings.OutletType != OutletTeeMode.Tee)
+                {
+                    success = changeAutoRoutingToSpud(pipetype, outletSymbol, routePrefManager, oldPreferredJunctionType, out createdRoute, out removeMechTee, out errorString);
+                }
+                if (success)
+                {
+                    // the first pipe is the main pipe: the outlet sits on it
+                    success = createOutletFromPipeOld(userPipeB, userPipeA, userCoordinateA, settings, out errorString);
+                }
+
+                if (createdRoute)
+                {
+                    changeAutoRoutingFromSpud(pipetype, outletSymbol, routePrefManager, oldPreferredJunctionType, createdRoute, removeMechTee, out errorString);
+                }
+
+                if (success)
+                {
+                    mytransactiongroup.Assimilate();
+                }
+                else
+                {
+                    errorString = "armover_error";
+                    mytransactiongroup.RollBack();
+                }
+            }
+
+            return success;
+        }
+
         public bool createOutletFromPipeOld(Pipe userPipeA, Autodesk.Revit.DB.Plumbing.Pipe userPipeB,
             XYZ userCoordinateA, OutletTeeSettings settings, out string errorString)
         {
