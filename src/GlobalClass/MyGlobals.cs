@@ -80,7 +80,7 @@ namespace CalvoMex.GlobalClass
                 MyUserSettings = new RALRETIAClassUserSettings();
                 MyUserSettings.Initialize();
             }
-            if (MyCatalogusSettingsFittings == null) MyCatalogusSettingsFittings = new CatalogusSettings(CatalogusMode.CatalogusPlace);
+            if (MyCatalogusSettingsFittings == null) MyCatalogusSettingsFittings = new CatalogusSettings(CatalogusMode.CatalogusPlace, "fitting");
             if (MyCatalogusSettingsValve == null) MyCatalogusSettingsValve = new CatalogusSettings(CatalogusMode.CatalogusPlace, "valve");
             if (MyOutletTeeSettings == null) MyOutletTeeSettings = new OutletTeeSettings();
             if (MyPipeConnSettings == null) MyPipeConnSettings = new PipeConnSettings();

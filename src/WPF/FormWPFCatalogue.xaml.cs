@@ -29,7 +29,6 @@ namespace CalvoMex.WPF
 
         private readonly CatalogusSettings catalogusSettings;
         private readonly HashSet<string> projectBrandseries;
-        private readonly Dictionary<string, AlgoliaClassItemGroup> itemGroupCache = new Dictionary<string, AlgoliaClassItemGroup>(StringComparer.InvariantCultureIgnoreCase);
 
         public FormWPFCatalogue(CatalogusSettings settings, object a, object b, Dictionary<string, CatalogusFilterSettings> pipeTypes)
         {
@@ -39,14 +38,14 @@ namespace CalvoMex.WPF
             ImageLandelia.Source = GlobalClass.MyGlobals.LoadFromEmbeddedresources(GlobalClass.MyGlobals.MyAssembly, "logo_signature.png");
             catalogusSettings = settings;
             // brand series of the company pipe types in the project are listed first
-            projectBrandseries = new HashSet<string>((pipeTypes ?? new Dictionary<string, CatalogusFilterSettings>()).Values
-                .Where(f => f?.brandserieKey != null).SelectMany(f => f.brandserieKey), StringComparer.InvariantCultureIgnoreCase);
+            projectBrandseries = new HashSet<string>(pipeTypes.Values.SelectMany(f => f.brandserieKey), StringComparer.InvariantCultureIgnoreCase);
 
             Title = GUIStrings.GetGUIString("form_catalogue_title");
             labelProductGroup.Content = GUIStrings.GetGUIString("form_catalogue_productgroup");
             labelItemGroup.Content = GUIStrings.GetGUIString("form_catalogue_itemgroup");
             labelItem.Content = GUIStrings.GetGUIString("form_catalogue_item");
             checkBoxInsert.Content = GUIStrings.GetGUIString("form_catalogue_insert");
+            checkBoxRegenerate.Content = GUIStrings.GetGUIString("form_catalogue_regenerate");
             buttonOK.Content = GUIStrings.GetGUIString("form_okbutton");
             buttonCancel.Content = GUIStrings.GetGUIString("form_cancelbutton");
 
@@ -54,12 +53,9 @@ namespace CalvoMex.WPF
             bool replace = catalogusSettings.catalogusMode == CatalogusMode.CatalogusReplace;
             checkBoxInsert.IsChecked = catalogusSettings.placeByInsert;
             checkBoxInsert.Visibility = replace ? Visibility.Collapsed : Visibility.Visible;
+            checkBoxRegenerate.IsChecked = catalogusSettings.regenerateFamily;
             comboBoxProductGroup.IsEnabled = !replace;
             string productGroup = catalogusSettings.selectedProductGroup;
-            if (productGroup != "valve" && productGroup != "fitting")
-            {
-                productGroup = ReferenceEquals(catalogusSettings, GlobalClass.MyGlobals.MyCatalogusSettingsValve) ? "valve" : "fitting";
-            }
             var productGroups = new List<KeyValuePair<string, string>>
             {
                 new KeyValuePair<string, string>("fitting", GUIStrings.GetGUIString("connections")),
@@ -115,15 +111,15 @@ namespace CalvoMex.WPF
                     {
                         continue;
                     }
-                    foreach (var routingGroup in template.Value.RoutingGroups ?? new List<RALRETIAClassItemGroups.RoutingGroup>())
+                    foreach (var routingGroup in template.Value.RoutingGroups)
                     {
-                        if (routingGroup.ItemCollection == null || !routingGroup.ItemCollection.Contains("catalogue") || routingGroup.ItemGroups == null)
+                        if (!routingGroup.ItemCollection.Contains("catalogue"))
                         {
                             continue;
                         }
                         foreach (string code in routingGroup.ItemGroups)
                         {
-                            AlgoliaClassItemGroup itemGroup = GetItemGroup(code);
+                            AlgoliaClassItemGroup itemGroup = AlgoliaDataConnect.AlgoliaDb.GetAlgoliaItemGroup("ig:" + code + ":main");
                             if (itemGroup != null && !rows.Any(r => r.Code.Equals(code, StringComparison.InvariantCultureIgnoreCase)))
                             {
                                 rows.Add(NewRow(itemGroup, code, template.Key, brandSerie.Key));
@@ -132,36 +128,13 @@ namespace CalvoMex.WPF
                     }
                 }
             }
-            rows = rows.OrderBy(r => projectBrandseries.Contains(r.BrandserieKey) ? 0 : 1).ThenBy(r => r.Text).ToList();
-
-            // a preselected element whose group is not in the catalogue lists stays choosable
-            string selectedID = catalogusSettings.selectedItemGroupObjectID ?? "";
-            if (selectedID.StartsWith("ig:") && productGroup == catalogusSettings.selectedProductGroup
-                && !rows.Any(r => ("ig:" + r.Code + ":main").Equals(selectedID, StringComparison.InvariantCultureIgnoreCase)))
-            {
-                AlgoliaClassItemGroup itemGroup = AlgoliaDataConnect.AlgoliaDb.GetAlgoliaItemGroup(selectedID);
-                if (itemGroup != null && RALRETIAClassBrandSeries.AlgoliaBrandSerieToBrandSerieKey(itemGroup.brandseries, out string brandSerieKey))
-                {
-                    rows.Insert(0, NewRow(itemGroup, itemGroup.code, catalogusSettings.filterTemplateKey, brandSerieKey));
-                }
-            }
-            return rows;
+            return rows.OrderBy(r => projectBrandseries.Contains(r.BrandserieKey) ? 0 : 1).ThenBy(r => r.Text).ToList();
         }
 
         private static Row NewRow(AlgoliaClassItemGroup itemGroup, string code, string templateKey, string brandSerieKey)
         {
             string text = RALRETIAClassBrandSeries.GetBrandSerieLangDesc(brandSerieKey) + " - " + (itemGroup.label ?? "") + " (" + code + ")";
             return new Row { Text = text, Code = code, TemplateKey = templateKey ?? "", BrandserieKey = brandSerieKey, ItemGroup = itemGroup };
-        }
-
-        private AlgoliaClassItemGroup GetItemGroup(string code)
-        {
-            if (!itemGroupCache.TryGetValue(code, out AlgoliaClassItemGroup itemGroup))
-            {
-                itemGroup = AlgoliaDataConnect.AlgoliaDb.GetAlgoliaItemGroup("ig:" + code + ":main");
-                itemGroupCache[code] = itemGroup;
-            }
-            return itemGroup;
         }
 
         /// <summary>The items (sizes) of the chosen group; the choice is shown only when there are several.</summary>
@@ -195,11 +168,11 @@ namespace CalvoMex.WPF
             if (catalogusSettings.catalogusMode != CatalogusMode.CatalogusReplace)
             {
                 // the commands read the valve settings for a valve, the fitting settings otherwise
-                if (productGroup == "valve" && ReferenceEquals(catalogusSettings, GlobalClass.MyGlobals.MyCatalogusSettingsFittings) && GlobalClass.MyGlobals.MyCatalogusSettingsValve != null)
+                if (productGroup == "valve" && ReferenceEquals(catalogusSettings, GlobalClass.MyGlobals.MyCatalogusSettingsFittings))
                 {
                     target = GlobalClass.MyGlobals.MyCatalogusSettingsValve;
                 }
-                else if (productGroup != "valve" && ReferenceEquals(catalogusSettings, GlobalClass.MyGlobals.MyCatalogusSettingsValve) && GlobalClass.MyGlobals.MyCatalogusSettingsFittings != null)
+                else if (productGroup != "valve" && ReferenceEquals(catalogusSettings, GlobalClass.MyGlobals.MyCatalogusSettingsValve))
                 {
                     target = GlobalClass.MyGlobals.MyCatalogusSettingsFittings;
                 }
@@ -209,6 +182,7 @@ namespace CalvoMex.WPF
             }
             // in replace mode filterTemplateKey stays that of the selected elements: EditDiameter compares it with theirs
 
+            target.regenerateFamily = checkBoxRegenerate.IsChecked == true;
             target.selectedProductGroup = productGroup;
             target.BrandserieKey = row.BrandserieKey;
             target.selectedFilterBrandserie = target.SelectedBrandserie;

@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Input;
 using CalvoMex.Data;
 
 namespace CalvoMex.WPF
@@ -82,18 +81,7 @@ namespace CalvoMex.WPF
 
         private void listBoxDiameter_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
-            if (buttonOK != null)
-            {
-                buttonOK.IsEnabled = listBoxDiameter.SelectedItem != null && editDiameterSettings.editable;
-            }
-        }
-
-        private void listBoxDiameter_MouseDoubleClick(object sender, MouseButtonEventArgs e)
-        {
-            if (buttonOK.IsEnabled)
-            {
-                ButtonOK_Click(sender, e);
-            }
+            buttonOK.IsEnabled = listBoxDiameter.SelectedItem != null && editDiameterSettings.editable;
         }
 
         private void ButtonOK_Click(object sender, RoutedEventArgs e)

@@ -23,7 +23,7 @@ namespace CalvoMex.WPF
             Icon = GlobalClass.MyGlobals.SetWindowIconLANDELIA();
             ImageLandelia.Source = GlobalClass.MyGlobals.LoadFromEmbeddedresources(GlobalClass.MyGlobals.MyAssembly, "logo_signature.png");
             pipeTypesSettings = settings;
-            pipeTypeSizes = sizes ?? new Dictionary<string, Dictionary<double, string>>();
+            pipeTypeSizes = sizes;
 
             Title = GUIStrings.GetGUIString("select_pipetype_title");
             buttonOK.Content = GUIStrings.GetGUIString("form_okbutton");
@@ -38,7 +38,7 @@ namespace CalvoMex.WPF
             // load settings
             comboBoxPipeType.DisplayMemberPath = "Value";
             comboBoxDiameter.DisplayMemberPath = "Value";
-            comboBoxPipeType.ItemsSource = (pipeTypes ?? new Dictionary<string, string>()).ToList();
+            comboBoxPipeType.ItemsSource = pipeTypes.ToList();
             int index = comboBoxPipeType.Items.Cast<KeyValuePair<string, string>>().ToList().FindIndex(p => p.Key == pipeTypesSettings.selectedPipeType);
             comboBoxPipeType.SelectedIndex = (index >= 0 || comboBoxPipeType.Items.Count == 0) ? index : 0;
             radioButtonNominal.IsChecked = pipeTypesSettings.MappingNominal == MappingNominalMethod.Nominal;
@@ -55,7 +55,7 @@ namespace CalvoMex.WPF
             double previous = pipeTypesSettings.SelectedDiameter;
             comboBoxDiameter.ItemsSource = null;
             if (comboBoxPipeType.SelectedItem is KeyValuePair<string, string> pipeType
-                && pipeTypeSizes.TryGetValue(pipeType.Key, out Dictionary<double, string> sizeList) && sizeList != null)
+                && pipeTypeSizes.TryGetValue(pipeType.Key, out Dictionary<double, string> sizeList))
             {
                 List<KeyValuePair<double, string>> sorted = sizeList.OrderBy(s => s.Key).ToList();
                 comboBoxDiameter.ItemsSource = sorted;
@@ -77,10 +77,6 @@ namespace CalvoMex.WPF
 
         private void UpdateControls()
         {
-            if (buttonOK == null || comboBoxDiameter == null)
-            {
-                return; // still in InitializeComponent
-            }
             bool byDiameter = radioButtonDiameter.IsChecked == true;
             comboBoxDiameter.IsEnabled = byDiameter;
             buttonOK.IsEnabled = comboBoxPipeType.SelectedItem != null && (!byDiameter || comboBoxDiameter.SelectedItem != null);

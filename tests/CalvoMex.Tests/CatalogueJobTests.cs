@@ -67,9 +67,10 @@ namespace CalvoMex.Tests
             Assert.Equal(new[] { "XC2015", "XC2022", "XC2028", "XC2115", "XC2122", "XC2128" }, codes);
             Assert.Equal("LANDELIA_Elbow", symbol.LookupParameter("Content_template").AsString());
 
-            // second run, without regenerating: the family is found; the command then sets the type's default item
+            // second run with the window's regenerate box unticked: the family is found; the command then sets the type's default item
             settings.selectedItemGroupItems = new List<string> { "XC2022" };
-            Assert.True(exporter.LoadfamilyFromForm(settings, out FamilySymbol found, false));
+            settings.regenerateFamily = false;
+            Assert.True(exporter.LoadfamilyFromForm(settings, out FamilySymbol found, settings.regenerateFamily));
             Assert.Equal(symbol.Id, found.Id);
             Assert.True(exporter.SetFamilyTypeDefaultCode(doc, found.Family, found, "XC2022"));
             Assert.Single(new FilteredElementCollector(doc).OfClass(typeof(Family)).ToElements());
@@ -140,10 +141,17 @@ namespace CalvoMex.Tests
                 t.Commit();
             }
 
-            CatalogusSettings settings = Chosen("fitting", "XC20", "Elbow standard", "XC2015", CatalogusMode.CatalogusReplace);
-            settings.SetCompatibleTemplates("Elbow standard");
+            // as the command: the preselected elbow gives the settings, the window's OK writes the chosen group and item (regenerate ticked)
+            Assert.True(exporter.CheckPreselectionforEditDiameter(elbow, out bool valve, out CatalogusSettings settings));
+            Assert.False(valve);
+            Assert.Equal(("fitting", "Elbow standard", CatalogusMode.CatalogusReplace), (settings.selectedProductGroup, settings.filterTemplateKey, settings.catalogusMode));
+            settings.SetCompatibleTemplates(settings.filterTemplateKey);
+            settings.BrandserieKey = "vsh-xpress-carbon";
+            settings.selectedFilterBrandserie = settings.SelectedBrandserie;
+            settings.selectedItemGroupObjectID = "ig:XC20:main";
+            settings.selectedItemGroupItems = new List<string> { "XC2022" };
             FamilySymbol symbol = Model.Generate(settings);
-            Assert.True(exporter.SetInstanceDimensions(doc, elbow, symbol, "", true));
+            Assert.True(exporter.SetInstanceDimensions(doc, elbow, symbol, settings.selectedItemGroupItems[0], true));
 
             Assert.Equal(symbol.Id, elbow.Symbol.Id);
             var owners = elbow.MEPModel.ConnectorManager.Connectors.Cast<Connector>().Select(c => c.AllRefs.Cast<Connector>().Single().Owner.Id);
