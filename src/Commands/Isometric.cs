@@ -27,7 +27,10 @@ namespace CalvoMex
                 isometricSettings.Filter_Selection = settings.Filter_Selection;
                 isometricSettings.Filter_SystemType = settings.Filter_SystemType;
                 isometricSettings.SystemType = settings.SystemType;
-                IList<ElementId> ids = Sheet3D.SelectElements(isometricSettings.Filter_Selection);
+                // the preselected or picked elements when the view shows the selection only; null when the user cancels the pick
+                IList<ElementId> ids = isometricSettings.Filter_Selection
+                    ? new BLogic.RevitImport(AlgoliaDataConnect.AlgoliaDb).PreselectionorSelectMultipleElements(GUIStrings.GetGUIString("isometric_select_elements"))
+                    : new List<ElementId>();
                 if (ids != null)
                 {
                     BLogic.RevitIsometric.CreateAndAddIsometric(GlobalClass.MyGlobals.rvt_UIDocument, isometricSettings, ids);

@@ -11,17 +11,12 @@ namespace Algolia.Search.Clients
 {
     public class SearchClient
     {
-        public string ApplicationId { get; }
-
         public SearchClient(string applicationId, string apiKey)
         {
-            if (string.IsNullOrEmpty(applicationId)) throw new ArgumentNullException(nameof(applicationId));
-            ApplicationId = applicationId;
         }
 
         public SearchIndex InitIndex(string indexName)
         {
-            if (string.IsNullOrEmpty(indexName)) throw new ArgumentNullException(nameof(indexName));
             return new SearchIndex(indexName);
         }
     }
@@ -47,25 +42,18 @@ namespace Algolia.Search.Clients
             return record.ToObject<T>();
         }
 
-        /// <summary>One page of the records that pass query.Filters (no full-text ranking: the query text must occur in a string attribute).</summary>
+        /// <summary>One page of the records that pass query.Filters.</summary>
         public SearchResponse<T> Search<T>(Query query) where T : class
         {
             if (_index == null) throw new AlgoliaApiException($"Index {IndexName} does not exist", 404);
-            query = query ?? new Query();
             var filter = FilterParser.Parse(query.Filters);
-            var text = query.SearchQuery ?? "";
-            var hits = _index.Records.Where(r => filter(r) && (text == "" || r.Descendants().OfType<JValue>()
-                .Any(v => v.Type == JTokenType.String && ((string)v).IndexOf(text, StringComparison.OrdinalIgnoreCase) >= 0))).ToList();
+            var hits = _index.Records.Where(filter).ToList();
             int perPage = Math.Max(1, Math.Min(query.HitsPerPage ?? 20, 1000));
             int page = Math.Max(0, query.Page ?? 0);
             return new SearchResponse<T>
             {
                 Hits = hits.Skip(page * perPage).Take(perPage).Select(r => r.ToObject<T>()).ToList(),
-                NbHits = hits.Count,
-                Page = page,
-                HitsPerPage = perPage,
-                NbPages = (hits.Count + perPage - 1) / perPage,
-                Query = text
+                NbPages = (hits.Count + perPage - 1) / perPage
             };
         }
     }

@@ -7,8 +7,6 @@ namespace Algolia.Search.Models.Search
 {
     public class Query
     {
-        public Query(string searchQuery = null) { SearchQuery = searchQuery; }
-        public string SearchQuery { get; set; }
         public string Filters { get; set; }
         public int? Page { get; set; }
         public int? HitsPerPage { get; set; }
@@ -17,22 +15,13 @@ namespace Algolia.Search.Models.Search
     public class SearchResponse<T>
     {
         public List<T> Hits { get; set; }
-        public int NbHits { get; set; }
-        public int Page { get; set; }
         public int NbPages { get; set; }
-        public int HitsPerPage { get; set; }
-        public string Query { get; set; }
     }
 }
 
 namespace Algolia.Search.Exceptions
 {
-    public class AlgoliaException : Exception
-    {
-        public AlgoliaException(string message) : base(message) { }
-    }
-
-    public class AlgoliaApiException : AlgoliaException
+    public class AlgoliaApiException : Exception
     {
         public int HttpErrorCode { get; }
         public AlgoliaApiException(string message, int httpErrorCode) : base(message) { HttpErrorCode = httpErrorCode; }

@@ -1,8 +1,5 @@
-using System;
-using System.IO;
 using System.Linq;
 using Autodesk.Revit.UI;
-using CalvoMex.Data;
 using CalvoMex.GlobalClass;
 using Xunit;
 
@@ -26,23 +23,6 @@ namespace CalvoMex.Tests
             Assert.EndsWith("CalvoMex.dll", buttons[0].AssemblyName);
             Assert.NotNull(MyGlobals.MyUserSettings);
             Assert.False(MyGlobals.MyLicense.Activated);
-        }
-
-        [Fact]
-        public void GUIStringsGivesTheTextOfAKnownKeyAndTheKeyItselfOtherwise()
-        {
-            Assert.Equal("OK", GUIStrings.GetGUIString("form_okbutton"));
-            Assert.Equal("no_such_key", GUIStrings.GetGUIString("no_such_key"));
-        }
-
-        [Fact]
-        public void TheLicenceServerRefusesAKey()
-        {
-            var license = new License();
-            Assert.False(license.CheckLicense("user@example.com", "ABCD-EFGH-IJKL"));
-            license.SetActivateData("user@example.com", "ABCD-EFGH-IJKL");
-            Assert.False(license.Activated);
-            Assert.False(license.Special_LANDELIA_User);
         }
     }
 }

@@ -24,7 +24,6 @@ namespace CalvoMex.Data
         private readonly Dictionary<string, AlgoliaClassItemGroup> itemGroupCache = new Dictionary<string, AlgoliaClassItemGroup>();
         private Dictionary<string, string> applicationList = new Dictionary<string, string>(StringComparer.InvariantCultureIgnoreCase);
 
-        public string AlgoliaIndexName { get; private set; } = "";
         public bool ConnectedToAlgolia { get; private set; }
 
         /// <summary>Algolia approval key (approvalskey.json) → approval label in the index language.</summary>
@@ -43,7 +42,6 @@ namespace CalvoMex.Data
         {
             ConnectedToAlgolia = false;
             algoliaIndex = null;
-            AlgoliaIndexName = "";
             itemGroupCache.Clear();
             try
             {
@@ -55,7 +53,6 @@ namespace CalvoMex.Data
                 SearchIndex index = new SearchClient(AlgoliaAppId, AlgoliaSearchKey).InitIndex(indexName);
                 index.Search<AlgoliaClassObjectCompressed>(new Query { HitsPerPage = 1 });
                 algoliaIndex = index;
-                AlgoliaIndexName = indexName;
                 return true;
             }
             catch (Exception)
