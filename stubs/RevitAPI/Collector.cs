@@ -19,13 +19,6 @@ namespace Autodesk.Revit.DB
         internal override bool Passes(Element e) => type.IsInstanceOfType(e);
     }
 
-    public class ElementCategoryFilter : ElementFilter
-    {
-        private readonly ElementId category;
-        public ElementCategoryFilter(BuiltInCategory category) { this.category = new ElementId(category); }
-        internal override bool Passes(Element e) => e.Category != null && e.Category.Id == category;
-    }
-
     public abstract class FilterableValueProvider : APIObject
     {
         internal abstract Parameter Get(Element e);
@@ -60,8 +53,6 @@ namespace Autodesk.Revit.DB
         private readonly FilterStringRuleEvaluator evaluator;
         public FilterStringRule(FilterableValueProvider valueProvider, FilterStringRuleEvaluator evaluator, string ruleString)
         { provider = valueProvider; this.evaluator = evaluator; RuleString = ruleString; }
-        public FilterStringRule(FilterableValueProvider valueProvider, FilterStringRuleEvaluator evaluator, string ruleString, bool caseSensitive)
-            : this(valueProvider, evaluator, ruleString) { CaseSensitive = caseSensitive; }
         public string RuleString { get; }
         public bool CaseSensitive { get; }
         /// <summary>Elements without the parameter, or whose parameter is not a string, fail the rule.</summary>
@@ -77,7 +68,6 @@ namespace Autodesk.Revit.DB
     {
         private readonly FilterRule inner;
         public FilterInverseRule(FilterRule innerRule) { inner = innerRule; }
-        public FilterRule GetInnerRule() => inner;
         /// <summary>As in Revit, the inverse still needs the parameter to be there.</summary>
         internal override bool Passes(Element e) => (!(inner is FilterStringRule s) || s.Applies(e)) && !inner.Passes(e);
     }
@@ -87,7 +77,6 @@ namespace Autodesk.Revit.DB
         private readonly List<FilterRule> rules;
         private readonly bool inverted;
         public ElementParameterFilter(FilterRule rule) : this(new List<FilterRule> { rule }, false) { }
-        public ElementParameterFilter(FilterRule rule, bool inverted) : this(new List<FilterRule> { rule }, inverted) { }
         public ElementParameterFilter(IList<FilterRule> rules, bool inverted) { this.rules = rules.ToList(); this.inverted = inverted; }
         internal override bool Passes(Element e) => rules.All(r => r.Passes(e)) != inverted;
     }
@@ -99,27 +88,17 @@ namespace Autodesk.Revit.DB
 
         public FilteredElementCollector(Document document) { this.document = document ?? throw new Autodesk.Revit.Exceptions.ArgumentNullException("document"); }
 
-        public FilteredElementCollector(Document document, ICollection<ElementId> elementIds) : this(document)
-        {
-            var ids = new HashSet<ElementId>(elementIds);
-            filters.Add(e => ids.Contains(e.Id));
-        }
-
         private FilteredElementCollector Add(Func<Element, bool> f) { filters.Add(f); return this; }
         public FilteredElementCollector OfClass(Type type) => Add(e => type.IsInstanceOfType(e));
         public FilteredElementCollector OfCategory(BuiltInCategory category) => Add(e => e.Category != null && e.Category.Id == new ElementId(category));
-        public FilteredElementCollector OfCategoryId(ElementId categoryId) => Add(e => e.Category != null && e.Category.Id == categoryId);
-        public FilteredElementCollector WhereElementIsElementType() => Add(e => e is ElementType);
         public FilteredElementCollector WhereElementIsNotElementType() => Add(e => !(e is ElementType));
         public FilteredElementCollector WherePasses(ElementFilter filter) => Add(filter.Passes);
-        public FilteredElementCollector Excluding(ICollection<ElementId> idsToExclude) { var ids = new HashSet<ElementId>(idsToExclude); return Add(e => !ids.Contains(e.Id)); }
 
         private IEnumerable<Element> Run() => document.Elements.Where(e => filters.All(f => f(e)));
         public IList<Element> ToElements() => Run().ToList();
         public ICollection<ElementId> ToElementIds() => Run().Select(e => e.Id).ToList();
         public Element FirstElement() => Run().FirstOrDefault();
         public ElementId FirstElementId() => Run().FirstOrDefault()?.Id ?? ElementId.InvalidElementId;
-        public int GetElementCount() => Run().Count();
         public IEnumerator<Element> GetEnumerator() => Run().GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
@@ -148,9 +127,6 @@ namespace Autodesk.Revit.DB
                     foreach (Connector r in c.AllRefs)
                         if (r.Owner is Pipe && !moved.Contains(r.Owner) && r.IsMovable && !r.Origin.IsAlmostEqualTo(c.Origin)) r.Origin = c.Origin;
         }
-
-        public static ICollection<ElementId> CopyElement(Document document, ElementId elementToCopy, XYZ translation) =>
-            CopyElements(document, new List<ElementId> { elementToCopy }, translation);
 
         /// <summary>Copies pipes and family instances; connections between copied elements are copied too.</summary>
         public static ICollection<ElementId> CopyElements(Document document, ICollection<ElementId> elementsToCopy, XYZ translation)

@@ -6,7 +6,7 @@ using Autodesk.Revit.DB;
 
 namespace Autodesk.Revit.UI
 {
-    public enum Result { Failed = -1, Succeeded = 0, Cancelled = 1 }
+    public enum Result { Succeeded = 0 }
 
     public interface IExternalCommand
     {
@@ -27,10 +27,8 @@ namespace Autodesk.Revit.UI
     public class UIApplication
     {
         public UIApplication(Autodesk.Revit.ApplicationServices.Application application) { Application = application; }
-        public UIApplication() : this(new Autodesk.Revit.ApplicationServices.Application()) { }
         public Autodesk.Revit.ApplicationServices.Application Application { get; }
         public UIDocument ActiveUIDocument { get; set; }
-        public IntPtr MainWindowHandle { get; set; } = IntPtr.Zero;
     }
 
     public class UIDocument
@@ -38,17 +36,6 @@ namespace Autodesk.Revit.UI
         public UIDocument(Document document) { Document = document; Selection = new Selection.Selection(document); }
         public Document Document { get; }
         public Selection.Selection Selection { get; }
-
-        // ---- what the add-in asked of the UI, for the host to read ----
-        /// <summary>Views made active through ActiveView, in order.</summary>
-        public List<View> ActivatedViews { get; } = new List<View>();
-        /// <summary>Element ids passed to ShowElements, one entry per call.</summary>
-        public List<ICollection<ElementId>> ShownElements { get; } = new List<ICollection<ElementId>>();
-        public int RefreshCount { get; private set; }
-        /// <summary>Types passed to PostRequestForElementTypePlacement.</summary>
-        public List<ElementType> PlacementRequests { get; } = new List<ElementType>();
-        /// <summary>Symbols passed to PromptForFamilyInstancePlacement.</summary>
-        public List<FamilySymbol> PlacementPrompts { get; } = new List<FamilySymbol>();
 
         public View ActiveView
         {
@@ -58,7 +45,6 @@ namespace Autodesk.Revit.UI
                 if (value == null || value.Document != Document) throw new Autodesk.Revit.Exceptions.ArgumentException("The view is not a view of this document.");
                 if (Document.HasOpenTransaction) throw new Autodesk.Revit.Exceptions.InvalidOperationException("The active view cannot change while a transaction is open.");
                 Document.ActiveView = value;
-                ActivatedViews.Add(value);
             }
         }
 
@@ -66,15 +52,13 @@ namespace Autodesk.Revit.UI
         public View ActiveGraphicalView => Document.ActiveView is ViewSchedule || Document.ActiveView is ViewSheet ? null : Document.ActiveView;
 
         public void ShowElements(Element element) => ShowElements(new List<ElementId> { element.Id });
-        public void ShowElements(ElementId elementId) => ShowElements(new List<ElementId> { elementId });
-        public void ShowElements(ICollection<ElementId> elementIds) => ShownElements.Add(new List<ElementId>(elementIds));
-        public void RefreshActiveView() => RefreshCount++;
+        public void ShowElements(ICollection<ElementId> elementIds) { }
+        public void RefreshActiveView() { }
 
-        /// <summary>Revit starts placing the type after the command ends; the stand-in records the request.</summary>
+        /// <summary>Revit starts placing the type after the command ends.</summary>
         public void PostRequestForElementTypePlacement(ElementType elementType)
         {
             if (elementType == null) throw new Autodesk.Revit.Exceptions.ArgumentNullException("elementType");
-            PlacementRequests.Add(elementType);
         }
 
         /// <summary>
@@ -85,7 +69,6 @@ namespace Autodesk.Revit.UI
         {
             if (familySymbol == null) throw new Autodesk.Revit.Exceptions.ArgumentNullException("familySymbol");
             if (Document.HasOpenTransaction) throw new Autodesk.Revit.Exceptions.InvalidOperationException("PromptForFamilyInstancePlacement is not allowed while a transaction is open.");
-            PlacementPrompts.Add(familySymbol);
             while (Selection.NextIsPoint)
             {
                 var point = Selection.PickPoint();
@@ -111,8 +94,6 @@ namespace Autodesk.Revit.UI
             RibbonTabs.Add(tabName);
         }
 
-        public RibbonPanel CreateRibbonPanel(string panelName) => CreateRibbonPanel("Add-Ins", panelName);
-
         public RibbonPanel CreateRibbonPanel(string tabName, string panelName)
         {
             var panel = new RibbonPanel(tabName, panelName);
@@ -124,10 +105,8 @@ namespace Autodesk.Revit.UI
     public class RibbonPanel
     {
         private readonly List<RibbonItem> items = new List<RibbonItem>();
-        internal RibbonPanel(string tabName, string name) { TabName = tabName; Name = name; }
-        public string TabName { get; }
+        internal RibbonPanel(string tabName, string name) { Name = name; }
         public string Name { get; set; }
-        public string Title { get => Name; set => Name = value; }
 
         public RibbonItem AddItem(RibbonItemData data)
         {
@@ -138,13 +117,11 @@ namespace Autodesk.Revit.UI
                 item = new RibbonItem();
             item.Name = data.Name;
             item.ItemText = data.Text;
-            item.ToolTip = data.ToolTip;
             items.Add(item);
             return item;
         }
 
         public IList<RibbonItem> GetItems() => items.AsReadOnly();
-        public void AddSeparator() { }
     }
 
     public abstract class RibbonItemData
@@ -152,7 +129,6 @@ namespace Autodesk.Revit.UI
         protected RibbonItemData(string name) { Name = name; }
         public string Name { get; }
         public string Text { get; set; }
-        public string ToolTip { get; set; }
     }
 
     public class ButtonData : RibbonItemData
@@ -172,9 +148,6 @@ namespace Autodesk.Revit.UI
     {
         public string Name { get; internal set; }
         public string ItemText { get; set; }
-        public string ToolTip { get; set; }
-        public bool Enabled { get; set; } = true;
-        public bool Visible { get; set; } = true;
     }
 
     public class PushButton : RibbonItem
@@ -183,28 +156,15 @@ namespace Autodesk.Revit.UI
         public string AssemblyName { get; internal set; }
     }
 
-    public enum TaskDialogResult { None = 0, Ok = 1, Cancel = 2, Retry = 4, Yes = 6, No = 7, Close = 8 }
-
-    public class TaskDialog
-    {
-        /// <summary>Every dialog shown, as (title, text), for the host to read.</summary>
-        public static List<KeyValuePair<string, string>> Shown { get; } = new List<KeyValuePair<string, string>>();
-
-        public static TaskDialogResult Show(string title, string mainInstruction)
-        {
-            Shown.Add(new KeyValuePair<string, string>(title, mainInstruction));
-            Console.WriteLine("[TaskDialog] " + title + ": " + mainInstruction);
-            return TaskDialogResult.Close;
-        }
-    }
+    public enum TaskDialogResult { }
 }
 
 namespace Autodesk.Revit.UI.Selection
 {
-    public enum ObjectType { Nothing = 0, Element = 1, PointOnElement = 2, Edge = 3, Face = 4, LinkedElement = 5, Subelement = 6 }
+    public enum ObjectType { Element = 1 }
 
     [System.Flags]
-    public enum ObjectSnapTypes { None = 0, Endpoints = 1, Midpoints = 2, Nearest = 4, WorkPlaneGrid = 8, Intersections = 16, Centers = 32, Perpendicular = 128, Tangents = 256, Quadrants = 512, Points = 1024 }
+    public enum ObjectSnapTypes { None = 0, Points = 1024 }
 
     public interface ISelectionFilter
     {
@@ -224,10 +184,6 @@ namespace Autodesk.Revit.UI.Selection
         private readonly Queue<object> answers = new Queue<object>();
         internal Selection(Document document) { this.document = document; }
 
-        /// <summary>Every prompt the add-in showed while picking, in order.</summary>
-        public List<string> Prompts { get; } = new List<string>();
-        public int PendingAnswers => answers.Count;
-
         public void EnqueuePick(ElementId elementId, XYZ globalPoint = null) => answers.Enqueue(new Reference(elementId, globalPoint));
         public void EnqueuePicks(IEnumerable<ElementId> elementIds) => answers.Enqueue(elementIds.ToList());
         public void EnqueuePoint(XYZ point) => answers.Enqueue(point);
@@ -238,7 +194,6 @@ namespace Autodesk.Revit.UI.Selection
 
         private T Next<T>(string what, string prompt) where T : class
         {
-            Prompts.Add(prompt ?? "");
             if (answers.Count == 0) throw new Autodesk.Revit.Exceptions.OperationCanceledException("The user aborted the pick operation.");
             var a = answers.Dequeue();
             return a as T ?? throw new System.InvalidOperationException("The host queued " + a.GetType().Name + " but the add-in asked for " + what + ".");
@@ -263,20 +218,12 @@ namespace Autodesk.Revit.UI.Selection
                 }
             }
         }
-        public Reference PickObject(ObjectType objectType, string statusPrompt) => PickObject(objectType, null, statusPrompt);
-        public Reference PickObject(ObjectType objectType) => PickObject(objectType, null, null);
 
         public IList<Reference> PickObjects(ObjectType objectType, ISelectionFilter selectionFilter, string statusPrompt) =>
             Next<List<ElementId>>("several elements", statusPrompt).Where(id => Allowed(id, selectionFilter)).Select(id => new Reference(id, Where(document.GetElement(id)))).ToList();
         public IList<Reference> PickObjects(ObjectType objectType, string statusPrompt) => PickObjects(objectType, null, statusPrompt);
-        public IList<Reference> PickObjects(ObjectType objectType) => PickObjects(objectType, null, null);
-
-        public IList<Element> PickElementsByRectangle(ISelectionFilter filter, string statusPrompt) =>
-            Next<List<ElementId>>("a rectangle of elements", statusPrompt).Where(id => Allowed(id, filter)).Select(document.GetElement).ToList();
-        public IList<Element> PickElementsByRectangle(string statusPrompt) => PickElementsByRectangle(null, statusPrompt);
 
         public XYZ PickPoint(ObjectSnapTypes snapSettings, string statusPrompt) => Next<XYZ>("a point", statusPrompt);
-        public XYZ PickPoint(string statusPrompt) => PickPoint(ObjectSnapTypes.None, statusPrompt);
         public XYZ PickPoint() => PickPoint(ObjectSnapTypes.None, null);
 
         /// <summary>The point on an element a click lands on when the host gave none: the middle of a pipe, a family instance's location.</summary>

@@ -5,7 +5,7 @@ using System.Linq;
 
 namespace Autodesk.Revit.DB
 {
-    public enum ViewFamily { Invalid = 0, ThreeDimensional = 102, FloorPlan = 109, Section = 113, Sheet = 114, Schedule = 116, Drafting = 108 }
+    public enum ViewFamily { ThreeDimensional = 102 }
 
     public class ViewFamilyType : ElementType
     {
@@ -26,9 +26,7 @@ namespace Autodesk.Revit.DB
 
     public class SketchPlane : Element
     {
-        internal SketchPlane(Document doc, Plane plane) : base(doc) { plane_ = plane; }
-        private readonly Plane plane_;
-        public Plane GetPlane() => plane_;
+        internal SketchPlane(Document doc, Plane plane) : base(doc) { }
         public static SketchPlane Create(Document document, Plane plane) => document.AddElement(new SketchPlane(document, plane));
     }
 
@@ -61,8 +59,6 @@ namespace Autodesk.Revit.DB
         public virtual XYZ Origin => XYZ.Zero;
         public virtual XYZ ViewDirection => XYZ.BasisZ;
         public virtual XYZ UpDirection => XYZ.BasisY;
-        public XYZ RightDirection => UpDirection.CrossProduct(ViewDirection);
-        public bool IsTemplate => false;
         public ElementId AssociatedAssemblyInstanceId { get; internal set; } = ElementId.InvalidElementId;
 
         public SketchPlane SketchPlane
@@ -77,11 +73,8 @@ namespace Autodesk.Revit.DB
             overrides[elementId] = new OverrideGraphicSettings(overrideGraphicSettings);
             Document.Record(() => { if (old == null) overrides.Remove(elementId); else overrides[elementId] = old; }, this);
         }
-        public OverrideGraphicSettings GetElementOverrides(ElementId elementId) => overrides.TryGetValue(elementId, out var o) ? new OverrideGraphicSettings(o) : new OverrideGraphicSettings();
 
         public void IsolateElementsTemporary(ICollection<ElementId> elementIds) => isolated = new HashSet<ElementId>(elementIds);
-        public bool IsTemporaryHideIsolateActive() => isolated != null;
-        public void DisableTemporaryViewMode(TemporaryViewMode mode) => isolated = null;
 
         /// <summary>Makes the temporary isolation permanent: every other model element is hidden in the view.</summary>
         public void ConvertTemporaryHideIsolateToPermanent()
@@ -94,12 +87,9 @@ namespace Autodesk.Revit.DB
             Document.Record(() => { hidden = oldHidden; isolated = oldIsolated; }, this);
         }
 
-        public bool IsElementVisibleInTemporaryViewMode(TemporaryViewMode mode, ElementId elementId) => isolated == null || isolated.Contains(elementId);
         /// <summary>Elements hidden in this view.</summary>
         public ICollection<ElementId> GetHiddenElementIds() => hidden.ToList();
     }
-
-    public enum TemporaryViewMode { TemporaryHideIsolate = 1 }
 
     public class ViewOrientation3D : APIObject
     {
@@ -114,14 +104,12 @@ namespace Autodesk.Revit.DB
         private ViewOrientation3D orientation;
         internal View3D(Document doc, string name, bool perspective) : base(doc, name)
         {
-            IsPerspective = perspective;
             var forward = new XYZ(-1, 1, -1).Normalize();
             var up = (XYZ.BasisZ - forward * XYZ.BasisZ.DotProduct(forward)).Normalize();
             orientation = new ViewOrientation3D(XYZ.Zero, up, forward);
             Param(BuiltInParameter.VIEWER_CROP_REGION, ValueKind.Integer, false, 0);
         }
 
-        public bool IsPerspective { get; }
         public bool IsLocked { get; private set; }
         public override XYZ Origin => orientation.EyePosition;
         public override XYZ ViewDirection => orientation.ForwardDirection.Negate();
@@ -140,7 +128,6 @@ namespace Autodesk.Revit.DB
         }
 
         public void SaveOrientationAndLock() { bool o = IsLocked; IsLocked = true; Document.Record(() => IsLocked = o, this); }
-        public void Unlock() { bool o = IsLocked; IsLocked = false; Document.Record(() => IsLocked = o, this); }
 
         public static View3D CreateIsometric(Document document, ElementId viewFamilyTypeId)
         {
@@ -160,20 +147,17 @@ namespace Autodesk.Revit.DB
     public class ViewSheet : View
     {
         internal ViewSheet(Document doc, string name) : base(doc, name) { }
-        public string SheetNumber { get; set; } = "";
         public static ViewSheet Create(Document document, ElementId titleBlockTypeId)
         {
-            int n = document.Elements.OfType<ViewSheet>().Count() + 1;
             var s = document.AddElement(new ViewSheet(document, "Unnamed"));
-            s.SheetNumber = "A" + n.ToString("000");
             return s;
         }
     }
 
     // ---- schedules ----
-    public enum ScheduleFieldType { Instance = 0, ElementType = 1, Count = 2, ViewBased = 3, Formula = 4, Percentage = 5 }
-    public enum ScheduleFilterType { Equal, NotEqual, GreaterThan, GreaterThanOrEqual, LessThan, LessThanOrEqual, Contains, NotContains, BeginsWith, NotBeginsWith, EndsWith, NotEndsWith, HasParameter, HasValue, HasNoValue }
-    public enum ScheduleHorizontalAlignment { Left, Center, Right }
+    public enum ScheduleFieldType { Instance = 0, Count = 2 }
+    public enum ScheduleFilterType { GreaterThan, LessThanOrEqual, Contains, BeginsWith }
+    public enum ScheduleHorizontalAlignment { Left }
 
     public class ScheduleFieldId : IEquatable<ScheduleFieldId>
     {
@@ -197,10 +181,8 @@ namespace Autodesk.Revit.DB
 
     public class ScheduleField : APIObject
     {
-        internal ScheduleField(ScheduleFieldId id, SchedulableField source, string heading) { FieldId = id; FieldType = source.FieldType; ParameterId = source.ParameterId; ColumnHeading = heading; }
+        internal ScheduleField(ScheduleFieldId id, SchedulableField source, string heading) { FieldId = id; ColumnHeading = heading; }
         public ScheduleFieldId FieldId { get; }
-        public ScheduleFieldType FieldType { get; }
-        public ElementId ParameterId { get; }
         public string ColumnHeading { get; set; }
         public ScheduleHorizontalAlignment HorizontalAlignment { get; set; } = ScheduleHorizontalAlignment.Left;
         public double SheetColumnWidth { get; set; } = 1.0 / 12;
@@ -212,15 +194,10 @@ namespace Autodesk.Revit.DB
     {
         public ScheduleFilter(ScheduleFieldId fieldId, ScheduleFilterType filterType, string value) { FieldId = fieldId; FilterType = filterType; Value = value; }
         public ScheduleFilter(ScheduleFieldId fieldId, ScheduleFilterType filterType, double value) { FieldId = fieldId; FilterType = filterType; Value = value; }
-        public ScheduleFilter(ScheduleFieldId fieldId, ScheduleFilterType filterType, int value) { FieldId = fieldId; FilterType = filterType; Value = value; }
-        public ScheduleFilter(ScheduleFieldId fieldId, ScheduleFilterType filterType, ElementId value) { FieldId = fieldId; FilterType = filterType; Value = value; }
         public ScheduleFieldId FieldId { get; }
         public ScheduleFilterType FilterType { get; }
         internal object Value { get; }
-        public bool IsStringValue => Value is string;
-        public bool IsDoubleValue => Value is double;
         public string GetStringValue() => Value as string;
-        public double GetDoubleValue() => Value is double d ? d : 0;
     }
 
     public class ScheduleSortGroupField : APIObject
@@ -228,7 +205,6 @@ namespace Autodesk.Revit.DB
         public ScheduleSortGroupField(ScheduleFieldId fieldId) { FieldId = fieldId; }
         public ScheduleFieldId FieldId { get; set; }
         public bool ShowHeader { get; set; }
-        public bool ShowFooter { get; set; }
     }
 
     public class ScheduleDefinition : APIObject
@@ -270,7 +246,6 @@ namespace Autodesk.Revit.DB
             return f;
         }
         public ScheduleField AddField(ScheduleFieldType fieldType) => AddField(new SchedulableField(fieldType, ElementId.InvalidElementId));
-        public ScheduleField AddField(ScheduleFieldType fieldType, ElementId parameterId) => AddField(new SchedulableField(fieldType, parameterId));
 
         public void AddFilter(ScheduleFilter filter)
         {
@@ -293,7 +268,6 @@ namespace Autodesk.Revit.DB
 
         public int GetFieldCount() => fields.Count;
         public ScheduleField GetField(int index) => fields[index];
-        public ScheduleField GetField(ScheduleFieldId fieldId) => fields.First(f => f.FieldId.Equals(fieldId));
         public IList<ScheduleFilter> GetFilters() => filters.ToList();
         public IList<ScheduleSortGroupField> GetSortGroupFields() => sorts.ToList();
     }
@@ -355,13 +329,9 @@ namespace Autodesk.Revit.DB
 
     public class DirectShape : Element
     {
-        private List<GeometryObject> shape = new List<GeometryObject>();
         internal DirectShape(Document doc, ElementId categoryId) : base(doc)
         {
             if (Enum.IsDefined(typeof(BuiltInCategory), categoryId.IntegerValue)) Category = Category.Of((BuiltInCategory)categoryId.IntegerValue);
         }
-        public static DirectShape CreateElement(Document document, ElementId categoryId) => document.AddElement(new DirectShape(document, categoryId));
-        public void SetShape(IList<GeometryObject> shape) { var o = this.shape; this.shape = shape.ToList(); Document.Record(() => this.shape = o, this); }
-        internal override GeometryElement GetGeometry() => new GeometryElement(shape);
     }
 }
