@@ -6,12 +6,11 @@ using System.Linq;
 
 namespace Autodesk.Revit.DB
 {
-    public enum FamilySource { Family, Project }
+    public enum FamilySource { Family }
 
     public interface IFamilyLoadOptions
     {
         bool OnFamilyFound(bool familyInUse, out bool overwriteParameterValues);
-        bool OnSharedFamilyFound(Family sharedFamily, bool familyInUse, out FamilySource source, out bool overwriteParameterValues);
     }
 
     public class Family : Element
@@ -48,7 +47,6 @@ namespace Autodesk.Revit.DB
         /// <summary>As in Revit, a family element itself has no category (see FamilyCategory), so category filters find its instances only.</summary>
         public override Category Category { get => null; internal set { } }
         public bool IsEditable => true;
-        public bool IsInPlace => false;
 
         public ISet<ElementId> GetFamilySymbolIds() => new HashSet<ElementId>(Document.Elements.OfType<FamilySymbol>().Where(s => s.Family == this).Select(s => s.Id));
 
@@ -161,7 +159,6 @@ namespace Autodesk.Revit.DB
         internal Instance(Document doc) : base(doc) { }
         protected Transform transform = Transform.Identity;
         public Transform GetTransform() => new Transform(transform);
-        public Transform GetTotalTransform() => new Transform(transform);
     }
 
     public class FamilyInstance : Instance
@@ -195,8 +192,6 @@ namespace Autodesk.Revit.DB
         /// <summary>As in Revit, an instance is named after its type.</summary>
         public override string Name { get => Symbol?.Name ?? base.Name; set => base.Name = value; }
         public XYZ HandOrientation => transform.BasisX;
-        public XYZ FacingOrientation => transform.BasisY;
-        public Element Host => null;
 
         public MEPModel MEPModel
         {
@@ -315,13 +310,9 @@ namespace Autodesk.Revit.DB
         internal ParamDef Def { get; }
         public Definition Definition { get { definition.Name = Def.Name; return definition; } }
         public bool IsInstance => Def.IsInstance;
-        public bool IsShared => false;
-        public bool UserModifiable => true;
         public override bool IsReadOnly => false;
         public string Formula => Def.Formula;
-        public bool IsDeterminedByFormula => Def.Formula != null;
         public bool CanAssignFormula => true;
-        public ElementId Id => Manager.Document.ParameterIdFor(Def.Name, Def.BuiltIn);
         public StorageType StorageType => new Parameter(null, definition, Def.Kind, false).StorageType;
     }
 
@@ -329,8 +320,6 @@ namespace Autodesk.Revit.DB
     {
         private readonly List<FamilyParameter> items;
         internal FamilyParameterSet(IEnumerable<FamilyParameter> items) { this.items = items.ToList(); }
-        public int Size => items.Count;
-        public bool IsEmpty => items.Count == 0;
         public IEnumerator GetEnumerator() => items.GetEnumerator();
     }
 
@@ -356,25 +345,13 @@ namespace Autodesk.Revit.DB
             catch (Autodesk.Revit.Exceptions.ArgumentException) { return null; }
         }
 
-        public bool HasValue(FamilyParameter p) => Value(p) != null;
         public string AsString(FamilyParameter p) => p.StorageType == StorageType.String ? Value(p) as string : null;
-        public double? AsDouble(FamilyParameter p) => Value(p) is double d ? d : (double?)null;
-        public int? AsInteger(FamilyParameter p) => Value(p) is int i ? i : (int?)null;
-        public ElementId AsElementId(FamilyParameter p) => Value(p) as ElementId;
-        public string AsValueString(FamilyParameter p)
-        {
-            var v = Value(p);
-            return v == null ? null : Parameter.FormatValue(p.Def.Kind, v, Manager.Document.DisplayUnitSystem == DisplayUnit.METRIC, Manager.Document);
-        }
     }
 
     public class FamilyTypeSet : APIObject, IEnumerable
     {
         private readonly List<FamilyType> items;
         internal FamilyTypeSet(IEnumerable<FamilyType> items) { this.items = items.ToList(); }
-        public int Size => items.Count;
-        public bool IsEmpty => items.Count == 0;
-        public bool Contains(FamilyType t) => items.Contains(t);
         public IEnumerator GetEnumerator() => items.GetEnumerator();
     }
 
@@ -433,7 +410,6 @@ namespace Autodesk.Revit.DB
             Log(() => parameters.Remove(p));
             return p;
         }
-        public IList<FamilyParameter> GetParameters() => parameters.ToList();
         public FamilyTypeSet Types => new FamilyTypeSet(types);
 
         public FamilyType CurrentType
@@ -448,7 +424,6 @@ namespace Autodesk.Revit.DB
 
         public FamilyParameter get_Parameter(string name) => parameters.FirstOrDefault(p => p.Def.Name == name);
         public FamilyParameter get_Parameter(BuiltInParameter builtInParameter) => parameters.FirstOrDefault(p => p.Def.BuiltIn == builtInParameter && builtInParameter != BuiltInParameter.INVALID);
-        public FamilyParameter get_Parameter(Definition definition) => parameters.FirstOrDefault(p => ((InternalDefinition)p.Definition).Matches(definition));
 
         private FamilyType RequireCurrent() => current ?? throw new Autodesk.Revit.Exceptions.InvalidOperationException("The family has no current type.");
 
@@ -464,16 +439,8 @@ namespace Autodesk.Revit.DB
         }
 
         public void Set(FamilyParameter familyParameter, double value) => SetValue(familyParameter, value, StorageType.Double);
-        public void Set(FamilyParameter familyParameter, int value) => SetValue(familyParameter, value, StorageType.Integer);
         public void Set(FamilyParameter familyParameter, string value) => SetValue(familyParameter, value, StorageType.String);
         public void Set(FamilyParameter familyParameter, ElementId value) => SetValue(familyParameter, value, StorageType.ElementId);
-
-        public void SetValueString(FamilyParameter familyParameter, string value)
-        {
-            var v = Parameter.ParseValue(familyParameter.Def.Kind, value, Document.DisplayUnitSystem == DisplayUnit.METRIC)
-                ?? throw new Autodesk.Revit.Exceptions.ArgumentException("\"" + value + "\" is not a valid value.");
-            SetValue(familyParameter, v, familyParameter.StorageType);
-        }
 
         /// <summary>Sets (or, with null or "", clears) a formula; it must parse and may name only parameters of this family.</summary>
         public void SetFormula(FamilyParameter familyParameter, string formula)
@@ -518,15 +485,6 @@ namespace Autodesk.Revit.DB
             var t = RequireCurrent();
             if (string.IsNullOrWhiteSpace(typeName) || types.Any(x => x != t && x.Name == typeName)) throw new Autodesk.Revit.Exceptions.ArgumentException("The type name \"" + typeName + "\" is empty or already in use.");
             var old = t.Name; t.Name = typeName; Log(() => t.Name = old);
-        }
-
-        public void DeleteCurrentType()
-        {
-            var t = RequireCurrent();
-            int i = types.IndexOf(t);
-            types.Remove(t);
-            current = types.FirstOrDefault();
-            Log(() => { types.Insert(i, t); current = t; });
         }
 
         public void RenameParameter(FamilyParameter familyParameter, string name)

@@ -7,9 +7,7 @@ using Autodesk.Revit.DB.Plumbing;
 
 namespace Autodesk.Revit.DB
 {
-    public enum ConnectorType { Invalid = 0, End = 1, Curve = 2, Physical = 19, Reference = 128, NonEnd = 254, Logical = 256, PhysicalSurface = 1024, AnyEnd = 129, AllModes = 16777215 }
-    public enum Domain { DomainUndefined, DomainHvac, DomainElectrical, DomainPiping, DomainCableTrayConduit }
-    public enum ConnectorProfileType { Invalid, Round, Rectangular, Oval }
+    public enum ConnectorType { End = 1, Curve = 2, Physical = 19, PhysicalSurface = 1024, AnyEnd = 129, AllModes = 16777215 }
 
     public class Connector : APIObject
     {
@@ -29,14 +27,11 @@ namespace Autodesk.Revit.DB
         public Element Owner { get; }
         public int Id { get; }
         public ConnectorType ConnectorType { get; }
-        public Domain Domain => Domain.DomainPiping;
-        public ConnectorProfileType Shape => ConnectorProfileType.Round;
         public bool IsValidObject => Owner.IsValidObject;
         public double Radius => radius();
         public double Angle => angle?.Invoke() ?? 0.0;
         /// <summary>Only the end connectors of pipes can be moved (moving one moves that end of the pipe).</summary>
         public bool IsMovable => moveTo != null;
-        public ConnectorManager ConnectorManager => (Owner as MEPCurve)?.ConnectorManager ?? (Owner as FamilyInstance)?.MEPModel?.ConnectorManager;
         public MEPConnectorInfo GetMEPConnectorInfo() => Info;
 
         public XYZ Origin
@@ -100,11 +95,6 @@ namespace Autodesk.Revit.DB
         private readonly List<Connector> items;
         public ConnectorSet() { items = new List<Connector>(); }
         internal ConnectorSet(IEnumerable<Connector> items) { this.items = items.ToList(); }
-        public int Size => items.Count;
-        public bool IsEmpty => items.Count == 0;
-        public void Insert(Connector c) { if (!items.Contains(c)) items.Add(c); }
-        public bool Contains(Connector c) => items.Contains(c);
-        public void Erase(Connector c) => items.Remove(c);
         public IEnumerator GetEnumerator() => items.GetEnumerator();
     }
 
@@ -114,7 +104,6 @@ namespace Autodesk.Revit.DB
         internal ConnectorManager(Element owner, List<Connector> connectors) { Owner = owner; this.connectors = connectors; }
         public Element Owner { get; }
         public ConnectorSet Connectors => new ConnectorSet(connectors);
-        public ConnectorSet UnusedConnectors => new ConnectorSet(connectors.Where(c => !c.IsConnected));
         public Connector Lookup(int index) => connectors.FirstOrDefault(c => c.Id == index);
     }
 
@@ -173,21 +162,6 @@ namespace Autodesk.Revit.DB
         public ICollection<MEPSize> GetSizes() => sizes.OrderBy(s => s.NominalDiameter).ToList();
         internal void SetSizes(IEnumerable<MEPSize> s) { sizes.Clear(); sizes.AddRange(s); }
 
-        public void AddSize(MEPSize size)
-        {
-            var old = sizes.ToList();
-            sizes.RemoveAll(s => Math.Abs(s.NominalDiameter - size.NominalDiameter) < 1e-9);
-            sizes.Add(size);
-            Document.Record(() => SetSizes(old), this);
-        }
-
-        public void RemoveSize(double nominalDiameter)
-        {
-            var old = sizes.ToList();
-            sizes.RemoveAll(s => Math.Abs(s.NominalDiameter - nominalDiameter) < 1e-9);
-            Document.Record(() => SetSizes(old), this);
-        }
-
         internal MEPSize SizeFor(double nominal) => sizes.FirstOrDefault(s => Math.Abs(s.NominalDiameter - nominal) < 1e-6);
     }
 
@@ -211,12 +185,6 @@ namespace Autodesk.Revit.DB
         private double elevation;
         internal Level(Document doc, double elevation) : base(doc) { this.elevation = elevation; }
         public double Elevation { get => elevation; set { double o = elevation; elevation = value; Document.Record(() => elevation = o, this); } }
-        public static Level Create(Document document, double elevation)
-        {
-            var level = document.AddElement(new Level(document, elevation));
-            level.SetNameQuiet("Level " + document.Elements.OfType<Level>().Count());
-            return level;
-        }
     }
 
     public abstract class MEPSystem : Element
@@ -249,7 +217,7 @@ namespace Autodesk.Revit.DB
     /// <summary>Part types, numbered as the add-in reads them from FAMILY_CONTENT_PART_TYPE (Elbow 5, Tee 6, Union 13, spuds 21/22).</summary>
     public enum PartType
     {
-        Undefined = -1, Normal = 0, Elbow = 5, Tee = 6, Transition = 7, Cross = 8, Cap = 9,
+        Undefined = -1, Elbow = 5, Tee = 6, Transition = 7, Cross = 8, Cap = 9,
         TapPerpendicular = 10, TapAdjustable = 11, Union = 13, SpudPerpendicular = 21, SpudAdjustable = 22, PipeFlange = 33,
     }
 
@@ -266,7 +234,7 @@ namespace Autodesk.Revit.DB
     }
 
     // ---- routing preferences ----
-    public enum RoutingPreferenceRuleGroupType { Undefined = -1, Segments = 0, Elbows = 1, Junctions = 2, Crosses = 3, Transitions = 4, Unions = 5, MechanicalJoints = 6, TransitionsRectangularToRound = 7, TransitionsRectangularToOval = 8, TransitionsOvalToRound = 9, Caps = 10 }
+    public enum RoutingPreferenceRuleGroupType { Undefined = -1, Segments = 0, Elbows = 1, Junctions = 2, Crosses = 3, Transitions = 4, Unions = 5, MechanicalJoints = 6, Caps = 10 }
     public enum PreferredJunctionType { Tee = 0, Tap = 1 }
 
     public abstract class RoutingCriterionBase : APIObject
@@ -305,7 +273,6 @@ namespace Autodesk.Revit.DB
         public int NumberOfCriteria => criteria.Count;
         public void AddCriterion(RoutingCriterionBase criterion) => criteria.Add(criterion ?? throw new Autodesk.Revit.Exceptions.ArgumentNullException("criterion"));
         public RoutingCriterionBase GetCriterion(int index) => index >= 0 && index < criteria.Count ? criteria[index] : throw new Autodesk.Revit.Exceptions.ArgumentOutOfRangeException("index");
-        public void RemoveCriteria(int index) => criteria.RemoveAt(index);
         /// <summary>A rule without criteria applies to every size.</summary>
         internal bool Accepts(double size) => criteria.Count == 0 || criteria.All(c => c.Accepts(size));
         internal RoutingPreferenceRule Copy()
@@ -323,7 +290,6 @@ namespace Autodesk.Revit.DB
         internal RoutingPreferenceManager(MEPCurveType owner) { Owner = owner; }
         internal MEPCurveType Owner { get; }
         private Document Doc => Owner.Document;
-        public ElementId OwnerId => Owner.Id;
 
         private List<RoutingPreferenceRule> Group(RoutingPreferenceRuleGroupType g)
         {
