@@ -10,11 +10,9 @@ namespace Autodesk.Revit.DB
     public class ElementId : IEquatable<ElementId>, IComparable<ElementId>
     {
         public ElementId(int id) { IntegerValue = id; }
-        public ElementId(long id) { IntegerValue = checked((int)id); }
         public ElementId(BuiltInCategory category) { IntegerValue = (int)category; }
         public ElementId(BuiltInParameter parameter) { IntegerValue = (int)parameter; }
         public int IntegerValue { get; }
-        public long Value => IntegerValue;
         public static ElementId InvalidElementId { get; } = new ElementId(-1);
         public bool Equals(ElementId other) => !(other is null) && other.IntegerValue == IntegerValue;
         public override bool Equals(object obj) => Equals(obj as ElementId);
@@ -34,11 +32,6 @@ namespace Autodesk.Revit.DB
     public class ElementSet : APIObject, IEnumerable
     {
         private readonly List<Element> items = new List<Element>();
-        public int Size => items.Count;
-        public bool IsEmpty => items.Count == 0;
-        public bool Insert(Element element) { if (items.Contains(element)) return false; items.Add(element); return true; }
-        public bool Contains(Element element) => items.Contains(element);
-        public void Clear() => items.Clear();
         public IEnumerator GetEnumerator() => items.GetEnumerator();
     }
 
@@ -76,11 +69,11 @@ namespace Autodesk.Revit.DB
         VIEWER_CROP_REGION = -1001350,
     }
 
-    public enum StorageType { None, Integer, Double, String, ElementId }
+    public enum StorageType { Integer, Double, String, ElementId }
 
     /// <summary>The unit system a project is displayed in (Document.DisplayUnitSystem).</summary>
     public enum DisplayUnit { IMPERIAL, METRIC }
-    public enum UnitSystem { Imperial, Metric }
+    public enum UnitSystem { Metric }
 
     public static class LabelUtils
     {
@@ -111,13 +104,6 @@ namespace Autodesk.Revit.DB
 
         public static string GetLabelFor(BuiltInParameter parameter) =>
             labels.TryGetValue(parameter, out var label) ? label : parameter.ToString();
-
-        internal static bool TryParse(string label, out BuiltInParameter parameter)
-        {
-            if (Enum.TryParse(label, out parameter) && parameter != BuiltInParameter.INVALID) return true;
-            parameter = BuiltInParameter.INVALID;
-            return false;
-        }
     }
 
     public class Category : APIObject
@@ -176,7 +162,6 @@ namespace Autodesk.Revit.DB
         public Definition Definition { get; }
         public ElementId Id => Element?.Document?.ParameterIdFor(Definition.Name, ((InternalDefinition)Definition).BuiltInParameter) ?? ElementId.InvalidElementId;
         public override bool IsReadOnly => readOnly;
-        public bool IsShared => false;
 
         public StorageType StorageType
         {
@@ -228,14 +213,6 @@ namespace Autodesk.Revit.DB
         public bool Set(double newValue) => Assign(StorageType.Double, newValue);
         public bool Set(int newValue) => Assign(StorageType.Integer, newValue);
         public bool Set(string newValue) => Assign(StorageType.String, newValue);
-        public bool Set(ElementId newValue) => Assign(StorageType.ElementId, newValue);
-
-        /// <summary>Revit's SetValueString: the text is read in display units.</summary>
-        public bool SetValueString(string text)
-        {
-            object parsed = ParseValue(Kind, text, Element?.Document == null || Element.Document.DisplayUnitSystem == DisplayUnit.METRIC);
-            return parsed != null && Assign(StorageType, parsed);
-        }
 
         internal static object ParseValue(ValueKind kind, string text, bool metric)
         {
@@ -276,8 +253,6 @@ namespace Autodesk.Revit.DB
     {
         private readonly List<Parameter> items;
         internal ParameterSet(IEnumerable<Parameter> items) { this.items = items.ToList(); }
-        public int Size => items.Count;
-        public bool IsEmpty => items.Count == 0;
         public IEnumerator GetEnumerator() => items.GetEnumerator();
     }
 
@@ -295,7 +270,6 @@ namespace Autodesk.Revit.DB
         public virtual Category Category { get; internal set; }
         public virtual Location Location { get; internal set; }
         public ElementId LevelId { get; internal set; } = ElementId.InvalidElementId;
-        public string UniqueId => "standin-" + Id;
 
         public virtual string Name
         {
@@ -325,8 +299,6 @@ namespace Autodesk.Revit.DB
 
         public ParameterSet Parameters => new ParameterSet(AllParameters());
         internal virtual IEnumerable<Parameter> AllParameters() => parameters;
-        internal void AddParameter(Parameter p) => parameters.Add(p);
-        internal void RemoveParameter(Parameter p) => parameters.Remove(p);
 
         public Parameter LookupParameter(string name) => AllParameters().FirstOrDefault(p => p.Definition.Name == name);
         public Parameter get_Parameter(BuiltInParameter parameterId) =>
@@ -378,7 +350,6 @@ namespace Autodesk.Revit.DB
     public abstract class Location : APIObject
     {
         internal Element Owner { get; set; }
-        public bool Move(XYZ translation) { Owner.ApplyTransform(Transform.CreateTranslation(translation)); return true; }
         public bool Rotate(Line axis, double angle) { Owner.ApplyTransform(Transform.CreateRotationAtPoint(axis.Direction, angle, axis.Origin)); return true; }
     }
 
@@ -394,16 +365,12 @@ namespace Autodesk.Revit.DB
     {
         private readonly Func<XYZ> get;
         private readonly Action<XYZ> set;
-        private readonly Func<double> rotation;
-        internal LocationPoint(Func<XYZ> get, Action<XYZ> set, Func<double> rotation) { this.get = get; this.set = set; this.rotation = rotation; }
+        internal LocationPoint(Func<XYZ> get, Action<XYZ> set, Func<double> rotation) { this.get = get; this.set = set; }
         public XYZ Point { get => get(); set => set(value); }
-        /// <summary>Rotation about the Z axis, in radians.</summary>
-        public double Rotation => rotation();
     }
 
     public class Reference : APIObject
     {
-        public Reference(Element element) { ElementId = element.Id; }
         internal Reference(ElementId id, XYZ globalPoint) { ElementId = id; GlobalPoint = globalPoint; }
         public ElementId ElementId { get; }
         public XYZ GlobalPoint { get; internal set; }
@@ -411,10 +378,7 @@ namespace Autodesk.Revit.DB
 
     public class Color : APIObject
     {
-        public Color(byte red, byte green, byte blue) { Red = red; Green = green; Blue = blue; }
-        public byte Red { get; }
-        public byte Green { get; }
-        public byte Blue { get; }
+        public Color(byte red, byte green, byte blue) { }
     }
 }
 
@@ -422,14 +386,9 @@ namespace Autodesk.Revit.DB.Events
 {
     public class DocumentChangedEventArgs : EventArgs
     {
-        private readonly ICollection<ElementId> added, deleted, modified;
-        internal DocumentChangedEventArgs(Document document, ICollection<ElementId> added, ICollection<ElementId> deleted, ICollection<ElementId> modified, string transactionName)
-        { Document = document; this.added = added; this.deleted = deleted; this.modified = modified; TransactionName = transactionName; }
-        public Document Document { get; }
-        public string TransactionName { get; }
-        public Document GetDocument() => Document;
+        private readonly ICollection<ElementId> added;
+        internal DocumentChangedEventArgs(ICollection<ElementId> added)
+        { this.added = added; }
         public ICollection<ElementId> GetAddedElementIds() => new List<ElementId>(added);
-        public ICollection<ElementId> GetDeletedElementIds() => new List<ElementId>(deleted);
-        public ICollection<ElementId> GetModifiedElementIds() => new List<ElementId>(modified);
     }
 }

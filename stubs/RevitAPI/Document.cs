@@ -13,7 +13,7 @@ namespace Autodesk.Revit.DB
         // Undo log: one entry per change; transactions keep a mark into it and RollBack runs the entries back to the mark.
         private readonly List<Action> undoLog = new List<Action>();
         private readonly List<object> openScopes = new List<object>();
-        private readonly HashSet<ElementId> added = new HashSet<ElementId>(), deleted = new HashSet<ElementId>(), modified = new HashSet<ElementId>();
+        private readonly HashSet<ElementId> added = new HashSet<ElementId>();
         private readonly Dictionary<string, ParameterElement> parameterElements = new Dictionary<string, ParameterElement>();
 
         internal Document(Autodesk.Revit.ApplicationServices.Application application, bool isFamily)
@@ -33,12 +33,9 @@ namespace Autodesk.Revit.DB
         public string Title { get; set; } = "Project1";
         public string PathName { get; internal set; } = "";
         public bool IsModified { get; private set; }
-        public bool IsValidObject { get; private set; } = true;
         /// <summary>Display unit system of the project (host-settable; METRIC by default).</summary>
         public DisplayUnit DisplayUnitSystem { get; set; } = DisplayUnit.METRIC;
         public View ActiveView { get; internal set; }
-        /// <summary>The project document this family document was opened from by EditFamily (null otherwise).</summary>
-        internal Document EditedFrom { get; set; }
 
         // ---- element store ----
         internal IEnumerable<Element> Elements => elements.Values.OrderBy(e => e.Id).ToList();
@@ -53,12 +50,11 @@ namespace Autodesk.Revit.DB
             return element;
         }
 
-        private void Insert(Element e) { elements[e.Id] = e; added.Add(e.Id); deleted.Remove(e.Id); IsModified = true; }
-        private void Remove(Element e) { elements.Remove(e.Id); deleted.Add(e.Id); added.Remove(e.Id); IsModified = true; }
+        private void Insert(Element e) { elements[e.Id] = e; added.Add(e.Id); IsModified = true; }
+        private void Remove(Element e) { elements.Remove(e.Id); added.Remove(e.Id); IsModified = true; }
 
         public Element GetElement(ElementId id) => id != null && elements.TryGetValue(id, out var e) ? e : null;
         public Element GetElement(Reference reference) => reference == null ? null : GetElement(reference.ElementId);
-        public Element GetElement(string uniqueId) => elements.Values.FirstOrDefault(e => e.UniqueId == uniqueId);
 
         public ICollection<ElementId> Delete(ElementId elementId) => Delete(new List<ElementId> { elementId });
 
@@ -122,15 +118,13 @@ namespace Autodesk.Revit.DB
         internal void Record(Action undo, Element changed = null)
         {
             IsModified = true;
-            if (changed != null && changed.Id != ElementId.InvalidElementId) modified.Add(changed.Id);
             if (openScopes.Count > 0) undoLog.Add(undo);
         }
         internal bool HasOpenTransaction => openScopes.Any(s => s is Transaction);
-        internal bool HasOpenScope(object kind) => openScopes.Any(s => s.GetType() == kind.GetType());
 
         internal int OpenScope(object scope)
         {
-            if (openScopes.Count == 0) { undoLog.Clear(); added.Clear(); deleted.Clear(); modified.Clear(); }
+            if (openScopes.Count == 0) { undoLog.Clear(); added.Clear(); }
             openScopes.Add(scope);
             return undoLog.Count;
         }
@@ -146,9 +140,9 @@ namespace Autodesk.Revit.DB
             if (openScopes.Count == 0) undoLog.Clear();
         }
 
-        internal void RaiseChanged(string transactionName)
+        internal void RaiseChanged()
         {
-            var args = new Events.DocumentChangedEventArgs(this, added.ToList(), deleted.ToList(), modified.Except(added).Except(deleted).ToList(), transactionName);
+            var args = new Events.DocumentChangedEventArgs(added.ToList());
             Application?.OnDocumentChanged(this, args);
         }
 
@@ -158,8 +152,6 @@ namespace Autodesk.Revit.DB
             if (string.IsNullOrEmpty(PathName)) throw new Autodesk.Revit.Exceptions.InvalidOperationException("The document has never been saved; use SaveAs.");
             SaveAs(PathName, new SaveAsOptions { OverwriteExistingFile = true });
         }
-
-        public void SaveAs(string filepath) => SaveAs(filepath, new SaveAsOptions());
 
         public void SaveAs(string filepath, SaveAsOptions options)
         {
@@ -178,7 +170,6 @@ namespace Autodesk.Revit.DB
         public bool Close(bool saveModified)
         {
             if (saveModified && IsModified && !string.IsNullOrEmpty(PathName)) Save();
-            IsValidObject = false;
             Application?.Documents.Remove(this);
             return true;
         }
@@ -191,11 +182,9 @@ namespace Autodesk.Revit.DB
             if (HasOpenTransaction) throw new Autodesk.Revit.Exceptions.InvalidOperationException("EditFamily is not allowed while a transaction is open.");
             var famDoc = FamilyFile.Read(Application, FamilyFile.Format(loadedFamily.ToDefinition()));
             famDoc.Title = loadedFamily.Name + ".rfa";
-            famDoc.EditedFrom = this;
             return famDoc;
         }
 
-        public bool LoadFamily(string filename) => LoadFamily(filename, null, out _);
         public bool LoadFamily(string filename, out Family family) => LoadFamily(filename, null, out family);
 
         /// <summary>Reads a family file (the stand-in's text format) into this project: a Family with one FamilySymbol per family type.</summary>
@@ -216,10 +205,9 @@ namespace Autodesk.Revit.DB
     public class SaveAsOptions : APIObject
     {
         public bool OverwriteExistingFile { get; set; }
-        public int MaximumBackups { get; set; } = 20;
     }
 
-    public enum TransactionStatus { Uninitialized, Started, RolledBack, Committed, Pending, Error, Proceed }
+    public enum TransactionStatus { Uninitialized, Started, RolledBack, Committed }
 
     /// <summary>Common behaviour of Transaction, TransactionGroup and SubTransaction: a mark into the document's undo log.</summary>
     public abstract class TransactionScope : IDisposable
@@ -229,9 +217,6 @@ namespace Autodesk.Revit.DB
         internal Document Document { get; }
         protected TransactionStatus Status { get; private set; } = TransactionStatus.Uninitialized;
         public TransactionStatus GetStatus() => Status;
-        public bool HasStarted() => Status == TransactionStatus.Started;
-        public bool HasEnded() => Status == TransactionStatus.Committed || Status == TransactionStatus.RolledBack;
-        public bool IsValidObject => true;
 
         protected TransactionStatus Begin()
         {
@@ -269,7 +254,7 @@ namespace Autodesk.Revit.DB
         public TransactionStatus Commit()
         {
             var s = End(false);
-            Document.RaiseChanged(Name);
+            Document.RaiseChanged();
             return s;
         }
 
@@ -279,14 +264,10 @@ namespace Autodesk.Revit.DB
     public class TransactionGroup : TransactionScope
     {
         public TransactionGroup(Document document) : base(document) { }
-        public TransactionGroup(Document document, string name) : base(document) { Name = name; }
-        public string Name { get; set; } = "";
 
-        public TransactionStatus Start() => Start(Name);
         public TransactionStatus Start(string transactionName)
         {
             if (Document.HasOpenTransaction) throw new Autodesk.Revit.Exceptions.InvalidOperationException("A transaction group cannot start while a transaction is open.");
-            Name = transactionName;
             return Begin();
         }
         public TransactionStatus Commit() => End(false);
@@ -303,7 +284,6 @@ namespace Autodesk.Revit.DB
             return Begin();
         }
         public TransactionStatus Commit() => End(false);
-        public TransactionStatus RollBack() => End(true);
     }
 }
 
@@ -313,9 +293,6 @@ namespace Autodesk.Revit.ApplicationServices
 
     public class Application
     {
-        public string VersionNumber { get; set; } = "2024";
-        public string VersionName { get; set; } = "Autodesk Revit 2024";
-        public string Language { get; set; } = "English_GB";
         internal List<Document> Documents { get; } = new List<Document>();
 
         /// <summary>Path of the shared parameter file (Revit's text format).</summary>
@@ -333,16 +310,6 @@ namespace Autodesk.Revit.ApplicationServices
         {
             var doc = new Document(this, false) { DisplayUnitSystem = unitSystem == UnitSystem.Metric ? DisplayUnit.METRIC : DisplayUnit.IMPERIAL };
             ProjectSeed.Fill(doc);
-            Documents.Add(doc);
-            return doc;
-        }
-
-        /// <summary>A new family document from a family template file (in the stand-in's text format).</summary>
-        public Document NewFamilyDocument(string templateFileName)
-        {
-            if (!File.Exists(templateFileName)) throw new Autodesk.Revit.Exceptions.ArgumentException("The template " + templateFileName + " does not exist.");
-            var doc = FamilyFile.Read(this, File.ReadAllText(templateFileName));
-            doc.Title = "Family1";
             Documents.Add(doc);
             return doc;
         }

@@ -13,7 +13,6 @@ namespace Autodesk.Revit.DB
         public double X { get; }
         public double Y { get; }
         public double Z { get; }
-        public double this[int index] => index == 0 ? X : index == 1 ? Y : index == 2 ? Z : throw new ArgumentOutOfRangeException(nameof(index));
         public static XYZ Zero { get; } = new XYZ(0, 0, 0);
         public static XYZ BasisX { get; } = new XYZ(1, 0, 0);
         public static XYZ BasisY { get; } = new XYZ(0, 1, 0);
@@ -27,11 +26,9 @@ namespace Autodesk.Revit.DB
         public double GetLength() => Math.Sqrt(X * X + Y * Y + Z * Z);
         public double DotProduct(XYZ p) => X * p.X + Y * p.Y + Z * p.Z;
         public XYZ CrossProduct(XYZ p) => new XYZ(Y * p.Z - Z * p.Y, Z * p.X - X * p.Z, X * p.Y - Y * p.X);
-        public double TripleProduct(XYZ middle, XYZ right) => DotProduct(middle.CrossProduct(right));
         public double DistanceTo(XYZ p) => Subtract(p).GetLength();
         public XYZ Normalize() { double l = GetLength(); return l < 1e-12 ? Zero : Divide(l); }
         public bool IsZeroLength() => GetLength() < 1e-9;
-        public bool IsUnitLength() => Math.Abs(GetLength() - 1) < 1e-9;
         public bool IsAlmostEqualTo(XYZ p) => IsAlmostEqualTo(p, 1e-9);
         public bool IsAlmostEqualTo(XYZ p, double tolerance) => DistanceTo(p) <= tolerance;
 
@@ -72,11 +69,8 @@ namespace Autodesk.Revit.DB
         public XYZ BasisX { get; set; }
         public XYZ BasisY { get; set; }
         public XYZ BasisZ { get; set; }
-        public bool IsIdentity => Origin.IsZeroLength() && BasisX.IsAlmostEqualTo(XYZ.BasisX) && BasisY.IsAlmostEqualTo(XYZ.BasisY) && BasisZ.IsAlmostEqualTo(XYZ.BasisZ);
 
         public static Transform CreateTranslation(XYZ vector) => new Transform(vector, XYZ.BasisX, XYZ.BasisY, XYZ.BasisZ);
-
-        public static Transform CreateRotation(XYZ axis, double angle) => CreateRotationAtPoint(axis, angle, XYZ.Zero);
 
         public static Transform CreateRotationAtPoint(XYZ axis, double angle, XYZ origin)
         {
@@ -122,7 +116,6 @@ namespace Autodesk.Revit.DB
 
     public abstract class GeometryObject : APIObject
     {
-        public bool Visibility => true;
     }
 
     public abstract class Curve : GeometryObject
@@ -134,7 +127,6 @@ namespace Autodesk.Revit.DB
         public abstract IntersectionResult Project(XYZ point);
         public double Distance(XYZ point) => Project(point).Distance;
         public abstract Curve CreateTransformed(Transform transform);
-        public Curve Clone() => CreateTransformed(Transform.Identity);
     }
 
     public class Line : Curve
@@ -199,7 +191,6 @@ namespace Autodesk.Revit.DB
         public double Radius { get; }
         public XYZ XDirection { get; }
         public XYZ YDirection { get; }
-        public XYZ Normal => XDirection.CrossProduct(YDirection);
         public override bool IsBound => true;
         public override double Length => Radius * (endAngle - startAngle);
         private XYZ At(double angle) => Center + XDirection * (Radius * Math.Cos(angle)) + YDirection * (Radius * Math.Sin(angle));
@@ -222,10 +213,8 @@ namespace Autodesk.Revit.DB
 
     public class Plane : APIObject
     {
-        private Plane(XYZ normal, XYZ origin) { Normal = normal.Normalize(); Origin = origin; }
-        public static Plane CreateByNormalAndOrigin(XYZ normal, XYZ origin) => new Plane(normal, origin);
-        public XYZ Normal { get; }
-        public XYZ Origin { get; }
+        private Plane() { }
+        public static Plane CreateByNormalAndOrigin(XYZ normal, XYZ origin) => new Plane();
     }
 
     public class Edge : GeometryObject
@@ -239,7 +228,6 @@ namespace Autodesk.Revit.DB
     {
         private readonly List<Edge> edges;
         internal EdgeArray(IEnumerable<Edge> edges) { this.edges = edges.ToList(); }
-        public int Size => edges.Count;
         public IEnumerator GetEnumerator() => edges.GetEnumerator();
     }
 
@@ -267,7 +255,5 @@ namespace Autodesk.Revit.DB
 
     public class Options : APIObject
     {
-        public bool ComputeReferences { get; set; }
-        public bool IncludeNonVisibleObjects { get; set; }
     }
 }

@@ -12,27 +12,20 @@ namespace Autodesk.Revit.DB
     {
         public FamilySizeTableErrorInfo() { }
         public string FilePath { get; internal set; } = "";
-        public int InvalidColumnIndex { get; internal set; } = -1;
-        public int InvalidRowIndex { get; internal set; } = -1;
-        public string InvalidHeaderText { get; internal set; } = "";
     }
 
     public class FamilySizeTableColumn : APIObject
     {
         internal FamilySizeTableColumn(string header)
         {
-            Header = header;
             var parts = header.Split(new[] { "##" }, StringSplitOptions.None);
             Name = parts[0];
-            Spec = parts.Length > 1 ? parts[1].Trim().ToLowerInvariant() : "";
             Units = parts.Length > 2 ? parts[2].Trim().ToLowerInvariant() : "";
         }
         /// <summary>The column name (the header text before the first "##").</summary>
         public string Name { get; }
-        internal string Header { get; }
         /// <summary>The unit of the column's values, from its header (e.g. "ND1##length##millimeters").</summary>
         public ForgeTypeId GetUnitTypeId() => UnitTypeId.FromCsvUnits(Units);
-        internal string Spec { get; }
         internal string Units { get; }
 
         /// <summary>A cell in internal units (feet, radians) when the column is a length or angle; otherwise the number or the text.</summary>
@@ -69,7 +62,6 @@ namespace Autodesk.Revit.DB
         internal string Csv { get; }
         public int NumberOfColumns => columns.Count;
         public int NumberOfRows => rows.Count;
-        public bool IsValidObject => true;
         public FamilySizeTableColumn GetColumnHeader(int index) => index >= 0 && index < columns.Count ? columns[index] : throw new Autodesk.Revit.Exceptions.ArgumentOutOfRangeException("index");
         public string AsValueString(int row, int column) =>
             row >= 0 && row < rows.Count && column >= 0 && column < columns.Count ? rows[row][column] : throw new Autodesk.Revit.Exceptions.ArgumentOutOfRangeException(row < 0 || row >= rows.Count ? "row" : "column");
@@ -130,10 +122,6 @@ namespace Autodesk.Revit.DB
         public static FamilySizeTableManager GetFamilySizeTableManager(Document document, ElementId familyId) =>
             document.GetElement(familyId) is Family f ? new FamilySizeTableManager(f) : null;
 
-        public bool IsValidObject => family.IsValidObject;
-        public int NumberOfSizeTables => family.SizeTables.Count;
-        public IList<string> GetAllSizeTableNames() => family.SizeTables.Keys.ToList();
-        public bool HasSizeTable(string tableName) => family.SizeTables.ContainsKey(tableName);
         public FamilySizeTable GetSizeTable(string tableName) => tableName != null && family.SizeTables.TryGetValue(tableName, out var t) ? t : null;
 
         /// <summary>Reads a CSV file into the family; the table takes the file's name (without extension).</summary>
@@ -151,17 +139,9 @@ namespace Autodesk.Revit.DB
             document.Record(() => { if (old == null) family.SizeTables.Remove(name); else family.SizeTables[name] = old; }, family);
             return true;
         }
-
-        public bool RemoveSizeTable(string tableName)
-        {
-            if (!family.SizeTables.TryGetValue(tableName, out var old)) return false;
-            family.SizeTables.Remove(tableName);
-            family.Document.Record(() => family.SizeTables[tableName] = old, family);
-            return true;
-        }
     }
 
-    /// <summary>Revit's family formula language, the part families use: literals, parameter names, + - * /, comparisons, if/and/or/not, size_lookup and a few functions.</summary>
+    /// <summary>Revit's family formula language, the part families use: literals, parameter names, the comparison > and size_lookup.</summary>
     internal class Formula
     {
         private readonly string text;
@@ -205,7 +185,6 @@ namespace Autodesk.Revit.DB
             return double.TryParse(v as string, NumberStyles.Float, CultureInfo.InvariantCulture, out d);
         }
         private static double Num(object v) => TryNumber(v, out double d) ? d : throw new Autodesk.Revit.Exceptions.ArgumentException("\"" + v + "\" is not a number.");
-        private static bool Truth(object v) => v is bool b ? b : Num(v) != 0;
 
         private void Skip() { while (pos < text.Length && char.IsWhiteSpace(text[pos])) pos++; }
         private bool Eat(string s)
@@ -218,52 +197,21 @@ namespace Autodesk.Revit.DB
 
         private object Expr()
         {
-            object a = Sum();
-            foreach (var op in new[] { ">=", "<=", "<>", ">", "<", "=" })
+            object a = Primary();
+            if (Eat(">"))
             {
-                if (!Eat(op)) continue;
-                object b = Sum();
-                if (op == "=" || op == "<>")
-                {
-                    bool eq = TryNumber(a, out double x) && TryNumber(b, out double y) ? Math.Abs(x - y) < 1e-9 : Equals(Convert.ToString(a, CultureInfo.InvariantCulture), Convert.ToString(b, CultureInfo.InvariantCulture));
-                    return op == "=" ? eq : !eq;
-                }
+                object b = Primary();
                 double l = Num(a), r = Num(b);
-                return op == ">=" ? l >= r : op == "<=" ? l <= r : op == ">" ? l > r : l < r;
+                return l > r;
             }
             return a;
         }
-
-        private object Sum()
-        {
-            object a = Product();
-            while (true)
-            {
-                if (Eat("+")) { object b = Product(); a = a is string || b is string ? (object)(Convert.ToString(a, CultureInfo.InvariantCulture) + Convert.ToString(b, CultureInfo.InvariantCulture)) : Num(a) + Num(b); }
-                else if (Eat("-")) a = Num(a) - Num(Product());
-                else return a;
-            }
-        }
-
-        private object Product()
-        {
-            object a = Unary();
-            while (true)
-            {
-                if (Eat("*")) a = Num(a) * Num(Unary());
-                else if (Eat("/")) a = Num(a) / Num(Unary());
-                else return a;
-            }
-        }
-
-        private object Unary() => Eat("-") ? -Num(Unary()) : Primary();
 
         private object Primary()
         {
             Skip();
             if (pos >= text.Length) throw new Autodesk.Revit.Exceptions.ArgumentException("The formula ends too early.");
             char c = text[pos];
-            if (Eat("(")) { object v = Expr(); if (!Eat(")")) throw new Autodesk.Revit.Exceptions.ArgumentException("Missing \")\" in formula."); return v; }
             if (c == '"')
             {
                 int end = text.IndexOf('"', pos + 1);
@@ -275,10 +223,8 @@ namespace Autodesk.Revit.DB
             if (char.IsDigit(c) || c == '.')
             {
                 int start = pos;
-                while (pos < text.Length && (char.IsDigit(text[pos]) || text[pos] == '.' || text[pos] == 'E' || text[pos] == 'e')) pos++;
+                while (pos < text.Length && (char.IsDigit(text[pos]) || text[pos] == '.')) pos++;
                 double v = double.Parse(text.Substring(start, pos - start), CultureInfo.InvariantCulture);
-                if (Eat("mm")) return v / 304.8;
-                if (Eat("°")) return v * Math.PI / 180;
                 return v;
             }
             // a name: a function call or a parameter (parameter names may hold spaces)
@@ -302,24 +248,9 @@ namespace Autodesk.Revit.DB
 
         private object Call(string fn)
         {
-            if (fn == "if")
-            {
-                var a = Args();
-                if (a.Count != 3) throw new Autodesk.Revit.Exceptions.ArgumentException("if needs 3 arguments.");
-                return names != null ? a[1] : Truth(a[0]) ? a[1] : a[2];
-            }
             var args = Args();
             switch (fn)
             {
-                case "and": return args.All(Truth);
-                case "or": return args.Any(Truth);
-                case "not": return !Truth(args[0]);
-                case "abs": return Math.Abs(Num(args[0]));
-                case "sqrt": return Math.Sqrt(Num(args[0]));
-                case "round": return Math.Round(Num(args[0]), MidpointRounding.AwayFromZero);
-                case "roundup": return Math.Ceiling(Num(args[0]));
-                case "rounddown": return Math.Floor(Num(args[0]));
-                case "pi": return Math.PI;
                 case "size_lookup":
                     if (args.Count < 3) throw new Autodesk.Revit.Exceptions.ArgumentException("size_lookup needs a table, a column and a default.");
                     if (names != null) return args[2];

@@ -3,16 +3,13 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.IO;
-using System.Linq;
 
 namespace Autodesk.Revit.DB
 {
     public class ForgeTypeId : IEquatable<ForgeTypeId>
     {
-        public ForgeTypeId() : this("") { }
         public ForgeTypeId(string typeId) { TypeId = typeId ?? ""; }
         public string TypeId { get; }
-        public bool Empty() => TypeId.Length == 0;
         public bool Equals(ForgeTypeId other) => !(other is null) && other.TypeId == TypeId;
         public override bool Equals(object obj) => Equals(obj as ForgeTypeId);
         public override int GetHashCode() => TypeId.GetHashCode();
@@ -92,12 +89,9 @@ namespace Autodesk.Revit.DB
 
     public class ExternalDefinition : Definition
     {
-        internal ExternalDefinition(string name, Guid guid, ForgeTypeId spec, string description, bool visible, DefinitionGroup group)
-        { Name = name; GUID = guid; Spec = spec; Description = description; Visible = visible; OwnerGroup = group; }
-        public Guid GUID { get; }
+        internal ExternalDefinition(string name, Guid guid, ForgeTypeId spec, string description)
+        { Name = name; Spec = spec; Description = description; }
         public string Description { get; }
-        public bool Visible { get; }
-        public DefinitionGroup OwnerGroup { get; }
         internal ForgeTypeId Spec { get; }
         public ForgeTypeId GetDataType() => Spec;
     }
@@ -106,15 +100,12 @@ namespace Autodesk.Revit.DB
     {
         private readonly List<ExternalDefinition> items = new List<ExternalDefinition>();
         internal void Add(ExternalDefinition d) => items.Add(d);
-        public int Size => items.Count;
-        public Definition this[string name] => items.FirstOrDefault(d => d.Name == name);
         public IEnumerator GetEnumerator() => items.GetEnumerator();
     }
 
     public class DefinitionGroup : APIObject
     {
-        internal DefinitionGroup(string name) { Name = name; }
-        public string Name { get; }
+        internal DefinitionGroup(string name) { }
         public Definitions Definitions { get; } = new Definitions();
     }
 
@@ -122,15 +113,12 @@ namespace Autodesk.Revit.DB
     {
         private readonly List<DefinitionGroup> items = new List<DefinitionGroup>();
         internal void Add(DefinitionGroup g) => items.Add(g);
-        public int Size => items.Count;
-        public DefinitionGroup this[string name] => items.FirstOrDefault(g => g.Name == name);
         public IEnumerator GetEnumerator() => items.GetEnumerator();
     }
 
     public class DefinitionFile : APIObject
     {
-        private DefinitionFile(string filename) { Filename = filename; }
-        public string Filename { get; }
+        private DefinitionFile() { }
         public DefinitionGroups Groups { get; } = new DefinitionGroups();
 
         private static readonly Dictionary<string, ForgeTypeId> DataTypes = new Dictionary<string, ForgeTypeId>(StringComparer.OrdinalIgnoreCase)
@@ -143,7 +131,7 @@ namespace Autodesk.Revit.DB
         /// <summary>Reads a shared parameter file; a malformed file gives null, as Revit's OpenSharedParameterFile does.</summary>
         internal static DefinitionFile Read(string path)
         {
-            var file = new DefinitionFile(path);
+            var file = new DefinitionFile();
             var groups = new Dictionary<string, DefinitionGroup>();
             string[] paramHeader = null;
             try
@@ -159,7 +147,7 @@ namespace Autodesk.Revit.DB
                         Func<string, string> col = n => { int i = Array.IndexOf(paramHeader, n); return i >= 0 && i < f.Length ? f[i] : ""; };
                         var g = groups[col("GROUP")];
                         var spec = DataTypes.TryGetValue(col("DATATYPE"), out var s) ? s : SpecTypeId.String.Text;
-                        g.Definitions.Add(new ExternalDefinition(col("NAME"), Guid.Parse(col("GUID")), spec, col("DESCRIPTION"), col("VISIBLE") != "0", g));
+                        g.Definitions.Add(new ExternalDefinition(col("NAME"), Guid.Parse(col("GUID")), spec, col("DESCRIPTION")));
                     }
                 }
             }
@@ -175,25 +163,25 @@ namespace Autodesk.Revit.DB
 namespace Autodesk.Revit.DB.Mechanical
 {
     /// <summary>Present so that the namespace exists (the add-in imports it).</summary>
-    public enum DuctSystemType { UndefinedSystemType = 0, SupplyAir = 1, ReturnAir = 2, ExhaustAir = 3 }
+    public enum DuctSystemType { }
 }
 
 namespace Autodesk.Revit.DB.Electrical
 {
     /// <summary>Present so that the namespace exists (the add-in imports it).</summary>
-    public enum ElectricalSystemType { UndefinedSystemType = 0, Data = 1, PowerCircuit = 2 }
+    public enum ElectricalSystemType { }
 }
 
 namespace Autodesk.Revit.DB.ExtensibleStorage
 {
     /// <summary>Present so that the namespace exists (the add-in imports it).</summary>
-    public enum AccessLevel { Public = 1, Vendor = 2, Application = 3 }
+    public enum AccessLevel { }
 }
 
 namespace Autodesk.Revit.DB.Architecture
 {
     /// <summary>Present so that the namespace exists (the add-in imports it).</summary>
-    public enum StairsRunJustification { Left = 0, Center = 1, Right = 2 }
+    public enum StairsRunJustification { }
 }
 
 namespace Autodesk.Revit.UI.Events
