@@ -214,22 +214,6 @@ namespace Autodesk.Revit.DB
         public bool Set(int newValue) => Assign(StorageType.Integer, newValue);
         public bool Set(string newValue) => Assign(StorageType.String, newValue);
 
-        internal static object ParseValue(ValueKind kind, string text, bool metric)
-        {
-            var inv = CultureInfo.InvariantCulture;
-            string t = (text ?? "").Trim().TrimEnd('"', '°').Replace("mm", "").Trim();
-            switch (kind)
-            {
-                case ValueKind.Length: return double.TryParse(t, NumberStyles.Float, inv, out var l) ? (metric ? l / 304.8 : l / 12) : (object)null;
-                case ValueKind.Angle: return double.TryParse(t, NumberStyles.Float, inv, out var a) ? a * Math.PI / 180 : (object)null;
-                case ValueKind.Number: return double.TryParse(t, NumberStyles.Float, inv, out var n) ? n : (object)null;
-                case ValueKind.YesNo: return t.Equals("Yes", StringComparison.OrdinalIgnoreCase) || t == "1" ? 1 : 0;
-                case ValueKind.Integer: return int.TryParse(t, NumberStyles.Integer, inv, out var i) ? i : (object)null;
-                case ValueKind.ElementId: return int.TryParse(t, out var id) ? new ElementId(id) : (object)null;
-                default: return text;
-            }
-        }
-
         private bool Assign(StorageType type, object newValue)
         {
             if (readOnly) throw new Autodesk.Revit.Exceptions.InvalidOperationException("The parameter \"" + Definition.Name + "\" is read-only.");

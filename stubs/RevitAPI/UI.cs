@@ -174,7 +174,7 @@ namespace Autodesk.Revit.UI.Selection
 
     /// <summary>
     /// The selection, and the user's picks. The picks are answered from a queue the host fills before running a command:
-    /// EnqueuePick (an element, optionally with the point clicked on it), EnqueuePicks (a finished multi-pick or rectangle)
+    /// EnqueuePick (an element, optionally with the point clicked on it), EnqueuePicks (a finished multi-pick)
     /// and EnqueuePoint (a clicked point). An empty queue means the user pressed Esc: the pick throws OperationCanceledException.
     /// </summary>
     public class Selection
