@@ -349,7 +349,7 @@ namespace Autodesk.Revit.DB
     {
         private readonly Func<XYZ> get;
         private readonly Action<XYZ> set;
-        internal LocationPoint(Func<XYZ> get, Action<XYZ> set, Func<double> rotation) { this.get = get; this.set = set; }
+        internal LocationPoint(Func<XYZ> get, Action<XYZ> set) { this.get = get; this.set = set; }
         public XYZ Point { get => get(); set => set(value); }
     }
 

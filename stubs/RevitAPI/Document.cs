@@ -30,7 +30,6 @@ namespace Autodesk.Revit.DB
         public FamilyManager FamilyManager { get; }
         /// <summary>In a family document: the family being edited.</summary>
         public Family OwnerFamily { get; internal set; }
-        public string Title { get; set; } = "Project1";
         public string PathName { get; internal set; } = "";
         public bool IsModified { get; private set; }
         /// <summary>Display unit system of the project (host-settable; METRIC by default).</summary>
@@ -115,7 +114,7 @@ namespace Autodesk.Revit.DB
         }
 
         // ---- undo log and transaction scopes ----
-        internal void Record(Action undo, Element changed = null)
+        internal void Record(Action undo)
         {
             IsModified = true;
             if (openScopes.Count > 0) undoLog.Add(undo);
@@ -143,7 +142,7 @@ namespace Autodesk.Revit.DB
         internal void RaiseChanged()
         {
             var args = new Events.DocumentChangedEventArgs(added.ToList());
-            Application?.OnDocumentChanged(this, args);
+            Application?.OnDocumentChanged(args);
         }
 
         // ---- files ----
@@ -161,7 +160,6 @@ namespace Autodesk.Revit.DB
                 throw new Autodesk.Revit.Exceptions.InvalidOperationException("The file " + filepath + " already exists.");
             File.WriteAllText(filepath, FamilyFile.Write(this));
             PathName = filepath;
-            Title = Path.GetFileName(filepath);
             IsModified = false;
         }
 
@@ -181,7 +179,6 @@ namespace Autodesk.Revit.DB
             if (!loadedFamily.IsEditable) throw new Autodesk.Revit.Exceptions.ArgumentException("The family is not editable.");
             if (HasOpenTransaction) throw new Autodesk.Revit.Exceptions.InvalidOperationException("EditFamily is not allowed while a transaction is open.");
             var famDoc = FamilyFile.Read(Application, FamilyFile.Format(loadedFamily.ToDefinition()));
-            famDoc.Title = loadedFamily.Name + ".rfa";
             return famDoc;
         }
 
@@ -303,7 +300,7 @@ namespace Autodesk.Revit.ApplicationServices
             string.IsNullOrEmpty(SharedParametersFilename) || !File.Exists(SharedParametersFilename) ? null : DefinitionFile.Read(SharedParametersFilename);
 
         public event EventHandler<Autodesk.Revit.DB.Events.DocumentChangedEventArgs> DocumentChanged;
-        internal void OnDocumentChanged(Document doc, Autodesk.Revit.DB.Events.DocumentChangedEventArgs args) => DocumentChanged?.Invoke(this, args);
+        internal void OnDocumentChanged(Autodesk.Revit.DB.Events.DocumentChangedEventArgs args) => DocumentChanged?.Invoke(this, args);
 
         /// <summary>A new, empty project: one level, one piping system type, one pipe type with one segment, one material, a 3D view type and a plan view.</summary>
         public Document NewProjectDocument(UnitSystem unitSystem)
@@ -320,7 +317,6 @@ namespace Autodesk.Revit.ApplicationServices
             if (!File.Exists(fileName)) throw new Autodesk.Revit.Exceptions.ArgumentException("The file " + fileName + " does not exist.");
             var doc = FamilyFile.Read(this, File.ReadAllText(fileName));
             doc.PathName = fileName;
-            doc.Title = Path.GetFileName(fileName);
             Documents.Add(doc);
             return doc;
         }

@@ -42,7 +42,7 @@ namespace Autodesk.Revit.DB
         public Category FamilyCategory
         {
             get => category;
-            set { var o = category; category = value; Document.Record(() => category = o, this); }
+            set { var o = category; category = value; Document.Record(() => category = o); }
         }
         /// <summary>As in Revit, a family element itself has no category (see FamilyCategory), so category filters find its instances only.</summary>
         public override Category Category { get => null; internal set { } }
@@ -103,7 +103,7 @@ namespace Autodesk.Revit.DB
         public override string FamilyName => Family.Name;
         public override Category Category { get => Family.FamilyCategory; internal set { } }
         public bool IsActive => active;
-        public void Activate() { if (!active) { active = true; Document.Record(() => active = false, this); } }
+        public void Activate() { if (!active) { active = true; Document.Record(() => active = false); } }
         internal override bool DependsOn(Element other) => other == Family;
         internal override IEnumerable<Parameter> AllParameters() => parameters;
 
@@ -175,8 +175,7 @@ namespace Autodesk.Revit.DB
             SetTypeIdQuiet(symbol.Id);
             LevelId = levelId ?? ElementId.InvalidElementId;
             transform = Transform.CreateTranslation(location);
-            Location = new LocationPoint(() => transform.Origin, p => SetTransform(Transform.CreateTranslation(p - transform.Origin) * transform),
-                () => Math.Atan2(transform.BasisX.Y, transform.BasisX.X)) { Owner = this };
+            Location = new LocationPoint(() => transform.Origin, p => SetTransform(Transform.CreateTranslation(p - transform.Origin) * transform)) { Owner = this };
             manager = new ConnectorManager(this, connectors);
             foreach (var def in symbol.Family.ParamDefs.Where(p => p.IsInstance)) values[def.Name] = symbol.StoredValue(def.Name);
             Param(BuiltInParameter.ALL_MODEL_MARK, ValueKind.Text, false);
@@ -212,7 +211,7 @@ namespace Autodesk.Revit.DB
         {
             var old = transform;
             transform = t;
-            Document.Record(() => transform = old, this);
+            Document.Record(() => transform = old);
         }
         internal override void ApplyTransform(Transform t) => SetTransform(t * transform);
 
@@ -390,7 +389,7 @@ namespace Autodesk.Revit.DB
             return def;
         }
 
-        private void Log(Action undo) => Document.Record(undo, Document.OwnerFamily);
+        private void Log(Action undo) => Document.Record(undo);
 
         public FamilyParameterSet Parameters => new FamilyParameterSet(parameters);
 
@@ -524,7 +523,7 @@ namespace Autodesk.Revit.DB
             if (options == null || !options.OnFamilyFound(inUse, out bool overwrite)) return null;
             var oldDef = existing.ToDefinition();
             Reload(existing, def, overwrite);
-            doc.Record(() => Reload(existing, oldDef, true), existing);
+            doc.Record(() => Reload(existing, oldDef, true));
             return existing;
         }
 

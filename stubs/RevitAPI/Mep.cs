@@ -66,7 +66,7 @@ namespace Autodesk.Revit.DB
             if (other == this || other.Owner == Owner) throw new Autodesk.Revit.Exceptions.InvalidOperationException("A connector cannot connect to its own element.");
             if (refs.Contains(other)) throw new Autodesk.Revit.Exceptions.InvalidOperationException("The connectors are already connected.");
             Link(this, other);
-            Owner.Document.Record(() => Unlink(this, other), Owner);
+            Owner.Document.Record(() => Unlink(this, other));
         }
 
         public void DisconnectFrom(Connector other)
@@ -74,7 +74,7 @@ namespace Autodesk.Revit.DB
             if (other == null) throw new Autodesk.Revit.Exceptions.ArgumentNullException("connector");
             if (!refs.Contains(other)) throw new Autodesk.Revit.Exceptions.InvalidOperationException("The connectors are not connected.");
             Unlink(this, other);
-            Owner.Document.Record(() => Link(this, other), Owner);
+            Owner.Document.Record(() => Link(this, other));
         }
 
         internal void DisconnectAll() { foreach (var r in refs.ToList()) DisconnectFrom(r); }
@@ -157,8 +157,8 @@ namespace Autodesk.Revit.DB
         internal Segment(Document doc) : base(doc) { }
         public ElementId MaterialId { get; internal set; } = ElementId.InvalidElementId;
         public ElementId ScheduleTypeId { get; internal set; } = ElementId.InvalidElementId;
-        public double Roughness { get => roughness; set { double o = roughness; roughness = value; Document.Record(() => roughness = o, this); } }
-        public string Description { get => description; set { string o = description; description = value ?? ""; Document.Record(() => description = o, this); } }
+        public double Roughness { get => roughness; set { double o = roughness; roughness = value; Document.Record(() => roughness = o); } }
+        public string Description { get => description; set { string o = description; description = value ?? ""; Document.Record(() => description = o); } }
         public ICollection<MEPSize> GetSizes() => sizes.OrderBy(s => s.NominalDiameter).ToList();
         internal void SetSizes(IEnumerable<MEPSize> s) { sizes.Clear(); sizes.AddRange(s); }
 
@@ -184,7 +184,7 @@ namespace Autodesk.Revit.DB
     {
         private double elevation;
         internal Level(Document doc, double elevation) : base(doc) { this.elevation = elevation; }
-        public double Elevation { get => elevation; set { double o = elevation; elevation = value; Document.Record(() => elevation = o, this); } }
+        public double Elevation { get => elevation; set { double o = elevation; elevation = value; Document.Record(() => elevation = o); } }
     }
 
     public abstract class MEPSystem : Element
@@ -209,7 +209,7 @@ namespace Autodesk.Revit.DB
         public Level ReferenceLevel
         {
             get => Document.GetElement(LevelId) as Level;
-            set { ElementId old = LevelId; LevelId = value.Id; Document.Record(() => LevelId = old, this); }
+            set { ElementId old = LevelId; LevelId = value.Id; Document.Record(() => LevelId = old); }
         }
         public abstract MEPSystem MEPSystem { get; }
     }
@@ -302,7 +302,7 @@ namespace Autodesk.Revit.DB
         public PreferredJunctionType PreferredJunctionType
         {
             get => junction;
-            set { var o = junction; junction = value; Doc?.Record(() => junction = o, Owner); }
+            set { var o = junction; junction = value; Doc?.Record(() => junction = o); }
         }
 
         public int GetNumberOfRules(RoutingPreferenceRuleGroupType groupType) => Group(groupType).Count;
@@ -325,7 +325,7 @@ namespace Autodesk.Revit.DB
             if (groupType == RoutingPreferenceRuleGroupType.Segments ? !(part is Segment) : !(part is FamilySymbol))
                 throw new Autodesk.Revit.Exceptions.ArgumentException("The rule's MEPPartId is not a valid part for group " + groupType + ".");
             g.Insert(index, rule);
-            Doc.Record(() => g.Remove(rule), Owner);
+            Doc.Record(() => g.Remove(rule));
         }
 
         public void RemoveRule(RoutingPreferenceRuleGroupType groupType, int index)
@@ -334,7 +334,7 @@ namespace Autodesk.Revit.DB
             if (index < 0 || index >= g.Count) throw new Autodesk.Revit.Exceptions.ArgumentOutOfRangeException("index");
             var rule = g[index];
             g.RemoveAt(index);
-            Doc.Record(() => g.Insert(index, rule), Owner);
+            Doc.Record(() => g.Insert(index, rule));
         }
 
         /// <summary>The part (segment or fitting symbol) the rules of a group give for a size: the first rule whose criteria accept it.</summary>
@@ -445,7 +445,7 @@ namespace Autodesk.Revit.DB.Plumbing
             if (!(c is Line) || !c.IsBound) throw new Autodesk.Revit.Exceptions.ArgumentException("A pipe needs a bound line.");
             Curve old = curve;
             curve = c;
-            Document.Record(() => curve = old, this);
+            Document.Record(() => curve = old);
         }
 
         internal override void ApplyTransform(Transform t) => SetCurve(curve.CreateTransformed(t));
@@ -457,7 +457,7 @@ namespace Autodesk.Revit.DB.Plumbing
             var dir = direction.Normalize();
             var c = new Connector(this, connectors.Max(x => x.Id) + 1, ConnectorType.Curve, () => curve.Evaluate(fraction, true) + dir * (diameter / 2), () => dir, () => diameter / 2);
             connectors.Add(c);
-            Document.Record(() => connectors.Remove(c), this);
+            Document.Record(() => connectors.Remove(c));
             return c;
         }
 

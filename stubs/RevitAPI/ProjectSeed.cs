@@ -24,7 +24,7 @@ namespace Autodesk.Revit.DB
             var pipeType = doc.AddElement(new PipeType(doc, "Standard"));
             pipeType.RoutingPreferenceManager.AddRule(RoutingPreferenceRuleGroupType.Segments, new RoutingPreferenceRule(segment.Id, "") );
             var viewType = doc.AddElement(new ViewFamilyType(doc, "3D View", ViewFamily.ThreeDimensional));
-            var view = doc.AddElement(new View3D(doc, "{3D}", false));
+            var view = doc.AddElement(new View3D(doc, "{3D}"));
             view.SetTypeIdQuiet(viewType.Id);
             doc.ActiveView = view;
         }

@@ -11,7 +11,6 @@ namespace Autodesk.Revit.DB
     public class FamilySizeTableErrorInfo : APIObject
     {
         public FamilySizeTableErrorInfo() { }
-        public string FilePath { get; internal set; } = "";
     }
 
     public class FamilySizeTableColumn : APIObject
@@ -128,7 +127,6 @@ namespace Autodesk.Revit.DB
         public bool ImportSizeTable(Document document, string filePath, FamilySizeTableErrorInfo errorInfo)
         {
             if (!document.IsFamilyDocument) throw new Autodesk.Revit.Exceptions.ArgumentException("Size tables are imported in a family document.");
-            if (errorInfo != null) errorInfo.FilePath = filePath;
             if (!File.Exists(filePath)) return false;
             FamilySizeTable table;
             try { table = new FamilySizeTable(File.ReadAllText(filePath)); }
@@ -136,7 +134,7 @@ namespace Autodesk.Revit.DB
             string name = Path.GetFileNameWithoutExtension(filePath);
             family.SizeTables.TryGetValue(name, out var old);
             family.SizeTables[name] = table;
-            document.Record(() => { if (old == null) family.SizeTables.Remove(name); else family.SizeTables[name] = old; }, family);
+            document.Record(() => { if (old == null) family.SizeTables.Remove(name); else family.SizeTables[name] = old; });
             return true;
         }
     }

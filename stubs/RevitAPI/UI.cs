@@ -16,7 +16,6 @@ namespace Autodesk.Revit.UI
     public interface IExternalApplication
     {
         Result OnStartup(UIControlledApplication application);
-        Result OnShutdown(UIControlledApplication application);
     }
 
     public class ExternalCommandData
@@ -96,7 +95,7 @@ namespace Autodesk.Revit.UI
 
         public RibbonPanel CreateRibbonPanel(string tabName, string panelName)
         {
-            var panel = new RibbonPanel(tabName, panelName);
+            var panel = new RibbonPanel(panelName);
             RibbonPanels.Add(panel);
             return panel;
         }
@@ -105,7 +104,7 @@ namespace Autodesk.Revit.UI
     public class RibbonPanel
     {
         private readonly List<RibbonItem> items = new List<RibbonItem>();
-        internal RibbonPanel(string tabName, string name) { Name = name; }
+        internal RibbonPanel(string name) { Name = name; }
         public string Name { get; set; }
 
         public RibbonItem AddItem(RibbonItemData data)
@@ -169,7 +168,6 @@ namespace Autodesk.Revit.UI.Selection
     public interface ISelectionFilter
     {
         bool AllowElement(Element elem);
-        bool AllowReference(Reference reference, XYZ position);
     }
 
     /// <summary>
@@ -192,7 +190,7 @@ namespace Autodesk.Revit.UI.Selection
         public ICollection<ElementId> GetElementIds() => new List<ElementId>(selected);
         public void SetElementIds(ICollection<ElementId> elementIds) { selected = new List<ElementId>(elementIds); }
 
-        private T Next<T>(string what, string prompt) where T : class
+        private T Next<T>(string what) where T : class
         {
             if (answers.Count == 0) throw new Autodesk.Revit.Exceptions.OperationCanceledException("The user aborted the pick operation.");
             var a = answers.Dequeue();
@@ -210,7 +208,7 @@ namespace Autodesk.Revit.UI.Selection
         {
             while (true)
             {
-                var r = Next<Reference>("an element", statusPrompt);
+                var r = Next<Reference>("an element");
                 if (Allowed(r.ElementId, selectionFilter))
                 {
                     if (r.GlobalPoint == null) r.GlobalPoint = Where(document.GetElement(r.ElementId));
@@ -220,10 +218,10 @@ namespace Autodesk.Revit.UI.Selection
         }
 
         public IList<Reference> PickObjects(ObjectType objectType, ISelectionFilter selectionFilter, string statusPrompt) =>
-            Next<List<ElementId>>("several elements", statusPrompt).Where(id => Allowed(id, selectionFilter)).Select(id => new Reference(id, Where(document.GetElement(id)))).ToList();
+            Next<List<ElementId>>("several elements").Where(id => Allowed(id, selectionFilter)).Select(id => new Reference(id, Where(document.GetElement(id)))).ToList();
         public IList<Reference> PickObjects(ObjectType objectType, string statusPrompt) => PickObjects(objectType, null, statusPrompt);
 
-        public XYZ PickPoint(ObjectSnapTypes snapSettings, string statusPrompt) => Next<XYZ>("a point", statusPrompt);
+        public XYZ PickPoint(ObjectSnapTypes snapSettings, string statusPrompt) => Next<XYZ>("a point");
         public XYZ PickPoint() => PickPoint(ObjectSnapTypes.None, null);
 
         /// <summary>The point on an element a click lands on when the host gave none: the middle of a pipe, a family instance's location.</summary>

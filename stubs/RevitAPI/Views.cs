@@ -26,8 +26,8 @@ namespace Autodesk.Revit.DB
 
     public class SketchPlane : Element
     {
-        internal SketchPlane(Document doc, Plane plane) : base(doc) { }
-        public static SketchPlane Create(Document document, Plane plane) => document.AddElement(new SketchPlane(document, plane));
+        internal SketchPlane(Document doc) : base(doc) { }
+        public static SketchPlane Create(Document document, Plane plane) => document.AddElement(new SketchPlane(document));
     }
 
     public abstract class View : Element
@@ -58,20 +58,19 @@ namespace Autodesk.Revit.DB
 
         public virtual XYZ Origin => XYZ.Zero;
         public virtual XYZ ViewDirection => XYZ.BasisZ;
-        public virtual XYZ UpDirection => XYZ.BasisY;
         public ElementId AssociatedAssemblyInstanceId { get; internal set; } = ElementId.InvalidElementId;
 
         public SketchPlane SketchPlane
         {
             get => sketchPlane;
-            set { var o = sketchPlane; sketchPlane = value; Document.Record(() => sketchPlane = o, this); }
+            set { var o = sketchPlane; sketchPlane = value; Document.Record(() => sketchPlane = o); }
         }
 
         public void SetElementOverrides(ElementId elementId, OverrideGraphicSettings overrideGraphicSettings)
         {
             overrides.TryGetValue(elementId, out var old);
             overrides[elementId] = new OverrideGraphicSettings(overrideGraphicSettings);
-            Document.Record(() => { if (old == null) overrides.Remove(elementId); else overrides[elementId] = old; }, this);
+            Document.Record(() => { if (old == null) overrides.Remove(elementId); else overrides[elementId] = old; });
         }
 
         public void IsolateElementsTemporary(ICollection<ElementId> elementIds) => isolated = new HashSet<ElementId>(elementIds);
@@ -84,7 +83,7 @@ namespace Autodesk.Revit.DB
             var oldIsolated = isolated;
             hidden = new HashSet<ElementId>(Document.Elements.Where(e => e is MEPCurve || e is FamilyInstance).Select(e => e.Id).Where(id => !oldIsolated.Contains(id)));
             isolated = null;
-            Document.Record(() => { hidden = oldHidden; isolated = oldIsolated; }, this);
+            Document.Record(() => { hidden = oldHidden; isolated = oldIsolated; });
         }
 
         /// <summary>Elements hidden in this view.</summary>
@@ -102,7 +101,7 @@ namespace Autodesk.Revit.DB
     public class View3D : View
     {
         private ViewOrientation3D orientation;
-        internal View3D(Document doc, string name, bool perspective) : base(doc, name)
+        internal View3D(Document doc, string name) : base(doc, name)
         {
             var forward = new XYZ(-1, 1, -1).Normalize();
             var up = (XYZ.BasisZ - forward * XYZ.BasisZ.DotProduct(forward)).Normalize();
@@ -113,7 +112,6 @@ namespace Autodesk.Revit.DB
         public bool IsLocked { get; private set; }
         public override XYZ Origin => orientation.EyePosition;
         public override XYZ ViewDirection => orientation.ForwardDirection.Negate();
-        public override XYZ UpDirection => orientation.UpDirection;
         public ViewOrientation3D GetOrientation() => orientation;
 
         public void SetOrientation(ViewOrientation3D newViewOrientation3D)
@@ -124,10 +122,10 @@ namespace Autodesk.Revit.DB
             if (IsLocked) throw new Autodesk.Revit.Exceptions.InvalidOperationException("The view is locked.");
             var old = orientation;
             orientation = new ViewOrientation3D(o.EyePosition, o.UpDirection.Normalize(), o.ForwardDirection.Normalize());
-            Document.Record(() => orientation = old, this);
+            Document.Record(() => orientation = old);
         }
 
-        public void SaveOrientationAndLock() { bool o = IsLocked; IsLocked = true; Document.Record(() => IsLocked = o, this); }
+        public void SaveOrientationAndLock() { bool o = IsLocked; IsLocked = true; Document.Record(() => IsLocked = o); }
 
         public static View3D CreateIsometric(Document document, ElementId viewFamilyTypeId)
         {
@@ -135,7 +133,7 @@ namespace Autodesk.Revit.DB
                 throw new Autodesk.Revit.Exceptions.ArgumentException("viewFamilyTypeId is not a 3D view family type.");
             int n = 1;
             while (document.Elements.OfType<View>().Any(x => x.Name == "3D View " + n)) n++;
-            var v = document.AddElement(new View3D(document, "3D View " + n, false));
+            var v = document.AddElement(new View3D(document, "3D View " + n));
             v.SetTypeIdQuiet(viewFamilyTypeId);
             return v;
         }
@@ -181,7 +179,7 @@ namespace Autodesk.Revit.DB
 
     public class ScheduleField : APIObject
     {
-        internal ScheduleField(ScheduleFieldId id, SchedulableField source, string heading) { FieldId = id; ColumnHeading = heading; }
+        internal ScheduleField(ScheduleFieldId id, string heading) { FieldId = id; ColumnHeading = heading; }
         public ScheduleFieldId FieldId { get; }
         public string ColumnHeading { get; set; }
         public ScheduleHorizontalAlignment HorizontalAlignment { get; set; } = ScheduleHorizontalAlignment.Left;
@@ -240,9 +238,9 @@ namespace Autodesk.Revit.DB
 
         public ScheduleField AddField(SchedulableField schedulableField)
         {
-            var f = new ScheduleField(new ScheduleFieldId(nextField++), schedulableField, schedulableField.GetName(Schedule.Document));
+            var f = new ScheduleField(new ScheduleFieldId(nextField++), schedulableField.GetName(Schedule.Document));
             fields.Add(f);
-            Schedule.Document.Record(() => fields.Remove(f), Schedule);
+            Schedule.Document.Record(() => fields.Remove(f));
             return f;
         }
         public ScheduleField AddField(ScheduleFieldType fieldType) => AddField(new SchedulableField(fieldType, ElementId.InvalidElementId));
@@ -251,17 +249,17 @@ namespace Autodesk.Revit.DB
         {
             if (filter.FieldId == null || fields.All(f => !f.FieldId.Equals(filter.FieldId))) throw new Autodesk.Revit.Exceptions.ArgumentException("The filter's field is not in the schedule.");
             filters.Add(filter);
-            Schedule.Document.Record(() => filters.Remove(filter), Schedule);
+            Schedule.Document.Record(() => filters.Remove(filter));
         }
 
         public void AddSortGroupField(ScheduleSortGroupField sortGroupField)
         {
             if (fields.All(f => !f.FieldId.Equals(sortGroupField.FieldId))) throw new Autodesk.Revit.Exceptions.ArgumentException("The sort field is not in the schedule.");
             sorts.Add(sortGroupField);
-            Schedule.Document.Record(() => sorts.Remove(sortGroupField), Schedule);
+            Schedule.Document.Record(() => sorts.Remove(sortGroupField));
         }
 
-        private void Clear<T>(List<T> list) { var old = list.ToList(); list.Clear(); Schedule.Document.Record(() => list.AddRange(old), Schedule); }
+        private void Clear<T>(List<T> list) { var old = list.ToList(); list.Clear(); Schedule.Document.Record(() => list.AddRange(old)); }
         public void ClearFields() { Clear(fields); filters.Clear(); sorts.Clear(); }
         public void ClearFilters() => Clear(filters);
         public void ClearSortGroupFields() => Clear(sorts);
