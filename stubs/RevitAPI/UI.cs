@@ -188,7 +188,7 @@ namespace Autodesk.Revit.UI.Selection
         internal bool NextIsPoint => answers.Count > 0 && answers.Peek() is XYZ;
 
         public ICollection<ElementId> GetElementIds() => new List<ElementId>(selected);
-        public void SetElementIds(ICollection<ElementId> elementIds) { selected = new List<ElementId>(elementIds); }
+        public void SetElementIds(ICollection<ElementId> elementIds) { selected = elementIds.Where(id => document.GetElement(id) != null).ToList(); }
 
         private T Next<T>(string what) where T : class
         {

@@ -73,7 +73,9 @@ namespace CalvoMex.Tests
             uidoc.Selection.EnqueuePick(branch.Id, new XYZ(4, 4, 0));
             var settings = new OutletTeeSettings { OutletType = outlet, Direction = OutletDirection.Hori };
 
+            exporter.SelectionClear();
             Pipe first = exporter.PreselectionorSelectForEditSinglePipe(out XYZ p1, "outlet_tee_selectfirstpipe");
+            exporter.SelectionClear();
             Pipe second = exporter.PreselectionorSelectForEditSinglePipe(out XYZ _, "outlet_tee_selectsecondpipe");
             Assert.True(exporter.TeeOutletPipe(first, second, p1, settings, out string error), error);
 
