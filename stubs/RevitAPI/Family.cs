@@ -232,7 +232,7 @@ namespace Autodesk.Revit.DB
             parameters = symbol.Family.ParamDefs.Where(p => p.IsInstance).Select(p =>
                 new Parameter(this, new InternalDefinition(p.Name, p.BuiltIn), p.Kind, p.Formula != null, getter: () => Value(p.Name), setter: v => values[p.Name] = v)).ToList();
             parameters.Add(new Parameter(this, new InternalDefinition(LabelUtils.GetLabelFor(BuiltInParameter.RBS_PIPING_SYSTEM_TYPE_PARAM), BuiltInParameter.RBS_PIPING_SYSTEM_TYPE_PARAM), ValueKind.ElementId, true,
-                getter: () => ConnectedPipe()?.get_Parameter(BuiltInParameter.RBS_PIPING_SYSTEM_TYPE_PARAM).AsElementId() ?? ElementId.InvalidElementId));
+                getter: () => ConnectedPipe()?.get_Parameter(BuiltInParameter.RBS_PIPING_SYSTEM_TYPE_PARAM).AsElementId())); // joined to no pipe: no value
             parameters.Add(new Parameter(this, new InternalDefinition(LabelUtils.GetLabelFor(BuiltInParameter.RBS_CALCULATED_SIZE), BuiltInParameter.RBS_CALCULATED_SIZE), ValueKind.Text, true,
                 getter: () => string.Join("-", connectors.Select(c => Parameter.FormatValue(ValueKind.Length, c.Radius * 2, Document.DisplayUnitSystem == DisplayUnit.METRIC, Document) + (Document.DisplayUnitSystem == DisplayUnit.METRIC ? " mmø" : "ø")))));
 

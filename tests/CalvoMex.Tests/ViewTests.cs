@@ -81,7 +81,10 @@ namespace CalvoMex.Tests
             Assert.Equal(3, view.get_Parameter(BuiltInParameter.VIEWER_CROP_REGION).AsInteger());
             Assert.Equal(new[] { pipes[0].Id, elbows[0].Id }, Shown(view));
 
+            // a fitting placed on its own, joined to no pipe, has no system type
+            m.Change(() => m.Doc.Create.NewFamilyInstance(new XYZ(20, 0, 0), elbows[0].Symbol, Autodesk.Revit.DB.Structure.StructuralType.NonStructural));
             Call("RevitIsometric", "CreateAndAddIsometric", m.UIDoc, new IsometricSettings { IsometricName = "Iso 2", Filter_SystemType = true, SystemType = system }, new List<ElementId>());
+            Assert.Equal("Iso 2", m.UIDoc.ActiveView.Name);
             Assert.Equal(elbows.Select(e => e.Id), Shown(m.UIDoc.ActiveView));
 
             Call("RevitIsometric", "CreateAndAddIsometric", m.UIDoc, new IsometricSettings { IsometricName = "Iso 3", Filter_SystemType = true, SystemType = "Other" }, new List<ElementId>());

@@ -48,6 +48,7 @@ namespace CalvoMex.BLogic
                     catch (Exception)
                     {
                         tg.RollBack();
+                        throw;
                     }
                     tg.Assimilate();
                 }
@@ -116,7 +117,7 @@ namespace CalvoMex.BLogic
                                     Element tElem = doc.GetElement(id);
                                     var param = tElem.LookupParameter("System Type");
 
-                                    if ((param != null) && (param.AsValueString().Equals(isometricSettings.SystemType)))
+                                    if ((param != null) && (param.AsValueString()?.Equals(isometricSettings.SystemType) == true))
                                     {
                                         filteredIds.Add(id);
                                     }
@@ -137,7 +138,7 @@ namespace CalvoMex.BLogic
                 catch (Exception)
                 {
                     t.RollBack();
-                    return null;
+                    throw;
                 }
                 t.Commit();
                 return view3D;
