@@ -108,6 +108,7 @@ namespace CalvoMex.BLogic
                 catch (Exception generalEx)
                 {
                     transGroup.RollBack();
+                    throw;
                 }
 
                 transGroup.Assimilate();
@@ -376,7 +377,7 @@ namespace CalvoMex.BLogic
                 catch
                 {
                     t.RollBack();
-                    return null;
+                    throw;
                 }
 
                 t.Commit();

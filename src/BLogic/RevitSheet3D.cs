@@ -54,6 +54,7 @@ namespace CalvoMex.BLogic
                     catch (Exception general)
                     {
                         tg.RollBack();
+                        throw;
                     }
 
                     tg.Assimilate();
@@ -87,7 +88,7 @@ namespace CalvoMex.BLogic
                 catch (Exception generalEx)
                 {
                     t.RollBack();
-                    return null;
+                    throw;
                 }
                 
                 t.Commit();

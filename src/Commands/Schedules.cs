@@ -89,14 +89,16 @@ namespace CalvoMex
                             GlobalClass.MyGlobals.MySchedulesSettings, selection);
                     }
                 }
+                StatusText.ResetStatusText();
                 return Result.Succeeded;
 
             }
             catch (Exception ex)
             {
+                StatusText.ResetStatusText();
                 message = ex.Message;
                 MessageBox.Show("Schedule has already been created", "");
-                return Result.Succeeded;
+                return Result.Failed;
             }
         }
 

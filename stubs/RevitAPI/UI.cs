@@ -6,7 +6,7 @@ using Autodesk.Revit.DB;
 
 namespace Autodesk.Revit.UI
 {
-    public enum Result { Succeeded = 0 }
+    public enum Result { Failed = -1, Succeeded = 0 }
 
     public interface IExternalCommand
     {
