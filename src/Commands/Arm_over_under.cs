@@ -54,6 +54,7 @@ namespace CalvoMex
             {
                 MessageBox.Show(GUIStrings.GetGUIString("activeview"), GUIStrings.GetGUIString("form_armoverunder_title"));
             }
+            StatusText.ResetStatusText();
 
             return Autodesk.Revit.UI.Result.Succeeded;
         }

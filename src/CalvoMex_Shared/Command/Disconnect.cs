@@ -56,12 +56,12 @@ namespace CalvoMex
                         again = false;
                     }
                 }
-                StatusText.ResetStatusText();
             }
             else
             {
                 System.Windows.MessageBox.Show(GUIStrings.GetGUIString("activeview"), GUIStrings.GetGUIString("disconnect_title"), System.Windows.MessageBoxButton.OK);
             }
+            StatusText.ResetStatusText();
 
             return Autodesk.Revit.UI.Result.Succeeded;
         }
