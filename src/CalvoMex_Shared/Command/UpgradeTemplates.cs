@@ -43,6 +43,7 @@ namespace CalvoMex
                 catch (Exception)
                 {
                     transaction.RollBack();
+                    throw;
                 }
                 if (transaction.GetStatus() == TransactionStatus.Started)
                     transaction.Commit();
@@ -76,6 +77,7 @@ namespace CalvoMex
                 catch (Exception e)
                 {
                     Console.WriteLine(e.Message);
+                    throw;
                 }
             }
         }
@@ -103,6 +105,7 @@ namespace CalvoMex
                 catch (Exception e)
                 {
                     Console.WriteLine(e.Message);
+                    throw;
                 }
             }
         }
@@ -111,7 +114,15 @@ namespace CalvoMex
         {
             GlobalClass.MyGlobals.CommandDatatoGlobals(commandData);
 
-            UpgradeTemplateFiles();
+            try
+            {
+                UpgradeTemplateFiles();
+            }
+            catch (Exception e)
+            {
+                message = e.Message;
+                return Autodesk.Revit.UI.Result.Failed;
+            }
 
             return Autodesk.Revit.UI.Result.Succeeded;
         }
