@@ -110,7 +110,7 @@ namespace CalvoMex.GlobalClass
         /// </summary>
         public static ImageSource LoadFromEmbeddedresources(Assembly asm, string resourceName)
         {
-            Stream stream = asm.GetManifestResourceStream(resourceName);
+            using Stream stream = asm.GetManifestResourceStream(resourceName);
             if (stream == null) return null;
             var image = new BitmapImage();
             image.BeginInit();
