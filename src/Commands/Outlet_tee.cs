@@ -68,6 +68,7 @@ namespace CalvoMex
             {
                 MessageBox.Show(GUIStrings.GetGUIString("activeview"), GUIStrings.GetGUIString("form_cutpipe_title"));
             }
+            StatusText.ResetStatusText();
 
             return Autodesk.Revit.UI.Result.Succeeded;
         }

@@ -43,6 +43,7 @@ namespace CalvoMex
             {
                 MessageBox.Show(GUIStrings.GetGUIString("activeview"), GUIStrings.GetGUIString("remove_pipe"));
             }
+            StatusText.ResetStatusText();
             return Result.Succeeded;
         }
 

@@ -120,6 +120,7 @@ namespace CalvoMex
             {
                 MessageBox.Show(GUIStrings.GetGUIString("activeview"), GUIStrings.GetGUIString("rotate_pipe"));
             }
+            StatusText.ResetStatusText();
             Dispose();
             return Result.Succeeded;
         }
