@@ -74,6 +74,30 @@ namespace CalvoMex.Tests
         }
 
         [Fact]
+        public void RemovePipeBetweenPressElbowsWhoseTubeEndTypeHasNoItemCodeShortensThePipeAndKeepsTheElbows()
+        {
+            const string press = "Family\tOST_PipeFitting\tElbow\nParameter\tETIM\tText\tType\nParameter\tContent_etim_connection\tText\tType\n" +
+                "Parameter\tEV_Connector1\tText\tInstance\nParameter\tEV_Connector2\tText\tInstance\n" +
+                "Connector\t1\t0.1,0,0\t1,0,0\t0.03\t-\tPrimary\nConnector\t2\t0,0.1,0\t0,1,0\t0.03\t-\tSecondary\n" +
+                "Type\tPress\nValue\tETIM\tEC003024\nValue\tContent_etim_connection\tEV020067;EV020067\nValue\tEV_Connector1\tEV020067\nValue\tEV_Connector2\tEV020067\n" +
+                "Type\tTube end\nValue\tETIM\tEC003024\nValue\tContent_etim_connection\tEV020287;EV020067\nValue\tEV_Connector1\tEV020287\nValue\tEV_Connector2\tEV020067\n";
+            var m = new Model();
+            m.Change(() => ((PipeType)m.Doc.GetElement(new FilteredElementCollector(m.Doc).OfClass(typeof(PipeType)).FirstElementId())).RoutingPreferenceManager
+                .AddRule(RoutingPreferenceRuleGroupType.Elbows, new RoutingPreferenceRule(m.Load("Press", press), ""), 0));
+            var (pipes, elbows) = m.Run();
+            ElementId pressType = elbows[0].Symbol.Id;
+            string message = "";
+
+            // the family's other type has a tube end but no item code to tell whether it can be had: it is not swapped in
+            m.UIDoc.Selection.EnqueuePick(pipes[1].Id, P(5, 4));
+            var run = System.Threading.Tasks.Task.Run(() => new Remove_pipe().Execute(m.CommandData, ref message, new ElementSet()));
+            Assert.True(run.Wait(20000), "Remove pipe does not finish");
+            Assert.Equal(Result.Succeeded, run.Result);
+            Assert.All(elbows, e => Assert.Equal(pressType, e.Symbol.Id));
+            Assert.Equal(45 * Mm, Length(pipes[1]), 9);
+        }
+
+        [Fact]
         public void RotatePipeLowTurnsTheElementsUpwardsAboutTheAxisPipeAndRollBackPutsThemBack()
         {
             var m = new Model();

@@ -125,7 +125,7 @@ namespace CalvoMex.BLogic
                 if (Elab != null) {
                     
                     bool tF = false;
-                    if (Elab.AsString().Equals("EC003024", StringComparison.InvariantCultureIgnoreCase))
+                    if (string.Equals(Elab.AsString(), "EC003024", StringComparison.InvariantCultureIgnoreCase))
                     {
                         tF = true;
                     }
@@ -325,24 +325,22 @@ namespace CalvoMex.BLogic
                                         FamI.Symbol = FSI;
                                         // check if item is obtainable!
                                         Parameter ElId = FamI.LookupParameter("item_code");
-                                        if (ElId != null) {
-                                            if (!ElId.AsString().Equals("NA"))
+                                        if (ElId != null && ElId.HasValue && !ElId.AsString().Equals("NA"))
+                                        {
+                                            weGo = false;
+                                            doC = true;
+                                        }
+                                        else
+                                        {
+                                            if (usePI)
                                             {
-                                                weGo = false;
-                                                doC = true;
+                                                pindex++;
+                                                weGo = (PIssi.Count > pindex);
                                             }
                                             else
                                             {
-                                                if (usePI)
-                                                {
-                                                    pindex++;
-                                                    weGo = (PIssi.Count > pindex);
-                                                }
-                                                else
-                                                {
-                                                    oindex++;
-                                                    weGo = (OIssi.Count > oindex);
-                                                }
+                                                oindex++;
+                                                weGo = (OIssi.Count > oindex || PIssi.Count > pindex);
                                             }
                                         }
                                         
