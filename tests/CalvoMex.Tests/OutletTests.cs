@@ -99,6 +99,21 @@ namespace CalvoMex.Tests
         }
 
         [Fact]
+        public void AnOutletThatCannotBePlacedIsReportedAndLeavesThePipesAsTheyWere()
+        {
+            // the routing gives no outlet (tap) to take off from the main pipe
+            Pipe main = NewPipe(new XYZ(0, 0, 0), new XYZ(10, 0, 0), 50);
+            Pipe branch = NewPipe(new XYZ(4, 2, 0), new XYZ(4, 6, 0), 25);
+            var settings = new OutletTeeSettings { OutletType = OutletTeeMode.WeldedOlet, Direction = OutletDirection.Hori };
+
+            Assert.False(exporter.createOutletFromPipeOld(branch, main, new XYZ(4, 4, 0), settings, out _));
+
+            Assert.Empty(Fittings());
+            Assert.Equal(new[] { main.Id, branch.Id }, new FilteredElementCollector(doc).OfClass(typeof(Pipe)).Select(p => p.Id));
+            Assert.True(Model.Point(branch, 0).IsAlmostEqualTo(new XYZ(4, 2, 0)) && Model.Point(main, 1).IsAlmostEqualTo(new XYZ(10, 0, 0)));
+        }
+
+        [Fact]
         public void ArmUp90RisesFromAnOletOnThePipeAndRunsToThePickedPoint()
         {
             Pipe main = NewPipe(new XYZ(0, 0, 0), new XYZ(10, 0, 0), 50);

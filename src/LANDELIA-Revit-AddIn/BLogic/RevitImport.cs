@@ -444,6 +444,7 @@ namespace CalvoMex.BLogic
                 catch (Exception)
                 {
                     t.RollBack();
+                    success = false;
                     errorString = GUIStrings.GetGUIString("armover_error");
                 }
             }
@@ -489,6 +490,7 @@ namespace CalvoMex.BLogic
                 catch (Exception)
                 {
                     t.RollBack();
+                    success = false;
                     errorString = GUIStrings.GetGUIString("armover_error");
                 }
             }
@@ -788,8 +790,6 @@ namespace CalvoMex.BLogic
                             var foundFlange = FindFlangeEl(rvtDoc, teeFittingSpring, settings.OutletType == OutletTeeMode.Tee, out flange);
                         }
                     }
-
-                    retObj = true;
                 }
                 catch (Exception)
                 {
