@@ -318,13 +318,13 @@ namespace CalvoMex.BLogic
                                 Parameter p2 = pipeFitting.LookupParameter("product_type");
                                 if (p2 != null) {
                                     string val = p2.AsString();
-                                    if (!val.Equals("NA"))
+                                    if (val != null && !val.Equals("NA"))
                                         settings.selectedItemGroupObjectID = "ig:" + val + ":main";
                                 }
                                 p2 = pipeFitting.LookupParameter("item_code");
                                 if (p2 != null) {
                                     string val = p2.AsString();
-                                    if (!val.Equals("NA")) {
+                                    if (val != null && !val.Equals("NA")) {
                                         settings.selectedItemGroupItems = new List<string>();
                                         settings.selectedItemGroupItems.Add(val);
                                     }

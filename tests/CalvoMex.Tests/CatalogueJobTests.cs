@@ -93,6 +93,27 @@ namespace CalvoMex.Tests
         }
 
         [Fact]
+        public void APreselectedFittingOfTheCatalogueWithoutProductTypeAndItemCodeValuesPrefillsItsSerie()
+        {
+            const string fittingFamily = "Family\tOST_PipeFitting\tElbow\nParameter\tContent_filter\tText\tType\nParameter\tproduct_type\tText\tInstance\nParameter\titem_code\tText\tInstance\n" +
+                "Connector\t1\t0.1,0,0\t1,0,0\t0.03\nConnector\t2\t0,0.1,0\t0,1,0\t0.03\n" +
+                "Type\tStandard\nValue\tManufacturer\tLorbevia integrated piping systems\nValue\tContent_filter\tPG:fitting;BS:vsh-xpress-carbon;\n";
+            var m = new Model();
+            FamilyInstance fitting = null;
+            m.Change(() =>
+            {
+                var symbol = (FamilySymbol)m.Doc.GetElement(m.Load("Fitting", fittingFamily));
+                symbol.Activate();
+                fitting = m.Doc.Create.NewFamilyInstance(XYZ.Zero, symbol, Autodesk.Revit.DB.Structure.StructuralType.NonStructural);
+            });
+
+            m.UIDoc.Selection.SetElementIds(new List<ElementId> { fitting.Id });
+            exporter.CheckPreselectionforCatalogus(false);
+            Assert.Equal("vsh-xpress-carbon", MyGlobals.MyCatalogusSettingsFittings.BrandserieKey);
+            Assert.Null(MyGlobals.MyCatalogusSettingsFittings.selectedItemGroupItems);
+        }
+
+        [Fact]
         public void ValveFamilyHasATypePerItemAndIsInsertedBetweenTwoPipes()
         {
             FamilySymbol valve15 = new[] { "XC7015", "XC7022", "XC7028" }.Select(item => Model.Generate(Chosen("valve", "XC70", "BallValve", item))).ToList()[0];
