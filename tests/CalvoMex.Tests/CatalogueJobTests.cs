@@ -144,6 +144,25 @@ namespace CalvoMex.Tests
         }
 
         [Fact]
+        public void AValveWhoseItemCodeHasNoValueIsInsertedBetweenTwoPipesToo()
+        {
+            const string valveFamily = "Family\tOST_PipeAccessory\tUndefined\nParameter\titem_code\tText\tInstance\n" +
+                "Connector\t1\t-0.1,0,0\t-1,0,0\t0.025\t-\tPrimary\nConnector\t2\t0.1,0,0\t1,0,0\t0.025\t-\tSecondary\nType\tStandard\n";
+            var m = new Model();
+            FamilySymbol symbol = null;
+            m.Change(() => symbol = (FamilySymbol)m.Doc.GetElement(m.Load("Valve", valveFamily)));
+            Pipe left = m.Pipe(XYZ.Zero, new XYZ(5, 0, 0)), right = m.Pipe(new XYZ(5, 0, 0), new XYZ(10, 0, 0));
+            m.Change(() => Model.End(left, 1).ConnectTo(Model.End(right, 0)));
+
+            m.UIDoc.Selection.EnqueuePick(left.Id, new XYZ(4.8, 0, 0));
+            exporter.InsertFam(Chosen("valve", "XC70", "BallValve", "XC7015"), symbol);
+
+            FamilyInstance valve = Assert.Single(new FilteredElementCollector(m.Doc).OfClass(typeof(FamilyInstance)).Cast<FamilyInstance>());
+            Assert.Equal(symbol.Id, valve.Symbol.Id);
+            Assert.True(Model.Joint(valve, left) != null && Model.Joint(valve, right) != null);
+        }
+
+        [Fact]
         public void EditDiameterSwitchesAPlacedElbowToTheChosenType()
         {
             // an elbow of another family, between two pipes

@@ -51,7 +51,7 @@ namespace CalvoMex.BLogic
 					smartCon.FamilyTypeName = (smartCon.elem as FamilyInstance).Name;
 
 					succ = GetValveFittingDiameter(ref smartCon);
-					succ = GetValveFittingConnectionDetails(ref smartCon);
+					succ &= GetValveFittingConnectionDetails(ref smartCon);
 				}
 			}
 
@@ -350,7 +350,7 @@ namespace CalvoMex.BLogic
 					parm = newfam.LookupParameter("item_code");
 
 					if (parm != null)
-						if (parm.AsString().Equals("NA"))
+						if ("NA".Equals(parm.AsString()))
 						{
 						}
 #endif
