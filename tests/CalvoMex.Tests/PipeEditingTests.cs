@@ -45,10 +45,21 @@ namespace CalvoMex.Tests
             Assert.Same(End(pipes[1], 0), mine.connElem);
             Assert.Same(Joint(elbows[0], pipes[1]), other.connElem);
             Assert.Same(elbows[0], other.elem);
+            Assert.Equal((0, 2), (mine.conIdElem, other.conIdElem));    // the pipe's end, the elbow's second connection
 
             Assert.True(import.DisconnectElements(m.Doc, mine.connElem, other.connElem));
             Assert.False(mine.connElem.IsConnected);
             Assert.False(other.connElem.IsConnected);
+
+            // a pipe accessory without connectors has no joint
+            FamilyInstance plain = null;
+            m.Change(() =>
+            {
+                var symbol = (FamilySymbol)m.Doc.GetElement(m.Load("Plain", "Family\tOST_PipeAccessory\tUndefined\nType\tStandard\n"));
+                symbol.Activate();
+                plain = m.Doc.Create.NewFamilyInstance(P(2, 2), symbol, Autodesk.Revit.DB.Structure.StructuralType.NonStructural);
+            });
+            Assert.False(import.GetConnectedElements(m.Doc, plain, P(2, 2), -1, out _, out _));
         }
 
         [Fact]

@@ -31,7 +31,7 @@ namespace CalvoMex.BLogic
 
                     XYZ view3Dtop = new XYZ((middleofpipe.X + middleofpipe.X) / 2.0, (middleofpipe.Y + middleofpipe.Y) / 2.0, middleofpipe.Z + 1.0);
                     XYZ view3Dnewdir = XYZ.BasisY;
-                    XYZ view3Dnewup = XYZ.BasisZ;
+                    XYZ view3Dnewup = new XYZ(0, 0, -1);
                     isTintInProjection = true;
                     view3D.SetOrientation(new ViewOrientation3D(view3Dtop, view3Dnewdir, view3Dnewup));
                 }
@@ -315,7 +315,7 @@ namespace CalvoMex.BLogic
 
             // get correct connector
             Autodesk.Revit.DB.Connector[] connectors = RevitHelperConnector.GetConnectorArray(connection1.elem);
-            int numberOfConnections = connectors.Count();
+            int numberOfConnections = connectors == null ? 0 : connectors.Count();
             if (connectors != null)
             {
                 Autodesk.Revit.DB.Connector conn = null;
@@ -363,7 +363,7 @@ namespace CalvoMex.BLogic
                             // add variables and a get catalog information
                             connection2.elem = e;
                             connection2.connElem = other;
-                            connection1.conIdElem = GetIdOfConnector(connection2.elem, connection2.connElem, numberOfConnections);
+                            connection2.conIdElem = GetIdOfConnector(connection2.elem, connection2.connElem, numberOfConnections);
                         }
                     }
                 }
@@ -376,7 +376,7 @@ namespace CalvoMex.BLogic
             smartConnectionList = new Dictionary<SmartConnection, SmartConnection>();
             // get correct connector
             Autodesk.Revit.DB.Connector[] connectors = RevitHelperConnector.GetConnectorArray(elem);
-            int numberOfConnections = connectors.Count();
+            int numberOfConnections = connectors == null ? 0 : connectors.Count();
             if (connectors != null)
             {
                 foreach (Autodesk.Revit.DB.Connector conn in connectors)
