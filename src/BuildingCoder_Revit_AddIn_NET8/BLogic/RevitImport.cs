@@ -604,7 +604,7 @@ namespace CalvoMex.BLogic
                         reverseRotate = newZvalMax > zvalMax;
                     else if (minChanged)
                         reverseRotate = newZvalMin > zvalMin;
-                    else reverseRotate = true;
+                    else reverseRotate = false;
                 }
                 if (reverseRotate)
                 {

@@ -305,7 +305,9 @@ namespace CalvoMex.BLogic
                                             doc.Create.NewElbowFitting(connElem2, connElem1);
                                         }
                                         catch
-                                        { }
+                                        {
+                                            success = false;
+                                        }
                                     }
                                 } 
                             }
@@ -474,7 +476,7 @@ namespace CalvoMex.BLogic
 
             success = GetConnectedElements(GlobalClass.MyGlobals.rvt_Document, elem1, userCoordinate, -1, out SmartConnection sc1UI, out SmartConnection sc2UI);
 
-            success = GetValveFittingConnection(GlobalClass.MyGlobals.rvt_Document, ref sc1UI);
+            success &= GetValveFittingConnection(GlobalClass.MyGlobals.rvt_Document, ref sc1UI);
 
             if (success && sc2UI.elem != null)
             {

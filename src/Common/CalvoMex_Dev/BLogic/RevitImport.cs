@@ -287,6 +287,8 @@ namespace CalvoMex.BLogic
                                     }
                                     catch (Exception)
                                     {
+                                        doc.Delete(newpipe.Id);
+                                        return false;
                                     }
                                 }
 
