@@ -114,6 +114,28 @@ namespace CalvoMex.Tests
         }
 
         [Fact]
+        public void AMechanicalTeeWhoseItemCodeHasNoValueIsStillTakenOff()
+        {
+            Pipe main = NewPipe(new XYZ(0, 0, 0), new XYZ(10, 0, 0), 50);
+            Pipe branch = NewPipe(new XYZ(4, 2, 0), new XYZ(4, 6, 0), 25);
+            string file = Path.Combine(Path.GetTempPath(), "calvomex-tests-" + System.Guid.NewGuid() + ".rfa");
+            File.WriteAllText(file, "Family\tOST_PipeFitting\tSpudPerpendicular\nParameter\titem_code\tText\tInstance\n" +
+                "Connector\t1\t0,0,0\t-1,0,0\t0.08\nConnector\t2\t0.1,0,0\t1,0,0\t0.04\nType\tStandard\n");
+            using (var t = new Transaction(doc, "takeoff"))
+            {
+                t.Start();
+                doc.LoadFamily(file, out Family tee);
+                type.RoutingPreferenceManager.AddRule(RoutingPreferenceRuleGroupType.Junctions, new RoutingPreferenceRule(tee.GetFamilySymbolIds().First(), ""), 0);
+                var settings = new OutletTeeSettings { OutletType = OutletTeeMode.MechTee };
+                FamilyInstance takeoff = exporter.CreateTakeOff(doc, branch.ConnectorManager.Lookup(0), main, main.Diameter, settings, false, out bool itemFound);
+                Assert.Contains(main, Neighbours(Assert.IsType<FamilyInstance>(takeoff)));
+                Assert.False(itemFound);
+                t.RollBack();
+            }
+            File.Delete(file);
+        }
+
+        [Fact]
         public void ArmUp90RisesFromAnOletOnThePipeAndRunsToThePickedPoint()
         {
             Pipe main = NewPipe(new XYZ(0, 0, 0), new XYZ(10, 0, 0), 50);

@@ -750,7 +750,7 @@ namespace CalvoMex.BLogic
                         if (item_code != null)
                         {
                             string ic = item_code.AsString();
-                            itemFound = !ic.Equals("NA");
+                            itemFound = ic != null && !ic.Equals("NA");
                         }
                     }
                     if (vert)
