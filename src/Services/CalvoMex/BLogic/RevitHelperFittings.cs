@@ -325,22 +325,24 @@ namespace CalvoMex.BLogic
                                         FamI.Symbol = FSI;
                                         // check if item is obtainable!
                                         Parameter ElId = FamI.LookupParameter("item_code");
-                                        if (ElId != null && ElId.HasValue && !ElId.AsString().Equals("NA"))
                                         {
-                                            weGo = false;
-                                            doC = true;
-                                        }
-                                        else
-                                        {
-                                            if (usePI)
+                                            if (ElId != null && ElId.HasValue && !ElId.AsString().Equals("NA"))
                                             {
-                                                pindex++;
-                                                weGo = (PIssi.Count > pindex);
+                                                weGo = false;
+                                                doC = true;
                                             }
                                             else
                                             {
-                                                oindex++;
-                                                weGo = (OIssi.Count > oindex || PIssi.Count > pindex);
+                                                if (usePI)
+                                                {
+                                                    pindex++;
+                                                    weGo = (PIssi.Count > pindex);
+                                                }
+                                                else
+                                                {
+                                                    oindex++;
+                                                    weGo = (OIssi.Count > oindex || PIssi.Count > pindex);
+                                                }
                                             }
                                         }
                                         
