@@ -93,6 +93,27 @@ namespace CalvoMex.Tests
         }
 
         [Fact]
+        public void APreselectedFittingOfTheCatalogueWithoutProductTypeAndItemCodeValuesPrefillsItsSerie()
+        {
+            const string fittingFamily = "Family\tOST_PipeFitting\tElbow\nParameter\tContent_filter\tText\tType\nParameter\tproduct_type\tText\tInstance\nParameter\titem_code\tText\tInstance\n" +
+                "Connector\t1\t0.1,0,0\t1,0,0\t0.03\nConnector\t2\t0,0.1,0\t0,1,0\t0.03\n" +
+                "Type\tStandard\nValue\tManufacturer\tLorbevia integrated piping systems\nValue\tContent_filter\tPG:fitting;BS:vsh-xpress-carbon;\n";
+            var m = new Model();
+            FamilyInstance fitting = null;
+            m.Change(() =>
+            {
+                var symbol = (FamilySymbol)m.Doc.GetElement(m.Load("Fitting", fittingFamily));
+                symbol.Activate();
+                fitting = m.Doc.Create.NewFamilyInstance(XYZ.Zero, symbol, Autodesk.Revit.DB.Structure.StructuralType.NonStructural);
+            });
+
+            m.UIDoc.Selection.SetElementIds(new List<ElementId> { fitting.Id });
+            exporter.CheckPreselectionforCatalogus(false);
+            Assert.Equal("vsh-xpress-carbon", MyGlobals.MyCatalogusSettingsFittings.BrandserieKey);
+            Assert.Null(MyGlobals.MyCatalogusSettingsFittings.selectedItemGroupItems);
+        }
+
+        [Fact]
         public void ValveFamilyHasATypePerItemAndIsInsertedBetweenTwoPipes()
         {
             FamilySymbol valve15 = new[] { "XC7015", "XC7022", "XC7028" }.Select(item => Model.Generate(Chosen("valve", "XC70", "BallValve", item))).ToList()[0];
@@ -120,6 +141,25 @@ namespace CalvoMex.Tests
             Assert.Equal(new[] { left.Id, right.Id }, ends.Keys.Select(c => c.Owner.Id).OrderBy(i => i.IntegerValue));
             Assert.All(ends, e => Assert.True(e.Key.Origin.IsAlmostEqualTo(e.Value.Origin)));
             Assert.True(left.ConnectorManager.Lookup(1).Origin.X < right.ConnectorManager.Lookup(0).Origin.X);
+        }
+
+        [Fact]
+        public void AValveWhoseItemCodeHasNoValueIsInsertedBetweenTwoPipesToo()
+        {
+            const string valveFamily = "Family\tOST_PipeAccessory\tUndefined\nParameter\titem_code\tText\tInstance\n" +
+                "Connector\t1\t-0.1,0,0\t-1,0,0\t0.025\t-\tPrimary\nConnector\t2\t0.1,0,0\t1,0,0\t0.025\t-\tSecondary\nType\tStandard\n";
+            var m = new Model();
+            FamilySymbol symbol = null;
+            m.Change(() => symbol = (FamilySymbol)m.Doc.GetElement(m.Load("Valve", valveFamily)));
+            Pipe left = m.Pipe(XYZ.Zero, new XYZ(5, 0, 0)), right = m.Pipe(new XYZ(5, 0, 0), new XYZ(10, 0, 0));
+            m.Change(() => Model.End(left, 1).ConnectTo(Model.End(right, 0)));
+
+            m.UIDoc.Selection.EnqueuePick(left.Id, new XYZ(4.8, 0, 0));
+            exporter.InsertFam(Chosen("valve", "XC70", "BallValve", "XC7015"), symbol);
+
+            FamilyInstance valve = Assert.Single(new FilteredElementCollector(m.Doc).OfClass(typeof(FamilyInstance)).Cast<FamilyInstance>());
+            Assert.Equal(symbol.Id, valve.Symbol.Id);
+            Assert.True(Model.Joint(valve, left) != null && Model.Joint(valve, right) != null);
         }
 
         [Fact]

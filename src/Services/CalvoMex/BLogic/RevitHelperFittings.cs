@@ -125,7 +125,7 @@ namespace CalvoMex.BLogic
                 if (Elab != null) {
                     
                     bool tF = false;
-                    if (Elab.AsString().Equals("EC003024", StringComparison.InvariantCultureIgnoreCase))
+                    if (string.Equals(Elab.AsString(), "EC003024", StringComparison.InvariantCultureIgnoreCase))
                     {
                         tF = true;
                     }
@@ -325,8 +325,8 @@ namespace CalvoMex.BLogic
                                         FamI.Symbol = FSI;
                                         // check if item is obtainable!
                                         Parameter ElId = FamI.LookupParameter("item_code");
-                                        if (ElId != null) {
-                                            if (!ElId.AsString().Equals("NA"))
+                                        {
+                                            if (ElId != null && ElId.HasValue && !ElId.AsString().Equals("NA"))
                                             {
                                                 weGo = false;
                                                 doC = true;
@@ -341,7 +341,7 @@ namespace CalvoMex.BLogic
                                                 else
                                                 {
                                                     oindex++;
-                                                    weGo = (OIssi.Count > oindex);
+                                                    weGo = (OIssi.Count > oindex || PIssi.Count > pindex);
                                                 }
                                             }
                                         }
