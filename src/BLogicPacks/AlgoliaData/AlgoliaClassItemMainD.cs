@@ -51,7 +51,7 @@ namespace CalvoMex.Data
                                 {
                                     if (value.StartsWith("EV", System.StringComparison.InvariantCultureIgnoreCase) || value.StartsWith("EF", System.StringComparison.InvariantCultureIgnoreCase))
                                     {
-                                        value = inp.valueDescription;
+                                        value = inp.valueDescription ?? "";
                                     }
                                 }
 
@@ -80,7 +80,7 @@ namespace CalvoMex.Data
                             {
                                 if (value.StartsWith("EV", System.StringComparison.InvariantCultureIgnoreCase) || value.StartsWith("EF", System.StringComparison.InvariantCultureIgnoreCase))
                                 {
-                                    value = inp.valueDescription;
+                                    value = inp.valueDescription ?? "";
                                 }
                             }
 
@@ -112,7 +112,7 @@ namespace CalvoMex.Data
                             {
                                 if (value.StartsWith("EV", System.StringComparison.InvariantCultureIgnoreCase) || value.StartsWith("EF", System.StringComparison.InvariantCultureIgnoreCase))
                                 {
-                                    value = inp.valueDescription;
+                                    value = inp.valueDescription ?? "";
                                 }
                             }
 
