@@ -30,7 +30,7 @@ namespace CalvoMex.Data
                 int split1Lower = 0;
                 int split1Upper = dimension.IndexOf("x");
 
-                if (split1Upper != -1 && split1Upper - split1Lower > 1)
+                if (split1Upper != -1 && split1Upper - split1Lower > 0)
                 {
                     string splitLength1 = dimension.Substring(0, split1Upper);
 
@@ -51,9 +51,9 @@ namespace CalvoMex.Data
                         {
                             string splitHeight3 = dimension.Substring(split1Lower + 1).Substring(0, split1Upper - split1Lower - 1);
 
-                            double height1 = float.Parse(splitLength1);
-                            double width2 = float.Parse(splitWidth2);
-                            double height3 = float.Parse(splitHeight3);
+                            double height1 = float.Parse(splitLength1, System.Globalization.CultureInfo.InvariantCulture);
+                            double width2 = float.Parse(splitWidth2, System.Globalization.CultureInfo.InvariantCulture);
+                            double height3 = float.Parse(splitHeight3, System.Globalization.CultureInfo.InvariantCulture);
 
                             if (height1 >= width2 && height1 >= height3)
                             {
@@ -137,7 +137,7 @@ namespace CalvoMex.Data
                 int split1Lower = 0;
                 int split1Upper = dimension.IndexOf("x");
 
-                if (split1Upper != -1 && split1Upper - split1Lower > 1)
+                if (split1Upper != -1 && split1Upper - split1Lower > 0)
                 {
                     value = dimension.Substring(0, split1Upper);
                     if (dimension.EndsWith("\""))
