@@ -56,5 +56,12 @@ namespace Algolia.Search.Clients
                 NbPages = (hits.Count + perPage - 1) / perPage
             };
         }
+
+        /// <summary>Every record that passes query.Filters.</summary>
+        public IEnumerable<T> Browse<T>(BrowseIndexQuery query) where T : class
+        {
+            if (_index == null) throw new AlgoliaApiException($"Index {IndexName} does not exist", 404);
+            return _index.Records.Where(FilterParser.Parse(query.Filters)).Select(r => r.ToObject<T>()).ToList();
+        }
     }
 }

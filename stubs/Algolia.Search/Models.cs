@@ -12,6 +12,10 @@ namespace Algolia.Search.Models.Search
         public int? HitsPerPage { get; set; }
     }
 
+    public class BrowseIndexQuery : Query
+    {
+    }
+
     public class SearchResponse<T>
     {
         public List<T> Hits { get; set; }

@@ -104,16 +104,9 @@ namespace CalvoMex.Data
 
         private List<T> SearchAll<T>(string filters) where T : class
         {
+            // browse, not search: search pages stop at the index's pagination limit (1000 hits)
             var result = new List<T>();
-            var query = new Query { Filters = filters, HitsPerPage = 1000, Page = 0 };
-            SearchResponse<T> response;
-            do
-            {
-                response = algoliaIndex.Search<T>(query);
-                result.AddRange(response.Hits);
-                query.Page++;
-            }
-            while (query.Page < response.NbPages);
+            result.AddRange(algoliaIndex.Browse<T>(new BrowseIndexQuery { Filters = filters }));
             return result;
         }
 
