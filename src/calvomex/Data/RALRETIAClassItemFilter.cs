@@ -41,8 +41,7 @@ namespace CalvoMex.Data
                 PipeCoilFilter = orig.PipeCoilFilter;
                 if (orig.PipeDiametersFilter != null)
                 {
-                    if (PipeDiametersFilter == null)
-                        PipeDiametersFilter = new Dictionary<string, string>();
+                    PipeDiametersFilter = new Dictionary<string, string>();
 
                     foreach (KeyValuePair<string, string> kvp in orig.PipeDiametersFilter)
                         PipeDiametersFilter.Add(kvp.Key, kvp.Value);
@@ -116,6 +115,8 @@ namespace CalvoMex.Data
             OnlySelectedItemGroupItems = false;
             OnlyIfBIMReady = false;
             FilterItems = null;
+            PipeDiametersFilter = null;
+            PipeDiametersFilterMetric = true;
         }
 
         public void SetFilterItems(List<string> selectedItemGroupItems)
@@ -219,7 +220,7 @@ namespace CalvoMex.Data
         public bool ItemFilterActive()
         {
             if (ColorFilter.Equals("") && FinishingFilter.Equals("") && ApprovalFilter.Equals("") &&
-                PipeDiametersFilter.Count > 0 && !ThreadSkipBSPT && !ThreadSkipBSPP && !ThreadSkipNPT)
+                (PipeDiametersFilter == null || PipeDiametersFilter.Count == 0) && !ThreadSkipBSPT && !ThreadSkipBSPP && !ThreadSkipNPT)
                 return false;
 
             return true;
