@@ -100,7 +100,7 @@ namespace CalvoMex.Data
                     rno.Add("66.7", "65");
                     rno.Add("76.1", "65");
                 }
-                else if (pipeDiameters.ContainsKey("168.3"))
+                if (pipeDiameters.ContainsKey("168.3"))
                 {
                     rno.Add("165.1", "150");
                 }
@@ -108,7 +108,7 @@ namespace CalvoMex.Data
                 {
                     rno.Add("168.3", "150");
                 }
-                else if (pipeDiameters.ContainsKey("141.3"))
+                if (pipeDiameters.ContainsKey("141.3"))
                 {
                     rno.Add("139.7", "125");
                 }
