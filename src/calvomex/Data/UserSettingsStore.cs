@@ -63,9 +63,10 @@ namespace CalvoMex.Data
             var jt = new Tools.JSonTools();
             var tmp = new RALRETIAClassUserSettings();
             tmp.Initialize();
-            loaded = jt.LoadFromDisk(path, SettingsFNam, out tmp);
+            loaded = jt.LoadFromDisk(path, SettingsFNam, out RALRETIAClassUserSettings read);
             if (loaded)
             {
+                tmp = read;
                 // Fix for previously use NL to EU and language to Dutch.
                 if (tmp.Assortment.Equals("NL"))
                 {
