@@ -148,6 +148,7 @@ namespace CalvoMex.Data
 
             selectedProductGroup = settings.selectedProductGroup;
             selectedBrandserie = settings.selectedBrandserie;
+            brandserieKey = settings.brandserieKey;
             selectedFilterBrandserie = settings.selectedFilterBrandserie;
             selectedConnFit = settings.selectedConnFit;
             selectedConn = settings.selectedConn;
@@ -221,7 +222,7 @@ namespace CalvoMex.Data
                 if (filter.StartsWith("IT:"))
                 {
                     string itemsCodes = filter.Replace("IT:", "");
-                    string[] items = itemsCodes.Split(',');
+                    string[] items = itemsCodes.Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
                     selectedItemGroupItems.Clear();
                     foreach (string itemCode in items)
                         selectedItemGroupItems.Add(itemCode);
