@@ -39,6 +39,7 @@ namespace CalvoMex.WPF
             formusersettings.NBSCobiecompliant = usersettings.NBSCobiecompliant;
             formusersettings.NominalUseOuter = usersettings.NominalUseOuter;
             formusersettings.NominalUseOuterDN = usersettings.NominalUseOuterDN;
+            formusersettings.HideProductSeries = usersettings.HideProductSeries;
 
             UsersettingsReturn = usersettings;
             UserSettingsChanged = false;
@@ -400,13 +401,13 @@ namespace CalvoMex.WPF
             }
             if (!UserSettingsChanged)
             {
-                UserSettingsChanged = (UsersettingsReturn.License_Email == null && formusersettings != null);
-                if (!UserSettingsChanged) UserSettingsChanged = !UsersettingsReturn.License_Email.Equals(formusersettings.License_Email);
+                UserSettingsChanged = (UsersettingsReturn.License_Email == null && formusersettings.License_Email != null);
+                if (!UserSettingsChanged && UsersettingsReturn.License_Email != null) UserSettingsChanged = !UsersettingsReturn.License_Email.Equals(formusersettings.License_Email);
             }
             if (!UserSettingsChanged)
             {
-                UserSettingsChanged = (UsersettingsReturn.License_Key == null && formusersettings != null);
-                if (!UserSettingsChanged) UserSettingsChanged = !UsersettingsReturn.License_Key.Equals(formusersettings.License_Key);
+                UserSettingsChanged = (UsersettingsReturn.License_Key == null && formusersettings.License_Key != null);
+                if (!UserSettingsChanged && UsersettingsReturn.License_Key != null) UserSettingsChanged = !UsersettingsReturn.License_Key.Equals(formusersettings.License_Key);
             }
             if (!UserSettingsChanged)
             {
@@ -449,7 +450,8 @@ namespace CalvoMex.WPF
                     }
                 }
             }
-            if (UserSettingsChanged)
+            // the caller's settings change only when the dialog can end with OK
+            if (UserSettingsChanged && GlobalClass.MyGlobals.MyLicense.CheckLicense(formusersettings.License_Email, formusersettings.License_Key))
             {
                 UsersettingsReturn.Assortment = formusersettings.Assortment;
                 UsersettingsReturn.License_Email = formusersettings.License_Email;
