@@ -52,7 +52,7 @@ namespace CalvoMex.Data
                     Double.TryParse(kvp2.Value.OuterDiameter, System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out outDia);
                     double wallThickness;
                     Double.TryParse(kvp2.Value.WallThickness, System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out wallThickness);
-                    double innerDia = outDia - wallThickness;
+                    double innerDia = outDia - 2 * wallThickness;
                     string debugstr1 = kvp2.Key + ";" + innerDia.ToString().Replace(",", ".") + ";" + kvp2.Value.OuterDiameter + ";" + kvp2.Value.WallThickness;
                     debuglist.Add(debugstr1);
 

@@ -61,7 +61,7 @@ namespace CalvoMex.Data
                 {
                     Language = "fr-FR";
                 }
-                else if (twolang.Equals("se"))
+                else if (twolang.Equals("sv"))
                 {
                     Language = "sv-SE";
                 }

@@ -116,7 +116,7 @@ namespace CalvoMex.BLogic
         {
             {0.125, "1/8"},      // 1/8"
             {0.1875, "3/16"},      // 3/16"
-            {0.25, "1 / 4"},    // 1/4"
+            {0.25, "1/4"},    // 1/4"
             {0.375,  "3/8"},      // 3/8"
             {0.46875,  "15/32"},      // 15/32"
             {0.5, "1/2"},        // 1/2"
@@ -357,7 +357,7 @@ namespace CalvoMex.BLogic
             if (valueInch.EndsWith("\"", StringComparison.InvariantCultureIgnoreCase))
             {
                 valueInch = valueInch.Trim('"');
-                valueInch = valueInch.Replace(" ", "");
+                valueInch = valueInch.Trim();
             }
 
             // invert

@@ -442,15 +442,14 @@ namespace CalvoMex.Data
                                         beginUnit = "";
                                     }
                                     connName = connName + " (" + beginDiam + beginUnit + ".." + endDiam + endUnit + ")";
-                                    
-                                    if (count < pipeconninfo.BrandSerieInfo.Count())
-                                    {
-                                        connName += " & ";
-                                    }
-                                    count++;
                                 }
                             }
                         }
+                        if (count < pipeconninfo.BrandSerieInfo.Count())
+                        {
+                            connName += " & ";
+                        }
+                        count++;
                     }
                 }
             }

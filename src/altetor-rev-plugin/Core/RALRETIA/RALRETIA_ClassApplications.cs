@@ -133,7 +133,7 @@ namespace CalvoMex.Data
                     sfb = "59.0";
                     typ = "";
                     break;
-                case "Dry fire main":
+                case "Dry fire":
                     sfb = "59.0";
                     typ = "";
                     break;
