@@ -196,10 +196,13 @@ namespace CalvoMex.Tests
             MyGlobals.MyUserSettings.NominalUseOuter = true;
             RALRETIAClassNominalDiameters.UpdateReplaceNominalOuter(new Dictionary<string, string> { { "66.7", "66.7" } }, true);
             Assert.Equal(new Dictionary<string, string> { { "76.1", "65" }, { "73", "65" } }, RALRETIAClassNominalDiameters.ReplaceNominalOuter);
+            RALRETIAClassNominalDiameters.UpdateReplaceNominalOuter(new Dictionary<string, string> { { "76.1", "76.1" }, { "168.3", "168.3" }, { "139.7", "139.7" } }, true);
+            Assert.Equal(new Dictionary<string, string> { { "66.7", "65" }, { "73", "65" }, { "165.1", "150" }, { "141.3", "125" } }, RALRETIAClassNominalDiameters.ReplaceNominalOuter);
 
             Assert.True(RALRETIAClassNominalDiameters.TestSkipNominalOuter("vsh-xpress-copper", "14"));
             Assert.False(RALRETIAClassNominalDiameters.TestSkipNominalOuter("vsh-xpress-carbon", "14"));
             Assert.True(RALRETIAClassNominalDiameters.TestSkipNominalOuter("vsh-xpress-carbon", "1 3/4\""));
+            Assert.Equal(new[] { "15", "32" }, new[] { "1/2\"", "1 1/4\"" }.Select(RevitHelperUnits.NominalInchFractiontoMM));
         }
 
         [Fact]

@@ -46,8 +46,9 @@ namespace CalvoMex.Tests
             Assert.Equal("EU", loaded.Assortment);
             Assert.Equal("nl-NL", loaded.Language);
             Assert.Empty(loaded.HideProductSeries);
-            UserSettingsStore.LoadFromDisk(Path.Combine(path, "missing"), out ok);
+            RALRETIAClassUserSettings initialised = UserSettingsStore.LoadFromDisk(Path.Combine(path, "missing"), out ok);
             Assert.False(ok);
+            Assert.Empty(initialised.HideProductSeries);
         }
 
         [Fact]
@@ -70,6 +71,11 @@ namespace CalvoMex.Tests
             Assert.Equal(("15", "25"), (from, to));
             Assert.Equal("XC10", RALRETIAClassPipetype.GetPipetypeProductGroupCode("EN10217-series-1"));
             Assert.Empty(RALRETIAClassPipeConnection.GetPipetypesForApplication("Potable water", "-", "Carbon steel"));
+            Assert.All(new[] { "Sprinkler", "Dry fire" }, a =>
+            {
+                RALRETIAClassApplications.ApplicationSfbName(a, out string sfb, out _);
+                Assert.Equal("59.0", sfb);
+            });
         }
 
         [Fact]
@@ -89,10 +95,67 @@ namespace CalvoMex.Tests
             chosen.BrandserieKey = "vsh-xpress-carbon";
             chosen.selectedItemGroupItems = new List<string> { "XC2015", "XC2028" };
             Assert.Equal(new[] { "XC2015", "XC2028" }, kept(chosen));
+            var copy = new CatalogusSettings(CatalogusMode.CatalogusPlace);
+            copy.CopySettings(chosen);
+            Assert.Equal(chosen.GetContent_filterString(new RALRETIAClassItemFilter(chosen)), copy.GetContent_filterString(new RALRETIAClassItemFilter(copy)));
             chosen.onlySelectedItemGroupItems = false;
             Assert.Equal(new[] { "XC2015", "XC2022", "XC2028" }, kept(chosen));
             chosen.selectedApplication = "Potable water";
             Assert.Empty(kept(chosen));
+        }
+
+        [Fact]
+        public void TheItemFilterKeepsTheItemsOfItsDiametersUntilClearedAndACopyReplacesThem()
+        {
+            AlgoliaData db = AlgoliaDataConnect.AlgoliaDb;
+            List<AlgoliaClassItem> items = db.LoadItemsFromItemGroup(db.GetAlgoliaItemGroup("ig:XC20:main"), null);
+            List<AlgoliaClassItemMainA> itemsA = db.LoadItemMainAsFromItemList(items);
+            List<AlgoliaClassItemMainD> itemsD = db.LoadItemMainDsFromItemList(items);
+            Func<RALRETIAClassItemFilter, IEnumerable<string>> kept = filter => items.Where((item, i) => filter.TestFilter(item, itemsA[i], itemsD[i])).Select(item => item.code);
+
+            var pipeType = new RALRETIAClassItemFilter();
+            Assert.False(pipeType.ItemFilterActive());
+            pipeType.SetOuterDiameterFilter(new Dictionary<string, string> { { "15", "15" }, { "20", "22" } }, true);
+            Assert.True(pipeType.ItemFilterActive());
+            Assert.Equal(new[] { "XC2015", "XC2022" }, kept(pipeType));
+
+            var copy = new RALRETIAClassItemFilter();
+            copy.SetOuterDiameterFilter(new Dictionary<string, string> { { "15", "15" }, { "25", "28" } }, true);
+            copy.CopyFilter(pipeType);
+            Assert.Equal(new[] { "XC2015", "XC2022" }, kept(copy));
+            copy.Clear();
+            Assert.Equal(new[] { "XC2015", "XC2022", "XC2028" }, kept(copy));
+            pipeType.CopyFilter(null);
+            Assert.Equal(new[] { "XC2015", "XC2022", "XC2028" }, kept(pipeType));
+        }
+
+        [Fact]
+        public void ItemPartsDecodeTheirEtimValuesAndOrderTheirDimensions()
+        {
+            // an EV value without description decodes to nothing
+            var itemD = new AlgoliaClassItemMainD
+            {
+                etim = new List<ItemMainD_Etim> { new ItemMainD_Etim { code = "EF000321", value = "EV010510" } },
+                etimmc = new List<ItemMainD_EtimMC> { new ItemMainD_EtimMC { code = "EF000321", drawingCode = "C1", value = "EV010510" } }
+            };
+            Assert.True(itemD.FindEtimByCode("EF000321", true, false, out string value));
+            Assert.False(itemD.FindEtimByCode("EF000321", true, true, out value));
+            Assert.False(itemD.FindEtimMCValue(new RALRETIAClassTemplate.CSVInfoStruct { DrawingCode = "C1", ETIMMCCode = "" }, true, true, out value));
+            Assert.False(itemD.FindEtimMCValue(new RALRETIAClassTemplate.CSVInfoStruct { DrawingCode = "", ETIMMCCode = "EF000321" }, true, true, out value));
+
+            // length, height and width of decimal dimensions, under a culture with a decimal comma
+            var itemA = new AlgoliaClassItemMainA { specifications = new ItemMainA_Specifications { productInfo = new List<ItemMainA_Productinfo> { new ItemMainA_Productinfo { key = "dimensions", value = "40.5x33x15.5 mm" } } } };
+            var culture = System.Threading.Thread.CurrentThread.CurrentCulture;
+            try
+            {
+                System.Threading.Thread.CurrentThread.CurrentCulture = new System.Globalization.CultureInfo("de-DE");
+                Assert.True(itemA.FindLHW(out string height, out string length, out string width));
+                Assert.Equal(("40.5", "33", "15.5"), (length, height, width));
+            }
+            finally
+            {
+                System.Threading.Thread.CurrentThread.CurrentCulture = culture;
+            }
         }
     }
 }
