@@ -46,6 +46,11 @@ namespace CalvoMex.Tests
             Assert.Equal("EU", loaded.Assortment);
             Assert.Equal("nl-NL", loaded.Language);
             Assert.Empty(loaded.HideProductSeries);
+            settings.Assortment = "UK";
+            settings.NBSCobiecompliant = false;
+            Assert.True(UserSettingsStore.SaveToDisk(path, settings));
+            Assert.False(UserSettingsStore.LoadFromDisk(path, out ok).NBSCobiecompliant);
+            Assert.True(ok);
             RALRETIAClassUserSettings initialised = UserSettingsStore.LoadFromDisk(Path.Combine(path, "missing"), out ok);
             Assert.False(ok);
             Assert.Empty(initialised.HideProductSeries);

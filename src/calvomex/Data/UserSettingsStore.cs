@@ -77,10 +77,10 @@ namespace CalvoMex.Data
                 // Figured out something was wrong. Incorrect version file is loaded for NL. Not used. Time to use it to assign cobie for uk (2.4.5)
                 if (tmp.Assortment.Equals("UK"))
                 {
-                    var VersionFile = new System.Version(tmp.VersionInfo);
+                    System.Version.TryParse(tmp.VersionInfo, out var VersionFile);
                     var VersionInfo = new System.Version("2.4.5.0");
                     // That means. UK is with Cobie
-                    if (VersionFile.CompareTo(VersionInfo) <= 0)
+                    if (VersionFile != null && VersionFile.CompareTo(VersionInfo) <= 0)
                     {
                         tmp.NBSCobiecompliant = true;
                     }
