@@ -42,19 +42,12 @@ namespace Algolia.Search.Clients
             return record.ToObject<T>();
         }
 
-        /// <summary>One page of the records that pass query.Filters.</summary>
+        /// <summary>The first query.HitsPerPage records that pass query.Filters.</summary>
         public SearchResponse<T> Search<T>(Query query) where T : class
         {
             if (_index == null) throw new AlgoliaApiException($"Index {IndexName} does not exist", 404);
-            var filter = FilterParser.Parse(query.Filters);
-            var hits = _index.Records.Where(filter).ToList();
-            int perPage = Math.Max(1, Math.Min(query.HitsPerPage ?? 20, 1000));
-            int page = Math.Max(0, query.Page ?? 0);
-            return new SearchResponse<T>
-            {
-                Hits = hits.Skip(page * perPage).Take(perPage).Select(r => r.ToObject<T>()).ToList(),
-                NbPages = (hits.Count + perPage - 1) / perPage
-            };
+            var hits = _index.Records.Where(FilterParser.Parse(query.Filters)).Take(Math.Max(1, Math.Min(query.HitsPerPage ?? 20, 1000)));
+            return new SearchResponse<T> { Hits = hits.Select(r => r.ToObject<T>()).ToList() };
         }
 
         /// <summary>Every record that passes query.Filters.</summary>

@@ -8,7 +8,6 @@ namespace Algolia.Search.Models.Search
     public class Query
     {
         public string Filters { get; set; }
-        public int? Page { get; set; }
         public int? HitsPerPage { get; set; }
     }
 
@@ -19,7 +18,6 @@ namespace Algolia.Search.Models.Search
     public class SearchResponse<T>
     {
         public List<T> Hits { get; set; }
-        public int NbPages { get; set; }
     }
 }
 
