@@ -8,14 +8,16 @@ namespace Algolia.Search.Models.Search
     public class Query
     {
         public string Filters { get; set; }
-        public int? Page { get; set; }
         public int? HitsPerPage { get; set; }
+    }
+
+    public class BrowseIndexQuery : Query
+    {
     }
 
     public class SearchResponse<T>
     {
         public List<T> Hits { get; set; }
-        public int NbPages { get; set; }
     }
 }
 
