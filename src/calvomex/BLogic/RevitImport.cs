@@ -240,6 +240,7 @@ namespace CalvoMex.BLogic
                                 }
                                 success = true;
                             }
+                            else success = false;
                             if (success) trans.Commit();
                             else trans.RollBack();
                             #endregion
@@ -356,7 +357,7 @@ namespace CalvoMex.BLogic
                         if (brandserieKey1.Equals(brandserieKey2))
                         {
                             // same brandserie so same connection can be check with a simple union fitting
-                            Transaction trans = new Transaction(doc);
+                            using Transaction trans = new Transaction(doc);
                             trans.Start("union fitting");
                             try
                             {
@@ -375,7 +376,9 @@ namespace CalvoMex.BLogic
                                         success = doc.Create.NewElbowFitting(connection1.connElem, connection2.connElem) != null;
                                     }
                                     catch
-                                    { }
+                                    {
+                                        success = false;
+                                    }
                                 }
                             }
                             trans.Commit();
