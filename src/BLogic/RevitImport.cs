@@ -188,7 +188,7 @@ namespace CalvoMex.BLogic
                 {
                     string s = itemFilter.ColorFilter;
                     itemFilter.ColorFilter = "";
-                    if (ItemGroupList2CSVPhase(mode, itemGroupList, item, settings, itemFilter, templateKey, templateName, CSVHeader, swapDuplicate, nominalUseOuter, nominalUseOuter,
+                    if (ItemGroupList2CSVPhase(mode, itemGroupList, item, settings, itemFilter, templateKey, templateName, CSVHeader, swapDuplicate, nominalUseOuter, nominalUseOuterDN,
                                                ref diamAngleCombinations, out CSVString, out CSVString2, out firstItem, out _))
                     {
                         OK = true;
@@ -718,8 +718,8 @@ namespace CalvoMex.BLogic
                                     string additionalValue;
                                     if (itemD.FindEtimMCValue(additionalCsvInfo, true, false, out additionalValue))
                                     {
-                                        double d0 = Double.Parse(value, CultureInfo.InvariantCulture);
-                                        double d1 = Double.Parse(additionalValue, CultureInfo.InvariantCulture);
+                                        double d0 = Double.Parse(value.Replace(",", "."), CultureInfo.InvariantCulture);
+                                        double d1 = Double.Parse(additionalValue.Replace(",", "."), CultureInfo.InvariantCulture);
                                         double d = d0 + d1;
                                         value = d.ToString();
                                     }
@@ -743,7 +743,7 @@ namespace CalvoMex.BLogic
                                     {
                                         if (itemB.FindDimensionKey("l1", out value))
                                         {
-                                            double d = Double.Parse(value, CultureInfo.InvariantCulture) * 0.5;
+                                            double d = Double.Parse(value.Replace(",", "."), CultureInfo.InvariantCulture) * 0.5;
                                             value = d.ToString();
                                             value = value.Replace(",", ".");
                                         }

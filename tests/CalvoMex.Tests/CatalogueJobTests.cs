@@ -183,6 +183,20 @@ namespace CalvoMex.Tests
             Assert.Equal(("15", "28"), (min, max));
         }
 
+        /// <summary>Lengths with a decimal comma: a check valve's l1, halved per port, and a flange adapter's l1 + l2.</summary>
+        [Theory]
+        [InlineData("V909_CheckValve", "6.25")]
+        [InlineData("Flange adapter standard", "15")]
+        public void LengthsWithADecimalCommaAreReadAsDecimals(string templateKey, string expected)
+        {
+            var csvInfo = new RALRETIAClassTemplate.CSVInfoStruct { CSVHeader = "l1##length##millimeters", ETIMCode = "", ETIMMCCode = "", DrawingCode = "L1" };
+            var itemB = new AlgoliaClassItemMainB { dimensions = new List<ItemMainB_Dimension> { new ItemMainB_Dimension { label = "l1", value = "12,5" } } };
+            var itemD = new AlgoliaClassItemMainD();
+            if (templateKey != "V909_CheckValve")
+                itemD.etimmc = new List<ItemMainD_EtimMC> { new ItemMainD_EtimMC { drawingCode = "L1", value = "10,5" }, new ItemMainD_EtimMC { drawingCode = "L2", value = "4,5" } };
+            Assert.Equal(expected, exporter.GetFeatureValue(new CSVStringsStruct(), csvInfo, csvInfo.CSVHeader, "vsh-xpress-carbon", "", null, null, null, null, itemB, itemD, templateKey, "", out _, out _));
+        }
+
         [Fact]
         public void NominalAndOuterDiametersAreMappedPerAssortmentAndPipeType()
         {
