@@ -138,6 +138,36 @@ namespace CalvoMex.Tests
             Assert.Equal(expected, Math.Round(pipe.Diameter * MM, 1));
         }
 
+        /// <summary>A press type whose two segment rules share DN65: each size is offered once and a DN50 copper pipe maps by inner diameter to DN65.</summary>
+        [Fact]
+        public void SegmentRulesSharingANominalSizeOfferItOnce()
+        {
+            Pipe pipe;
+            PipeType press;
+            using (var t = new Transaction(doc, "press type with two segments and a copper pipe"))
+            {
+                t.Start();
+                ElementId steel = Material.Create(doc, "Steel");
+                MEPSize Size(double dn, double od, double id) => new MEPSize(dn / MM, id / MM, od / MM, true, true);
+                var small = PipeSegment.Create(doc, steel, PipeScheduleType.Create(doc, "Press").Id, new List<MEPSize> { Size(50, 54, 50), Size(65, 76.1, 72.1) });
+                var large = PipeSegment.Create(doc, steel, PipeScheduleType.Create(doc, "Press large").Id, new List<MEPSize> { Size(65, 76.1, 70.3), Size(80, 88.9, 84.9) });
+                var copper = (PipeType)new FilteredElementCollector(doc).OfClass(typeof(PipeType)).First();
+                press = (PipeType)copper.Duplicate("Press");
+                press.RoutingPreferenceManager.RemoveRule(RoutingPreferenceRuleGroupType.Segments, 0);
+                foreach (Segment segment in new[] { small, large })
+                    press.RoutingPreferenceManager.AddRule(RoutingPreferenceRuleGroupType.Segments, new RoutingPreferenceRule(segment.Id, ""));
+                ElementId system = new FilteredElementCollector(doc).OfClass(typeof(PipingSystemType)).FirstElementId();
+                ElementId level = new FilteredElementCollector(doc).OfClass(typeof(Level)).FirstElementId();
+                pipe = Pipe.Create(doc, system, copper.Id, level, XYZ.Zero, new XYZ(5, 0, 0));
+                pipe.Diameter = 50 / MM;
+                Assert.Equal(new[] { "50", "65", "80" }, exporter.GetAvailableSegmentNominalSizes(press.RoutingPreferenceManager, doc).Values);
+                exporter.PipeFindCorrespondingInnerDiameter(doc, press, MappingNominalMethod.Inner, 0, false, pipe);
+                t.Commit();
+            }
+            Assert.Equal(press.Id, pipe.PipeType.Id);
+            Assert.Equal(65, Math.Round(pipe.Diameter * MM, 1));
+        }
+
         [Fact]
         public void SizeCriteriaAreNominalRangesInFeetFromMillimetresOrInchesAllNoneOrNothing()
         {

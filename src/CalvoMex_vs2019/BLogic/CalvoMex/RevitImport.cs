@@ -382,7 +382,6 @@ namespace CalvoMex.BLogic
                         return true;
                     }
                     t.RollBack();
-                    errorString = GUIStrings.GetGUIString("error_cut_general");
                     return false;
                 }
                 catch (Exception)
@@ -424,6 +423,10 @@ namespace CalvoMex.BLogic
                 Segment segment = document.GetElement(rule.MEPPartId) as Segment;
                 foreach (MEPSize mepSize in segment.GetSizes())
                 {
+                    if (sizes.ContainsKey(mepSize.NominalDiameter))
+                    {
+                        continue; // an earlier segment rule gives this size
+                    }
                     string nominalDiameterText;
                     if (GlobalClass.MyGlobals.rvt_Metric)
                     {
@@ -456,6 +459,10 @@ namespace CalvoMex.BLogic
                 Segment segment = document.GetElement(rule.MEPPartId) as Segment;
                 foreach (MEPSize mepSize in segment.GetSizes())
                 {
+                    if (sizes.ContainsKey(mepSize.NominalDiameter))
+                    {
+                        continue; // an earlier segment rule gives this size
+                    }
                     if (inner)
                     {
                         sizes.Add(mepSize.NominalDiameter, mepSize.InnerDiameter);
