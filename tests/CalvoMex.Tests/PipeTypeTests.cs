@@ -78,6 +78,24 @@ namespace CalvoMex.Tests
         }
 
         [Fact]
+        public void PipeWizardLeavesOutOnlyThePipeSizeItCannotRead()
+        {
+            Dictionary<string, RALRETIAClassPipetype.PipeInfo> pipes = RALRETIAClassPipetype.RALRETIA_ClassPipetype["EN10217-series-1"].Pipes;
+            RALRETIAClassPipetype.PipeInfo first = pipes["15"];
+            pipes["15"] = new RALRETIAClassPipetype.PipeInfo { OuterDiameter = first.OuterDiameter, WallThickness = "n/a" };
+            try
+            {
+                RoutingPreferenceManager rpm = PipeWizard().RoutingPreferenceManager;
+                var segment = (Segment)doc.GetElement(rpm.GetRule(RoutingPreferenceRuleGroupType.Segments, 0).MEPPartId);
+                Assert.Equal(new[] { 20.0, 25 }, segment.GetSizes().Select(z => Math.Round(z.NominalDiameter * MM, 1)));
+            }
+            finally
+            {
+                pipes["15"] = first;
+            }
+        }
+
+        [Fact]
         public void ChangePipeTypeMovesCopperPipesAndTheirElbowOntoTheWizardsType()
         {
             PipeWizard();

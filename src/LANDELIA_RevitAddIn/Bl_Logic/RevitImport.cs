@@ -108,9 +108,9 @@ namespace CalvoMex.BLogic
 
                                 if (CalvoMex.Data.RALRETIAClassPipeConnection.RALRETIA_ClassPipeConnDictionary.TryGetValue(selectedPipeType, out Dictionary<string, CalvoMex.Data.RALRETIAClassPipeConnection.PipeConnectionInfo> pipeConnectionDictionary))
                                 {
-                                    bool convertOk = true;
                                     foreach (KeyValuePair<string, CalvoMex.Data.RALRETIAClassPipetype.PipeInfo> item in pipeTypeInfo.Pipes)
                                     {
+                                        bool convertOk = true;
                                         double size_nominal = 0.0;
                                         double size_inner = 0.0;
                                         double size_outer = 0.0;
