@@ -183,6 +183,23 @@ namespace CalvoMex.Tests
             Assert.Equal(("15", "28"), (min, max));
         }
 
+        /// <summary>The size combinations of a size table's text: every row, or the one row of an item code, with its diameters, angle and size.</summary>
+        [Fact]
+        public void TheDiameterAndAngleCombinationsAreReadPerRowOfTheTable()
+        {
+            string nl = System.Environment.NewLine;
+            string csv = ";ND1##length##millimeters;ND2##length##millimeters;Bend Angle##angle##degrees;Size##other##" + nl + "XC2015;15;15;90;15 mm" + nl + "XC2022;20;20;90;22 mm" + nl;
+            List<string> Combinations(bool allCodes, string itemCode)
+            {
+                var args = new object[] { csv, allCodes, itemCode, null, null };
+                Assert.True((bool)typeof(RevitImport).GetMethod("GetDiamAngleFromCSV", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).Invoke(exporter, args));
+                return (List<string>)args[4];
+            }
+
+            Assert.Equal(new[] { "CODE_XC2015 ND1_15 ND2_15 Angle_90 Size_15 mm", "CODE_XC2022 ND1_20 ND2_20 Angle_90 Size_22 mm" }, Combinations(true, ""));
+            Assert.Equal(new[] { "CODE_XC2022 ND1_20 ND2_20 Angle_90 Size_22 mm" }, Combinations(false, "XC2022"));
+        }
+
         /// <summary>Lengths with a decimal comma: a check valve's l1, halved per port, and a flange adapter's l1 + l2.</summary>
         [Theory]
         [InlineData("V909_CheckValve", "6.25")]

@@ -521,7 +521,7 @@ namespace CalvoMex.BLogic
         }
         private bool GetDiamAngleFromCSV(string csvString, bool allCodes, string itemCode, out string defaultDiams, out List<string> diamAngleCombinations)
         {
-            bool found = true;
+            bool found = false;
             diamAngleCombinations = new List<string>();
             defaultDiams = "";
             bool firstLine = true;
@@ -598,13 +598,13 @@ namespace CalvoMex.BLogic
                 }
                 else
                 {
-                    diamAngleCombinations = new List<string>();
                     firstLine = false;
                     int col = 0;
+                    bool addJob = allCodes;
+                    string s = "CODE_" + vec[0];
 
                     foreach (string itemCodeCand in vec)
                     {
-                        bool addJob = allCodes;
                         string parameterSetValue = itemCodeCand;
                         if (col == 0 && allCodes == false)
                         {
@@ -612,7 +612,6 @@ namespace CalvoMex.BLogic
                         }
                         if (addJob)
                         {
-                            string s = "CODE_" + itemCodeCand;
                             if (typeIdx == col)
                             {
                                 string t = " GROUP_" + itemCodeCand;
@@ -692,14 +691,17 @@ namespace CalvoMex.BLogic
                             {
                                 s += " Size_" + itemCodeCand;
                             }
-                            diamAngleCombinations.Add(s);
-                            found = true;
-                            if (allCodes == false)
-                            {
-                                break;
-                            }
                         }
                         col++;
+                    }
+                    if (addJob)
+                    {
+                        diamAngleCombinations.Add(s);
+                        found = true;
+                        if (allCodes == false)
+                        {
+                            break;
+                        }
                     }
                 }
             }
