@@ -62,9 +62,15 @@ namespace CalvoMex.BLogic
                         //Now create the families and show the progress bar
                         myProgressBar = new MyProgressBar(GUIStrings.GetGUIString("catalogue_generating"), count);
                         myProgressBar.Show();
-                        result = ExportBrandConnList(settings, folder, itemFilter, itemGroupList, out symList, ref minDiamDict, ref maxDiamDict, out diamAngleCombinations, ref index, count, mode);
-                        myProgressBar.Close();
-                        myProgressBar = null;
+                        try
+                        {
+                            result = ExportBrandConnList(settings, folder, itemFilter, itemGroupList, out symList, ref minDiamDict, ref maxDiamDict, out diamAngleCombinations, ref index, count, mode);
+                        }
+                        finally
+                        {
+                            myProgressBar.Close();
+                            myProgressBar = null;
+                        }
                     }
   					else if (mode == FamilyCreateMode.FamilyDiameters)
                     {
@@ -291,6 +297,10 @@ namespace CalvoMex.BLogic
 								}
 							}
 						}
+						else if (famDoc != null)
+						{
+							famDoc.Close(false);
+						}
 					}
 				}
 				catch (Exception) { result = false; }
@@ -445,6 +455,10 @@ namespace CalvoMex.BLogic
 									transaction.RollBack();
 								}
 							}
+						}
+						else if (famDoc != null)
+						{
+							famDoc.Close(false);
 						}
 					}
 				}
