@@ -426,7 +426,7 @@ namespace CalvoMex.BLogic
                         var fparam_type = fman.get_Parameter("Type");
                         if (fparam_type != null)
                         {
-                            v = "Lorbevia_IPS" + fparam_type.ToString();
+                            v = "Lorbevia_IPS" + fman.CurrentType.AsString(fparam_type);
                         }
                     }
                     else if (param.Key.Equals("ManufacturerURL"))
@@ -488,7 +488,7 @@ namespace CalvoMex.BLogic
                         if (fparam_cont != null)
                         {
                             processed = true;
-                            v = param.Value;
+                            v = fparam.CanAssignFormula ? param.Value : fman.CurrentType.AsString(fparam_cont);
                         }
                     }
 

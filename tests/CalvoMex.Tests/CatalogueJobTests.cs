@@ -183,6 +183,23 @@ namespace CalvoMex.Tests
             Assert.Equal(("15", "28"), (min, max));
         }
 
+        /// <summary>A generated family with the NBS COBie parameters: its object name follows the value of its Type parameter.</summary>
+        [Fact]
+        public void TheCobieObjectNameTakesTheValueOfTheTypeParameter()
+        {
+            Document famDoc = doc.Application.OpenDocumentFile(System.IO.Path.Combine(MyGlobals.MyAssemblyResourcesPath, "Templates", "LANDELIA_Elbow.rfa"));
+            FamilyManager fman = famDoc.FamilyManager;
+            using (var t = new Transaction(famDoc, "COBie parameters"))
+            {
+                t.Start();
+                Assert.True(exporter.AddSharedParameters(famDoc, "LANDELIA_SharedParameter_NBSCobie.txt"));
+                fman.Set(fman.AddParameter("Type", GroupTypeId.General, SpecTypeId.String.Text, false), "XC20");
+                Assert.True(exporter.SetSharedParameters_NBSCobie(famDoc, "Heating", "XC20"));
+                t.Commit();
+            }
+            Assert.Equal("Lorbevia_IPSXC20", fman.CurrentType.AsString(fman.get_Parameter("BIMObjectName")));
+        }
+
         /// <summary>The size combinations of a size table's text: every row, or the one row of an item code, with its diameters, angle and size.</summary>
         [Fact]
         public void TheDiameterAndAngleCombinationsAreReadPerRowOfTheTable()
