@@ -468,6 +468,11 @@ namespace CalvoMex.BLogic
                                                                         maxDiamF_test = maxDiamF;
                                                                     }
                                                                 }
+                                                                else
+                                                                {
+                                                                    minDiamF_test = minDiamF;
+                                                                    maxDiamF_test = maxDiamF;
+                                                                }
                                                                 string minDiamString_ = minDiamF_test.ToString(CultureInfo.InvariantCulture);
                                                                 string maxDiamString_ = maxDiamF_test.ToString(CultureInfo.InvariantCulture);
 
@@ -482,7 +487,7 @@ namespace CalvoMex.BLogic
                                                                     minDiamString_ = RevitHelperUnits.NominalMMtoInch(minDiamString_, GlobalClass.MyGlobals.MyUserSettings.Assortment);
                                                                     maxDiamString_ = RevitHelperUnits.NominalMMtoInch(maxDiamString_, GlobalClass.MyGlobals.MyUserSettings.Assortment);
                                                                 }
-                                                                critRange = CreateCriterion(minDiamString_, maxDiamString_, pipetypeInMM || (!pipetypeInMM && GlobalClass.MyGlobals.rvt_Metric));
+                                                                critRange = CreateCriterion(minDiamString_, maxDiamString_, GlobalClass.MyGlobals.rvt_Metric);
                                                             }
                                                             else
                                                             {
@@ -565,9 +570,8 @@ namespace CalvoMex.BLogic
                                                         {
                                                             minDiam__ = RevitHelperUnits.NominalMMtoInch(minDiam__, GlobalClass.MyGlobals.MyUserSettings.Assortment);
                                                             maxDiam__ = RevitHelperUnits.NominalMMtoInch(maxDiam__, GlobalClass.MyGlobals.MyUserSettings.Assortment);
-                                                            pipetypeInMM = false;
                                                         }
-                                                        critRange = CreateCriterion(minDiam__, maxDiam__, pipetypeInMM || (!pipetypeInMM && GlobalClass.MyGlobals.rvt_Metric));
+                                                        critRange = CreateCriterion(minDiam__, maxDiam__, GlobalClass.MyGlobals.rvt_Metric);
                                                     }
                                                     returnBool = AddRoutingPreferencesGroup(
                                                         selectedProductGroup,

@@ -77,6 +77,33 @@ namespace CalvoMex.Tests
             }
         }
 
+        /// <summary>The wizard in an imperial project for a pipe type in mm: the fittings' DN15..DN25 are 1/2"..1", whether or not the elbows' rule combines its item groups.</summary>
+        [Theory]
+        [InlineData(true)]
+        [InlineData(false)]
+        public void PipeWizardInAnImperialProjectGivesTheFittingsInchRanges(bool elbowsCombined)
+        {
+            List<RALRETIAClassItemGroups.RoutingGroup> elbowRules = RALRETIAClassItemGroups.RALRETIA_ClassItemGroupsPipingSystem["vsh-xpress-carbon"]["Elbow standard"].RoutingGroups;
+            RALRETIAClassItemGroups.RoutingGroup shipped = elbowRules[0];
+            RALRETIAClassItemGroups.RoutingGroup elbows = shipped;
+            elbows.Combined = elbowsCombined;
+            elbowRules[0] = elbows;
+            doc.DisplayUnitSystem = DisplayUnit.IMPERIAL;
+            MyGlobals.rvt_Metric = false;
+            try
+            {
+                RoutingPreferenceManager rpm = PipeWizard().RoutingPreferenceManager;
+                foreach (var group in new[] { RoutingPreferenceRuleGroupType.Elbows, RoutingPreferenceRuleGroupType.Junctions, RoutingPreferenceRuleGroupType.Transitions, RoutingPreferenceRuleGroupType.Unions })
+                    Assert.All(Enumerable.Range(0, rpm.GetNumberOfRules(group)).Select(i => (PrimarySizeCriterion)rpm.GetRule(group, i).GetCriterion(0)),
+                        size => Assert.Equal((0.5, 1.0), (Math.Round(size.MinimumSize * 12, 6), Math.Round(size.MaximumSize * 12, 6))));
+            }
+            finally
+            {
+                MyGlobals.rvt_Metric = true;
+                elbowRules[0] = shipped;
+            }
+        }
+
         [Fact]
         public void PipeWizardLeavesOutOnlyThePipeSizeItCannotRead()
         {
