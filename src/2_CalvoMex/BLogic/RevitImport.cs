@@ -330,7 +330,7 @@ namespace CalvoMex.BLogic
 					typename = typename + " " + "NPT";
 				}
 			}
-			if (itemFilter != null && itemFilter.ThreadSkipBSPT)
+			else if (itemFilter != null && itemFilter.ThreadSkipBSPT)
 			{
 				if (itemFilter.ThreadSkipNPT)
 				{
@@ -341,7 +341,7 @@ namespace CalvoMex.BLogic
 					typename = typename + " " + "NPT";
 				}
 			}
-			if (itemFilter != null && itemFilter.ThreadSkipNPT)
+			else if (itemFilter != null && itemFilter.ThreadSkipNPT)
 			{
 				if (itemFilter.ThreadSkipBSPP)
 				{
@@ -1015,7 +1015,7 @@ namespace CalvoMex.BLogic
 				};
 
 			FamilyParameter fpsize = fman.get_Parameter("item_Size");
-			if (fpsize != null)
+			if (fpsize != null && fpsize.Formula != null)
 			{
 				string size_param_formula = fpsize.Formula;
 				foreach (KeyValuePair<string, string> param in parameternames)
