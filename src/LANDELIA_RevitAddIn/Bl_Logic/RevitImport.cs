@@ -349,75 +349,75 @@ namespace CalvoMex.BLogic
 
                     try
                     {
-                        // second round, create the families for the brand series
-                        // use different file than piperange due to different item filter for product group and item filter 
+                    // second round, create the families for the brand series
+                    // use different file than piperange due to different item filter for product group and item filter 
 
-                        foreach (KeyValuePair<string, PipeBrandSerieInfo> brandserie_pair in pipeConnectionInfo.BrandSerieInfo)
+                    foreach (KeyValuePair<string, PipeBrandSerieInfo> brandserie_pair in pipeConnectionInfo.BrandSerieInfo)
+                    {
+                        // we need the brandserie filter here
+                        RALRETIAClassItemFilter brandserieFilter = new RALRETIAClassItemFilter();
+                        brandserieFilter.CopyFilter(brandserie_pair.Value.ItemFilter);
+                        // filter here the brandserie filter, we need it here in the loop again
+                        if (selectedApproval.Equals("-") == false)
                         {
-                            // we need the brandserie filter here
-                            RALRETIAClassItemFilter brandserieFilter = new RALRETIAClassItemFilter();
-                            brandserieFilter.CopyFilter(brandserie_pair.Value.ItemFilter);
-                            // filter here the brandserie filter, we need it here in the loop again
-                            if (selectedApproval.Equals("-") == false)
-                            {
-                                brandserieFilter.SetApproval(selectedApproval);
-                            }
-                            if (selectedApplication.Equals("-") == false)
-                            {
-                                brandserieFilter.SetApplication(selectedApplication);
-                            }
-                            // overwrite ND, the permitted nominal diameters within the selected pipe type
-                            brandserieFilter.SetOuterDiameterFilter(pipeTypeDiameterDictionary, metric);
+                            brandserieFilter.SetApproval(selectedApproval);
+                        }
+                        if (selectedApplication.Equals("-") == false)
+                        {
+                            brandserieFilter.SetApplication(selectedApplication);
+                        }
+                        // overwrite ND, the permitted nominal diameters within the selected pipe type
+                        brandserieFilter.SetOuterDiameterFilter(pipeTypeDiameterDictionary, metric);
 
-                            CatalogusSettings catSetting = new CatalogusSettings(CatalogusMode.CatalogusPlace, selectedProductGroup);
-                            catSetting.BrandserieKey = brandserie_pair.Key;
-                            catSetting.selectedApplication = selectedApplication;
-                            catSetting.selectedApproval = selectedApproval;
+                        CatalogusSettings catSetting = new CatalogusSettings(CatalogusMode.CatalogusPlace, selectedProductGroup);
+                        catSetting.BrandserieKey = brandserie_pair.Key;
+                        catSetting.selectedApplication = selectedApplication;
+                        catSetting.selectedApproval = selectedApproval;
 
-                            string itemGroupList;
-                            if (pipeConnSettings.OnlyStandardFittings)
+                        string itemGroupList;
+                        if (pipeConnSettings.OnlyStandardFittings)
+                        {
+                            itemGroupList = brandserie_pair.Value.ItemCollectionBasic;
+                        }
+                        else
+                        {
+                            itemGroupList = brandserie_pair.Value.ItemCollection;
+                        }
+                        ExportBrandConnDefault(catSetting, itemGroupList, brandserieFilter, ref minDiamDict, ref maxDiamDict, ref createLoadIndex, itemCount, FamilyCreateMode.CreateFamily);
+
+                        // Special case: italisation
+                        // has the pipe type a flex pipe, this is an additional type of family, set the new filter to handle flex legend
+                        if (pipeConnectionInfo.PipeSerieInfo.CreateFlexPipe)
+                        {
+                            brandserieFilter.Clear();
+
+                            RALRETIAClassItemFilter pipetypeFilter = CalvoMex.Data.RALRETIAClassPipetype.GetPipetypeItemFilter(selectedPipeType);
+                            brandserieFilter.AddPipeFilter(pipetypeFilter);
+
+                            List<string> productGroupList = CalvoMex.Data.RALRETIAClassPipetype.GetPipetypeProductGroupFlexCodes(selectedPipeType);
+
+                            // get legend description for flex pipe
+                            string flexPipeLegend = "Bendable pipe";
+                            // get the flex pipe code
+                            catSetting.selectedProductGroup = "pipes";
+                            // clear the item group code, we are looking for the flex pipe category
+                            catSetting.selectedItemGroupObjectID = "";
+                            // there are some special cases here
+                            // some pipe types have several products groups assigned (twin line and flex)
+                            // others have no group code at all
+                            CSVCreateMode csvCreateMode;
+                            if (productGroupList.Count() > 0 && productGroupList.First().Equals(""))
                             {
-                                itemGroupList = brandserie_pair.Value.ItemCollectionBasic;
+                                csvCreateMode = CSVCreateMode.CSVFromPipeType;
                             }
                             else
                             {
-                                itemGroupList = brandserie_pair.Value.ItemCollection;
+                                csvCreateMode = CSVCreateMode.CSVFromItemGroups;
                             }
-                            ExportBrandConnDefault(catSetting, itemGroupList, brandserieFilter, ref minDiamDict, ref maxDiamDict, ref createLoadIndex, itemCount, FamilyCreateMode.CreateFamily);
-
-                            // Special case: italisation
-                            // has the pipe type a flex pipe, this is an additional type of family, set the new filter to handle flex legend
-                            if (pipeConnectionInfo.PipeSerieInfo.CreateFlexPipe)
-                            {
-                                brandserieFilter.Clear();
-
-                                RALRETIAClassItemFilter pipetypeFilter = CalvoMex.Data.RALRETIAClassPipetype.GetPipetypeItemFilter(selectedPipeType);
-                                brandserieFilter.AddPipeFilter(pipetypeFilter);
-
-                                List<string> productGroupList = CalvoMex.Data.RALRETIAClassPipetype.GetPipetypeProductGroupFlexCodes(selectedPipeType);
-
-                                // get legend description for flex pipe
-                                string flexPipeLegend = "Bendable pipe";
-                                // get the flex pipe code
-                                catSetting.selectedProductGroup = "pipes";
-                                // clear the item group code, we are looking for the flex pipe category
-                                catSetting.selectedItemGroupObjectID = "";
-                                // there are some special cases here
-                                // some pipe types have several products groups assigned (twin line and flex)
-                                // others have no group code at all
-                                CSVCreateMode csvCreateMode;
-                                if (productGroupList.Count() > 0 && productGroupList.First().Equals(""))
-                                {
-                                    csvCreateMode = CSVCreateMode.CSVFromPipeType;
-                                }
-                                else
-                                {
-                                    csvCreateMode = CSVCreateMode.CSVFromItemGroups;
-                                }
-                                FamilySymbol fsym;
-                                ExportMultipleItemGroups(catSetting, csvCreateMode, selectedPipeType, brandserieFilter, productGroupList, flexPipeLegend, out fsym, ref minDiamDict, ref maxDiamDict, false);
-                            }
+                            FamilySymbol fsym;
+                            ExportMultipleItemGroups(catSetting, csvCreateMode, selectedPipeType, brandserieFilter, productGroupList, flexPipeLegend, out fsym, ref minDiamDict, ref maxDiamDict, false);
                         }
+                    }
                     }
                     finally
                     {

@@ -382,6 +382,7 @@ namespace CalvoMex.BLogic
                         return true;
                     }
                     t.RollBack();
+                    if (string.IsNullOrEmpty(errorString)) errorString = GUIStrings.GetGUIString("error_cut_general");
                     return false;
                 }
                 catch (Exception)
