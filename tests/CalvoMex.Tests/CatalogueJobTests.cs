@@ -223,6 +223,54 @@ namespace CalvoMex.Tests
             Assert.Equal(("15", "28"), (min, max));
         }
 
+        /// <summary>A generated family with the NBS COBie parameters: its object name follows the value of its Type parameter.</summary>
+        [Fact]
+        public void TheCobieObjectNameTakesTheValueOfTheTypeParameter()
+        {
+            Document famDoc = doc.Application.OpenDocumentFile(System.IO.Path.Combine(MyGlobals.MyAssemblyResourcesPath, "Templates", "LANDELIA_Elbow.rfa"));
+            FamilyManager fman = famDoc.FamilyManager;
+            using (var t = new Transaction(famDoc, "COBie parameters"))
+            {
+                t.Start();
+                Assert.True(exporter.AddSharedParameters(famDoc, "LANDELIA_SharedParameter_NBSCobie.txt"));
+                fman.Set(fman.AddParameter("Type", GroupTypeId.General, SpecTypeId.String.Text, false), "XC20");
+                Assert.True(exporter.SetSharedParameters_NBSCobie(famDoc, "Heating", "XC20"));
+                t.Commit();
+            }
+            Assert.Equal("Lorbevia_IPSXC20", fman.CurrentType.AsString(fman.get_Parameter("BIMObjectName")));
+        }
+
+        /// <summary>The size combinations of a size table's text: every row, or the one row of an item code, with its diameters, angle and size.</summary>
+        [Fact]
+        public void TheDiameterAndAngleCombinationsAreReadPerRowOfTheTable()
+        {
+            string nl = System.Environment.NewLine;
+            string csv = ";ND1##length##millimeters;ND2##length##millimeters;Bend Angle##angle##degrees;Size##other##" + nl + "XC2015;15;15;90;15 mm" + nl + "XC2022;20;20;90;22 mm" + nl;
+            List<string> Combinations(bool allCodes, string itemCode)
+            {
+                var args = new object[] { csv, allCodes, itemCode, null, null };
+                Assert.True((bool)typeof(RevitImport).GetMethod("GetDiamAngleFromCSV", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).Invoke(exporter, args));
+                return (List<string>)args[4];
+            }
+
+            Assert.Equal(new[] { "CODE_XC2015 ND1_15 ND2_15 Angle_90 Size_15 mm", "CODE_XC2022 ND1_20 ND2_20 Angle_90 Size_22 mm" }, Combinations(true, ""));
+            Assert.Equal(new[] { "CODE_XC2022 ND1_20 ND2_20 Angle_90 Size_22 mm" }, Combinations(false, "XC2022"));
+        }
+
+        /// <summary>Lengths with a decimal comma: a check valve's l1, halved per port, and a flange adapter's l1 + l2.</summary>
+        [Theory]
+        [InlineData("V909_CheckValve", "6.25")]
+        [InlineData("Flange adapter standard", "15")]
+        public void LengthsWithADecimalCommaAreReadAsDecimals(string templateKey, string expected)
+        {
+            var csvInfo = new RALRETIAClassTemplate.CSVInfoStruct { CSVHeader = "l1##length##millimeters", ETIMCode = "", ETIMMCCode = "", DrawingCode = "L1" };
+            var itemB = new AlgoliaClassItemMainB { dimensions = new List<ItemMainB_Dimension> { new ItemMainB_Dimension { label = "l1", value = "12,5" } } };
+            var itemD = new AlgoliaClassItemMainD();
+            if (templateKey != "V909_CheckValve")
+                itemD.etimmc = new List<ItemMainD_EtimMC> { new ItemMainD_EtimMC { drawingCode = "L1", value = "10,5" }, new ItemMainD_EtimMC { drawingCode = "L2", value = "4,5" } };
+            Assert.Equal(expected, exporter.GetFeatureValue(new CSVStringsStruct(), csvInfo, csvInfo.CSVHeader, "vsh-xpress-carbon", "", null, null, null, null, itemB, itemD, templateKey, "", out _, out _));
+        }
+
         [Fact]
         public void NominalAndOuterDiametersAreMappedPerAssortmentAndPipeType()
         {

@@ -77,6 +77,51 @@ namespace CalvoMex.Tests
             }
         }
 
+        /// <summary>The wizard in an imperial project for a pipe type in mm: the fittings' DN15..DN25 are 1/2"..1", whether or not the elbows' rule combines its item groups.</summary>
+        [Theory]
+        [InlineData(true)]
+        [InlineData(false)]
+        public void PipeWizardInAnImperialProjectGivesTheFittingsInchRanges(bool elbowsCombined)
+        {
+            List<RALRETIAClassItemGroups.RoutingGroup> elbowRules = RALRETIAClassItemGroups.RALRETIA_ClassItemGroupsPipingSystem["vsh-xpress-carbon"]["Elbow standard"].RoutingGroups;
+            RALRETIAClassItemGroups.RoutingGroup shipped = elbowRules[0];
+            RALRETIAClassItemGroups.RoutingGroup elbows = shipped;
+            elbows.Combined = elbowsCombined;
+            elbowRules[0] = elbows;
+            doc.DisplayUnitSystem = DisplayUnit.IMPERIAL;
+            MyGlobals.rvt_Metric = false;
+            try
+            {
+                RoutingPreferenceManager rpm = PipeWizard().RoutingPreferenceManager;
+                foreach (var group in new[] { RoutingPreferenceRuleGroupType.Elbows, RoutingPreferenceRuleGroupType.Junctions, RoutingPreferenceRuleGroupType.Transitions, RoutingPreferenceRuleGroupType.Unions })
+                    Assert.All(Enumerable.Range(0, rpm.GetNumberOfRules(group)).Select(i => (PrimarySizeCriterion)rpm.GetRule(group, i).GetCriterion(0)),
+                        size => Assert.Equal((0.5, 1.0), (Math.Round(size.MinimumSize * 12, 6), Math.Round(size.MaximumSize * 12, 6))));
+            }
+            finally
+            {
+                MyGlobals.rvt_Metric = true;
+                elbowRules[0] = shipped;
+            }
+        }
+
+        [Fact]
+        public void PipeWizardLeavesOutOnlyThePipeSizeItCannotRead()
+        {
+            Dictionary<string, RALRETIAClassPipetype.PipeInfo> pipes = RALRETIAClassPipetype.RALRETIA_ClassPipetype["EN10217-series-1"].Pipes;
+            RALRETIAClassPipetype.PipeInfo first = pipes["15"];
+            pipes["15"] = new RALRETIAClassPipetype.PipeInfo { OuterDiameter = first.OuterDiameter, WallThickness = "n/a" };
+            try
+            {
+                RoutingPreferenceManager rpm = PipeWizard().RoutingPreferenceManager;
+                var segment = (Segment)doc.GetElement(rpm.GetRule(RoutingPreferenceRuleGroupType.Segments, 0).MEPPartId);
+                Assert.Equal(new[] { 20.0, 25 }, segment.GetSizes().Select(z => Math.Round(z.NominalDiameter * MM, 1)));
+            }
+            finally
+            {
+                pipes["15"] = first;
+            }
+        }
+
         [Fact]
         public void ChangePipeTypeMovesCopperPipesAndTheirElbowOntoTheWizardsType()
         {
@@ -136,6 +181,36 @@ namespace CalvoMex.Tests
             }
             Assert.Equal(press.Id, pipe.PipeType.Id);
             Assert.Equal(expected, Math.Round(pipe.Diameter * MM, 1));
+        }
+
+        /// <summary>A press type whose two segment rules share DN65: each size is offered once and a DN50 copper pipe maps by inner diameter to DN65.</summary>
+        [Fact]
+        public void SegmentRulesSharingANominalSizeOfferItOnce()
+        {
+            Pipe pipe;
+            PipeType press;
+            using (var t = new Transaction(doc, "press type with two segments and a copper pipe"))
+            {
+                t.Start();
+                ElementId steel = Material.Create(doc, "Steel");
+                MEPSize Size(double dn, double od, double id) => new MEPSize(dn / MM, id / MM, od / MM, true, true);
+                var small = PipeSegment.Create(doc, steel, PipeScheduleType.Create(doc, "Press").Id, new List<MEPSize> { Size(50, 54, 50), Size(65, 76.1, 72.1) });
+                var large = PipeSegment.Create(doc, steel, PipeScheduleType.Create(doc, "Press large").Id, new List<MEPSize> { Size(65, 76.1, 70.3), Size(80, 88.9, 84.9) });
+                var copper = (PipeType)new FilteredElementCollector(doc).OfClass(typeof(PipeType)).First();
+                press = (PipeType)copper.Duplicate("Press");
+                press.RoutingPreferenceManager.RemoveRule(RoutingPreferenceRuleGroupType.Segments, 0);
+                foreach (Segment segment in new[] { small, large })
+                    press.RoutingPreferenceManager.AddRule(RoutingPreferenceRuleGroupType.Segments, new RoutingPreferenceRule(segment.Id, ""));
+                ElementId system = new FilteredElementCollector(doc).OfClass(typeof(PipingSystemType)).FirstElementId();
+                ElementId level = new FilteredElementCollector(doc).OfClass(typeof(Level)).FirstElementId();
+                pipe = Pipe.Create(doc, system, copper.Id, level, XYZ.Zero, new XYZ(5, 0, 0));
+                pipe.Diameter = 50 / MM;
+                Assert.Equal(new[] { "50", "65", "80" }, exporter.GetAvailableSegmentNominalSizes(press.RoutingPreferenceManager, doc).Values);
+                exporter.PipeFindCorrespondingInnerDiameter(doc, press, MappingNominalMethod.Inner, 0, false, pipe);
+                t.Commit();
+            }
+            Assert.Equal(press.Id, pipe.PipeType.Id);
+            Assert.Equal(65, Math.Round(pipe.Diameter * MM, 1));
         }
 
         [Fact]

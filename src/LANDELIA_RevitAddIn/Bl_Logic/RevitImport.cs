@@ -108,9 +108,9 @@ namespace CalvoMex.BLogic
 
                                 if (CalvoMex.Data.RALRETIAClassPipeConnection.RALRETIA_ClassPipeConnDictionary.TryGetValue(selectedPipeType, out Dictionary<string, CalvoMex.Data.RALRETIAClassPipeConnection.PipeConnectionInfo> pipeConnectionDictionary))
                                 {
-                                    bool convertOk = true;
                                     foreach (KeyValuePair<string, CalvoMex.Data.RALRETIAClassPipetype.PipeInfo> item in pipeTypeInfo.Pipes)
                                     {
+                                        bool convertOk = true;
                                         double size_nominal = 0.0;
                                         double size_inner = 0.0;
                                         double size_outer = 0.0;
@@ -347,6 +347,8 @@ namespace CalvoMex.BLogic
                     myProgressBar = new MyProgressBar(CalvoMex.GlobalClass.GUIStrings.GetGUIString("pipe wizard_generating"), itemCount);
                     myProgressBar.Show();
 
+                    try
+                    {
                     // second round, create the families for the brand series
                     // use different file than piperange due to different item filter for product group and item filter 
 
@@ -416,8 +418,12 @@ namespace CalvoMex.BLogic
                             ExportMultipleItemGroups(catSetting, csvCreateMode, selectedPipeType, brandserieFilter, productGroupList, flexPipeLegend, out fsym, ref minDiamDict, ref maxDiamDict, false);
                         }
                     }
-                    myProgressBar.Close();
-                    myProgressBar = null;
+                    }
+                    finally
+                    {
+                        myProgressBar.Close();
+                        myProgressBar = null;
+                    }
                 }
                 // based on none filtered fitting of one brandserie
                 CreatePipeType(selectedProductGroup, selectedApplication, selectedApproval, selectedConnseries, selectedPipeType, pipeConnSettings.OnlyStandardFittings, out newType, minDiamDict, maxDiamDict);
@@ -521,7 +527,7 @@ namespace CalvoMex.BLogic
         }
         private bool GetDiamAngleFromCSV(string csvString, bool allCodes, string itemCode, out string defaultDiams, out List<string> diamAngleCombinations)
         {
-            bool found = true;
+            bool found = false;
             diamAngleCombinations = new List<string>();
             defaultDiams = "";
             bool firstLine = true;
@@ -598,13 +604,13 @@ namespace CalvoMex.BLogic
                 }
                 else
                 {
-                    diamAngleCombinations = new List<string>();
                     firstLine = false;
                     int col = 0;
+                    bool addJob = allCodes;
+                    string s = "CODE_" + vec[0];
 
                     foreach (string itemCodeCand in vec)
                     {
-                        bool addJob = allCodes;
                         string parameterSetValue = itemCodeCand;
                         if (col == 0 && allCodes == false)
                         {
@@ -612,7 +618,6 @@ namespace CalvoMex.BLogic
                         }
                         if (addJob)
                         {
-                            string s = "CODE_" + itemCodeCand;
                             if (typeIdx == col)
                             {
                                 string t = " GROUP_" + itemCodeCand;
@@ -692,14 +697,17 @@ namespace CalvoMex.BLogic
                             {
                                 s += " Size_" + itemCodeCand;
                             }
-                            diamAngleCombinations.Add(s);
-                            found = true;
-                            if (allCodes == false)
-                            {
-                                break;
-                            }
                         }
                         col++;
+                    }
+                    if (addJob)
+                    {
+                        diamAngleCombinations.Add(s);
+                        found = true;
+                        if (allCodes == false)
+                        {
+                            break;
+                        }
                     }
                 }
             }
