@@ -142,7 +142,7 @@ namespace CalvoMex.BLogic
                                     Parameter Eva = fs.LookupParameter("Content_etim_connection");
                                     if (Eva != null)
                                     {
-                                        if (ConIsTubeEnd(Eva.AsString()))
+                                        if (ConIsTubeEnd(Eva.AsString() ?? ""))
                                         {
                                             ret.Add(fs);
                                         }
@@ -163,7 +163,7 @@ namespace CalvoMex.BLogic
                 Parameter Eva = fitting.Symbol.LookupParameter("Content_etim_connection");
                 if (Eva != null)
                 {
-                    if (ConIsTubeEnd(Eva.AsString()))
+                    if (ConIsTubeEnd(Eva.AsString() ?? ""))
                     {
                         return true;
                     }
@@ -206,7 +206,7 @@ namespace CalvoMex.BLogic
                     SymEV = fitting.LookupParameter("EV_Connector1");
                 }
                 if (SymEV != null) {
-                    return SymEV.AsString();
+                    return SymEV.AsString() ?? "";
                 }
             }
             return "";
