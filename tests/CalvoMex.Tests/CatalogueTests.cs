@@ -90,11 +90,8 @@ namespace CalvoMex.Tests
             List<AlgoliaClassItem> items = db.LoadItemsFromItemGroup(db.GetAlgoliaItemGroup("ig:XC20:main"), null);
             List<AlgoliaClassItemMainA> itemsA = db.LoadItemMainAsFromItemList(items);
             List<AlgoliaClassItemMainD> itemsD = db.LoadItemMainDsFromItemList(items);
-            Func<CatalogusSettings, IEnumerable<string>> kept = settings =>
-            {
-                var filter = new RALRETIAClassItemFilter(settings);
-                return items.Where((item, i) => filter.TestFilter(item, itemsA[i], itemsD[i])).Select(item => item.code);
-            };
+            Func<RALRETIAClassItemFilter, IEnumerable<string>> keptBy = filter => items.Where((item, i) => filter.TestFilter(item, itemsA[i], itemsD[i])).Select(item => item.code);
+            Func<CatalogusSettings, IEnumerable<string>> kept = settings => keptBy(new RALRETIAClassItemFilter(settings));
 
             var chosen = new CatalogusSettings(CatalogusMode.CatalogusPlace, "fitting") { selectedApplication = "Heating", onlySelectedItemGroupItems = true };
             chosen.BrandserieKey = "vsh-xpress-carbon";
@@ -107,31 +104,22 @@ namespace CalvoMex.Tests
             Assert.Equal(new[] { "XC2015", "XC2022", "XC2028" }, kept(chosen));
             chosen.selectedApplication = "Potable water";
             Assert.Empty(kept(chosen));
-        }
 
-        [Fact]
-        public void TheItemFilterKeepsTheItemsOfItsDiametersUntilClearedAndACopyReplacesThem()
-        {
-            AlgoliaData db = AlgoliaDataConnect.AlgoliaDb;
-            List<AlgoliaClassItem> items = db.LoadItemsFromItemGroup(db.GetAlgoliaItemGroup("ig:XC20:main"), null);
-            List<AlgoliaClassItemMainA> itemsA = db.LoadItemMainAsFromItemList(items);
-            List<AlgoliaClassItemMainD> itemsD = db.LoadItemMainDsFromItemList(items);
-            Func<RALRETIAClassItemFilter, IEnumerable<string>> kept = filter => items.Where((item, i) => filter.TestFilter(item, itemsA[i], itemsD[i])).Select(item => item.code);
-
+            // a pipe type's diameters: kept until cleared, and a copy replaces them
             var pipeType = new RALRETIAClassItemFilter();
             Assert.False(pipeType.ItemFilterActive());
             pipeType.SetOuterDiameterFilter(new Dictionary<string, string> { { "15", "15" }, { "20", "22" } }, true);
             Assert.True(pipeType.ItemFilterActive());
-            Assert.Equal(new[] { "XC2015", "XC2022" }, kept(pipeType));
+            Assert.Equal(new[] { "XC2015", "XC2022" }, keptBy(pipeType));
 
-            var copy = new RALRETIAClassItemFilter();
-            copy.SetOuterDiameterFilter(new Dictionary<string, string> { { "15", "15" }, { "25", "28" } }, true);
-            copy.CopyFilter(pipeType);
-            Assert.Equal(new[] { "XC2015", "XC2022" }, kept(copy));
-            copy.Clear();
-            Assert.Equal(new[] { "XC2015", "XC2022", "XC2028" }, kept(copy));
+            var copied = new RALRETIAClassItemFilter();
+            copied.SetOuterDiameterFilter(new Dictionary<string, string> { { "15", "15" }, { "25", "28" } }, true);
+            copied.CopyFilter(pipeType);
+            Assert.Equal(new[] { "XC2015", "XC2022" }, keptBy(copied));
+            copied.Clear();
+            Assert.Equal(new[] { "XC2015", "XC2022", "XC2028" }, keptBy(copied));
             pipeType.CopyFilter(null);
-            Assert.Equal(new[] { "XC2015", "XC2022", "XC2028" }, kept(pipeType));
+            Assert.Equal(new[] { "XC2015", "XC2022", "XC2028" }, keptBy(pipeType));
         }
 
         [Fact]
