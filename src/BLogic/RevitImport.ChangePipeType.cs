@@ -326,11 +326,11 @@ namespace CalvoMex.BLogic
             }
             else
             {
-                Dictionary<double, double> innerSegmentSizes = GetAvailableSegmentSizes(((PipeType)selectedPipeType).RoutingPreferenceManager, doc, true);
-                Dictionary<double, double> outerSegmentSizes = GetAvailableSegmentSizes(((PipeType)selectedPipeType).RoutingPreferenceManager, doc, false);
+                Dictionary<double, double> innerSegmentSizes = GetAvailableSegmentSizes(selectedPipeType.RoutingPreferenceManager, doc, true);
+                Dictionary<double, double> outerSegmentSizes = GetAvailableSegmentSizes(selectedPipeType.RoutingPreferenceManager, doc, false);
 
-                double oldnominalsize = (pipe as Pipe).get_Parameter(BuiltInParameter.RBS_PIPE_DIAMETER_PARAM).AsDouble(); // size of element in feet
-                double oldinnersize = (pipe as Pipe).get_Parameter(BuiltInParameter.RBS_PIPE_INNER_DIAM_PARAM).AsDouble(); // size of element in feet
+                double oldnominalsize = pipe.get_Parameter(BuiltInParameter.RBS_PIPE_DIAMETER_PARAM).AsDouble(); // size of element in feet
+                double oldinnersize = pipe.get_Parameter(BuiltInParameter.RBS_PIPE_INNER_DIAM_PARAM).AsDouble(); // size of element in feet
 
                 // overwrite nominal diameter:
                 foreach (var item in innerSegmentSizes)
@@ -437,7 +437,7 @@ namespace CalvoMex.BLogic
                 foreach (Element pipe in PipeElements)
                     ChangePipeTypeofPipe(doc, selectedPipeTypeId, selectedPipeType, MappingNominal, selectedDiameter, MappingDN60to66, pipe);
 
-                RoutingPreferenceManager rpm = (selectedPipeType as MEPCurveType).RoutingPreferenceManager;
+                RoutingPreferenceManager rpm = selectedPipeType.RoutingPreferenceManager;
 
                 // first round ( Elbow, Tee, Cross )
                 foreach (Element element in FittingsElements)

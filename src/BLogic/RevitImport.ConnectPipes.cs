@@ -118,16 +118,16 @@ namespace CalvoMex.BLogic
                                 //take the orientation of both pipe containing the near connectors
                                 if (elem2MakeHost)
                                 {
-                                    LocationCurve locPipe1 = ((Pipe)elem1 as Pipe).Location as LocationCurve;
+                                    LocationCurve locPipe1 = ((Pipe)elem1).Location as LocationCurve;
                                     XYZ locPipe1T1 = locPipe1.Curve.GetEndPoint(0);
                                     XYZ locPipe1T2 = locPipe1.Curve.GetEndPoint(1);
 
-                                    LocationCurve locPipe2 = ((Pipe)elem2 as Pipe).Location as LocationCurve;
+                                    LocationCurve locPipe2 = ((Pipe)elem2).Location as LocationCurve;
                                     XYZ locPipe2T1 = locPipe2.Curve.GetEndPoint(0);
                                     XYZ locPipe2T2 = locPipe2.Curve.GetEndPoint(1);
 
                                     XYZ pX = RevitHelperConnector.IntersectionTwoVectors(locPipe1T1, locPipe1T2, locPipe2T1, locPipe2T2);
-                                    double pipeDiameter = ((Pipe)elem2 as Pipe).get_Parameter(BuiltInParameter.RBS_PIPE_OUTER_DIAMETER).AsDouble();
+                                    double pipeDiameter = ((Pipe)elem2).get_Parameter(BuiltInParameter.RBS_PIPE_OUTER_DIAMETER).AsDouble();
 
                                     if ((pX - userCoordinate).GetLength() < pipeDiameter * 2)
                                     {
@@ -209,7 +209,7 @@ namespace CalvoMex.BLogic
                                 {
                                     if (elem1 is Pipe)
                                     {
-                                        LocationCurve loccell = ((Pipe)elem1 as Pipe).Location as LocationCurve;
+                                        LocationCurve loccell = ((Pipe)elem1).Location as LocationCurve;
                                         XYZ B1 = loccell.Curve.GetEndPoint(0);
                                         XYZ B2 = loccell.Curve.GetEndPoint(1);
 

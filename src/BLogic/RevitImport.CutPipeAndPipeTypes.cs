@@ -134,7 +134,6 @@ namespace CalvoMex.BLogic
                     {
                         userLength2 = 1000.0 * userLength2 / RevitHelperUnits.FeettoMMFact;
                     }
-                    Element pipe = userPipe;
                     PipeType userPipeType = userPipe.PipeType;
                     double actualThickness = thickness;
                     double pipeLength = userPipe.get_Parameter(BuiltInParameter.CURVE_ELEM_LENGTH).AsDouble();
@@ -147,7 +146,7 @@ namespace CalvoMex.BLogic
                             return false;
                         }
                     }
-                    Connector[] pipeConnectors = RevitHelperConnector.GetConnectorArray(pipe);
+                    Connector[] pipeConnectors = RevitHelperConnector.GetConnectorArray(userPipe);
                     var ownConnector = RevitHelperConnector.NearestConnectorTypeEnd(pipeConnectors, userCoordinate);
                     var crossConnector = RevitHelperConnector.FarthestConnector(pipeConnectors, userCoordinate);
                     //now find the attached pipes
