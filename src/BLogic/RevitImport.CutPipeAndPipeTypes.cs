@@ -90,7 +90,7 @@ namespace CalvoMex.BLogic
             }
             return maxCompareValue;
         }
-        public bool CutPipeLow(double userLength2, Pipe userPipe, XYZ userCoordinate, CutPipeMode cutMode, out string errorString)
+        public bool CutPipeLow(double cutLength, Pipe userPipe, XYZ userCoordinate, CutPipeMode cutMode, out string errorString)
         {
             Document doc = GlobalClass.MyGlobals.rvt_Document;
             // 1. Create a transaction
@@ -100,13 +100,13 @@ namespace CalvoMex.BLogic
                 try
                 {
                     bool includeFittings;
-                    bool allreadypresent = false;
-                    FamilySymbol wear = null;
+                    bool useMultiPortCoupling = false;
+                    FamilySymbol multiPortCouplingSymbol = null;
                     double thickness = 0;
                     if(cutMode == CutPipeMode.CutMultiple || cutMode == CutPipeMode.CutAtPoint)
                     {
-                        FamilySymbol wearSide;
-                        includeFittings = RevitHelperFittings.CutPipeTestDist(userPipe, out allreadypresent, out wear, out wearSide, out thickness);
+                        FamilySymbol couplingSymbol;
+                        includeFittings = RevitHelperFittings.CutPipeTestDist(userPipe, out useMultiPortCoupling, out multiPortCouplingSymbol, out couplingSymbol, out thickness);
                     }
                     else
                     {
@@ -121,18 +121,18 @@ namespace CalvoMex.BLogic
                         double distanceY = (userCoordinate - locationCurve.Curve.GetEndPoint(1)).GetLength();
                         if (distanceX < distanceY)
                         {
-                            userLength2 = distanceX;
+                            cutLength = distanceX;
                             cutpoint = locationCurve.Curve.GetEndPoint(1);
                         }
                         else
                         {
-                            userLength2 = distanceY;
+                            cutLength = distanceY;
                             cutpoint = locationCurve.Curve.GetEndPoint(0);
                         }
                     }
                     else if (GlobalClass.MyGlobals.rvt_Metric)
                     {
-                        userLength2 = 1000.0 * userLength2 / RevitHelperUnits.FeettoMMFact;
+                        cutLength = 1000.0 * cutLength / RevitHelperUnits.FeettoMMFact;
                     }
                     PipeType userPipeType = userPipe.PipeType;
                     double actualThickness = thickness;
@@ -140,7 +140,7 @@ namespace CalvoMex.BLogic
                     double pipeDiameter = userPipe.Diameter;
                     if (cutMode == CutPipeMode.CutMultiple)
                     {
-                        if (pipeLength <= userLength2 + actualThickness)
+                        if (pipeLength <= cutLength + actualThickness)
                         {
                             errorString = GUIStrings.GetGUIString("error_cut_lenght");
                             return false;
@@ -184,13 +184,13 @@ namespace CalvoMex.BLogic
                         int numberofpipes;
                         if (cutMode == CutPipeMode.CutMultiple)
                         {
-                            numberofpipes = Convert.ToInt16(Math.Truncate(pipeLength / (userLength2 + actualThickness)));
+                            numberofpipes = Convert.ToInt16(Math.Truncate(pipeLength / (cutLength + actualThickness)));
                         }
                         else
                         {
                             numberofpipes = 1;
                         }
-                        double remainder = pipeLength % (userLength2 + actualThickness);
+                        double remainder = pipeLength % (cutLength + actualThickness);
                         if (remainder == 0)
                         {
                             numberofpipes -= 1;
@@ -198,17 +198,17 @@ namespace CalvoMex.BLogic
                         int totalpipes = numberofpipes + 1;
 
                         Autodesk.Revit.DB.Plumbing.Pipe[] newPipes = new Autodesk.Revit.DB.Plumbing.Pipe[totalpipes];
-                        double dij = userLength2 + actualThickness;
-                        double dij2 = userLength2 + 0.5 * actualThickness;
+                        double stepLength = cutLength + actualThickness;
+                        double firstStepLength = cutLength + 0.5 * actualThickness;
                         if (remainder < minimalDistance && remainder != 0)
                         {
                             double difference = minimalDistance - remainder;
-                            dij = userLength2 + actualThickness - difference;
-                            dij2 = userLength2 + 0.5 * actualThickness - difference;
+                            stepLength = cutLength + actualThickness - difference;
+                            firstStepLength = cutLength + 0.5 * actualThickness - difference;
                             remainder = minimalDistance;
                         }
-                        XYZ evkoordA = new XYZ(0, 0, 0);
-                        evkoordA = ownConnector.Origin;
+                        XYZ segmentStart = new XYZ(0, 0, 0);
+                        segmentStart = ownConnector.Origin;
                         XYZ newendpoint = new XYZ(0, 0, 0);
                         for (int i = 0; i < totalpipes; i++)
                         {
@@ -228,26 +228,26 @@ namespace CalvoMex.BLogic
                                 {
                                     if (i == 0)
                                     {
-                                        newendpoint *= dij2;
+                                        newendpoint *= firstStepLength;
                                     }
                                     else
                                     {
-                                        newendpoint *= dij;
+                                        newendpoint *= stepLength;
                                     }
                                 }
                                 else if (i == 0)
                                 {
-                                    newendpoint *= userLength2 + 0.5 * actualThickness;
+                                    newendpoint *= cutLength + 0.5 * actualThickness;
                                 }
                                 else
                                 {
-                                    newendpoint *= (userLength2 + actualThickness);
+                                    newendpoint *= (cutLength + actualThickness);
                                 }
-                                newendpoint += evkoordA;
+                                newendpoint += segmentStart;
                             }
-                            newPipes[i] = Autodesk.Revit.DB.Plumbing.Pipe.Create(doc, userPipe.MEPSystem.GetTypeId(), userPipeType.Id, userPipe.ReferenceLevel.Id, evkoordA, newendpoint);
+                            newPipes[i] = Autodesk.Revit.DB.Plumbing.Pipe.Create(doc, userPipe.MEPSystem.GetTypeId(), userPipeType.Id, userPipe.ReferenceLevel.Id, segmentStart, newendpoint);
                             newPipes[i].get_Parameter(BuiltInParameter.RBS_PIPE_DIAMETER_PARAM).Set(userPipe.Diameter);
-                            evkoordA = newendpoint;
+                            segmentStart = newendpoint;
                         }
 
                         if (includeFittings)
@@ -256,41 +256,41 @@ namespace CalvoMex.BLogic
                             {
                                 Connector[] newendpointConnectors = RevitHelperConnector.GetConnectorArray(newPipes[i]);
                                 Connector[] endpointConnectors = RevitHelperConnector.GetConnectorArray(newPipes[i + 1]);
-                                Connector evkoppA = RevitHelperConnector.NearestConnector(newendpointConnectors, coordinate2);
-                                Connector evkoppB = RevitHelperConnector.NearestConnector(endpointConnectors, coordinate1);
-                                Connector crossevko1 = RevitHelperConnector.FarthestConnector(newendpointConnectors, coordinate2);
-                                Connector crossevko2 = RevitHelperConnector.FarthestConnector(endpointConnectors, coordinate1);
+                                Connector endConnector = RevitHelperConnector.NearestConnector(newendpointConnectors, coordinate2);
+                                Connector nextStartConnector = RevitHelperConnector.NearestConnector(endpointConnectors, coordinate1);
+                                Connector startConnector = RevitHelperConnector.FarthestConnector(newendpointConnectors, coordinate2);
+                                Connector nextEndConnector = RevitHelperConnector.FarthestConnector(endpointConnectors, coordinate1);
                                 try
                                 {
-                                    if (!allreadypresent)
+                                    if (!useMultiPortCoupling)
                                     {
-                                        doc.Create.NewUnionFitting(evkoppA, evkoppB);
+                                        doc.Create.NewUnionFitting(endConnector, nextStartConnector);
                                     }
-                                    else if (wear != null)
+                                    else if (multiPortCouplingSymbol != null)
                                     {
-                                        XYZ weardirection = new XYZ(0, 0, 0);
-                                        LocationCurve evkoordocation = newPipes[i].Location as LocationCurve;
-                                        Line evkeLine = Line.CreateBound(evkoordocation.Curve.GetEndPoint(0), evkoordocation.Curve.GetEndPoint(1));
-                                        FamilyInstance inciden = RevitHelperFittings.AddMultiPortCoupling(doc, wear, evkoppA.Origin - weardirection, evkeLine.Direction, userPipe.ReferenceLevel, userPipe.Diameter);
-                                        if (inciden != null)
+                                        XYZ couplingOffset = new XYZ(0, 0, 0);
+                                        LocationCurve pipeLocation = newPipes[i].Location as LocationCurve;
+                                        Line pipeLine = Line.CreateBound(pipeLocation.Curve.GetEndPoint(0), pipeLocation.Curve.GetEndPoint(1));
+                                        FamilyInstance coupling = RevitHelperFittings.AddMultiPortCoupling(doc, multiPortCouplingSymbol, endConnector.Origin - couplingOffset, pipeLine.Direction, userPipe.ReferenceLevel, userPipe.Diameter);
+                                        if (coupling != null)
                                         {
                                             doc.Regenerate();
-                                            Connector[] incidenConnectors = RevitHelperConnector.GetConnectorArray(inciden);
+                                            Connector[] couplingConnectors = RevitHelperConnector.GetConnectorArray(coupling);
                                             Connector sizeParameterConnector;
 
                                             if (thickness == 0)
                                             {
-                                                sizeParameterConnector = RevitHelperConnector.NearestConnectorAndNotAlreadyFoundId(incidenConnectors, crossevko1.Origin, 2);
+                                                sizeParameterConnector = RevitHelperConnector.NearestConnectorAndNotAlreadyFoundId(couplingConnectors, startConnector.Origin, 2);
                                             }
                                             else
                                             {
-                                                sizeParameterConnector = RevitHelperConnector.NearestConnector(incidenConnectors, crossevko1.Origin);
+                                                sizeParameterConnector = RevitHelperConnector.NearestConnector(couplingConnectors, startConnector.Origin);
                                             }
-                                            Connector nextIncidenConnector = RevitHelperConnector.NearestConnectorAndNotAlreadyFoundId(incidenConnectors, crossevko2.Origin, sizeParameterConnector.Id);
-                                            evkoppA.ConnectTo(sizeParameterConnector);
-                                            evkoppA.Origin = sizeParameterConnector.Origin;
-                                            evkoppB.ConnectTo(nextIncidenConnector);
-                                            evkoppB.Origin = nextIncidenConnector.Origin;
+                                            Connector nextCouplingConnector = RevitHelperConnector.NearestConnectorAndNotAlreadyFoundId(couplingConnectors, nextEndConnector.Origin, sizeParameterConnector.Id);
+                                            endConnector.ConnectTo(sizeParameterConnector);
+                                            endConnector.Origin = sizeParameterConnector.Origin;
+                                            nextStartConnector.ConnectTo(nextCouplingConnector);
+                                            nextStartConnector.Origin = nextCouplingConnector.Origin;
                                         }
                                     }
                                 }
@@ -317,11 +317,11 @@ namespace CalvoMex.BLogic
                     {
                         if (cutMode == CutPipeMode.ForceMinLength)
                         {
-                            userLength2 = GetMinimalPipeLength(userPipe, attachedConnector1, attachedConnector2) + 0.5 * actualThickness;
+                            cutLength = GetMinimalPipeLength(userPipe, attachedConnector1, attachedConnector2) + 0.5 * actualThickness;
                         }
 
                         XYZ cutDirectionVector = ownConnector.CoordinateSystem.BasisZ;
-                        cutDirectionVector *= -userLength2;
+                        cutDirectionVector *= -cutLength;
                         XYZ newPoint = ownConnector.Origin;
                         XYZ newEndpoint = ownConnector.Origin + cutDirectionVector;
                         LocationCurve pipeLocationCurve = userPipe.Location as LocationCurve;
@@ -332,7 +332,7 @@ namespace CalvoMex.BLogic
                             if (attachedConnector2 != null && attachedConnector2.Origin.DistanceTo(endPoint) < attachedConnector2.Origin.DistanceTo(startPoint))
                             {
                                 cutDirectionVector = ownConnector.CoordinateSystem.BasisZ;
-                                cutDirectionVector *= pipeLength - userLength2;
+                                cutDirectionVector *= pipeLength - cutLength;
                                 ElementTransformUtils.MoveElement(doc, attachedConnector2.Owner.Id, cutDirectionVector);
                             }
                             else
@@ -345,7 +345,7 @@ namespace CalvoMex.BLogic
                             if (attachedConnector2 != null && attachedConnector2.Origin.DistanceTo(startPoint) < attachedConnector2.Origin.DistanceTo(endPoint))
                             {
                                 cutDirectionVector = ownConnector.CoordinateSystem.BasisZ;
-                                cutDirectionVector *= pipeLength - userLength2;
+                                cutDirectionVector *= pipeLength - cutLength;
                                 ElementTransformUtils.MoveElement(doc, attachedConnector2.Owner.Id, cutDirectionVector);
                             }
                             else
@@ -366,7 +366,7 @@ namespace CalvoMex.BLogic
                 return true;
             }
         }
-        public bool CutPipe(double userLength2, Pipe userPipe, XYZ userCoordinate, CutPipeMode cutMode, out string errorString)
+        public bool CutPipe(double cutLength, Pipe userPipe, XYZ userCoordinate, CutPipeMode cutMode, out string errorString)
         {
             Document doc = GlobalClass.MyGlobals.rvt_Document;
             using (TransactionGroup t = new TransactionGroup(doc))
@@ -374,7 +374,7 @@ namespace CalvoMex.BLogic
                 t.Start("cut pipe low");
                 try
                 {
-                    if (CutPipeLow(userLength2, userPipe, userCoordinate, cutMode, out errorString))
+                    if (CutPipeLow(cutLength, userPipe, userCoordinate, cutMode, out errorString))
                     {
                         t.Assimilate();
                         errorString = "";
@@ -434,9 +434,9 @@ namespace CalvoMex.BLogic
                     }
                     else
                     {
-                        double hulp12 = mepSize.NominalDiameter * RevitHelperUnits.FeettoInchFact;
-                        nominalDiameterText = hulp12.ToString(CultureInfo.InvariantCulture);
-                        if (RevitHelperUnits.Doub2InchFractionString.TryGetValue(hulp12, out string inchvalue))
+                        double inchSize = mepSize.NominalDiameter * RevitHelperUnits.FeettoInchFact;
+                        nominalDiameterText = inchSize.ToString(CultureInfo.InvariantCulture);
+                        if (RevitHelperUnits.Doub2InchFractionString.TryGetValue(inchSize, out string inchvalue))
                         {
                             nominalDiameterText = inchvalue;
                         }
@@ -543,16 +543,16 @@ namespace CalvoMex.BLogic
         }
         public bool PipeTypeRoutingCatalogusSettings(Document doc, PipeType pipeType, ref CatalogusSettings settings)
         {
-            RoutingPreferenceRuleGroupType prmd = RoutingPreferenceRuleGroupType.Unions;
+            RoutingPreferenceRuleGroupType groupType = RoutingPreferenceRuleGroupType.Unions;
             RoutingPreferenceManager rpm = pipeType.RoutingPreferenceManager;
-            int numberOfRules = rpm.GetNumberOfRules(prmd);
+            int numberOfRules = rpm.GetNumberOfRules(groupType);
             bool returnvalue = false;
             if (numberOfRules > 0)
             {
                 bool first = true;
                 for (int i = (numberOfRules - 1); i != -1; i--)
                 {
-                    RoutingPreferenceRule rule = rpm.GetRule(prmd, i);
+                    RoutingPreferenceRule rule = rpm.GetRule(groupType, i);
                     ElementId elementid = rule.MEPPartId;
                     Element memp = doc.GetElement(elementid);
                     if (memp != null)
@@ -604,9 +604,9 @@ namespace CalvoMex.BLogic
                 }
                 else
                 {
-                    double hulp12 = size * RevitHelperUnits.FeettoInchFact;
-                    returnValue = hulp12.ToString(CultureInfo.InvariantCulture);
-                    if (RevitHelperUnits.Doub2InchFractionString.TryGetValue(hulp12, out string inchvalue))
+                    double inchSize = size * RevitHelperUnits.FeettoInchFact;
+                    returnValue = inchSize.ToString(CultureInfo.InvariantCulture);
+                    if (RevitHelperUnits.Doub2InchFractionString.TryGetValue(inchSize, out string inchvalue))
                     {
                         returnValue = inchvalue;
                     }
@@ -631,9 +631,9 @@ namespace CalvoMex.BLogic
                 }
                 else
                 {
-                    double hulp12 = size * RevitHelperUnits.FeettoInchFact;
-                    pipediamstring = hulp12.ToString(CultureInfo.InvariantCulture);
-                    if (RevitHelperUnits.Doub2InchFractionString.TryGetValue(hulp12, out string inchvalue))
+                    double inchSize = size * RevitHelperUnits.FeettoInchFact;
+                    pipediamstring = inchSize.ToString(CultureInfo.InvariantCulture);
+                    if (RevitHelperUnits.Doub2InchFractionString.TryGetValue(inchSize, out string inchvalue))
                     {
                         pipediamstring = inchvalue;
                     }
@@ -647,9 +647,9 @@ namespace CalvoMex.BLogic
                     }
                     else
                     {
-                        double hulp12 = mepsize.NominalDiameter * RevitHelperUnits.FeettoInchFact;
-                        stringvalue = hulp12.ToString(CultureInfo.InvariantCulture);
-                        if (RevitHelperUnits.Doub2InchFractionString.TryGetValue(hulp12, out string inchvalue))
+                        double inchSize = mepsize.NominalDiameter * RevitHelperUnits.FeettoInchFact;
+                        stringvalue = inchSize.ToString(CultureInfo.InvariantCulture);
+                        if (RevitHelperUnits.Doub2InchFractionString.TryGetValue(inchSize, out string inchvalue))
                         {
                             stringvalue = inchvalue;
                         }
