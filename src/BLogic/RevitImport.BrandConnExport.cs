@@ -15,43 +15,43 @@ namespace CalvoMex.BLogic
             {
                 if (info.CSVHeader.StartsWith("CV"))
                 {
-                    string tmp = "";
+                    string cvValue = "";
                     string found = "";
                     if (itemD.FindEtimMCValue(info, metric, false, out found))
                     {
-                        tmp = found;
+                        cvValue = found;
                     }
                     else if (itemD.FindEtimByCode(info.ETIMCode, metric, false, out found))
                     {
-                        tmp = found;
+                        cvValue = found;
                     }
                     // kleppen worden gecodeerd alsof het klep orificegroep is
                     if (templateKey.Equals("ButterflyValve"))
                     {
                         if (item.groupCode.Equals("V905") || item.groupCode.Equals("V905G"))
                         {
-                            tmp = "EV022710";
+                            cvValue = "EV022710";
                         }
                         else if (item.groupCode.Equals("V906") || item.groupCode.Equals("V906G"))
                         {
-                            tmp = "EV020254";  
+                            cvValue = "EV020254";  
                         }
                     }
                     else if (templateKey.Equals("V909_CheckValve"))
                     {
-                        tmp = "EV020254";
+                        cvValue = "EV020254";
                     }
-                    if (!tmp.Equals(""))
+                    if (!cvValue.Equals(""))
                     {
-                        tmp = tmp.ToUpper();
+                        cvValue = cvValue.ToUpper();
                         if (info.CSVHeader[2].ToString().Equals("1"))
-                        { csvStrings.CV1String = tmp; csvStrings.Do1NominalOuter = (nominalUseOuter && CheckCVNominalOuter(csvStrings.CV1String)); }
+                        { csvStrings.CV1String = cvValue; csvStrings.Do1NominalOuter = (nominalUseOuter && CheckCVNominalOuter(csvStrings.CV1String)); }
                         else if (info.CSVHeader[2].ToString().Equals("2"))
-                        { csvStrings.CV2String = tmp; csvStrings.Do2NominalOuter = (nominalUseOuter && CheckCVNominalOuter(csvStrings.CV2String)); }
+                        { csvStrings.CV2String = cvValue; csvStrings.Do2NominalOuter = (nominalUseOuter && CheckCVNominalOuter(csvStrings.CV2String)); }
                         else if (info.CSVHeader[2].ToString().Equals("3"))
-                        { csvStrings.CV3String = tmp; csvStrings.Do3NominalOuter = (nominalUseOuter && CheckCVNominalOuter(csvStrings.CV3String)); }
+                        { csvStrings.CV3String = cvValue; csvStrings.Do3NominalOuter = (nominalUseOuter && CheckCVNominalOuter(csvStrings.CV3String)); }
                         else if (info.CSVHeader[2].ToString().Equals("4"))
-                        { csvStrings.CV4String = tmp; csvStrings.Do4NominalOuter = (nominalUseOuter && CheckCVNominalOuter(csvStrings.CV4String)); }
+                        { csvStrings.CV4String = cvValue; csvStrings.Do4NominalOuter = (nominalUseOuter && CheckCVNominalOuter(csvStrings.CV4String)); }
                     }
                 }
             }
@@ -63,15 +63,15 @@ namespace CalvoMex.BLogic
             {
                 if (info.CSVHeader.StartsWith("Do"))
                 {
-                    string tmp = "0";
+                    string doValue = "0";
                     string found = "";
                     if (itemD.FindEtimMCValue(info, metric, true, out found))
                     {
-                        tmp = found;
+                        doValue = found;
                     }
                     else if (itemD.FindEtimByCode(info.ETIMCode, metric, true, out found))
                     {
-                        tmp = found;
+                        doValue = found;
                     }
                     else if (templateKey.Equals("Mechanical tee"))
                     {
@@ -91,7 +91,7 @@ namespace CalvoMex.BLogic
                                             string res = RALRETIAClassPipetype.GetSinglePipetypeDiameterConverted("EN10217-series-1", found);
                                             if (found.Equals(res) == false)
                                             {
-                                                tmp = res;
+                                                doValue = res;
                                             }
                                         }
                                         break;
@@ -101,50 +101,50 @@ namespace CalvoMex.BLogic
                         }
                     }
                     // V909 is always given in inch
-                    else if (templateKey.Equals("V909_CheckValve") && itemB.FindDimensionKey("d1", out tmp))
+                    else if (templateKey.Equals("V909_CheckValve") && itemB.FindDimensionKey("d1", out doValue))
                     {
-                        tmp = tmp.Replace(",", ".");
+                        doValue = doValue.Replace(",", ".");
                     }
-                    if (tmp.EndsWith("\"", StringComparison.InvariantCultureIgnoreCase) || tmp.EndsWith("inch", StringComparison.InvariantCultureIgnoreCase))
+                    if (doValue.EndsWith("\"", StringComparison.InvariantCultureIgnoreCase) || doValue.EndsWith("inch", StringComparison.InvariantCultureIgnoreCase))
                     {
                         if (itemD.FindEtimMCValue(info, metric, false, out found))
                         {
-                            string metrictmp = RevitHelperUnits.ETIMInchtoMM(found, GlobalClass.MyGlobals.MyUserSettings.Assortment);
-                            if (!metrictmp.Equals(""))
+                            string metricValue = RevitHelperUnits.ETIMInchtoMM(found, GlobalClass.MyGlobals.MyUserSettings.Assortment);
+                            if (!metricValue.Equals(""))
                             {
-                                tmp = metrictmp;
+                                doValue = metricValue;
                             }
                         }
                         else if (itemD.FindEtimByCode(info.ETIMCode, metric, false, out found))
                         {
-                            string metrictmp = RevitHelperUnits.ETIMInchtoMM(found, GlobalClass.MyGlobals.MyUserSettings.Assortment);
-                            if (!metrictmp.Equals(""))
+                            string metricValue = RevitHelperUnits.ETIMInchtoMM(found, GlobalClass.MyGlobals.MyUserSettings.Assortment);
+                            if (!metricValue.Equals(""))
                             {
-                                tmp = metrictmp;
+                                doValue = metricValue;
                             }
                         }
                     }
 
-                    tmp = tmp.Replace(",", ".");
+                    doValue = doValue.Replace(",", ".");
                     if (info.CSVHeader[2].ToString().Equals("1"))
                     {
-                        csvStrings.Do1String = tmp;
-                        csvStrings.ND1String = tmp;
+                        csvStrings.Do1String = doValue;
+                        csvStrings.ND1String = doValue;
                     }
                     else if (info.CSVHeader[2].ToString().Equals("2"))
                     {
-                        csvStrings.Do2String = tmp;
-                        csvStrings.ND2String = tmp;
+                        csvStrings.Do2String = doValue;
+                        csvStrings.ND2String = doValue;
                     }
                     else if (info.CSVHeader[2].ToString().Equals("3"))
                     {
-                        csvStrings.Do3String = tmp;
-                        csvStrings.ND3String = tmp;
+                        csvStrings.Do3String = doValue;
+                        csvStrings.ND3String = doValue;
                     }
                     else if (info.CSVHeader[2].ToString().Equals("4"))
                     {
-                        csvStrings.Do4String = tmp;
-                        csvStrings.ND4String = tmp;
+                        csvStrings.Do4String = doValue;
+                        csvStrings.ND4String = doValue;
                     }
                 }
             }
@@ -152,8 +152,8 @@ namespace CalvoMex.BLogic
             {
                 if (info.CSVHeader.StartsWith("DN"))
                 {
-                    string tmp2 = "";
-                    string tmp = "";
+                    string ndValue = "";
+                    string dnValue = "";
                     if (info.CSVHeader[2].ToString().Equals("1"))
                     {
                         if (CheckCVNominalOuter(csvStrings.CV1String) == true)
@@ -161,10 +161,10 @@ namespace CalvoMex.BLogic
                             if (CVFlanged.Contains(csvStrings.CV1String))
                             {
                                 bool isRange = false;
-                                if (FindEtimNominalDiameterValue(csvStrings, itemB, itemD, templateKey, info, info.CSVHeader, metric, true, brandserieKey, out tmp, out isRange) && !tmp.Equals(""))
+                                if (FindEtimNominalDiameterValue(csvStrings, itemB, itemD, templateKey, info, info.CSVHeader, metric, true, brandserieKey, out dnValue, out isRange) && !dnValue.Equals(""))
                                 {
-                                    tmp2 = tmp.Replace(",", ".");
-                                    csvStrings.ND1String = tmp2;
+                                    ndValue = dnValue.Replace(",", ".");
+                                    csvStrings.ND1String = ndValue;
                                     // Is used to skip nominaluouter adjustment.
                                     csvStrings.Do1NominalOuterByDNtoInch = true;
                                 }
@@ -172,25 +172,25 @@ namespace CalvoMex.BLogic
                             else if (CVThreaded.Contains(csvStrings.CV1String) && templateKey.Equals("Mechanical tee") == false)
                             {
                                 bool isRange = false;
-                                if (FindEtimNominalDiameterValue(csvStrings, itemB, itemD, templateKey, info, info.CSVHeader, metric, true, brandserieKey, out tmp, out isRange))
+                                if (FindEtimNominalDiameterValue(csvStrings, itemB, itemD, templateKey, info, info.CSVHeader, metric, true, brandserieKey, out dnValue, out isRange))
                                 {
                                     if (nominalUseOuterDN) // pipe 
                                     {
-                                        if (!tmp.Equals(""))
+                                        if (!dnValue.Equals(""))
                                         {
-                                            tmp2 = tmp.Replace(",", ".");
-                                            csvStrings.ND1String = tmp2;
+                                            ndValue = dnValue.Replace(",", ".");
+                                            csvStrings.ND1String = ndValue;
                                             // Is used to skip nominaluouter adjustment.
                                             csvStrings.Do1NominalOuterByDNtoInch = true;
                                         }
                                     }
                                     else // standard assortment.
                                     {
-                                        tmp2 = RevitHelperUnits.NominalMMtoInchinMM(tmp);
-                                        if (!tmp2.Equals(""))
+                                        ndValue = RevitHelperUnits.NominalMMtoInchinMM(dnValue);
+                                        if (!ndValue.Equals(""))
                                         {
-                                            tmp2 = tmp2.Replace(",", ".");
-                                            csvStrings.ND1String = tmp2;
+                                            ndValue = ndValue.Replace(",", ".");
+                                            csvStrings.ND1String = ndValue;
                                             // Is used to skip nominaluouter adjustment.
                                             csvStrings.Do1NominalOuterByDNtoInch = true;
                                         }
@@ -206,10 +206,10 @@ namespace CalvoMex.BLogic
                             if (CVFlanged.Contains(csvStrings.CV2String))
                             {
                                 bool isRange = false;
-                                if (FindEtimNominalDiameterValue(csvStrings, itemB, itemD, templateKey, info, info.CSVHeader, metric, true, brandserieKey, out tmp, out isRange) && !tmp.Equals(""))
+                                if (FindEtimNominalDiameterValue(csvStrings, itemB, itemD, templateKey, info, info.CSVHeader, metric, true, brandserieKey, out dnValue, out isRange) && !dnValue.Equals(""))
                                 {
-                                    tmp2 = tmp.Replace(",", ".");
-                                    csvStrings.ND2String = tmp2;
+                                    ndValue = dnValue.Replace(",", ".");
+                                    csvStrings.ND2String = ndValue;
                                     // Is used to skip nominaluouter adjustment.
                                     csvStrings.Do2NominalOuterByDNtoInch = true;
                                 }
@@ -217,25 +217,25 @@ namespace CalvoMex.BLogic
                             else if (CVThreaded.Contains(csvStrings.CV2String) && templateKey.Equals("Mechanical tee") == false)
                             {
                                 bool isRange = false;
-                                if (FindEtimNominalDiameterValue(csvStrings, itemB, itemD, templateKey, info, info.CSVHeader, metric, true, brandserieKey, out tmp, out isRange))
+                                if (FindEtimNominalDiameterValue(csvStrings, itemB, itemD, templateKey, info, info.CSVHeader, metric, true, brandserieKey, out dnValue, out isRange))
                                 {
                                     if (nominalUseOuterDN) // pipe 
                                     {
-                                        if (!tmp.Equals(""))
+                                        if (!dnValue.Equals(""))
                                         {
-                                            tmp2 = tmp.Replace(",", ".");
-                                            csvStrings.ND2String = tmp2;
+                                            ndValue = dnValue.Replace(",", ".");
+                                            csvStrings.ND2String = ndValue;
                                             // Is used to skip nominaluouter adjustment.
                                             csvStrings.Do2NominalOuterByDNtoInch = true;
                                         }
                                     }
                                     else // standard assortment.
                                     {
-                                        tmp2 = RevitHelperUnits.NominalMMtoInchinMM(tmp);
-                                        if (!tmp2.Equals(""))
+                                        ndValue = RevitHelperUnits.NominalMMtoInchinMM(dnValue);
+                                        if (!ndValue.Equals(""))
                                         {
-                                            tmp2 = tmp2.Replace(",", ".");
-                                            csvStrings.ND2String = tmp2;
+                                            ndValue = ndValue.Replace(",", ".");
+                                            csvStrings.ND2String = ndValue;
                                             // Is used to skip nominaluouter adjustment.
                                             csvStrings.Do2NominalOuterByDNtoInch = true;
                                         }
@@ -249,23 +249,23 @@ namespace CalvoMex.BLogic
                         if (CheckCVNominalOuter(csvStrings.CV3String) == true && CVThreaded.Contains(csvStrings.CV3String))
                         {
                             bool isRange = false;
-                            if (FindEtimNominalDiameterValue(csvStrings, itemB, itemD, templateKey, info, info.CSVHeader, metric, true, brandserieKey, out tmp, out isRange))
+                            if (FindEtimNominalDiameterValue(csvStrings, itemB, itemD, templateKey, info, info.CSVHeader, metric, true, brandserieKey, out dnValue, out isRange))
                             {
                                 if (nominalUseOuterDN) // pipe 
                                 {
-                                    if (!tmp.Equals(""))
+                                    if (!dnValue.Equals(""))
                                     {
-                                        tmp2 = tmp.Replace(",", ".");
-                                        csvStrings.ND3String = tmp2;
+                                        ndValue = dnValue.Replace(",", ".");
+                                        csvStrings.ND3String = ndValue;
                                     }
                                 }
                                 else // standard assortment.
                                 {
-                                    tmp2 = RevitHelperUnits.NominalMMtoInchinMM(tmp);
-                                    if (!tmp2.Equals(""))
+                                    ndValue = RevitHelperUnits.NominalMMtoInchinMM(dnValue);
+                                    if (!ndValue.Equals(""))
                                     {
-                                        tmp2 = tmp2.Replace(",", ".");
-                                        csvStrings.ND3String = tmp2;
+                                        ndValue = ndValue.Replace(",", ".");
+                                        csvStrings.ND3String = ndValue;
                                     }
                                 }
                             }
@@ -276,23 +276,23 @@ namespace CalvoMex.BLogic
                         if (CheckCVNominalOuter(csvStrings.CV4String) == true && CVThreaded.Contains(csvStrings.CV4String))
                         {
                             bool isRange = false;
-                            if (FindEtimNominalDiameterValue(csvStrings, itemB, itemD, templateKey, info, info.CSVHeader, metric, true, brandserieKey, out tmp, out isRange))
+                            if (FindEtimNominalDiameterValue(csvStrings, itemB, itemD, templateKey, info, info.CSVHeader, metric, true, brandserieKey, out dnValue, out isRange))
                             {
                                 if (nominalUseOuterDN) // pipe 
                                 {
-                                    if (!tmp.Equals(""))
+                                    if (!dnValue.Equals(""))
                                     {
-                                        tmp2 = tmp.Replace(",", ".");
-                                        csvStrings.ND4String = tmp2;
+                                        ndValue = dnValue.Replace(",", ".");
+                                        csvStrings.ND4String = ndValue;
                                     }
                                 }
                                 else // standard assortment.
                                 {
-                                    tmp2 = RevitHelperUnits.NominalMMtoInchinMM(tmp);
-                                    if (!tmp2.Equals(""))
+                                    ndValue = RevitHelperUnits.NominalMMtoInchinMM(dnValue);
+                                    if (!ndValue.Equals(""))
                                     {
-                                        tmp2 = tmp2.Replace(",", ".");
-                                        csvStrings.ND4String = tmp2;
+                                        ndValue = ndValue.Replace(",", ".");
+                                        csvStrings.ND4String = ndValue;
                                     }
                                 }
                             }
@@ -558,10 +558,10 @@ namespace CalvoMex.BLogic
             retVal.brandseries = RALRETIAClassBrandSeries.GetAlgoliaBrandSerie(brandserieKey);
             retVal.colors = new List<string>();
             retVal.materials = new List<string>();
-            string tmp = RALRETIAClassPipetype.GetPipetypeItemEtimColorCode(selectedPipeType);
-            if (tmp != null && !tmp.Equals(""))
+            string colorCode = RALRETIAClassPipetype.GetPipetypeItemEtimColorCode(selectedPipeType);
+            if (colorCode != null && !colorCode.Equals(""))
             {
-                retVal.colors.Add(tmp);
+                retVal.colors.Add(colorCode);
             }
             else if (!RALRETIAClassPipetype.GetPipetypeItemEtimMaterialCode(selectedPipeType).Equals(""))
             {
@@ -574,7 +574,7 @@ namespace CalvoMex.BLogic
             CatalogusSettings settings,
             string itemCollection,
             RALRETIAClassItemFilter itemFilter,
-            List<AlgoliaClassItemGroup> SelecteItemGroupList,
+            List<AlgoliaClassItemGroup> selectedItemGroupList,
             out List<FamilySymbol> symList,    
             ref Dictionary<string, string> minDiamDict,
             ref Dictionary<string, string> maxDiamDict,
@@ -602,7 +602,7 @@ namespace CalvoMex.BLogic
                     foreach (KeyValuePair<string, RALRETIAClassItemGroups.RoutingGroupList> techSubGroup in techSubGroupDict)
                     {
                         string templateKey = techSubGroup.Key;
-                        if (SelecteItemGroupList != null ||
+                        if (selectedItemGroupList != null ||
                             RALRETIAClassTemplate.TestTemplateProductGroup(templateKey, settings.selectedProductGroup))
                         {
                             int groupCounter = 0;
@@ -618,13 +618,13 @@ namespace CalvoMex.BLogic
                                         {
                                             AlgoliaClassItemGroup itemGroup;
                                             itemGroups.Clear();
-                                            bool useThis = (SelecteItemGroupList == null);
-                                            CSVCreateMode famMode = CSVCreateMode.CSVFromItemGroups;
+                                            bool useThis = (selectedItemGroupList == null);
+                                            CSVCreateMode csvMode = CSVCreateMode.CSVFromItemGroups;
 
                                             if (RALRETIAClassBrandSeries.BrandSerieIsGeneric(brandserieKey))
                                             {
                                                 itemGroup = this.CreateGenericItemGroup(conItemGroup, brandserieKey);
-                                                famMode = CSVCreateMode.CSVFromResource;
+                                                csvMode = CSVCreateMode.CSVFromResource;
                                             }
                                             else
                                             {
@@ -633,9 +633,9 @@ namespace CalvoMex.BLogic
                                         
                                             if (itemGroup != null)
                                             {
-                                                if (SelecteItemGroupList != null && useThis == false)
+                                                if (selectedItemGroupList != null && useThis == false)
                                                 {
-                                                    useThis = (SelecteItemGroupList.Find(i => i.distinctID == itemGroup.distinctID) != null);
+                                                    useThis = (selectedItemGroupList.Find(i => i.distinctID == itemGroup.distinctID) != null);
                                                 }
                                                 itemGroups.Add(itemGroup);
                                             }
@@ -644,7 +644,7 @@ namespace CalvoMex.BLogic
                                             {
                                                 string minDiamStr;
                                                 string maxDiamStr;
-                                                if (mode != FamilyCreateMode.CreateNothing && mode != FamilyCreateMode.CountNumber && this.CreateFamily(settings, famMode, itemFilter, templateKey, itemGroups, nominalUseOuter, nominalUseOuterDN, out sym, out minDiamStr, out maxDiamStr, out diamAngleCombinations, indexnumb, totlnumb, mode))
+                                                if (mode != FamilyCreateMode.CreateNothing && mode != FamilyCreateMode.CountNumber && this.CreateFamily(settings, csvMode, itemFilter, templateKey, itemGroups, nominalUseOuter, nominalUseOuterDN, out sym, out minDiamStr, out maxDiamStr, out diamAngleCombinations, indexnumb, totlnumb, mode))
                                                 {
                                                     success = true;
                                                     symList.Add(sym);
@@ -653,7 +653,7 @@ namespace CalvoMex.BLogic
                                                     maxDiamDict.Add(key, maxDiamStr);
                                                 }
                                                 indexnumb = indexnumb + 1;
-                                                if (SelecteItemGroupList != null)
+                                                if (selectedItemGroupList != null)
                                                 {
                                                     // Breaking up the search by filtering on itemgroup distinctIds (which are unique and probably accurate)
                                                     break;
@@ -665,16 +665,16 @@ namespace CalvoMex.BLogic
                                     else // Combined routinggroups
                                     {
                                         itemGroups.Clear(); 
-                                        bool useThis = (SelecteItemGroupList == null);
+                                        bool useThis = (selectedItemGroupList == null);
                                         int compoundCounter = 0;
-                                        CSVCreateMode famMode = CSVCreateMode.CSVFromItemGroups;
+                                        CSVCreateMode csvMode = CSVCreateMode.CSVFromItemGroups;
                                         foreach (string conItemGroup in routingGroup.ItemGroups)
                                         {
                                             AlgoliaClassItemGroup itemGroup;
                                             if (RALRETIAClassBrandSeries.BrandSerieIsGeneric(brandserieKey))
                                             {
                                                 itemGroup = this.CreateGenericItemGroup(conItemGroup, brandserieKey);
-                                                famMode = CSVCreateMode.CSVFromResource;
+                                                csvMode = CSVCreateMode.CSVFromResource;
                                             }
                                             else
                                             {
@@ -683,9 +683,9 @@ namespace CalvoMex.BLogic
                                             
                                             if (itemGroup != null)
                                             {
-                                                if (SelecteItemGroupList != null && useThis == false)
+                                                if (selectedItemGroupList != null && useThis == false)
                                                 {
-                                                    useThis = (SelecteItemGroupList.Find(i => i.distinctID == itemGroup.distinctID) != null);
+                                                    useThis = (selectedItemGroupList.Find(i => i.distinctID == itemGroup.distinctID) != null);
                                                 }
                                                 itemGroups.Add(itemGroup);
                                             }
@@ -694,7 +694,7 @@ namespace CalvoMex.BLogic
                                         {
                                             string minDiamStr;
                                             string maxDiamStr;
-                                            if (mode != FamilyCreateMode.CreateNothing && mode != FamilyCreateMode.CountNumber && this.CreateFamily(settings, famMode, itemFilter, templateKey, itemGroups, nominalUseOuter, nominalUseOuterDN, out sym, out minDiamStr, out maxDiamStr, out diamAngleCombinations, indexnumb, totlnumb, mode))
+                                            if (mode != FamilyCreateMode.CreateNothing && mode != FamilyCreateMode.CountNumber && this.CreateFamily(settings, csvMode, itemFilter, templateKey, itemGroups, nominalUseOuter, nominalUseOuterDN, out sym, out minDiamStr, out maxDiamStr, out diamAngleCombinations, indexnumb, totlnumb, mode))
                                             {
                                                 success = true;
                                                 symList.Add(sym);
