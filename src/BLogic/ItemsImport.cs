@@ -275,10 +275,10 @@ namespace CalvoMex.BLogic
                             catch
 							{
 							}
-							SaveAsOptions saveApts2 = new SaveAsOptions();
-							saveApts2.OverwriteExistingFile = true;
+							SaveAsOptions saveAsOptions = new SaveAsOptions();
+							saveAsOptions.OverwriteExistingFile = true;
 
-							famDoc.SaveAs(tmpFile, saveApts2);
+							famDoc.SaveAs(tmpFile, saveAsOptions);
 							famDoc.Close(false);
 
 							using (Transaction transaction = new Transaction(doc, "reload family."))
@@ -435,10 +435,10 @@ namespace CalvoMex.BLogic
 							catch
 							{
 							}
-							SaveAsOptions saveApts2 = new SaveAsOptions();
-							saveApts2.OverwriteExistingFile = true;
+							SaveAsOptions saveAsOptions = new SaveAsOptions();
+							saveAsOptions.OverwriteExistingFile = true;
 
-							famDoc.SaveAs(tmpFile, saveApts2);
+							famDoc.SaveAs(tmpFile, saveAsOptions);
 							famDoc.Close(false);
 
 							using (Transaction transaction = new Transaction(doc, "reload family."))
@@ -532,8 +532,8 @@ namespace CalvoMex.BLogic
                     }
                     foreach (var itemGroupItem in itemGroupItems)
                     {
-                        string targetFamilyName = "";
-                        string templateXMLName = MyGlobals.MyTempPath; //any path will do
+                        string defaultDiams = "";
+                        string tablePath = MyGlobals.MyTempPath; //any path will do
 
                         string templateName = "";
                         result = result && RALRETIAClassTemplate.GetTemplateName(templateKey, out templateName);
@@ -562,10 +562,10 @@ namespace CalvoMex.BLogic
                                 RALRETIAClassBrandSeries.AlgoliaBrandSerieToBrandSerieKey(itemGroupList.First().brandseries, out brandserieKey);
 
                                 string brandserieDesc = RALRETIAClassBrandSeries.GetBrandSerieLangDesc(brandserieKey);
-                                foreach (AlgoliaClassItemGroup item1 in itemGroupList)
+                                foreach (AlgoliaClassItemGroup groupInList in itemGroupList)
                                 {
-                                    logmessage = logmessage  + " " + item1.code + " " + item1.label;
-                                    brandserieDesc = brandserieDesc + " " + item1.code;
+                                    logmessage = logmessage  + " " + groupInList.code + " " + groupInList.label;
+                                    brandserieDesc = brandserieDesc + " " + groupInList.code;
                                 }
 
                                 string catDescription;
@@ -587,17 +587,17 @@ namespace CalvoMex.BLogic
                             else if (mode == FamilyCreateMode.CreateFamily)
                             {
                                 string tableName = CreateTableName(settings.selectedProductGroup, templateKey, itemFilter, itemGroupList, item);
-                                result = CreateCSV(mode, itemGroupList, item, settings, CSVMode, itemFilter, templateKey, templateName, nominalUseOuter, nominalUseOuterDN, templateXMLName, tableName, out targetFamilyName, out minDiam, out maxDiam, out AlgoliaClassItem firstItem, out diamAngleCombinations);
+                                result = CreateCSV(mode, itemGroupList, item, settings, CSVMode, itemFilter, templateKey, templateName, nominalUseOuter, nominalUseOuterDN, tablePath, tableName, out defaultDiams, out minDiam, out maxDiam, out AlgoliaClassItem firstItem, out diamAngleCombinations);
                                 if (result)
                                 {
-                                    result = CreateRevitFamily(itemGroupList, item, firstItem, settings, itemFilter, templateKey, templateXMLName, tableName, templateName, targetFamilyName, out sym, mode);
-                                    RenameCSV(templateXMLName, tableName);
+                                    result = CreateRevitFamily(itemGroupList, item, firstItem, settings, itemFilter, templateKey, tablePath, tableName, templateName, defaultDiams, out sym, mode);
+                                    RenameCSV(tablePath, tableName);
                                 }
                             }
                             else if (mode == FamilyCreateMode.FamilyDiameters)
                             {
                                 string tableName = CreateTableName(settings.selectedProductGroup, templateKey, itemFilter, itemGroupList, item);
-                                result = CreateCSV(mode, itemGroupList, item, settings, CSVMode, itemFilter, templateKey, templateName, nominalUseOuter, nominalUseOuterDN, templateXMLName, tableName, out targetFamilyName, out minDiam, out maxDiam, out AlgoliaClassItem dummy, out diamAngleCombinations);
+                                result = CreateCSV(mode, itemGroupList, item, settings, CSVMode, itemFilter, templateKey, templateName, nominalUseOuter, nominalUseOuterDN, tablePath, tableName, out defaultDiams, out minDiam, out maxDiam, out AlgoliaClassItem dummy, out diamAngleCombinations);
                             }
                         }
                     }

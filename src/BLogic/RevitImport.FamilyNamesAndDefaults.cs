@@ -96,12 +96,12 @@ namespace CalvoMex.BLogic
 			string templateKey, string brandseriekey, Data.RALRETIAClassItemFilter itemFilter,
 			List<Data.AlgoliaClassItemGroup> itemGroupList)
 		{
-			string applName = "";
+			string brandName = "";
 
-			applName = Data.RALRETIAClassBrandSeries.GetBrandSerieLangDesc(brandseriekey);
+			brandName = Data.RALRETIAClassBrandSeries.GetBrandSerieLangDesc(brandseriekey);
 			string manName = Data.RALRETIAClassBrandSeries.GetBrandSerieManufacturer(brandseriekey);
 
-			Data.RALRETIAClassTemplate.GetFamilyName(templateKey, applName, out string templateName);
+			Data.RALRETIAClassTemplate.GetFamilyName(templateKey, brandName, out string templateName);
 
 			string approval = ApprovalFamilyname(selectedApproval);
 
@@ -116,14 +116,14 @@ namespace CalvoMex.BLogic
 					if (firstGroup.label != null)
 					{
 						string valveLabel = firstGroup.label;
-						valveLabel = valveLabel.Replace(applName, "");
+						valveLabel = valveLabel.Replace(brandName, "");
 						valveLabel = valveLabel.Trim();
 						templateName = templateName + " " + valveLabel;
 					}
 				}
 			}
 
-			familyName = familyName + applName + " " + templateName;
+			familyName = familyName + brandName + " " + templateName;
 
 			string nameEnd = "";
 			if (!approval.Equals(""))
@@ -560,7 +560,7 @@ namespace CalvoMex.BLogic
 					fman.Set(fparameter, templateName);
 				}
 
-				string etim_coon_list = "";
+				string etim_conn_list = "";
 				Data.AlgoliaClassItemGroupMainA firstGroupMainA = AlgoliaDataSource.LoadItemGroupMainA(itemGroupList.First().distinctID);
 				pname = "Content_etim_connection";
 				fparameter = fman.get_Parameter(pname);
@@ -575,13 +575,13 @@ namespace CalvoMex.BLogic
 						{
 							connCodeTemplate = connCodeTemplate.ToUpper();
 						}
-						etim_coon_list = etim_coon_list + connCodeTemplate;
+						etim_conn_list = etim_conn_list + connCodeTemplate;
 						if (i < firstGroupMainA.numberOfConnections)
 						{
-							etim_coon_list = etim_coon_list + ";";
+							etim_conn_list = etim_conn_list + ";";
 						}
 					}
-					fman.Set(fparameter, etim_coon_list);
+					fman.Set(fparameter, etim_conn_list);
 				}
 				pname = "Content_etim_contour";
 				fparameter = fman.get_Parameter(pname);
