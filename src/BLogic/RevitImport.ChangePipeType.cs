@@ -114,10 +114,10 @@ namespace CalvoMex.BLogic
                             {
                             }
 
-                            Parameter papiItemCode = fitting.LookupParameter("item_code");
-                            if (papiItemCode != null)
+                            Parameter itemCodeParam = fitting.LookupParameter("item_code");
+                            if (itemCodeParam != null)
                             {
-                                string itemCode = papiItemCode.AsString();
+                                string itemCode = itemCodeParam.AsString();
                                 bItemCodeIsNa = itemCode != null && itemCode.Equals("NA");
                                 ok = !bItemCodeIsNa;
                                 if (ok)
@@ -591,11 +591,11 @@ namespace CalvoMex.BLogic
             }
             else
             {
-                double mil;
-                double mal;
-                bool ok = double.TryParse(minSize, System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out mil);
-                bool okMax = double.TryParse(maxSize, System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out mal);
-                ok = ok && okMax && mil <= mal;
+                double minValue;
+                double maxValue;
+                bool ok = double.TryParse(minSize, System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out minValue);
+                bool okMax = double.TryParse(maxSize, System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out maxValue);
+                ok = ok && okMax && minValue <= maxValue;
                 if (!ok)
                 {
                     rtnVal = null;
@@ -606,18 +606,18 @@ namespace CalvoMex.BLogic
                     {
                         if (GlobalClass.MyGlobals.rvt_Metric)
                         {
-                            mil = RevitHelperUnits.NominalMMtoInchDoubleNoMapping(minSize);
-                            mal = RevitHelperUnits.NominalMMtoInchDoubleNoMapping(maxSize);
+                            minValue = RevitHelperUnits.NominalMMtoInchDoubleNoMapping(minSize);
+                            maxValue = RevitHelperUnits.NominalMMtoInchDoubleNoMapping(maxSize);
                         }
                         else
                         {
-                            mil = RevitHelperUnits.NominalMMtoInchDouble(minSize);
-                            mal = RevitHelperUnits.NominalMMtoInchDouble(maxSize);
+                            minValue = RevitHelperUnits.NominalMMtoInchDouble(minSize);
+                            maxValue = RevitHelperUnits.NominalMMtoInchDouble(maxSize);
                         }
                     }
 
                     double cmmfact = RevitHelperUnits.FeettoInchFact;
-                    rtnVal = new PrimarySizeCriterion(mil / cmmfact, mal / cmmfact);
+                    rtnVal = new PrimarySizeCriterion(minValue / cmmfact, maxValue / cmmfact);
                 }
             }
 

@@ -135,8 +135,8 @@ namespace CalvoMex.BLogic
                                     }
                                     else
                                     {
-                                        double mpL = (userCoordinate - connElem2.Origin).GetLength();
-                                        startCoord = connElem2.Origin - (zDirVector2 * mpL);
+                                        double userDistance = (userCoordinate - connElem2.Origin).GetLength();
+                                        startCoord = connElem2.Origin - (zDirVector2 * userDistance);
 
                                         if (!IsRotated1 && IsRotated2 && ((connElem1.Origin.Z >= locPipe2T1.Z && connElem1.Origin.Z <= locPipe2T2.Z)
                                             || (connElem1.Origin.Z >= locPipe2T2.Z && connElem1.Origin.Z <= locPipe2T1.Z)))
@@ -225,12 +225,12 @@ namespace CalvoMex.BLogic
                                         Connector connFar = RevitHelperConnector.FarthestConnector(RevitHelperConnector.GetConnectorArray(elem1), connElem1.Origin);
 
                                         var axis = new XYZ(-zDirVector1.Y, zDirVector1.X, zDirVector1.Z);
-                                        XYZ a = RevitHelperConnector.IntersectionTwoVectors(
+                                        XYZ intersection = RevitHelperConnector.IntersectionTwoVectors(
                                             startCoord, startCoord + zDirVector1 * 1000,
                                             B2, B2 + axis * 1000
                                         );
 
-                                        ElementTransformUtils.MoveElement(doc, elem1.Id, a - connFar.Origin);
+                                        ElementTransformUtils.MoveElement(doc, elem1.Id, intersection - connFar.Origin);
                                         connElem1.Origin = startCoord;
                                     }
                                     else if (elem1 is FamilyInstance)
@@ -825,7 +825,7 @@ namespace CalvoMex.BLogic
 
             if (loadingSucceed)
             {
-                List<int> drainageColums = new List<int>();
+                List<int> skippedColumns = new List<int>();
                 bool firstIter = true;
                 foreach (String row in fileString.Split(new[] { System.Environment.NewLine }, StringSplitOptions.RemoveEmptyEntries))
                 {
@@ -856,7 +856,7 @@ namespace CalvoMex.BLogic
                                 add = i.Contains(colHeader);
                                 if (!add)
                                 {
-                                    drainageColums.Add(index);
+                                    skippedColumns.Add(index);
                                 }
                                 else
                                 {
@@ -880,7 +880,7 @@ namespace CalvoMex.BLogic
                         int index = 0;
                         foreach (String i in items)
                         {
-                            if (!drainageColums.Contains(index))
+                            if (!skippedColumns.Contains(index))
                             {
                                 itemString += i;
                                 if (index != (items.Count() - 1))

@@ -18,7 +18,7 @@ namespace CalvoMex.BLogic
         {
             Document doc = MyGlobals.rvt_Document;
             Autodesk.Revit.UI.UIDocument uidoc = MyGlobals.rvt_UIDocument;
-            bool isTintInProjection = false;
+            bool orientationChanged = false;
             ViewOrientation3D orientation3D = new ViewOrientation3D(XYZ.BasisX, XYZ.BasisY, XYZ.BasisZ);
 
             if (doc.ActiveView is View3D view3D)
@@ -26,13 +26,13 @@ namespace CalvoMex.BLogic
                 orientation3D = view3D.GetOrientation();
                 if (!orientation3D.ForwardDirection.Z.Equals(-1))
                 {
-                    LocationCurve pipecetere = pipe.Location as LocationCurve;
-                    XYZ middleofpipe = 0.5 * (pipecetere.Curve.GetEndPoint(0) + pipecetere.Curve.GetEndPoint(1));
+                    LocationCurve pipeCurve = pipe.Location as LocationCurve;
+                    XYZ middleofpipe = 0.5 * (pipeCurve.Curve.GetEndPoint(0) + pipeCurve.Curve.GetEndPoint(1));
 
                     XYZ view3Dtop = new XYZ((middleofpipe.X + middleofpipe.X) / 2.0, (middleofpipe.Y + middleofpipe.Y) / 2.0, middleofpipe.Z + 1.0);
                     XYZ view3Dnewdir = XYZ.BasisY;
                     XYZ view3Dnewup = new XYZ(0, 0, -1);
-                    isTintInProjection = true;
+                    orientationChanged = true;
                     view3D.SetOrientation(new ViewOrientation3D(view3Dtop, view3Dnewdir, view3Dnewup));
                 }
             }
@@ -48,7 +48,7 @@ namespace CalvoMex.BLogic
                 // user cancels, so continue and complete
             }
 
-            if (isTintInProjection)
+            if (orientationChanged)
             {
                 (doc.ActiveView as View3D).SetOrientation(orientation3D);
                 uidoc.ShowElements(pipe);
@@ -700,52 +700,52 @@ namespace CalvoMex.BLogic
                     smartCon.ConnectionSubType = "";
 
                     // obtain EV value from connection
-                    Parameter cat = null;
+                    Parameter connParam = null;
                     if (smartCon.conIdElem == 1)
                     {
-                        cat = inst.LookupParameter("EV_Connector1");
+                        connParam = inst.LookupParameter("EV_Connector1");
 
-                        if (cat != null && cat.HasValue)
+                        if (connParam != null && connParam.HasValue)
                         {
-                            smartCon.ConnectionMainType = cat.AsString();
+                            smartCon.ConnectionMainType = connParam.AsString();
                         }
                     }
                     else if (smartCon.conIdElem == 2)
                     {
-                        cat = inst.LookupParameter("EV_Connector2");
+                        connParam = inst.LookupParameter("EV_Connector2");
 
-                        if (cat != null && cat.HasValue)
+                        if (connParam != null && connParam.HasValue)
                         {
-                            smartCon.ConnectionMainType = cat.AsString();
+                            smartCon.ConnectionMainType = connParam.AsString();
                         }
                     }
                     else if (smartCon.conIdElem == 3)
                     {
-                        cat = inst.LookupParameter("EV_Connector3");
+                        connParam = inst.LookupParameter("EV_Connector3");
 
-                        if (cat != null && cat.HasValue)
+                        if (connParam != null && connParam.HasValue)
                         {
-                            smartCon.ConnectionMainType = cat.AsString();
+                            smartCon.ConnectionMainType = connParam.AsString();
                         }
                     }
                     else if (smartCon.conIdElem == 4)
                     {
-                        cat = inst.LookupParameter("EV_Connector4");
+                        connParam = inst.LookupParameter("EV_Connector4");
 
-                        if (cat != null && cat.HasValue)
+                        if (connParam != null && connParam.HasValue)
                         {
-                            smartCon.ConnectionMainType = cat.AsString();
+                            smartCon.ConnectionMainType = connParam.AsString();
                         }
                     }
 
                     // couldn't find value from connection so use the assortment
                     if (smartCon.ConnectionMainType.Equals(""))
                     {
-                        cat = inst.Symbol.LookupParameter("Content_etim_connection");
+                        connParam = inst.Symbol.LookupParameter("Content_etim_connection");
 
-                        if (cat != null && cat.HasValue)
+                        if (connParam != null && connParam.HasValue)
                         {
-                            string[] connections = cat.AsString().Split(';');
+                            string[] connections = connParam.AsString().Split(';');
                             if (connections.Length > 0)
                             {
                                 int conId = 1;

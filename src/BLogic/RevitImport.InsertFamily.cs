@@ -106,8 +106,8 @@ namespace CalvoMex.BLogic
 
 		    var vertical = Math.Abs(direction.Z) == 1;
 		    var normal = XYZ.BasisZ;
-			var xBasis = XYZ.BasisY;
-			var yBasis = XYZ.BasisX;
+			var yBasis = XYZ.BasisY;
+			var xBasis = XYZ.BasisX;
 
 			//first rotation
 			//valve or a fitting without a bend or an obstacle
@@ -115,7 +115,7 @@ namespace CalvoMex.BLogic
 			XYZ pt1 = center;
 
 			double angle;
-			angle = yBasis.AngleOnPlaneTo(direction, normal);
+			angle = xBasis.AngleOnPlaneTo(direction, normal);
 
 			Line axis1 = Line.CreateUnbound(pt1, elem.GetTransform().BasisZ);
 
@@ -470,20 +470,20 @@ namespace CalvoMex.BLogic
 			foreach (ElementId elemId in elemList)
 			{
 				Element elem = GlobalClass.MyGlobals.rvt_Document.GetElement(elemId);
-				Connector tmpCon;
-				if (GetNearestConnectorOfElement(elem, true, usercoordinate, out tmpCon))
+				Connector candidate;
+				if (GetNearestConnectorOfElement(elem, true, usercoordinate, out candidate))
 				{
 					if (first)
 					{
-						connFound = tmpCon;
+						connFound = candidate;
 						first = false;
 					}
 					else
 					{
-						if ((tmpCon.Origin - usercoordinate).GetLength() <
+						if ((candidate.Origin - usercoordinate).GetLength() <
 							(connFound.Origin - usercoordinate).GetLength())
 						{
-							connFound = tmpCon;
+							connFound = candidate;
 						}
 					}
 				}
@@ -500,8 +500,8 @@ namespace CalvoMex.BLogic
 
 			Line lin = null;
 			var normal = XYZ.BasisZ;
-			var xBasis = XYZ.BasisY;
-			var yBasis = XYZ.BasisX;
+			var yBasis = XYZ.BasisY;
+			var xBasis = XYZ.BasisX;
 
 			if (elem is FamilyInstance)
 			{
@@ -520,17 +520,17 @@ namespace CalvoMex.BLogic
 			}
 			else
 			{
-				LocationCurve pipe = ((elem as Pipe).Location as LocationCurve);
-				lin = Line.CreateBound(pipe.Curve.GetEndPoint(0), pipe.Curve.GetEndPoint(1));
+				LocationCurve pipeCurve = ((elem as Pipe).Location as LocationCurve);
+				lin = Line.CreateBound(pipeCurve.Curve.GetEndPoint(0), pipeCurve.Curve.GetEndPoint(1));
 
-				if ((userCoordinate - pipe.Curve.GetEndPoint(0)).GetLength() < (userCoordinate - pipe.Curve.GetEndPoint(1)).GetLength())
+				if ((userCoordinate - pipeCurve.Curve.GetEndPoint(0)).GetLength() < (userCoordinate - pipeCurve.Curve.GetEndPoint(1)).GetLength())
 				{
-					lin = Line.CreateBound(pipe.Curve.GetEndPoint(1), pipe.Curve.GetEndPoint(0));
+					lin = Line.CreateBound(pipeCurve.Curve.GetEndPoint(1), pipeCurve.Curve.GetEndPoint(0));
 				}
 			}
 
 			angleVect = lin.Direction;
-			angleXY = yBasis.AngleOnPlaneTo(angleVect, normal);
+			angleXY = xBasis.AngleOnPlaneTo(angleVect, normal);
 
 			isVertical = (Math.Abs(angleVect.Z) == 1);
 			if (isVertical)
