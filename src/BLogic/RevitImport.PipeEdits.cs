@@ -582,7 +582,7 @@ namespace CalvoMex.BLogic
             {
                 GetZValMinMax(doc, ids, out double zvalMin, out double zvalMax);
 
-                LocationCurve lc = (((Element)pipe).Location as LocationCurve);
+                LocationCurve lc = (pipe.Location as LocationCurve);
                 Line axis = Autodesk.Revit.DB.Line.CreateBound(lc.Curve.GetEndPoint(0), lc.Curve.GetEndPoint(1));
                 double rangle = (Math.PI / 180.0) * angle;
                 ElementTransformUtils.RotateElements(doc, ids, axis, rangle);
@@ -758,13 +758,13 @@ namespace CalvoMex.BLogic
                         XYZ axisZ = XYZ.BasisZ;
                         XYZ axisX = XYZ.BasisX;
 
-                        LocationCurve lc = (((Element)pipe).Location as LocationCurve);
+                        LocationCurve lc = (pipe.Location as LocationCurve);
                         Line axis = Line.CreateBound(lc.Curve.GetEndPoint(0), lc.Curve.GetEndPoint(1));
                         double angleOnPlane = axisX.AngleOnPlaneTo(axis.Direction, axisZ);
                         XYZ origin;
                         RevitHelperBuildingCoder.GetElementLocation(out origin, famInstance);
                         Line rotateAxis = Line.CreateUnbound(origin, axisZ);
-                        ((Element)famInstance).Location.Rotate(rotateAxis, angleOnPlane);
+                        famInstance.Location.Rotate(rotateAxis, angleOnPlane);
                     }
                 }
             }

@@ -246,8 +246,7 @@ namespace CalvoMex.BLogic
                 fparamD = fman.get_Parameter("Assembly Code");
                 if ((fparamD != null))
                 {
-                    var v = sfbCode;
-                    fman.Set(fparamD, v);
+                    fman.Set(fparamD, sfbCode);
                 }
                 fparamD = fman.get_Parameter("NLRS_C_SfB tabel 1_code");
                 if ((fparamD != null))

@@ -356,8 +356,7 @@ namespace CalvoMex.BLogic
 
         public bool CheckCVNominalOuter(string cvstring)
         {
-            bool ret = true;
-            return ret;
+            return true;
         }
 
         public string GetFeatureValue(CSVStringsStruct csvStrings, RALRETIAClassTemplate.CSVInfoStruct csvInfo, string feature, string brandserieKey, string productLineDesc,

@@ -166,8 +166,7 @@ namespace CalvoMex.BLogic
         }
 
         public Pipe PreselectionorSelectForEditSinglePipe(out XYZ userCoordinate, string hint) {
-            XYZ coord = new XYZ(0.0, 0.0, 0.0);
-            userCoordinate = coord;
+            userCoordinate = new XYZ(0.0, 0.0, 0.0);
             ICollection<ElementId> idsSelected = GlobalClass.MyGlobals.rvt_UIDocument.Selection.GetElementIds();
             PipeSelectionFilter pipeSelFilter = new PipeSelectionFilter();
             if (idsSelected.Count() > 0)
@@ -197,8 +196,7 @@ namespace CalvoMex.BLogic
         }
 
         public Autodesk.Revit.DB.Element PreselectionorSelectForEditSingleAccFitt(out XYZ userCoordinate, string hint) {
-            XYZ coord = new XYZ(0.0, 0.0, 0.0);
-            userCoordinate = coord;
+            userCoordinate = new XYZ(0.0, 0.0, 0.0);
             ICollection<ElementId> idsSelected = GlobalClass.MyGlobals.rvt_UIDocument.Selection.GetElementIds();
             AccFittSelectionFilter accfittSelFilter = new AccFittSelectionFilter();
             if (idsSelected.Count() > 0) {
@@ -224,8 +222,7 @@ namespace CalvoMex.BLogic
         }
 
         public Autodesk.Revit.DB.Element PreselectionorSelectForEditSingleAccFittPipe(out XYZ userCoordinate, List<ElementId> selectionSet, bool inSet, string hint) {
-            XYZ coord = new XYZ(0.0, 0.0, 0.0);
-            userCoordinate = coord;
+            userCoordinate = new XYZ(0.0, 0.0, 0.0);
             try {
                 AccFittPipeInSelectionSelectionFilter accFittPipeSelFilter = new AccFittPipeInSelectionSelectionFilter(selectionSet, inSet);
                 Reference selection = GlobalClass.MyGlobals.rvt_UIDocument.Selection.PickObject(ObjectType.Element, accFittPipeSelFilter, hint);
