@@ -92,7 +92,7 @@ namespace CalvoMex.BLogic
                     catch { }
                 }
 
-                param = GetEditableBuiltInParameter(fman, (BuiltInParameter)(-1010108L));
+                param = GetEditableBuiltInParameter(fman, BuiltInParameter.ALL_MODEL_MANUFACTURER);
                 string brandSerieKey;
                 if (param != null && RALRETIAClassBrandSeries.AlgoliaBrandSerieToBrandSerieKey(itemGroup.brandseries, out brandSerieKey))
                 {
@@ -105,7 +105,7 @@ namespace CalvoMex.BLogic
                         fman.Set(param, "Lorbevia integrated piping systems");
                     }
                 }
-                param = GetEditableBuiltInParameter(fman, (BuiltInParameter)(-1010109L));
+                param = GetEditableBuiltInParameter(fman, BuiltInParameter.ALL_MODEL_DESCRIPTION);
                 if (param != null)
                 {
                     try
@@ -177,9 +177,9 @@ namespace CalvoMex.BLogic
             {
                 BuiltInParameter bip = (p.Definition as InternalDefinition).BuiltInParameter;
                 if (!p.IsReadOnly && // Only if writable
-                    ((long)bip != -1L)) // and has built-in defintion
+                    (bip != BuiltInParameter.INVALID)) // and has built-in defintion
                 {
-                    if ((long)bip == (-1010108L))//Manufacturer
+                    if (bip == BuiltInParameter.ALL_MODEL_MANUFACTURER)//Manufacturer
                     {
                         p.Set("Lorbevia integrated piping systems");
                     }
@@ -208,7 +208,7 @@ namespace CalvoMex.BLogic
                             p.Set(RALRETIAClassAssortment.AssortmentGetWebsite());
                         }
                     }
-                    else if ((long)bip == (-1010109L))//Description
+                    else if (bip == BuiltInParameter.ALL_MODEL_DESCRIPTION)//Description
                     {
                         p.Set("Pipe");
                     }
