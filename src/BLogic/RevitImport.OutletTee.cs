@@ -33,7 +33,6 @@ namespace CalvoMex.BLogic
                     success = true;
 
                     var mylevel = userPipe.ReferenceLevel;
-                    var elbowfamily = new PipeSelectionFilter();
 
                     var userPipeConnectors = userPipe.GetConnectorArray();
                     var userConnectorA = userPipeConnectors.NearestConnectorTypeEnd(userCoordinate);
@@ -91,10 +90,10 @@ namespace CalvoMex.BLogic
                     if (success)
                     {
                         // get pipe family
-                        var botPipefamily = new FilteredElementCollector(rvtDoc).OfClass(typeof(Autodesk.Revit.DB.Plumbing.PipingSystemType)).First() as PipingSystemType;
+                        var pipingSystemType = new FilteredElementCollector(rvtDoc).OfClass(typeof(Autodesk.Revit.DB.Plumbing.PipingSystemType)).First() as PipingSystemType;
                         try
                         {
-                            botPipefamily = rvtDoc.GetElement(userPipe.MEPSystem.GetTypeId()) as PipingSystemType;
+                            pipingSystemType = rvtDoc.GetElement(userPipe.MEPSystem.GetTypeId()) as PipingSystemType;
                         }
                         catch
                         {
@@ -143,7 +142,7 @@ namespace CalvoMex.BLogic
                         {
                             targetConnector20ft = teeIntersection + vertTeeLine.Direction * 20 / RevitHelperUnits.FeettoInchFact;
                         }
-                        var newVertPipe = Autodesk.Revit.DB.Plumbing.Pipe.Create(rvtDoc, botPipefamily.Id, pipetype.Id, mylevel.Id, targetConnector20ft, teeIntersection);
+                        var newVertPipe = Autodesk.Revit.DB.Plumbing.Pipe.Create(rvtDoc, pipingSystemType.Id, pipetype.Id, mylevel.Id, targetConnector20ft, teeIntersection);
 
                         newVertPipe.get_Parameter(BuiltInParameter.RBS_PIPE_DIAMETER_PARAM).Set(selectedDiameter);
 
@@ -225,14 +224,14 @@ namespace CalvoMex.BLogic
 
                             if (rotangle != 0)
                             {
-                                var listrtt = new List<ElementId>();
-                                listrtt.Add(takeoff.Id);
-                                listrtt.Add(newVertPipe.Id);
+                                var rotateIds = new List<ElementId>();
+                                rotateIds.Add(takeoff.Id);
+                                rotateIds.Add(newVertPipe.Id);
                                 if (flangeId != null)
                                 {
-                                    listrtt.Add(flangeId);
+                                    rotateIds.Add(flangeId);
                                 }
-                                success = RotatePipeLow(rotangle, listrtt, someNewPipe, out errorString);
+                                success = RotatePipeLow(rotangle, rotateIds, someNewPipe, out errorString);
 
                                 if (success)
                                 {
@@ -242,7 +241,7 @@ namespace CalvoMex.BLogic
                                     var newStubStart = (newVertPipe.Location as LocationCurve).Curve.GetEndPoint(0);
                                     var newStubEnd = new XYZ(targetConnector.X, targetConnector.Y, newStubStart.Z);
                                     // create horizontal stub
-                                    newBentSpring = Autodesk.Revit.DB.Plumbing.Pipe.Create(rvtDoc, botPipefamily.Id, pipetype.Id, mylevel.Id, newStubEnd, newStubStart);
+                                    newBentSpring = Autodesk.Revit.DB.Plumbing.Pipe.Create(rvtDoc, pipingSystemType.Id, pipetype.Id, mylevel.Id, newStubEnd, newStubStart);
 
                                     newBentSpring.get_Parameter(BuiltInParameter.RBS_PIPE_DIAMETER_PARAM).Set(selectedDiameter);
                                     var newBentSpringConnectors = newBentSpring.GetConnectorArray();
@@ -657,7 +656,7 @@ namespace CalvoMex.BLogic
                     bool istypeAB = pipetypeA.Id != pipetypeB.Id;
 
                     var pickA = userPipeA;
-                    var pickA_ = userPipeB;
+                    var pickB = userPipeB;
 
                     var userPipeAConnectors = pickA.GetConnectorArray();
 
@@ -671,7 +670,7 @@ namespace CalvoMex.BLogic
                     var userPipeAconn1Origin = userPipeAConnectors[1].Origin;
 
                     // get info on pickline_ Pipe
-                    var pickBConnectors = pickA_.GetConnectorArray();
+                    var pickBConnectors = pickB.GetConnectorArray();
                     var userPipeBconn0 = pickBConnectors[0].AllRefs;
                     var userPipeBconn1 = pickBConnectors[1].AllRefs;
 

@@ -451,7 +451,7 @@ namespace CalvoMex.BLogic
             }
         }
 
-        public bool RemovePipeTrans(Plumbing.Pipe userPipe, XYZ userCoordinate, bool askConfim, out string errorString)
+        public bool RemovePipeTrans(Plumbing.Pipe userPipe, XYZ userCoordinate, bool askConfirm, out string errorString)
         {
             errorString = "";
             bool retval = true;
@@ -472,7 +472,7 @@ namespace CalvoMex.BLogic
                 }
                 else
                 {
-                    retval = RevitHelperFittings.PipeFittingsToTubeEnd(userPipe, userCoordinate, askConfim, out lengthCheck, out doShortenPipes, out userLocation);
+                    retval = RevitHelperFittings.PipeFittingsToTubeEnd(userPipe, userCoordinate, askConfirm, out lengthCheck, out doShortenPipes, out userLocation);
                 }
                 if (retval & doShortenPipes)
                 {

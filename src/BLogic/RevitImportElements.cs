@@ -59,8 +59,8 @@ namespace CalvoMex.BLogic
 
             if (null != routingPreferenceRule)
             {
-                bool applyToAnyValue = true;
-                PrimarySizeCriterion primarySizeCriterion = CreateCriterion("All", "", applyToAnyValue);
+                bool criterionInMM = true;
+                PrimarySizeCriterion primarySizeCriterion = CreateCriterion("All", "", criterionInMM);
                 if (null != primarySizeCriterion) {
                     routingPreferenceRule.AddCriterion(primarySizeCriterion);
                     added = routingPreferenceRule.IsValidObject;
