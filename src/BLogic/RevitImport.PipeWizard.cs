@@ -42,7 +42,7 @@ namespace CalvoMex.BLogic
             {
                 // get predefined values
                 string userDescPropertyValue = GetPipetypeName(selectedPipeType, true, false);
-                string coefficientOfRougnessPipetype = pipeTypeInfo.Roughness;
+                string coefficientOfRoughnessPipetype = pipeTypeInfo.Roughness;
                 bool sizeIn_mm = GetPipetypeLengthInMM(selectedPipeType);
                 // calculate material
                 string materialName = "LANDELIA-" + pipeTypeInfo.DescLang.GetLangDesc();
@@ -97,10 +97,10 @@ namespace CalvoMex.BLogic
                     {
                         ElementId elementId_pipe_scheduletype = scheduleType.Id;
 
-                        double coefficientOfRougness = 0.0;
-                        if (double.TryParse(coefficientOfRougnessPipetype, NumberStyles.Any, CultureInfo.InvariantCulture, out coefficientOfRougness))
+                        double coefficientOfRoughness = 0.0;
+                        if (double.TryParse(coefficientOfRoughnessPipetype, NumberStyles.Any, CultureInfo.InvariantCulture, out coefficientOfRoughness))
                         {
-                            if (coefficientOfRougness > 0)
+                            if (coefficientOfRoughness > 0)
                             {
                                 Segment segment = GetSegmentByIds(elementId_pipe_material, elementId_pipe_scheduletype, MyGlobals.rvt_Document);
 
@@ -183,12 +183,12 @@ namespace CalvoMex.BLogic
                                         segment = PipeSegment.Create(MyGlobals.rvt_Document, elementId_pipe_material, elementId_pipe_scheduletype, sizes);
                                     }
 
-                                    // coefficientOfRougness is in mm, needs to be converted in feet for Revit API
-                                    segment.Roughness = coefficientOfRougness / RevitHelperUnits.FeettoMMFact; // mm to feet
+                                    // coefficientOfRoughness is in mm, needs to be converted in feet for Revit API
+                                    segment.Roughness = coefficientOfRoughness / RevitHelperUnits.FeettoMMFact; // mm to feet
                                     segment.Description = userDescPropertyValue;
 
                                     string routingName = "";
-                                    RoutingPreferenceRule routingPreferenceRule_crco = new RoutingPreferenceRule(segment.Id, routingName);
+                                    RoutingPreferenceRule routingPreferenceRule = new RoutingPreferenceRule(segment.Id, routingName);
                                     RoutingCriterionBase criteria = null;
 
                                     if (pipeConnectionDictionary.TryGetValue(brandseriekey, out PipeConnectionInfo pci))
@@ -202,7 +202,7 @@ namespace CalvoMex.BLogic
                                         }
                                         if (criteria != null)
                                         {
-                                            routingPreferenceRule_crco.AddCriterion(criteria);
+                                            routingPreferenceRule.AddCriterion(criteria);
                                             // first remove all existing
                                             int ruleCount = newType.RoutingPreferenceManager.GetNumberOfRules(RoutingPreferenceRuleGroupType.Segments);
                                             for (int ii = 0; ii != ruleCount; ii++)
@@ -211,7 +211,7 @@ namespace CalvoMex.BLogic
                                             }
 
                                             // then add
-                                            newType.RoutingPreferenceManager.AddRule(RoutingPreferenceRuleGroupType.Segments, routingPreferenceRule_crco);
+                                            newType.RoutingPreferenceManager.AddRule(RoutingPreferenceRuleGroupType.Segments, routingPreferenceRule);
                                         }
                                     }
                                 }
@@ -499,12 +499,12 @@ namespace CalvoMex.BLogic
 
             if (itemGroup != null)
             {
-                AlgoliaClassItemGroupMainA akcigmS = AlgoliaDataSource.LoadItemGroupMainA(itemGroup.distinctID);
-                if (akcigmS != null)
+                AlgoliaClassItemGroupMainA itemGroupA = AlgoliaDataSource.LoadItemGroupMainA(itemGroup.distinctID);
+                if (itemGroupA != null)
                 {
                     // fill the parameter set in this list
                     lines = new List<string>();
-                    foreach (ItemGroupMainA_Item ig_item in akcigmS.items)
+                    foreach (ItemGroupMainA_Item ig_item in itemGroupA.items)
                     {
                         string s = "";
                         string parameterSetValue = "ND1_" + s;
@@ -609,23 +609,22 @@ namespace CalvoMex.BLogic
                     bool addJob = allCodes;
                     string s = "CODE_" + vec[0];
 
-                    foreach (string itemCodeCand in vec)
+                    foreach (string cell in vec)
                     {
-                        string parameterSetValue = itemCodeCand;
                         if (col == 0 && allCodes == false)
                         {
-                            addJob = (itemCodeCand.Equals(itemCode, StringComparison.InvariantCultureIgnoreCase));
+                            addJob = (cell.Equals(itemCode, StringComparison.InvariantCultureIgnoreCase));
                         }
                         if (addJob)
                         {
                             if (typeIdx == col)
                             {
-                                string t = " GROUP_" + itemCodeCand;
+                                string t = " GROUP_" + cell;
                                 s += t;
                             }
                             if (ND1_Idx == col)
                             {
-                                string t = " ND1_" + itemCodeCand;
+                                string t = " ND1_" + cell;
                                 if (t.Contains("."))
                                 {
                                     t = t.TrimEnd('0');
@@ -635,7 +634,7 @@ namespace CalvoMex.BLogic
                             }
                             if (ND2_Idx == col)
                             {
-                                string t = " ND2_" + itemCodeCand;
+                                string t = " ND2_" + cell;
                                 if (t.Contains("."))
                                 {
                                     t = t.TrimEnd('0');
@@ -645,7 +644,7 @@ namespace CalvoMex.BLogic
                             }
                             if (ND3_Idx == col)
                             {
-                                string t = " ND3_" + itemCodeCand;
+                                string t = " ND3_" + cell;
                                 if (t.Contains("."))
                                 {
                                     t = t.TrimEnd('0');
@@ -655,7 +654,7 @@ namespace CalvoMex.BLogic
                             }
                             if (ND4_Idx == col)
                             {
-                                string t = " ND4_" + itemCodeCand;
+                                string t = " ND4_" + cell;
                                 if (t.Contains("."))
                                 {
                                     t = t.TrimEnd('0');
@@ -665,27 +664,27 @@ namespace CalvoMex.BLogic
                             }
                             if (NT1_Idx == col)
                             {
-                                string t = " NT1_" + itemCodeCand;
+                                string t = " NT1_" + cell;
                                 s += t;
                             }
                             if (NT2_Idx == col)
                             {
-                                string t = " NT2_" + itemCodeCand;
+                                string t = " NT2_" + cell;
                                 s += t;
                             }
                             if (NT3_Idx == col)
                             {
-                                string t = " NT3_" + itemCodeCand;
+                                string t = " NT3_" + cell;
                                 s += t;
                             }
                             if (NT4_Idx == col)
                             {
-                                string t = " NT4_" + itemCodeCand;
+                                string t = " NT4_" + cell;
                                 s += t;
                             }
                             if (angleIdx == col)
                             {
-                                string t = " Angle_" + itemCodeCand;
+                                string t = " Angle_" + cell;
                                 if (t.Contains("."))
                                 {
                                     t = t.TrimEnd('0');
@@ -695,7 +694,7 @@ namespace CalvoMex.BLogic
                             }
                             if (sizeIdx == col)
                             {
-                                s += " Size_" + itemCodeCand;
+                                s += " Size_" + cell;
                             }
                         }
                         col++;

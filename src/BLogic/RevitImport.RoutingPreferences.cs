@@ -227,9 +227,9 @@ namespace CalvoMex.BLogic
         }
         private void ClearAllPreferences(PipeType newType)
         {
-            foreach (KeyValuePair<string, RoutingPreferenceRuleGroupType> rpGrupType in RevitImport.RALRETIA_ClasstoRALRETIA_RoutingPref)
+            foreach (KeyValuePair<string, RoutingPreferenceRuleGroupType> rpGroupType in RevitImport.RALRETIA_ClasstoRALRETIA_RoutingPref)
             {
-                RoutingPreferenceRuleGroupType groupType = rpGrupType.Value;
+                RoutingPreferenceRuleGroupType groupType = rpGroupType.Value;
                 RoutingPreferenceManager rpm = newType.RoutingPreferenceManager;
                 int nRules = rpm.GetNumberOfRules(groupType);
 

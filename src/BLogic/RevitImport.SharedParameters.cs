@@ -470,9 +470,9 @@ namespace CalvoMex.BLogic
                     }
                     else if (param.Key.Equals("SustainabilityPerformance"))
                     {
-                        var itemGrD = this.AlgoliaDataSource.LoadItemGroupMainA("ig:"+groupcode);
+                        var itemGroupA = this.AlgoliaDataSource.LoadItemGroupMainA("ig:"+groupcode);
 
-                        if ((itemGrD != null) && (itemGrD.FindDownloadsData("Environmental Product Declaration", out string href)) && (!href.Equals("")))
+                        if ((itemGroupA != null) && (itemGroupA.FindDownloadsData("Environmental Product Declaration", out string href)) && (!href.Equals("")))
                         {
                             v = href;
                         }
@@ -529,8 +529,8 @@ namespace CalvoMex.BLogic
             fparamD = fman.get_Parameter("Revit_version");
             if ((fparamD != null) && (fparamD.CanAssignFormula))
             {
-                string rvrs = "Revit " + MyGlobals.TargetRevitVersion;
-                fman.SetFormula(fparamD, "\"" + rvrs + "\"");
+                string revitVersion = "Revit " + MyGlobals.TargetRevitVersion;
+                fman.SetFormula(fparamD, "\"" + revitVersion + "\"");
             }
             return (true);
         }
@@ -711,34 +711,34 @@ namespace CalvoMex.BLogic
             }
             else
             {
-                if (firstItemD.FindEtimByCode("EF002169", false, false, out string ETIMColorCode))
+                if (firstItemD.FindEtimByCode("EF002169", false, false, out string ETIMValue))
                 {
-                    mainMaterial = ETIMColorCode;
+                    mainMaterial = ETIMValue;
                 }
-                else if (firstItemD.FindEtimByCode("EF025616", false, false, out ETIMColorCode))
+                else if (firstItemD.FindEtimByCode("EF025616", false, false, out ETIMValue))
                 {
-                    mainMaterial = ETIMColorCode;
+                    mainMaterial = ETIMValue;
                 }
-                else if (firstItemD.FindEtimByCode("EF001596", false, false, out ETIMColorCode))
+                else if (firstItemD.FindEtimByCode("EF001596", false, false, out ETIMValue))
                 {
-                    mainMaterial = ETIMColorCode;
+                    mainMaterial = ETIMValue;
                 }
                 else if ((firstItem.materials != null) && (firstItem.materials.Count() > 0))
                 {
                     mainMaterial = firstItem.materials[0].ToUpper();
                 }
 
-                if (firstItemD.FindEtimByCode("EF001257", false, false, out ETIMColorCode))
+                if (firstItemD.FindEtimByCode("EF001257", false, false, out ETIMValue))
                 {
-                    materialQuality = ETIMColorCode;
+                    materialQuality = ETIMValue;
                 }
-                else if (firstItemD.FindEtimByCode("EF025618", false, false, out ETIMColorCode))
+                else if (firstItemD.FindEtimByCode("EF025618", false, false, out ETIMValue))
                 {
-                    materialQuality = ETIMColorCode;
+                    materialQuality = ETIMValue;
                 }
-                else if (firstItemD.FindEtimByCode("EF020758", false, false, out ETIMColorCode))
+                else if (firstItemD.FindEtimByCode("EF020758", false, false, out ETIMValue))
                 {
-                    materialQuality = ETIMColorCode;
+                    materialQuality = ETIMValue;
                 }
                 else if ((firstItem.materialQuality != null) && (firstItem.materialQuality.Count() > 0))
                 {
@@ -782,34 +782,34 @@ namespace CalvoMex.BLogic
             else if (fpm.Definition.Name.StartsWith("Material_connection_02")) { etimmaincode = "EF025617"; etimqualitycode = "EF025619"; }
             else if (fpm.Definition.Name.StartsWith("Material_connection_03")) { etimmaincode = "EF010675"; etimqualitycode = "EF010676"; }
 
-            if ((!etimmaincode.Equals("")) && (firstItemD.FindEtimByCode(etimmaincode, false, false, out string ETIMColorCode)))
+            if ((!etimmaincode.Equals("")) && (firstItemD.FindEtimByCode(etimmaincode, false, false, out string ETIMValue)))
             {
-                material = ETIMColorCode;
+                material = ETIMValue;
             }
-            else if (firstItemD.FindEtimByCode("EF002169", false, false, out ETIMColorCode))
+            else if (firstItemD.FindEtimByCode("EF002169", false, false, out ETIMValue))
             {
-                material = ETIMColorCode;
+                material = ETIMValue;
             }
-            else if (firstItemD.FindEtimByCode("EF001596", false, false, out ETIMColorCode))
+            else if (firstItemD.FindEtimByCode("EF001596", false, false, out ETIMValue))
             {
-                material = ETIMColorCode;
+                material = ETIMValue;
             }
             else if ((firstItem.materials != null) && (firstItem.materials.Count() > 0))
             {
                 material = firstItem.materials[0].ToUpper();
             }
 
-            if ((!etimqualitycode.Equals("")) && (firstItemD.FindEtimByCode(etimqualitycode, false, false, out ETIMColorCode)))
+            if ((!etimqualitycode.Equals("")) && (firstItemD.FindEtimByCode(etimqualitycode, false, false, out ETIMValue)))
             {
-                materialQuality = ETIMColorCode;
+                materialQuality = ETIMValue;
             }
-            else if (firstItemD.FindEtimByCode("EF001257", false, false, out ETIMColorCode))
+            else if (firstItemD.FindEtimByCode("EF001257", false, false, out ETIMValue))
             {
-                materialQuality = ETIMColorCode;
+                materialQuality = ETIMValue;
             }
-            else if (firstItemD.FindEtimByCode("EF020758", false, false, out ETIMColorCode))
+            else if (firstItemD.FindEtimByCode("EF020758", false, false, out ETIMValue))
             {
-                materialQuality = ETIMColorCode;
+                materialQuality = ETIMValue;
             }
             else if ((firstItem.materialQuality != null) && (firstItem.materialQuality.Count() > 0))
             {
