@@ -451,7 +451,7 @@ namespace CalvoMex.BLogic
             }
         }
 
-        public bool RemovePipeTrans(Plumbing.Pipe userPipe, XYZ userCoordinate, bool askConfim, out string errorString)
+        public bool RemovePipeTrans(Plumbing.Pipe userPipe, XYZ userCoordinate, bool askConfirm, out string errorString)
         {
             errorString = "";
             bool retval = true;
@@ -472,7 +472,7 @@ namespace CalvoMex.BLogic
                 }
                 else
                 {
-                    retval = RevitHelperFittings.PipeFittingsToTubeEnd(userPipe, userCoordinate, askConfim, out lengthCheck, out doShortenPipes, out userLocation);
+                    retval = RevitHelperFittings.PipeFittingsToTubeEnd(userPipe, userCoordinate, askConfirm, out lengthCheck, out doShortenPipes, out userLocation);
                 }
                 if (retval & doShortenPipes)
                 {
@@ -582,7 +582,7 @@ namespace CalvoMex.BLogic
             {
                 GetZValMinMax(doc, ids, out double zvalMin, out double zvalMax);
 
-                LocationCurve lc = (((Element)pipe).Location as LocationCurve);
+                LocationCurve lc = (pipe.Location as LocationCurve);
                 Line axis = Autodesk.Revit.DB.Line.CreateBound(lc.Curve.GetEndPoint(0), lc.Curve.GetEndPoint(1));
                 double rangle = (Math.PI / 180.0) * angle;
                 ElementTransformUtils.RotateElements(doc, ids, axis, rangle);
@@ -758,13 +758,13 @@ namespace CalvoMex.BLogic
                         XYZ axisZ = XYZ.BasisZ;
                         XYZ axisX = XYZ.BasisX;
 
-                        LocationCurve lc = (((Element)pipe).Location as LocationCurve);
+                        LocationCurve lc = (pipe.Location as LocationCurve);
                         Line axis = Line.CreateBound(lc.Curve.GetEndPoint(0), lc.Curve.GetEndPoint(1));
                         double angleOnPlane = axisX.AngleOnPlaneTo(axis.Direction, axisZ);
                         XYZ origin;
                         RevitHelperBuildingCoder.GetElementLocation(out origin, famInstance);
                         Line rotateAxis = Line.CreateUnbound(origin, axisZ);
-                        ((Element)famInstance).Location.Rotate(rotateAxis, angleOnPlane);
+                        famInstance.Location.Rotate(rotateAxis, angleOnPlane);
                     }
                 }
             }
