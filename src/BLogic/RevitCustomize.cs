@@ -12,8 +12,8 @@ namespace CalvoMex.BLogic
         {
             var templateName = iteminfo.TemplateName;
 
-            var revvion = GlobalClass.MyGlobals.MyAssemblyResourcesPath;
-            var ver = $"{revvion[revvion.Length-4]}{revvion[revvion.Length - 3]}{revvion[revvion.Length - 2]}{revvion[revvion.Length - 1]}";
+            var resourcesPath = GlobalClass.MyGlobals.MyAssemblyResourcesPath;
+            var ver = $"{resourcesPath[resourcesPath.Length-4]}{resourcesPath[resourcesPath.Length - 3]}{resourcesPath[resourcesPath.Length - 2]}{resourcesPath[resourcesPath.Length - 1]}";
 
             var fullpath = Path.Combine(MyGlobals.MyAssemblyPath, $"Resources", $"Templates", ver, $"{templateName}.rfa");
 

@@ -526,22 +526,22 @@ namespace CalvoMex.BLogic
                             if (fi.Category.Id == new ElementId(BuiltInCategory.OST_PipeFitting))
                             {
                                 CouplingSymbol = fi.Symbol;
-                                string husk0 = "(" + GUIStrings.GetGUIString("revit_category_multiport") + ")";
-                                string husk1 = "(" + GUIStrings.GetGUIString("revit_category_flange") + ")";
-                                if (fam.Name.Contains(husk0))
+                                string multiPortTag = "(" + GUIStrings.GetGUIString("revit_category_multiport") + ")";
+                                string flangeTag = "(" + GUIStrings.GetGUIString("revit_category_flange") + ")";
+                                if (fam.Name.Contains(multiPortTag))
                                 {                                    
                                     CouplingMultiPortSymbol = fi.Symbol;   
-                                    // replace husk0 with husk1
-                                    string N1 = fam.Name.Replace(husk0, husk1);
+                                    // replace multiPortTag with flangeTag
+                                    string N1 = fam.Name.Replace(multiPortTag, flangeTag);
                                     string N2 = fi.Name;
                                     CouplingSymbol = RevitHelperBuildingCoder.FindFamilySymbol(doc, N1, N2);
                                     CouplingEl = fi;
                                 }
-                                else if (fam.Name.Contains(husk1))
+                                else if (fam.Name.Contains(flangeTag))
                                 {                                    
                                     CouplingSymbol = fi.Symbol;
-                                    // replace husk1 with husk0
-                                    string N1 = fam.Name.Replace(husk1, husk0);
+                                    // replace flangeTag with multiPortTag
+                                    string N1 = fam.Name.Replace(flangeTag, multiPortTag);
                                     string N2 = fi.Name;
                                     CouplingMultiPortSymbol = RevitHelperBuildingCoder.FindFamilySymbol(doc, N1, N2);
                                     CouplingEl = fi;
@@ -571,13 +571,13 @@ namespace CalvoMex.BLogic
                     Family fam = CouplingSymbol.Family;
                     if (couplingEl.Category.Id == new ElementId(BuiltInCategory.OST_PipeFitting))
                     {                        
-                        string husk0 = "(" + GUIStrings.GetGUIString("revit_category_multiport") + ")";
-                        string husk1 = "(" + GUIStrings.GetGUIString("revit_category_flange") + ")";
-                        if (!fam.Name.Contains(husk0) && fam.Name.Contains(husk1))
+                        string multiPortTag = "(" + GUIStrings.GetGUIString("revit_category_multiport") + ")";
+                        string flangeTag = "(" + GUIStrings.GetGUIString("revit_category_flange") + ")";
+                        if (!fam.Name.Contains(multiPortTag) && fam.Name.Contains(flangeTag))
                         {
                             
-                            // replace husk1 with husk0
-                            string N1 = fam.Name.Replace(husk1, husk0);
+                            // replace flangeTag with multiPortTag
+                            string N1 = fam.Name.Replace(flangeTag, multiPortTag);
                             string N2 = couplingEl.Name;
                             FamilySymbol CouplingMultiPortSymbol = RevitHelperBuildingCoder.FindFamilySymbol(doc, N1, N2);
                             if (CouplingMultiPortSymbol != null && couplingEl != null)

@@ -376,14 +376,14 @@ namespace CalvoMex.BLogic
             // mm
             double.TryParse(valueMM, System.Globalization.NumberStyles.Any, CultureInfo.InvariantCulture, out doubleMMValue);
 
-            Dictionary<string, string> spcificAssortment;
+            Dictionary<string, string> specificAssortment;
 
-            if (assortment.Equals("US")) spcificAssortment = InchtoMMString_Imperial;
-            else spcificAssortment = InchtoMMString_Metric;
+            if (assortment.Equals("US")) specificAssortment = InchtoMMString_Imperial;
+            else specificAssortment = InchtoMMString_Metric;
 
             // first search inch double table since it is then exact value
             // write from mm to inch only if exact value
-            foreach (KeyValuePair<string, string> valinch in spcificAssortment)
+            foreach (KeyValuePair<string, string> valinch in specificAssortment)
             {
                 double valuedoub;
                 double.TryParse(valinch.Value, System.Globalization.NumberStyles.Any, CultureInfo.InvariantCulture, out valuedoub);
@@ -418,14 +418,14 @@ namespace CalvoMex.BLogic
             // inch
             double.TryParse(valueInch, System.Globalization.NumberStyles.Any, CultureInfo.InvariantCulture, out doubleInchValue);
 
-            Dictionary<string, string> spcificAssortment;
+            Dictionary<string, string> specificAssortment;
 
-            if (assortment.Equals("US")) spcificAssortment = InchtoMMString_Imperial;
-            else spcificAssortment = InchtoMMString_Metric;
+            if (assortment.Equals("US")) specificAssortment = InchtoMMString_Imperial;
+            else specificAssortment = InchtoMMString_Metric;
 
             // first search inch double table since it is then exact value
             // write from inch to mm only if exact value
-            foreach (KeyValuePair<string, string> valmm in spcificAssortment)
+            foreach (KeyValuePair<string, string> valmm in specificAssortment)
             {
                 double valuedoub;
                 double.TryParse(valmm.Key, System.Globalization.NumberStyles.Any, CultureInfo.InvariantCulture, out valuedoub);
@@ -454,15 +454,15 @@ namespace CalvoMex.BLogic
 
         public static string ETIMInchtoMM(string ETIMValue, string assortment)
         {
-            Dictionary<string, string> spcificAssortment;
+            Dictionary<string, string> specificAssortment;
 
-            if (assortment.Equals("US")) spcificAssortment = ETIMInchtoMMString_Imperial;
-            else spcificAssortment = ETIMInchtoMMString_Metric;
+            if (assortment.Equals("US")) specificAssortment = ETIMInchtoMMString_Imperial;
+            else specificAssortment = ETIMInchtoMMString_Metric;
 
 
             string getval = "";
 
-            if (spcificAssortment.TryGetValue(ETIMValue, out getval))
+            if (specificAssortment.TryGetValue(ETIMValue, out getval))
                 return getval;
             else return "";
         }
@@ -507,13 +507,13 @@ namespace CalvoMex.BLogic
 
         public static double NominalInchtoMMDouble(string valueInch, string assortment)
         {
-            Dictionary<string, double> spcificAssortment;
+            Dictionary<string, double> specificAssortment;
 
-            if (assortment.Equals("US")) spcificAssortment = InchtoMMDoub_Imperial;
-            else spcificAssortment = InchtoMMDoub_Metric;
+            if (assortment.Equals("US")) specificAssortment = InchtoMMDoub_Imperial;
+            else specificAssortment = InchtoMMDoub_Metric;
 
             double getval = -1;
-            if (spcificAssortment.TryGetValue(valueInch, out getval)) { }
+            if (specificAssortment.TryGetValue(valueInch, out getval)) { }
             else
             {
                 double.TryParse(valueInch, System.Globalization.NumberStyles.Any, CultureInfo.InvariantCulture, out getval);

@@ -214,14 +214,14 @@ namespace CalvoMex.BLogic
             schedule.Definition.AddField(ScheduleFieldType.Count);
             if (scheduleSettings.ProductGroup.Equals("pipe"))
             {
-                var pipeCatLabel = LabelUtils.GetLabelFor(BuiltInParameter.CURVE_ELEM_LENGTH);
+                var pipeLengthLabel = LabelUtils.GetLabelFor(BuiltInParameter.CURVE_ELEM_LENGTH);
                 var pipeMatLabel = LabelUtils.GetLabelFor(BuiltInParameter.MATERIAL_ID_PARAM);
                 var pipeFabrikantLabel = LabelUtils.GetLabelFor(BuiltInParameter.RBS_PIPE_SEGMENT_PARAM);
                 var pipeFullDescriptionLabel = LabelUtils.GetLabelFor(BuiltInParameter.RBS_CALCULATED_SIZE);
                 var pipeSystemLabel = LabelUtils.GetLabelFor(BuiltInParameter.RBS_DUCT_PIPE_SYSTEM_ABBREVIATION_PARAM);
                 
                 AddField(doc, schedule, true, "System Type", "-1140334", showHeader: true, hidden: true, sorted:true, 0.1);
-                AddField(doc, schedule, true, pipeCatLabel, "", showHeader: false, hidden: false, sorted: false, 0.1);
+                AddField(doc, schedule, true, pipeLengthLabel, "", showHeader: false, hidden: false, sorted: false, 0.1);
                 AddField(doc, schedule, true, pipeMatLabel, "", showHeader: false, hidden: false, sorted: true, 0.3);
                 AddField(doc, schedule, true, pipeFabrikantLabel, "", showHeader: false, hidden: false, sorted: true, 0.1);
                 AddField(doc, schedule, true, pipeFullDescriptionLabel, "", showHeader: false, hidden: false, sorted: false , 0.1);
