@@ -35,8 +35,6 @@ namespace CalvoMex.BLogic
 
         public void CustomizeTemplates()
         {
-            Autodesk.Revit.DB.Document doc = GlobalClass.MyGlobals.rvt_Document;
-
             foreach (var item in RALRETIAClassTemplate.RALRETIA_ClassTemplateInfo)
             {
                 this.updateTemplate(item.Key, item.Value);

@@ -158,7 +158,6 @@ namespace CalvoMex.BLogic
 
         public static bool SymbolHasAlreadyTubeEnd(FamilyInstance fitting)
         {
-            Document doc = GlobalClass.MyGlobals.rvt_Document;
             if (fitting != null && fitting.Symbol != null) {
                 Parameter Eva = fitting.Symbol.LookupParameter("Content_etim_connection");
                 if (Eva != null)
@@ -175,7 +174,6 @@ namespace CalvoMex.BLogic
 
         public static string SymbolConnectorEV(FamilyInstance fitting, XYZ userCoordinate, bool near)
         {
-            Document doc = GlobalClass.MyGlobals.rvt_Document;
             if (fitting != null && fitting.Symbol != null)
             {
 
@@ -267,8 +265,8 @@ namespace CalvoMex.BLogic
                         // make list of all potential fitting candidates
                         List<FamilySymbol> PIssi = null;
                         List<FamilySymbol> OIssi = null;
-                        FamilyInstance fitUserC = (FamilyInstance)(userCoordinateConnected.Owner as FamilyInstance);
-                        FamilyInstance fitOpposC = (FamilyInstance)(oppositeConnectorConnected.Owner as FamilyInstance);
+                        FamilyInstance fitUserC = userCoordinateConnected.Owner as FamilyInstance;
+                        FamilyInstance fitOpposC = oppositeConnectorConnected.Owner as FamilyInstance;
 
                         if (fitOpposC != null && fitUserC != null)
                         {
@@ -495,7 +493,7 @@ namespace CalvoMex.BLogic
                     }
                     if (userCoordinateConnected != null && userCoordinateConnected.Owner != null)
                     {
-                        FamilyInstance fitUserC = (FamilyInstance)(userCoordinateConnected.Owner as FamilyInstance);
+                        FamilyInstance fitUserC = userCoordinateConnected.Owner as FamilyInstance;
                         if (fitUserC != null && ElemisMechTee(fitUserC)) {
                             return true;
                         }
@@ -638,7 +636,7 @@ namespace CalvoMex.BLogic
                 
                 // add new 
                 XYZ origin0 = new XYZ(0, 0, 0);
-                FamilyInstance CouplingEl = doc.Create.NewFamilyInstance(origin0, CouplingSymbol, refLevel, Autodesk.Revit.DB.Structure.StructuralType.NonStructural) as FamilyInstance;
+                FamilyInstance CouplingEl = doc.Create.NewFamilyInstance(origin0, CouplingSymbol, refLevel, Autodesk.Revit.DB.Structure.StructuralType.NonStructural);
                 Parameter dnP = CouplingEl.LookupParameter("DN1");
                 if (dnP != null && !dnP.IsReadOnly && diameter != 0.0) {
                         dnP.Set(diameter);
