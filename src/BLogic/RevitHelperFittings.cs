@@ -461,7 +461,7 @@ namespace CalvoMex.BLogic
                     Family FLY = FSI.Family;
                     if (FLY != null) { 
                         int intType = FLY.get_Parameter(BuiltInParameter.FAMILY_CONTENT_PART_TYPE).AsInteger();
-                        if (intType == 21 || intType == 22)
+                        if (intType == (int)PartType.SpudPerpendicular || intType == (int)PartType.SpudAdjustable)
                         {
                             return true;
                         }
