@@ -158,7 +158,6 @@ namespace CalvoMex.BLogic
 
         public static bool SymbolHasAlreadyTubeEnd(FamilyInstance fitting)
         {
-            Document doc = GlobalClass.MyGlobals.rvt_Document;
             if (fitting != null && fitting.Symbol != null) {
                 Parameter Eva = fitting.Symbol.LookupParameter("Content_etim_connection");
                 if (Eva != null)
@@ -175,7 +174,6 @@ namespace CalvoMex.BLogic
 
         public static string SymbolConnectorEV(FamilyInstance fitting, XYZ userCoordinate, bool near)
         {
-            Document doc = GlobalClass.MyGlobals.rvt_Document;
             if (fitting != null && fitting.Symbol != null)
             {
 
@@ -267,8 +265,8 @@ namespace CalvoMex.BLogic
                         // make list of all potential fitting candidates
                         List<FamilySymbol> PIssi = null;
                         List<FamilySymbol> OIssi = null;
-                        FamilyInstance fitUserC = (FamilyInstance)(userCoordinateConnected.Owner as FamilyInstance);
-                        FamilyInstance fitOpposC = (FamilyInstance)(oppositeConnectorConnected.Owner as FamilyInstance);
+                        FamilyInstance fitUserC = userCoordinateConnected.Owner as FamilyInstance;
+                        FamilyInstance fitOpposC = oppositeConnectorConnected.Owner as FamilyInstance;
 
                         if (fitOpposC != null && fitUserC != null)
                         {
@@ -463,7 +461,7 @@ namespace CalvoMex.BLogic
                     Family FLY = FSI.Family;
                     if (FLY != null) { 
                         int intType = FLY.get_Parameter(BuiltInParameter.FAMILY_CONTENT_PART_TYPE).AsInteger();
-                        if (intType == 21 || intType == 22)
+                        if (intType == (int)PartType.SpudPerpendicular || intType == (int)PartType.SpudAdjustable)
                         {
                             return true;
                         }
@@ -495,7 +493,7 @@ namespace CalvoMex.BLogic
                     }
                     if (userCoordinateConnected != null && userCoordinateConnected.Owner != null)
                     {
-                        FamilyInstance fitUserC = (FamilyInstance)(userCoordinateConnected.Owner as FamilyInstance);
+                        FamilyInstance fitUserC = userCoordinateConnected.Owner as FamilyInstance;
                         if (fitUserC != null && ElemisMechTee(fitUserC)) {
                             return true;
                         }
@@ -526,22 +524,22 @@ namespace CalvoMex.BLogic
                             if (fi.Category.Id == new ElementId(BuiltInCategory.OST_PipeFitting))
                             {
                                 CouplingSymbol = fi.Symbol;
-                                string husk0 = "(" + GUIStrings.GetGUIString("revit_category_multiport") + ")";
-                                string husk1 = "(" + GUIStrings.GetGUIString("revit_category_flange") + ")";
-                                if (fam.Name.Contains(husk0))
+                                string multiPortTag = "(" + GUIStrings.GetGUIString("revit_category_multiport") + ")";
+                                string flangeTag = "(" + GUIStrings.GetGUIString("revit_category_flange") + ")";
+                                if (fam.Name.Contains(multiPortTag))
                                 {                                    
                                     CouplingMultiPortSymbol = fi.Symbol;   
-                                    // replace husk0 with husk1
-                                    string N1 = fam.Name.Replace(husk0, husk1);
+                                    // replace multiPortTag with flangeTag
+                                    string N1 = fam.Name.Replace(multiPortTag, flangeTag);
                                     string N2 = fi.Name;
                                     CouplingSymbol = RevitHelperBuildingCoder.FindFamilySymbol(doc, N1, N2);
                                     CouplingEl = fi;
                                 }
-                                else if (fam.Name.Contains(husk1))
+                                else if (fam.Name.Contains(flangeTag))
                                 {                                    
                                     CouplingSymbol = fi.Symbol;
-                                    // replace husk1 with husk0
-                                    string N1 = fam.Name.Replace(husk1, husk0);
+                                    // replace flangeTag with multiPortTag
+                                    string N1 = fam.Name.Replace(flangeTag, multiPortTag);
                                     string N2 = fi.Name;
                                     CouplingMultiPortSymbol = RevitHelperBuildingCoder.FindFamilySymbol(doc, N1, N2);
                                     CouplingEl = fi;
@@ -571,13 +569,13 @@ namespace CalvoMex.BLogic
                     Family fam = CouplingSymbol.Family;
                     if (couplingEl.Category.Id == new ElementId(BuiltInCategory.OST_PipeFitting))
                     {                        
-                        string husk0 = "(" + GUIStrings.GetGUIString("revit_category_multiport") + ")";
-                        string husk1 = "(" + GUIStrings.GetGUIString("revit_category_flange") + ")";
-                        if (!fam.Name.Contains(husk0) && fam.Name.Contains(husk1))
+                        string multiPortTag = "(" + GUIStrings.GetGUIString("revit_category_multiport") + ")";
+                        string flangeTag = "(" + GUIStrings.GetGUIString("revit_category_flange") + ")";
+                        if (!fam.Name.Contains(multiPortTag) && fam.Name.Contains(flangeTag))
                         {
                             
-                            // replace husk1 with husk0
-                            string N1 = fam.Name.Replace(husk1, husk0);
+                            // replace flangeTag with multiPortTag
+                            string N1 = fam.Name.Replace(flangeTag, multiPortTag);
                             string N2 = couplingEl.Name;
                             FamilySymbol CouplingMultiPortSymbol = RevitHelperBuildingCoder.FindFamilySymbol(doc, N1, N2);
                             if (CouplingMultiPortSymbol != null && couplingEl != null)
@@ -638,7 +636,7 @@ namespace CalvoMex.BLogic
                 
                 // add new 
                 XYZ origin0 = new XYZ(0, 0, 0);
-                FamilyInstance CouplingEl = doc.Create.NewFamilyInstance(origin0, CouplingSymbol, refLevel, Autodesk.Revit.DB.Structure.StructuralType.NonStructural) as FamilyInstance;
+                FamilyInstance CouplingEl = doc.Create.NewFamilyInstance(origin0, CouplingSymbol, refLevel, Autodesk.Revit.DB.Structure.StructuralType.NonStructural);
                 Parameter dnP = CouplingEl.LookupParameter("DN1");
                 if (dnP != null && !dnP.IsReadOnly && diameter != 0.0) {
                         dnP.Set(diameter);
