@@ -51,11 +51,11 @@ namespace CalvoMex.Data
                         {
                             string splitHeight3 = dimension.Substring(split1Lower + 1).Substring(0, split1Upper - split1Lower - 1);
 
-                            double height1 = float.Parse(splitLength1, System.Globalization.CultureInfo.InvariantCulture);
+                            double length1 = float.Parse(splitLength1, System.Globalization.CultureInfo.InvariantCulture);
                             double width2 = float.Parse(splitWidth2, System.Globalization.CultureInfo.InvariantCulture);
                             double height3 = float.Parse(splitHeight3, System.Globalization.CultureInfo.InvariantCulture);
 
-                            if (height1 >= width2 && height1 >= height3)
+                            if (length1 >= width2 && length1 >= height3)
                             {
                                 length = splitLength1;
                                 if (width2 > height3)
@@ -70,10 +70,10 @@ namespace CalvoMex.Data
                                 }
                                 foundAll = true;
                             }
-                            else if (width2 >= height1 && width2 >= height3)
+                            else if (width2 >= length1 && width2 >= height3)
                             {
                                 length = splitWidth2;
-                                if (height1 > height3)
+                                if (length1 > height3)
                                 {
                                     height = splitLength1;
                                     width = splitHeight3;
@@ -85,10 +85,10 @@ namespace CalvoMex.Data
                                 }
                                 foundAll = true;
                             }
-                            else if (height3 >= height1 && height3 >= width2)
+                            else if (height3 >= length1 && height3 >= width2)
                             {
                                 length = splitHeight3;
-                                if (height1 > width2)
+                                if (length1 > width2)
                                 {
                                     height = splitLength1;
                                     width = splitWidth2;

@@ -75,12 +75,12 @@ namespace CalvoMex.Data
                 bool found = false;
                 foreach (KeyValuePair<string, PipeConnectionInfo> pipeconn in pipetype.Value)
                 {
-                    bool hide = true;
+                    bool visible = true;
                     foreach (KeyValuePair<string, PipeBrandSerieInfo> pipeBrandserie in pipeconn.Value.BrandSerieInfo)
                     {
-                        hide = hide && RALRETIAClassBrandSeries.GetBrandSerieVisible(pipeBrandserie.Key);
+                        visible = visible && RALRETIAClassBrandSeries.GetBrandSerieVisible(pipeBrandserie.Key);
                     }
-                    if (!hide) { continue; }
+                    if (!visible) { continue; }
                     foreach (KeyValuePair<string, PipeBrandSerieInfo> pipeBrandserie in pipeconn.Value.BrandSerieInfo)
                     {
                         if (application.Equals("-"))
@@ -136,12 +136,12 @@ namespace CalvoMex.Data
                 {
                     foreach (KeyValuePair<string, PipeConnectionInfo> pipeconn in pipetype.Value)
                     {
-                        bool hide = true;
+                        bool visible = true;
                         foreach (KeyValuePair<string, PipeBrandSerieInfo> pipeBrandserie in pipeconn.Value.BrandSerieInfo)
                         {
-                            hide = hide && RALRETIAClassBrandSeries.GetBrandSerieVisible(pipeBrandserie.Key);
+                            visible = visible && RALRETIAClassBrandSeries.GetBrandSerieVisible(pipeBrandserie.Key);
                         }
-                        if (!hide) { continue; }
+                        if (!visible) { continue; }
                         foreach (KeyValuePair<string, PipeBrandSerieInfo> pipeBrandserie in pipeconn.Value.BrandSerieInfo)
                         {
                             if (application.Equals("-"))
@@ -262,12 +262,12 @@ namespace CalvoMex.Data
             {
                 foreach (KeyValuePair<string, PipeConnectionInfo> pipeconn in pipeconndict)
                 {
-                    bool hide = true;
+                    bool visible = true;
                     foreach (KeyValuePair<string, PipeBrandSerieInfo> pipeBrandserie in pipeconn.Value.BrandSerieInfo)
                     {
-                        hide = hide && RALRETIAClassBrandSeries.GetBrandSerieVisible(pipeBrandserie.Key);
+                        visible = visible && RALRETIAClassBrandSeries.GetBrandSerieVisible(pipeBrandserie.Key);
                     }
-                    if (!hide) { continue; }
+                    if (!visible) { continue; }
 
                     BitmapImage bitmapimage = null;
                     bool found = false;
@@ -398,12 +398,12 @@ namespace CalvoMex.Data
             if (RALRETIA_ClassPipeConnDictionary.TryGetValue(pipetype, out Dictionary<string, PipeConnectionInfo> pipeconndict) &&
                 pipeconndict.TryGetValue(PipeConnectionInfokey, out PipeConnectionInfo pipeconninfo))
             {
-                bool hide = true;
+                bool visible = true;
                 foreach (KeyValuePair<string, PipeBrandSerieInfo> pipeBrandserie in pipeconninfo.BrandSerieInfo)
                 {
-                    hide = hide && RALRETIAClassBrandSeries.GetBrandSerieVisible(pipeBrandserie.Key);
+                    visible = visible && RALRETIAClassBrandSeries.GetBrandSerieVisible(pipeBrandserie.Key);
                 }
-                if (hide)
+                if (visible)
                 {
                     int count = 1;
                     connName = "";
@@ -468,12 +468,12 @@ namespace CalvoMex.Data
             if (RALRETIA_ClassPipeConnDictionary.TryGetValue(pipetype, out Dictionary<string, PipeConnectionInfo> pipeconndict) &&
                 pipeconndict.TryGetValue(PipeConnectionInfokey, out PipeConnectionInfo pipeconninfo))
             {
-                bool hide = true;
+                bool visible = true;
                 foreach (KeyValuePair<string, PipeBrandSerieInfo> pipeBrandserie in pipeconninfo.BrandSerieInfo)
                 {
-                    hide = hide && RALRETIAClassBrandSeries.GetBrandSerieVisible(pipeBrandserie.Key);
+                    visible = visible && RALRETIAClassBrandSeries.GetBrandSerieVisible(pipeBrandserie.Key);
                 }
-                if (hide)
+                if (visible)
                 {
                     foreach (KeyValuePair<string, PipeBrandSerieInfo> pipeBrandserie in pipeconninfo.BrandSerieInfo)
                     {

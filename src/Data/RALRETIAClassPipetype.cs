@@ -194,10 +194,10 @@ namespace CalvoMex.Data
                             )
                         {
                             string ImageQuery = "?W=86";
-                            AlgoliaClassItemGroup aobgroup = AlgoliaDataConnect.AlgoliaDb.GetAlgoliaItemGroup("ig:" + result + ":main");
-                            if (aobgroup != null)
+                            AlgoliaClassItemGroup itemGroup = AlgoliaDataConnect.AlgoliaDb.GetAlgoliaItemGroup("ig:" + result + ":main");
+                            if (itemGroup != null)
                             {
-                                value.Image = new BitmapImage(new Uri(aobgroup.image + ImageQuery, UriKind.Absolute));
+                                value.Image = new BitmapImage(new Uri(itemGroup.image + ImageQuery, UriKind.Absolute));
                                 RALRETIA_ClassPipetype[key] = value;
                             }
 
@@ -242,10 +242,10 @@ namespace CalvoMex.Data
             {
                 lengthInMM = value.LengthInMM;
                 if (GlobalClass.MyGlobals.MyUserSettings.NominalUseOuter && GlobalClass.MyGlobals.rvt_Metric
-                    && value.Pipes.TryGetValue(diamstr, out var pipeinfostr)
+                    && value.Pipes.TryGetValue(diamstr, out var pipeInfo)
                     )
                 {
-                    diameter = pipeinfostr.OuterDiameter;
+                    diameter = pipeInfo.OuterDiameter;
                 }
             }
             return diameter;
@@ -257,10 +257,10 @@ namespace CalvoMex.Data
             if (RALRETIA_ClassPipetype.TryGetValue(key, out var value))
             {
                 if (GlobalClass.MyGlobals.MyUserSettings.NominalUseOuter && GlobalClass.MyGlobals.rvt_Metric
-                    && value.Pipes.TryGetValue(diamstr, out var pipeinfostr)
+                    && value.Pipes.TryGetValue(diamstr, out var pipeInfo)
                     )
                 {
-                    diameter = pipeinfostr.OuterDiameter;
+                    diameter = pipeInfo.OuterDiameter;
                 }
             }
 

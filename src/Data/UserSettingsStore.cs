@@ -61,34 +61,34 @@ namespace CalvoMex.Data
         public static RALRETIAClassUserSettings LoadFromDisk(string path, out bool loaded)
         {
             var jt = new Tools.JSonTools();
-            var tmp = new RALRETIAClassUserSettings();
-            tmp.Initialize();
+            var settings = new RALRETIAClassUserSettings();
+            settings.Initialize();
             loaded = jt.LoadFromDisk(path, SettingsFNam, out RALRETIAClassUserSettings read);
             if (loaded)
             {
-                tmp = read;
+                settings = read;
                 // Fix for previously use NL to EU and language to Dutch.
-                if (tmp.Assortment.Equals("NL"))
+                if (settings.Assortment.Equals("NL"))
                 {
-                    tmp.Assortment = "EU";
-                    tmp.Language = "nl-NL";
+                    settings.Assortment = "EU";
+                    settings.Language = "nl-NL";
                 }
                 // CHANGES FROM 2.4.6 to 2.4.8 for cobicompatible.
                 // Figured out something was wrong. Incorrect version file is loaded for NL. Not used. Time to use it to assign cobie for uk (2.4.5)
-                if (tmp.Assortment.Equals("UK"))
+                if (settings.Assortment.Equals("UK"))
                 {
-                    System.Version.TryParse(tmp.VersionInfo, out var VersionFile);
+                    System.Version.TryParse(settings.VersionInfo, out var VersionFile);
                     var VersionInfo = new System.Version("2.4.5.0");
                     // That means. UK is with Cobie
                     if (VersionFile != null && VersionFile.CompareTo(VersionInfo) <= 0)
                     {
-                        tmp.NBSCobiecompliant = true;
+                        settings.NBSCobiecompliant = true;
                     }
                 }
-                if (tmp.HideProductSeries == null) { tmp.HideProductSeries = new System.Collections.Generic.List<string>(); }
+                if (settings.HideProductSeries == null) { settings.HideProductSeries = new System.Collections.Generic.List<string>(); }
             }
 
-            return tmp;
+            return settings;
         }
         public static string SettingsFNam = "Settings.dat";
     }
