@@ -394,7 +394,6 @@ namespace CalvoMex.Data
         public static string GetConnNameForPipecon(string pipetype, string PipeConnectionInfokey, string application, string approval)
         {
             string connName = PipeConnectionInfokey;
-            Dictionary<string, string> pipeconnkeyAndItem = new Dictionary<string, string>();
             if (RALRETIA_ClassPipeConnDictionary.TryGetValue(pipetype, out Dictionary<string, PipeConnectionInfo> pipeconndict) &&
                 pipeconndict.TryGetValue(PipeConnectionInfokey, out PipeConnectionInfo pipeconninfo))
             {
@@ -464,7 +463,6 @@ namespace CalvoMex.Data
         public static List<string> GetBrandSeriesForPipecon(string pipetype, string PipeConnectionInfokey)
         {
             List<string> brandSeries = new List<string>();
-            Dictionary<string, string> pipeconnkeyAndItem = new Dictionary<string, string>();
             if (RALRETIA_ClassPipeConnDictionary.TryGetValue(pipetype, out Dictionary<string, PipeConnectionInfo> pipeconndict) &&
                 pipeconndict.TryGetValue(PipeConnectionInfokey, out PipeConnectionInfo pipeconninfo))
             {
@@ -488,8 +486,6 @@ namespace CalvoMex.Data
         {
             beginDiam = "";
             endDiam = "";
-            List<string> brandSeries = new List<string>();
-            Dictionary<string, string> pipeconnkeyAndItem = new Dictionary<string, string>();
             if (RALRETIA_ClassPipeConnDictionary.TryGetValue(pipetype, out Dictionary<string, PipeConnectionInfo> pipeconndict) &&
                 pipeconndict.TryGetValue(PipeConnectionInfokey, out PipeConnectionInfo pipeconninfo))
             {

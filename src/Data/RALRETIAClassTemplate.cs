@@ -193,7 +193,6 @@ namespace CalvoMex.Data
             templateKey = "";
             foreach (var kvp in RALRETIA_ClassTemplateInfo)
             {
-                var value = kvp.Value;
                 if (kvp.Value.TemplateName.Equals(templateName, StringComparison.InvariantCultureIgnoreCase))
                 {
                     templateKey = kvp.Key;
