@@ -75,12 +75,12 @@ namespace CalvoMex.Data
                 bool found = false;
                 foreach (KeyValuePair<string, PipeConnectionInfo> pipeconn in pipetype.Value)
                 {
-                    bool hide = true;
+                    bool visible = true;
                     foreach (KeyValuePair<string, PipeBrandSerieInfo> pipeBrandserie in pipeconn.Value.BrandSerieInfo)
                     {
-                        hide = hide && RALRETIAClassBrandSeries.GetBrandSerieVisible(pipeBrandserie.Key);
+                        visible = visible && RALRETIAClassBrandSeries.GetBrandSerieVisible(pipeBrandserie.Key);
                     }
-                    if (!hide) { continue; }
+                    if (!visible) { continue; }
                     foreach (KeyValuePair<string, PipeBrandSerieInfo> pipeBrandserie in pipeconn.Value.BrandSerieInfo)
                     {
                         if (application.Equals("-"))
@@ -136,12 +136,12 @@ namespace CalvoMex.Data
                 {
                     foreach (KeyValuePair<string, PipeConnectionInfo> pipeconn in pipetype.Value)
                     {
-                        bool hide = true;
+                        bool visible = true;
                         foreach (KeyValuePair<string, PipeBrandSerieInfo> pipeBrandserie in pipeconn.Value.BrandSerieInfo)
                         {
-                            hide = hide && RALRETIAClassBrandSeries.GetBrandSerieVisible(pipeBrandserie.Key);
+                            visible = visible && RALRETIAClassBrandSeries.GetBrandSerieVisible(pipeBrandserie.Key);
                         }
-                        if (!hide) { continue; }
+                        if (!visible) { continue; }
                         foreach (KeyValuePair<string, PipeBrandSerieInfo> pipeBrandserie in pipeconn.Value.BrandSerieInfo)
                         {
                             if (application.Equals("-"))
@@ -262,12 +262,12 @@ namespace CalvoMex.Data
             {
                 foreach (KeyValuePair<string, PipeConnectionInfo> pipeconn in pipeconndict)
                 {
-                    bool hide = true;
+                    bool visible = true;
                     foreach (KeyValuePair<string, PipeBrandSerieInfo> pipeBrandserie in pipeconn.Value.BrandSerieInfo)
                     {
-                        hide = hide && RALRETIAClassBrandSeries.GetBrandSerieVisible(pipeBrandserie.Key);
+                        visible = visible && RALRETIAClassBrandSeries.GetBrandSerieVisible(pipeBrandserie.Key);
                     }
-                    if (!hide) { continue; }
+                    if (!visible) { continue; }
 
                     BitmapImage bitmapimage = null;
                     bool found = false;
@@ -394,16 +394,15 @@ namespace CalvoMex.Data
         public static string GetConnNameForPipecon(string pipetype, string PipeConnectionInfokey, string application, string approval)
         {
             string connName = PipeConnectionInfokey;
-            Dictionary<string, string> pipeconnkeyAndItem = new Dictionary<string, string>();
             if (RALRETIA_ClassPipeConnDictionary.TryGetValue(pipetype, out Dictionary<string, PipeConnectionInfo> pipeconndict) &&
                 pipeconndict.TryGetValue(PipeConnectionInfokey, out PipeConnectionInfo pipeconninfo))
             {
-                bool hide = true;
+                bool visible = true;
                 foreach (KeyValuePair<string, PipeBrandSerieInfo> pipeBrandserie in pipeconninfo.BrandSerieInfo)
                 {
-                    hide = hide && RALRETIAClassBrandSeries.GetBrandSerieVisible(pipeBrandserie.Key);
+                    visible = visible && RALRETIAClassBrandSeries.GetBrandSerieVisible(pipeBrandserie.Key);
                 }
-                if (hide)
+                if (visible)
                 {
                     int count = 1;
                     connName = "";
@@ -464,16 +463,15 @@ namespace CalvoMex.Data
         public static List<string> GetBrandSeriesForPipecon(string pipetype, string PipeConnectionInfokey)
         {
             List<string> brandSeries = new List<string>();
-            Dictionary<string, string> pipeconnkeyAndItem = new Dictionary<string, string>();
             if (RALRETIA_ClassPipeConnDictionary.TryGetValue(pipetype, out Dictionary<string, PipeConnectionInfo> pipeconndict) &&
                 pipeconndict.TryGetValue(PipeConnectionInfokey, out PipeConnectionInfo pipeconninfo))
             {
-                bool hide = true;
+                bool visible = true;
                 foreach (KeyValuePair<string, PipeBrandSerieInfo> pipeBrandserie in pipeconninfo.BrandSerieInfo)
                 {
-                    hide = hide && RALRETIAClassBrandSeries.GetBrandSerieVisible(pipeBrandserie.Key);
+                    visible = visible && RALRETIAClassBrandSeries.GetBrandSerieVisible(pipeBrandserie.Key);
                 }
-                if (hide)
+                if (visible)
                 {
                     foreach (KeyValuePair<string, PipeBrandSerieInfo> pipeBrandserie in pipeconninfo.BrandSerieInfo)
                     {
@@ -488,8 +486,6 @@ namespace CalvoMex.Data
         {
             beginDiam = "";
             endDiam = "";
-            List<string> brandSeries = new List<string>();
-            Dictionary<string, string> pipeconnkeyAndItem = new Dictionary<string, string>();
             if (RALRETIA_ClassPipeConnDictionary.TryGetValue(pipetype, out Dictionary<string, PipeConnectionInfo> pipeconndict) &&
                 pipeconndict.TryGetValue(PipeConnectionInfokey, out PipeConnectionInfo pipeconninfo))
             {
