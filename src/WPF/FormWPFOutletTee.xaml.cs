@@ -274,7 +274,7 @@ namespace CalvoMex.WPF
             }
             
 
-            string[] mechtee = comboBoxMechTee.Text.Split((Char)' ');
+            string[] mechtee = comboBoxMechTee.Text.Split(' ');
             if (mechtee.Count() > 0 && radioButtonMechTee.IsChecked.Value)
             {
                 FormOutletTeeSettings.GroupCode = mechtee[0];
