@@ -350,7 +350,6 @@ namespace CalvoMex.WPF
 
             if (RALRETIAClassAssortment.Assortments.TryGetValue(formusersettings.Assortment, out var _assort))
             {
-                _ = new List<String>();
                 cm.Items.Clear();
                 foreach (var _language in _assort.LangAssortments)
                 {
