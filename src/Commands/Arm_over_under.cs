@@ -28,8 +28,8 @@ namespace CalvoMex
                     exporter.PipeTypeGetNominalDiameters(GlobalClass.MyGlobals.rvt_Document, pipeElem, true, out Dictionary<string, double> diameterList, out string pipediamstring, out string pipename);
                     GlobalClass.MyGlobals.MyOutletTeeSettings.AddCouplingAllowed = exporter.PipeTypeRoutingGroupContainsPartType(GlobalClass.MyGlobals.rvt_Document, pipeElem.PipeType, RoutingPreferenceRuleGroupType.MechanicalJoints, PartType.PipeFlange, out int idx) != null;
                     WPF.FormWPFOutletTee dlgw = new WPF.FormWPFOutletTee(diameterList, GlobalClass.MyGlobals.MyOutletTeeSettings.AddCouplingAllowed, GlobalClass.MyGlobals.MyOutletTeeSettings, false);
-                    bool? calfw = dlgw.ShowDialog();
-                    bool keepLooping = calfw.HasValue && calfw.Value;
+                    bool? dialogResult = dlgw.ShowDialog();
+                    bool keepLooping = dialogResult.HasValue && dialogResult.Value;
                     while (keepLooping)
                     {
                         keepLooping = false;

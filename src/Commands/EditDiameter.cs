@@ -57,28 +57,28 @@ namespace CalvoMex
                         if (preselect)
                         {
                             bool _dialogresult = false;
-                            string fitknvkey = "";
+                            string templateKey = "";
                             AlgoliaClassItemGroup itemGroup = AlgoliaDataConnect.AlgoliaDb.GetAlgoliaItemGroup(editCatalogueSettings.selectedItemGroupObjectID);
                             if (itemGroup != null)
                             {
                                 if (AlgoliaDataConnect.AlgoliaDb.TestItemGroupRevit(itemGroup))
                                 {
-                                    fitknvkey = editCatalogueSettings.filterTemplateKey;
-                                    editCatalogueSettings.SetCompatibleTemplates(fitknvkey);
+                                    templateKey = editCatalogueSettings.filterTemplateKey;
+                                    editCatalogueSettings.SetCompatibleTemplates(templateKey);
                                     editCatalogueSettings.catalogusMode = CatalogusMode.CatalogusReplace;
-                                    fitknvkey = AlgoliaDataConnect.AlgoliaDb.FindItemExactTemplateKey(itemGroup, "catalogue", editCatalogueSettings.onlyCompatibleTemplates, editCatalogueSettings.compatibleTemplates);
+                                    templateKey = AlgoliaDataConnect.AlgoliaDb.FindItemExactTemplateKey(itemGroup, "catalogue", editCatalogueSettings.onlyCompatibleTemplates, editCatalogueSettings.compatibleTemplates);
                                     _dialogresult = true;
                                 }
                             }
                             else if (editCatalogueSettings.filterTemplateKey != "")
                             {
-                                fitknvkey = editCatalogueSettings.filterTemplateKey;
+                                templateKey = editCatalogueSettings.filterTemplateKey;
 
-                                editCatalogueSettings.SetCompatibleTemplates(fitknvkey);
+                                editCatalogueSettings.SetCompatibleTemplates(templateKey);
                                 editCatalogueSettings.catalogusMode = CatalogusMode.CatalogusReplace;
                                 _dialogresult = true;
                             }
-                            if (_dialogresult & (!fitknvkey.Equals("")))
+                            if (_dialogresult & (!templateKey.Equals("")))
                             {
                                 StatusText.SetStatusTextGUI("connections hint");
                                 Boolean? cataloguedialogresult = new FormWPFCatalogue(editCatalogueSettings, null, null, exporter.GetLANDELIAPipeTypes(GlobalClass.MyGlobals.rvt_Document)).ShowDialog();

@@ -16,10 +16,10 @@ namespace CalvoMex
         public virtual Result Execute(ExternalCommandData commandData, ref string message, ElementSet elements)
         {
             GlobalClass.MyGlobals.CommandDatatoGlobals(commandData);
-            string maktx = Data.RALRETIAClassAssortment.AssortmentGetWebsite();
-            if (maktx != "")
+            string website = Data.RALRETIAClassAssortment.AssortmentGetWebsite();
+            if (website != "")
             {
-                Tools.WebTools.LaunchURL(maktx);
+                Tools.WebTools.LaunchURL(website);
             }
 
             return Autodesk.Revit.UI.Result.Succeeded;

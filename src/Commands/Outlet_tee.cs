@@ -22,12 +22,12 @@ namespace CalvoMex
             StatusText.SetStatusTextGUI("outlet_tee_hint");
             if(exporter.CheckCurrentViewIsGraphical())
             {
-                bool? calfw;
+                bool? dialogResult;
                 GlobalClass.MyGlobals.MyOutletTeeSettings.AddCouplingAllowed = false;
                 GlobalClass.MyGlobals.MyOutletTeeSettings.AddCoupling = false;
                 WPF.FormWPFOutletTee dlgw = new WPF.FormWPFOutletTee(null, true, GlobalClass.MyGlobals.MyOutletTeeSettings, true);
-                calfw = dlgw.ShowDialog();
-                if (calfw.HasValue && calfw.Value)
+                dialogResult = dlgw.ShowDialog();
+                if (dialogResult.HasValue && dialogResult.Value)
                 {
                     bool keepLooping = true;
                     bool wasCanceled = false;

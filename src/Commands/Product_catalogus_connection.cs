@@ -51,8 +51,8 @@ namespace CalvoMex
             GlobalClass.MyGlobals.MyCatalogusSettingsFittings.catalogusMode = Data.CatalogusMode.CatalogusPlace;
             WPF.FormWPFCatalogue dlg = new WPF.FormWPFCatalogue(GlobalClass.MyGlobals.MyCatalogusSettingsFittings,
                                                                    null, null, exporter.GetLANDELIAPipeTypes(GlobalClass.MyGlobals.rvt_Document));
-            bool? cal = dlg.ShowDialog();
-            if (cal.HasValue && cal.Value)
+            bool? dialogResult = dlg.ShowDialog();
+            if (dialogResult.HasValue && dialogResult.Value)
             {
                 FamilySymbol symbol = null;
                 Data.CatalogusSettings cSettings;

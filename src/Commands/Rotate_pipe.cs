@@ -101,8 +101,8 @@ namespace CalvoMex
                             WPF.FormWPFRotate dlg = new WPF.FormWPFRotate(GlobalClass.MyGlobals.MyRotatePipeSettings);
                             dlg.KeyUp += RotateForm_KeyUp;
 
-                            bool? cal = dlg.ShowDialog();
-                            if (cal.HasValue && cal.Value)
+                            bool? dialogResult = dlg.ShowDialog();
+                            if (dialogResult.HasValue && dialogResult.Value)
                             {
                                 GlobalClass.MyGlobals.rvt_UIDocument.Selection.SetElementIds(ids);
                                 tx.Commit();

@@ -49,8 +49,8 @@ namespace CalvoMex
 
                 WPF.FormWPFSchedules dlg = new WPF.FormWPFSchedules(GlobalClass.MyGlobals.MySchedulesSettings,assemblies);
  
-                bool? cal = dlg.ShowDialog();
-                if (cal.HasValue && cal.Value)
+                bool? dialogResult = dlg.ShowDialog();
+                if (dialogResult.HasValue && dialogResult.Value)
                 {
                     bool shouldcreate = true;
                     if (GlobalClass.MyGlobals.MySchedulesSettings.ElementMode.Equals("selection"))

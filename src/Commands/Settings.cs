@@ -26,8 +26,8 @@ namespace CalvoMex
             string language = GlobalClass.MyGlobals.MyUserSettings.Language;
 
             WPF.FormWPFSettings dlg = new WPF.FormWPFSettings(GlobalClass.MyGlobals.MyUserSettings);
-            bool? cal = dlg.ShowDialog();
-            if (cal.HasValue && cal.Value)
+            bool? dialogResult = dlg.ShowDialog();
+            if (dialogResult.HasValue && dialogResult.Value)
             {
                 if (dlg.UserSettingsChanged)
                 {

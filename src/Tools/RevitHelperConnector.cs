@@ -142,14 +142,14 @@ namespace CalvoMex.Tools
             try
             {
                 double distanceTravelled = double.MinValue;
-                double leastDistance = double.MinValue;
+                double greatestDistance = double.MinValue;
                 int j = 0;
                 foreach (Connector c in cA)
                 {
                     distanceTravelled = Math.Sqrt(Math.Pow(cA[j].Origin.X - startPoint.X, 2) + Math.Pow(cA[j].Origin.Y - startPoint.Y, 2) + Math.Pow(cA[j].Origin.Z - startPoint.Z, 2));
-                    if (distanceTravelled > leastDistance)
+                    if (distanceTravelled > greatestDistance)
                     {
-                        leastDistance = distanceTravelled;
+                        greatestDistance = distanceTravelled;
                         returnValue = cA[j];
                     }
                     j++;
@@ -162,8 +162,8 @@ namespace CalvoMex.Tools
         public static XYZ PerpIntersection(XYZ p0, XYZ p1, XYZ pX)
         {
             double dot1 = (((pX.X - p0.X) * (p1.X - p0.X)) + ((pX.Y - p0.Y) * (p1.Y - p0.Y)) + ((pX.Z - p0.Z) * (p1.Z - p0.Z)));
-            double xa = p0.DistanceTo(p1);
-            dot1 /= (xa * xa);
+            double length = p0.DistanceTo(p1);
+            dot1 /= (length * length);
             XYZ vec = new XYZ(p0.X + (dot1 * (p1.X - p0.X)), p0.Y + (dot1 * (p1.Y - p0.Y)), p0.Z + (dot1 * (p1.Z - p0.Z)));
             return vec;
         }
@@ -174,30 +174,30 @@ namespace CalvoMex.Tools
             XYZ p3 = new XYZ(upstreamMain.X - downstreamMain.X, upstreamMain.Y - downstreamMain.Y, upstreamMain.Z - downstreamMain.Z);
             XYZ p4 = new XYZ(upstreamBranch.X - downstreamBranch.X, upstreamBranch.Y - downstreamBranch.Y, upstreamBranch.Z - downstreamBranch.Z);
             XYZ p13 = new XYZ(downstreamMain.X - downstreamBranch.X, downstreamMain.Y - downstreamBranch.Y, downstreamMain.Z - downstreamBranch.Z);
-            double d1343 = p3.DotProduct(p3);
-            double d4321 = p3.DotProduct(p4);
-            double d1321 = p4.DotProduct(p4);
-            double d4372 = p3.DotProduct(p13);
-            double d4352 = p4.DotProduct(p13);
-            double v = (d1343 * d1321) - (d4321 * d4321);
+            double mainDotMain = p3.DotProduct(p3);
+            double mainDotBranch = p3.DotProduct(p4);
+            double branchDotBranch = p4.DotProduct(p4);
+            double mainDotOffset = p3.DotProduct(p13);
+            double branchDotOffset = p4.DotProduct(p13);
+            double v = (mainDotMain * branchDotBranch) - (mainDotBranch * mainDotBranch);
             double ua;
             double ub;
             if (v < 0.00000001)
             {
                 ua = 0;
-                if (d4321 > d1321)
+                if (mainDotBranch > branchDotBranch)
                 {
-                    ub = d4372 / d4321;
+                    ub = mainDotOffset / mainDotBranch;
                 }
                 else
                 {
-                    ub = d4352 / d1321;
+                    ub = branchDotOffset / branchDotBranch;
                 }
             }
             else
             {
-                ua = (d4321 * d4352 - d1321 * d4372) / v;
-                ub = (d1343 * d4352 - d4321 * d4372) / v;
+                ua = (mainDotBranch * branchDotOffset - branchDotBranch * mainDotOffset) / v;
+                ub = (mainDotMain * branchDotOffset - mainDotBranch * mainDotOffset) / v;
             }
 
             XYZ s = new XYZ(p1.X + ua * p3.X, p1.Y + ua * p3.Y, p1.Z + ua * p3.Z);
@@ -237,30 +237,30 @@ namespace CalvoMex.Tools
             XYZ p3 = new XYZ(upstreamMain.X - downstreamMain.X, upstreamMain.Y - downstreamMain.Y, upstreamMain.Z - downstreamMain.Z);
             XYZ p4 = new XYZ(upstreamBranch.X - downstreamBranch.X, upstreamBranch.Y - downstreamBranch.Y, upstreamBranch.Z - downstreamBranch.Z);
             XYZ p13 = new XYZ(downstreamMain.X - downstreamBranch.X, downstreamMain.Y - downstreamBranch.Y, downstreamMain.Z - downstreamBranch.Z);
-            double d1343 = p3.DotProduct(p3);
-            double d4321 = p3.DotProduct(p4);
-            double d1321 = p4.DotProduct(p4);
-            double d4372 = p3.DotProduct(p13);
-            double d4352 = p4.DotProduct(p13);
-            double v = (d1343 * d1321) - (d4321 * d4321);
+            double mainDotMain = p3.DotProduct(p3);
+            double mainDotBranch = p3.DotProduct(p4);
+            double branchDotBranch = p4.DotProduct(p4);
+            double mainDotOffset = p3.DotProduct(p13);
+            double branchDotOffset = p4.DotProduct(p13);
+            double v = (mainDotMain * branchDotBranch) - (mainDotBranch * mainDotBranch);
             double ua;
             double ub;
             if (v < 0.00000001)
             {
                 ua = 0;
-                if (d4321 > d1321)
+                if (mainDotBranch > branchDotBranch)
                 {
-                    ub = d4372 / d4321;
+                    ub = mainDotOffset / mainDotBranch;
                 }
                 else
                 {
-                    ub = d4352 / d1321;
+                    ub = branchDotOffset / branchDotBranch;
                 }
             }
             else
             {
-                ua = (d4321 * d4352 - d1321 * d4372) / v;
-                ub = (d1343 * d4352 - d4321 * d4372) / v;
+                ua = (mainDotBranch * branchDotOffset - branchDotBranch * mainDotOffset) / v;
+                ub = (mainDotMain * branchDotOffset - mainDotBranch * mainDotOffset) / v;
             }
 
             XYZ s = new XYZ(p1.X + ua * p3.X, p1.Y + ua * p3.Y, p1.Z + ua * p3.Z);
@@ -304,10 +304,10 @@ namespace CalvoMex.Tools
                 double u = lineDirection.X * t;
                 double v = lineDirection.Y * t;
                 double w = lineDirection.Z * t;
-                var v3 = new XYZ(u, v, w);
-                double ix = linePoint.X + v3.X;
-                double iy = linePoint.Y + v3.Y;
-                double iz = linePoint.Z + v3.Z;
+                var offset = new XYZ(u, v, w);
+                double ix = linePoint.X + offset.X;
+                double iy = linePoint.Y + offset.Y;
+                double iz = linePoint.Z + offset.Z;
 
                 return new XYZ(ix, iy, iz);
             }
