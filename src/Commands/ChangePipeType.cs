@@ -77,9 +77,8 @@ namespace CalvoMex
                                 pipeTypes.Add(pipeType.Key, pipeType.Key);
 
                                 PipeType lpipeType = exporter.GetPipeTypeByName(rvtMainDocument, pipeType.Key);
-                                Autodesk.Revit.DB.RoutingPreferenceManager lroutingPreferenceManager = lpipeType.RoutingPreferenceManager; 
 
-                                Dictionary<double, string> sizeList = exporter.GetAvailableSegmentNominalSizes(lroutingPreferenceManager, rvtMainDocument);
+                                Dictionary<double, string> sizeList = exporter.GetAvailableSegmentNominalSizes(lpipeType.RoutingPreferenceManager, rvtMainDocument);
                                 pipeTypeSegmentSizes.Add(pipeType.Key, sizeList);
                             }
 

@@ -49,8 +49,7 @@ namespace CalvoMex
                 {
                     if (exporter.CheckCurrentViewIsGraphical())
                     {
-                        Autodesk.Revit.DB.ElementType et = aPipeType as Autodesk.Revit.DB.ElementType;
-                        GlobalClass.MyGlobals.rvt_UIDocument.PostRequestForElementTypePlacement(et);
+                        GlobalClass.MyGlobals.rvt_UIDocument.PostRequestForElementTypePlacement(aPipeType);
                     }
                 }
             }

@@ -58,14 +58,13 @@ namespace CalvoMex
                     //place/insert family
                     if(exporter.CheckCurrentViewIsGraphical())
                     {
-                        ElementType type = symbol as Autodesk.Revit.DB.ElementType;
                         if (cSettings.placeByInsert)
                         {
                             exporter.InsertFam(cSettings, symbol);
                         }
                         else
                         {
-                            GlobalClass.MyGlobals.rvt_UIDocument.PostRequestForElementTypePlacement(type);
+                            GlobalClass.MyGlobals.rvt_UIDocument.PostRequestForElementTypePlacement(symbol);
                         }
                     }
                 }

@@ -32,8 +32,7 @@ namespace CalvoMex
                     //attempt to connect them to the selected point or connecctors
                     //delete the pipe
                     string cancelString = "";
-                    bool ret = exporter.RemovePipe(pipeElem, p, out cancelString);
-                    if(!ret)
+                    if(!exporter.RemovePipe(pipeElem, p, out cancelString))
                     {
                         MessageBox.Show(cancelString, GUIStrings.GetGUIString("remove_pipe"));
                     }

@@ -164,8 +164,7 @@ namespace CalvoMex.Tools
             double dot1 = (((pX.X - p0.X) * (p1.X - p0.X)) + ((pX.Y - p0.Y) * (p1.Y - p0.Y)) + ((pX.Z - p0.Z) * (p1.Z - p0.Z)));
             double length = p0.DistanceTo(p1);
             dot1 /= (length * length);
-            XYZ vec = new XYZ(p0.X + (dot1 * (p1.X - p0.X)), p0.Y + (dot1 * (p1.Y - p0.Y)), p0.Z + (dot1 * (p1.Z - p0.Z)));
-            return vec;
+            return new XYZ(p0.X + (dot1 * (p1.X - p0.X)), p0.Y + (dot1 * (p1.Y - p0.Y)), p0.Z + (dot1 * (p1.Z - p0.Z)));
         }
         public static XYZ IntersectionTwoVectors(XYZ upstreamBranch, XYZ downstreamBranch, XYZ downstreamMain, XYZ upstreamMain)
         {
