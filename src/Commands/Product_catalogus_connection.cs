@@ -51,8 +51,8 @@ namespace CalvoMex
             GlobalClass.MyGlobals.MyCatalogusSettingsFittings.catalogusMode = Data.CatalogusMode.CatalogusPlace;
             WPF.FormWPFCatalogue dlg = new WPF.FormWPFCatalogue(GlobalClass.MyGlobals.MyCatalogusSettingsFittings,
                                                                    null, null, exporter.GetLANDELIAPipeTypes(GlobalClass.MyGlobals.rvt_Document));
-            bool? cal = dlg.ShowDialog();
-            if (cal.HasValue && cal.Value)
+            bool? dialogResult = dlg.ShowDialog();
+            if (dialogResult.HasValue && dialogResult.Value)
             {
                 FamilySymbol symbol = null;
                 Data.CatalogusSettings cSettings;
@@ -84,14 +84,13 @@ namespace CalvoMex
                     //place/insert family
                     if(exporter.CheckCurrentViewIsGraphical())
                     {
-                        ElementType type = symbol as Autodesk.Revit.DB.ElementType;
                         if (cSettings.placeByInsert)
                         {
                             exporter.InsertFam(cSettings, symbol);
                         }
                         else
                         {
-                            GlobalClass.MyGlobals.rvt_UIDocument.PostRequestForElementTypePlacement(type);
+                            GlobalClass.MyGlobals.rvt_UIDocument.PostRequestForElementTypePlacement(symbol);
                         }
                     }
                 }

@@ -25,8 +25,8 @@ namespace CalvoMex
             GlobalClass.MyGlobals.MyCatalogusSettingsValve.catalogusMode = Data.CatalogusMode.CatalogusPlace;
             WPF.FormWPFCatalogue dlg = new WPF.FormWPFCatalogue(GlobalClass.MyGlobals.MyCatalogusSettingsValve,
                                                                    null, null, exporter.GetLANDELIAPipeTypes(GlobalClass.MyGlobals.rvt_Document));
-            bool? cal = dlg.ShowDialog();
-            if (cal.HasValue && cal.Value)
+            bool? dialogResult = dlg.ShowDialog();
+            if (dialogResult.HasValue && dialogResult.Value)
             {
                 FamilySymbol symbol = null;
                 Data.CatalogusSettings cSettings;
@@ -58,14 +58,13 @@ namespace CalvoMex
                     //place/insert family
                     if(exporter.CheckCurrentViewIsGraphical())
                     {
-                        ElementType type = symbol as Autodesk.Revit.DB.ElementType;
                         if (cSettings.placeByInsert)
                         {
                             exporter.InsertFam(cSettings, symbol);
                         }
                         else
                         {
-                            GlobalClass.MyGlobals.rvt_UIDocument.PostRequestForElementTypePlacement(type);
+                            GlobalClass.MyGlobals.rvt_UIDocument.PostRequestForElementTypePlacement(symbol);
                         }
                     }
                 }
