@@ -220,7 +220,7 @@ namespace CalvoMex.BLogic
             return (connectionstr.Contains("EV020067") || connectionstr.Contains("EV020325") || connectionstr.Contains("EV020288") || connectionstr.Contains("EV020242") || connectionstr.Contains("EV003747"));
         }
 
-        public static bool PipeFittingsToTubeEnd(Pipe pipe, XYZ userCoordinate, bool askConfim, out bool remove, out bool cut, out XYZ cutUserCoordinate)
+        public static bool PipeFittingsToTubeEnd(Pipe pipe, XYZ userCoordinate, bool askConfirm, out bool remove, out bool cut, out XYZ cutUserCoordinate)
         {
             cut = false;
             remove = true;
@@ -322,9 +322,9 @@ namespace CalvoMex.BLogic
 
                                         FamI.Symbol = FSI;
                                         // check if item is obtainable!
-                                        Parameter ElId = FamI.LookupParameter("item_code");
+                                        Parameter itemCodeParam = FamI.LookupParameter("item_code");
                                         {
-                                            if (ElId != null && ElId.HasValue && !ElId.AsString().Equals("NA"))
+                                            if (itemCodeParam != null && itemCodeParam.HasValue && !itemCodeParam.AsString().Equals("NA"))
                                             {
                                                 weGo = false;
                                                 doC = true;
@@ -361,7 +361,7 @@ namespace CalvoMex.BLogic
                                             flipPar.Set(1);
                                         }
                                     }
-                                    if (askConfim)
+                                    if (askConfirm)
                                     {
                                         doC = (MessageBox.Show(GUIStrings.GetGUIString("cut_pipe_tubeend"), "Lorbevia IPS Design Services", MessageBoxButton.YesNo) == MessageBoxResult.Yes);
                                     }
@@ -458,9 +458,9 @@ namespace CalvoMex.BLogic
             {
                 FamilySymbol FSI =  (elem as FamilyInstance).Symbol;                
                 if (FSI != null) {
-                    Family FLY = FSI.Family;
-                    if (FLY != null) { 
-                        int intType = FLY.get_Parameter(BuiltInParameter.FAMILY_CONTENT_PART_TYPE).AsInteger();
+                    Family family = FSI.Family;
+                    if (family != null) { 
+                        int intType = family.get_Parameter(BuiltInParameter.FAMILY_CONTENT_PART_TYPE).AsInteger();
                         if (intType == (int)PartType.SpudPerpendicular || intType == (int)PartType.SpudAdjustable)
                         {
                             return true;

@@ -267,15 +267,15 @@ namespace CalvoMex.BLogic
                     schedule.Definition.IsItemized = false;
                 }
                 
-                var aabetaCodeLabel = LabelUtils.GetLabelFor(BuiltInParameter.ALL_MODEL_MANUFACTURER);
-                var aabetaDescriptionLabel = LabelUtils.GetLabelFor(BuiltInParameter.ALL_MODEL_DESCRIPTION);
+                var manufacturerLabel = LabelUtils.GetLabelFor(BuiltInParameter.ALL_MODEL_MANUFACTURER);
+                var descriptionLabel = LabelUtils.GetLabelFor(BuiltInParameter.ALL_MODEL_DESCRIPTION);
                 var productTypeDescriptionLabel = LabelUtils.GetLabelFor(BuiltInParameter.ALL_MODEL_TYPE_NAME);
                 
-                ScheduleFieldId? aabetaCodeFieldId;
+                ScheduleFieldId? manufacturerFieldId;
                 if (GlobalClass.MyGlobals.MyUserSettings.NLRScompliant)
                 {
                     AddField(doc, schedule, true, "System Type", "-1140334", showHeader: true, hidden: true, sorted: true, columnWidth: 0.1);
-                    aabetaCodeFieldId = AddField(doc, schedule, false, aabetaCodeLabel, "", showHeader: false, hidden: false, sorted: true, 0.1);
+                    manufacturerFieldId = AddField(doc, schedule, false, manufacturerLabel, "", showHeader: false, hidden: false, sorted: true, 0.1);
 
                     AddField(doc, schedule, true, "product_series", "", showHeader: false, hidden: false, sorted: true, 0.1);
                     AddField(doc, schedule, true, "product_type", "", showHeader: false, hidden: false, sorted: false, 0.1);
@@ -285,12 +285,12 @@ namespace CalvoMex.BLogic
                     AddField(doc, schedule, true, "item_Size", "", showHeader: false, hidden: false, sorted: false, 0.2);
                     AddField(doc, schedule, true, "item_Weight", "", showHeader: false, hidden: false, sorted: false, 0.2);
                     AddField(doc, schedule, true, "NLRS_C_omschrijving", "", showHeader: false, hidden: false, sorted: false, columnWidth: 0.4);
-                    AddField(doc, schedule, false, aabetaDescriptionLabel, "", showHeader: false, hidden: false, sorted: false, 0.4);
+                    AddField(doc, schedule, false, descriptionLabel, "", showHeader: false, hidden: false, sorted: false, 0.4);
                 }
                 else
                 {
                     AddField(doc, schedule, true, "System Type", "-1140334", showHeader: true, hidden: true, sorted: true, columnWidth: 0.1);
-                    aabetaCodeFieldId = AddField(doc, schedule, false, aabetaCodeLabel, "", showHeader: false, hidden: false, sorted: true, 0.1);
+                    manufacturerFieldId = AddField(doc, schedule, false, manufacturerLabel, "", showHeader: false, hidden: false, sorted: true, 0.1);
 
                     AddField(doc, schedule, true, "product_series", "", showHeader: false, hidden: false, sorted: true, 0.1);
                     AddField(doc, schedule, true, "product_type", "", showHeader: false, hidden: false, sorted: false, 0.1);
@@ -300,12 +300,12 @@ namespace CalvoMex.BLogic
                     AddField(doc, schedule, true, "item_Size", "", showHeader: false, hidden: false, sorted: false, 0.2);
                     AddField(doc, schedule, true, "item_Weight", "", showHeader: false, hidden: false, sorted: false, 0.2);
                     AddField(doc, schedule, true, "item_Description", "", showHeader: false, hidden: false, sorted: false, columnWidth: 0.4);
-                    AddField(doc, schedule, false, aabetaDescriptionLabel, "", showHeader: false, hidden: false, sorted: false, 0.4);
+                    AddField(doc, schedule, false, descriptionLabel, "", showHeader: false, hidden: false, sorted: false, 0.4);
                 }
 
                 if (scheduleSettings.LANDELIA_only)
                 {
-                    var aabetaCodeFilter = new ScheduleFilter(aabetaCodeFieldId, ScheduleFilterType.BeginsWith, "Lorbevia integrated piping systems");
+                    var aabetaCodeFilter = new ScheduleFilter(manufacturerFieldId, ScheduleFilterType.BeginsWith, "Lorbevia integrated piping systems");
                     schedule.Definition.AddFilter(aabetaCodeFilter);
                 }
             }
