@@ -133,16 +133,16 @@ namespace CalvoMex.BLogic
                         }
 
                         // create the vertical pipe
-                        XYZ targetConnector20ft;
+                        XYZ targetConnector20in;
                         if (settings.Direction == OutletDirection.Center)
                         {
-                            targetConnector20ft = targetConnector;
+                            targetConnector20in = targetConnector;
                         }
                         else
                         {
-                            targetConnector20ft = teeIntersection + vertTeeLine.Direction * 20 / RevitHelperUnits.FeettoInchFact;
+                            targetConnector20in = teeIntersection + vertTeeLine.Direction * 20 / RevitHelperUnits.FeettoInchFact;
                         }
-                        var newVertPipe = Autodesk.Revit.DB.Plumbing.Pipe.Create(rvtDoc, pipingSystemType.Id, pipetype.Id, mylevel.Id, targetConnector20ft, teeIntersection);
+                        var newVertPipe = Autodesk.Revit.DB.Plumbing.Pipe.Create(rvtDoc, pipingSystemType.Id, pipetype.Id, mylevel.Id, targetConnector20in, teeIntersection);
 
                         newVertPipe.get_Parameter(BuiltInParameter.RBS_PIPE_DIAMETER_PARAM).Set(selectedDiameter);
 
