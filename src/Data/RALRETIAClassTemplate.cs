@@ -274,23 +274,23 @@ namespace CalvoMex.Data
                             int famkind = fhdr.get_Parameter(BuiltInParameter.FAMILY_CONTENT_PART_TYPE).AsInteger();
                             if (!valve)
                             {
-                                if (famkind == 21 || famkind == 22)
+                                if (famkind == (int)PartType.SpudPerpendicular || famkind == (int)PartType.SpudAdjustable)
                                 {
                                     return "Mechanical tee";
                                 }
-                                if (famkind == 9)
+                                if (famkind == (int)PartType.Cap)
                                 {
                                     return "EndCap";
                                 }
-                                if (famkind == 13)
+                                if (famkind == (int)PartType.Union)
                                 {
                                     return "Coupling standard";
                                 }
-                                if (famkind == 8)
+                                if (famkind == (int)PartType.Cross)
                                 {
                                     return "Cross";
                                 }
-                                if (famkind == 5)
+                                if (famkind == (int)PartType.Elbow)
                                 {
                                     return "Elbow standard";
                                 }
@@ -302,11 +302,11 @@ namespace CalvoMex.Data
                                 {
                                     return "Multiport 2 connections";
                                 }
-                                if (famkind == 7)
+                                if (famkind == (int)PartType.Transition)
                                 {
                                     return "Reducer standard";
                                 }
-                                if (famkind == 6)
+                                if (famkind == (int)PartType.Tee)
                                 {
                                     return "Tee standard";
                                 }
