@@ -305,8 +305,8 @@ namespace CalvoMex.BLogic
 
                 if (scheduleSettings.LANDELIA_only)
                 {
-                    var aabetaCodeFilter = new ScheduleFilter(manufacturerFieldId, ScheduleFilterType.BeginsWith, "Lorbevia integrated piping systems");
-                    schedule.Definition.AddFilter(aabetaCodeFilter);
+                    var manufacturerFilter = new ScheduleFilter(manufacturerFieldId, ScheduleFilterType.BeginsWith, "Lorbevia integrated piping systems");
+                    schedule.Definition.AddFilter(manufacturerFilter);
                 }
             }
 
